@@ -39,7 +39,7 @@ internal sealed class CartDimensions : MonoBehaviour
 
     // Captured in Awake, before any rescale, so the baseline is the native cart's
     [HarmonyPatch(typeof(GolfCartMovement), "Awake")]
-    static class Capture
+    internal static class Capture
     {
         static void Postfix(GolfCartMovement __instance) => baselines.GetValue(__instance, Measure);
 
@@ -88,7 +88,7 @@ internal sealed class CartDimensions : MonoBehaviour
     internal float Size => size;
 
     [HarmonyPatch(typeof(BPredictedRigidbody), "EndReconcile")]
-    static class EndReplay
+    internal static class EndReplay
     {
         static void Postfix(BPredictedRigidbody __instance)
         {
@@ -102,7 +102,7 @@ internal sealed class CartDimensions : MonoBehaviour
     }
 
     [HarmonyPatch(typeof(Hittable), "OnWillTeleport")]
-    static class ResetJump
+    internal static class ResetJump
     {
         static void Prefix(Hittable __instance)
         {
@@ -295,7 +295,7 @@ internal sealed class CartDimensions : MonoBehaviour
     }
 
     [HarmonyPatch(typeof(GolfCartMovement), "OnBUpdate")]
-    static class Drive
+    internal static class Drive
     {
         static void Prefix(GolfCartMovement __instance, WheelCollider ___frontLeftWheelCollider)
         {
@@ -422,7 +422,7 @@ internal sealed class CartDimensions : MonoBehaviour
 
     // The cart's fade is centred on a world point written to its material; on a shrunk cart that point is pushed away from the camera by the inverse size.
     [HarmonyPatch(typeof(GolfCartInfo), "OnUpdate")]
-    static class Fade
+    internal static class Fade
     {
         static Vector4 Origin(Vector4 original, GolfCartInfo cart)
         {
@@ -446,7 +446,7 @@ internal sealed class CartDimensions : MonoBehaviour
 
     // A shrunk cart's steering is limited at speed, blending in as speed and shrink grow.
     [HarmonyPatch(typeof(GolfCartMovement), "ApplySteering")]
-    static class SmallSteering
+    internal static class SmallSteering
     {
         static void Prefix(GolfCartMovement __instance, ref float __0)
         {
@@ -469,7 +469,7 @@ internal sealed class CartDimensions : MonoBehaviour
 
     // Extra ground handling for a resized, driven cart: support from raycast-found wheels, yaw that follows the steering, and drive and brake on those wheels.
     [HarmonyPatch(typeof(GolfCartMovement), "ApplyGravity")]
-    static class Steering
+    internal static class Steering
     {
         [HarmonyPriority(Priority.Last)]
         static void Postfix(GolfCartMovement __instance, GolfCartMovementSettings ___settings, int ___forwardInput, bool ___isJumping)
@@ -490,7 +490,7 @@ internal sealed class CartDimensions : MonoBehaviour
                 else if (cart.SmallWheelGround(wheel, out var marginal)) { point = marginal.point; wheelNormal = marginal.normal; collider = marginal.collider; small++; if (cart.size < 0.1f) clearance += wheel.radius * cart.size + 0.5f * wheel.suspensionDistance * cart.size + cart.TerrainClearance - Vector3.Dot(wheel.transform.TransformPoint(wheel.center) - point, wheelNormal); }
                 else continue;
                 // Only terrain colliders are checked for ice.
-                if (!ice && collider is TerrainCollider) ice = TerrainManager.GetDominantGlobalLayerAtPoint(point) == TerrainLayer.Ice;
+                if (!ice && collider is TerrainCollider) ice = TerrainManager.GetDominantGlobalLayerAtPoint(point) == TerrainLayer.ICE;
                 normal += wheelNormal;
                 grounded++;
             }
@@ -575,7 +575,7 @@ internal sealed class CartDimensions : MonoBehaviour
 
     // A shrunk cart also counts the wheels that only the raycast finds grounded
     [HarmonyPatch(typeof(GolfCartMovement), "GetGroundedWheelCount")]
-    static class SmallGroundCount
+    internal static class SmallGroundCount
     {
         static void Postfix(GolfCartMovement __instance, ref int __result)
         {

@@ -297,9 +297,9 @@ internal static class ChaosEventHud {
             if ((object)player != null) label += "  " + UnityEngine.Mathf.RoundToInt(player.GetEffectiveCharacterScale() * 100f) + "%";
         }
         if (option.Id == ChaosEvent.Moon || option.Id == ChaosEvent.Knockback) label += "  " + option.Read(2) + "%";
-        if (option.Id == ChaosEvent.Power || option.Id == ChaosEvent.Swing || option.Id == ChaosEvent.Size) {
+        if (option.Id == ChaosEvent.Speed || option.Id == ChaosEvent.Swing || option.Id == ChaosEvent.Size) {
             float value = option.Id == ChaosEvent.Size ? ChaosEvents.Size(1f)
-                : MatchSetupRules.GetValue(option.Id == ChaosEvent.Power ? PowerPercentRule : SwingPercentRule);
+                : MatchSetupRules.GetValue(option.Id == ChaosEvent.Speed ? PowerPercentRule : SwingPercentRule);
             label += "  " + UnityEngine.Mathf.RoundToInt(value * 100f) + "%";
         }
         return label;

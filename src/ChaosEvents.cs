@@ -306,7 +306,7 @@ internal static class ChaosEvents {
     static bool Eligible(EventOption option, int[] tickets, EventOption requested = null) { return !AlreadyRunning(option, requested) && option.Allowed && tickets[(int)option.Id] > 0 && MatchSetupRules.GetValueAsBool(option.Key(0)) && EventWorld.CanStart(option.Id); }
     static bool Conflict(EventOption a, EventOption b) {
         return Expansion.Conflict(a.Id, b.Id) || a.PublicName == b.PublicName ||
-            (a.Id == ChaosEvent.MiniMe && b.Id == ChaosEvent.Slow) || (a.Id == ChaosEvent.Slow && b.Id == ChaosEvent.MiniMe) ||
+            (a.Id == ChaosEvent.Speed && b.Id == ChaosEvent.Slow) || (a.Id == ChaosEvent.Slow && b.Id == ChaosEvent.Speed) ||
             (a.Id == ChaosEvent.Protection && b.Id == ChaosEvent.WrongWay) || (a.Id == ChaosEvent.WrongWay && b.Id == ChaosEvent.Protection);
     }
     /// <summary>
@@ -575,12 +575,12 @@ internal static class ChaosEvents {
         FenviTec.StoredRules(menu)[ChaosEvents.PredictedBallEffects] = 3;
         if (id == ChaosEvent.Rubber) { int rate = RubberBalls.Roll(option); FenviTec.StoredRules(menu)[ChaosEvents.ReboundPercent] = rate; value = " · " + rate + "% rebound height"; }
         if (id == ChaosEvent.Drunk) { int rate = DrunkShot.RollRate(option); FenviTec.StoredRules(menu)[ChaosEvents.DrunkRate] = rate; value = " · " + DrunkShot.LevelLabel(rate); }
-        if (id == ChaosEvent.MiniMe || id == ChaosEvent.Size || id == ChaosEvent.Swing) {
+        if (id == ChaosEvent.Speed || id == ChaosEvent.Size || id == ChaosEvent.Swing) {
             // Fields 2 and 3 bound the percent in either order. The +1 makes the upper bound
             // reachable because integer Random.Range excludes its max: 80 and 50 roll 50 to 80.
             int percent = UnityEngine.Random.Range(Math.Min(option.Read(2), option.Read(3)), Math.Max(option.Read(2), option.Read(3)) + 1);
             if (id == ChaosEvent.Size) FenviTec.StoredRules(menu)[SizeValue] = percent / 100f;
-            else Set(id, id == ChaosEvent.MiniMe ? ChaosEvents.MiniMe : ChaosEvents.SwingPower, percent / 100f);
+            else Set(id, id == ChaosEvent.Speed ? ChaosEvents.MiniMe : ChaosEvents.SwingPower, percent / 100f);
             value = " · " + percent + "%";
         }
         if (id == ChaosEvent.CrazyCarts) {

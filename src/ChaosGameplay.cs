@@ -39,7 +39,7 @@ static class ChaosGameplay
     /// </summary>
     internal static float PersonalSwingPower(float speed, PlayerGolfer golfer) =>
         FenviTec.ModActive && golfer != null && !golfer.PlayerInfo.IsInJumboBurgerGiantForm &&
-               MatchSetupRules.GetValueAsBool(MatchSetupRules.Rule.RESIZE_GOLFERS) ?
+               MatchSetupRules.GetValueAsBool((MatchSetupRules.Rule)ChaosKey.SizeSwing) ?
             speed * Mathf.Max(1f, SizeEvents.SwingSize(golfer.PlayerInfo.Movement)) :
             speed;
 
@@ -240,7 +240,7 @@ static class ChaosGameplay
             var backwards = ChaosEvents.Active(ChaosEvent.Backwards);
             var resized = !Mathf.Approximately(BallLaunchPower(1f, player), 1f);
             var vanillaSwing = SingletonNetworkBehaviour<MatchSetupRules>.HasInstance ?
-                MatchSetupRules.GetValue(MatchSetupRules.Rule.SWING_POWER_MULTIPLIER) : 1f;
+                MatchSetupRules.GetValue(MatchSetupRules.Rule.SwingPower) : 1f;
             var customPreview = resized || backwards || ChaosEvents.Active(ChaosEvent.Moon) ||
                                 ChaosEvents.Active(ChaosEvent.Swing) ||
                                 (FenviTec.ModActive && !Mathf.Approximately(vanillaSwing, 1f));
@@ -877,7 +877,7 @@ static class ChaosGameplay
         if (!FenviTec.ModActive) return vanilla;
         if (!ChaosRules.Configured(ChaosKey.Burger)) return 1f;
         var affected = ItemVariants.ForUse(ChaosKey.Burger, movement.PlayerInfo.JumboBurgerGiantFormItemUseId);
-        var speed = ChaosRules.Value(affected ? ChaosKey.GiantSpeed : ChaosKey.BurgerSpeed);
+        var speed = ChaosRules.Value(affected ? ChaosKey.GiantSpeed : ChaosKey.RegularBurgerSpeed);
         if (!burgerGrowth.TryGetValue(movement, out var growth)) return speed;
         var target = GameManager.ItemSettings.JumboBurgerGiantFormScale *
                      (affected ? ChaosRules.Value(ChaosKey.GiantSize) : 1f);
@@ -939,7 +939,7 @@ static class ChaosGameplay
         static void Prefix(ref EquipmentType __0, PlayerInfo ___owner)
         {
             if (__0 == EquipmentType.GOLF_CLUB && ___owner != null && ___owner.IsInJumboBurgerGiantForm && FenviTec.ModActive)
-                __0 = EquipmentType.NONE;
+                __0 = EquipmentType.None;
         }
     }
 
@@ -1049,7 +1049,7 @@ static class ChaosGameplay
             if (!other || other == __instance) return;
             // Whichever side is frozen becomes the source. SpreadIce ignores the pair if neither
             // is.
-            var source = __instance.FrozenState == FrozenState.FROZEN ? __instance : other;
+            var source = __instance.FrozenState == FrozenState.Frozen ? __instance : other;
             var target = ReferenceEquals(source, __instance) ? other : __instance;
             SpreadIce(source, target, __0.contactCount > 0 ? __0.GetContact(0).point : target.transform.position);
         }
@@ -1071,7 +1071,7 @@ static class ChaosGameplay
     /// </summary>
     internal static void SpreadIce(Hittable source, Hittable target, Vector3 point)
     {
-        if (source == target || !target || source.FrozenState != FrozenState.FROZEN ||
+        if (source == target || !target || source.FrozenState != FrozenState.Frozen ||
             target.FrozenState != FrozenState.NOT_FROZEN || !target.ItemSettings.IsAffectedByFreezeBomb ||
             target.AsEntity.IsDestroyed)
             return;
@@ -1080,9 +1080,9 @@ static class ChaosGameplay
             owner = GameManager.RemotePlayers?.FirstOrDefault(p => p && p.PlayerId.Guid == source.FreezerPlayerGuid);
         if (!owner || !ItemVariants.FrozenByStrongBomb(source))
             return;
-        var use = new ItemUseId(source.FreezerPlayerGuid, Time.frameCount, ItemType.FREEZE_BOMB);
+        var use = new ItemUseId(source.FreezerPlayerGuid, Time.frameCount, ItemType.FreezeBomb);
         ItemVariants.CopyUse(use, true);
-        Hit(target, ItemType.FREEZE_BOMB, use, owner?.Inventory, point, point, Vector3.zero);
+        Hit(target, ItemType.FreezeBomb, use, owner?.Inventory, point, point, Vector3.zero);
     }
 
     [HarmonyPatch(typeof(FreezeBombIceBlock), nameof(FreezeBombIceBlock.Initialize))]
@@ -1125,7 +1125,7 @@ static class ChaosGameplay
         /// </summary>
         static bool Prefix(Hittable __instance, ItemType __0)
         {
-            return __0 != ItemType.ELECTROMAGNET || !ChaosRules.On(ChaosKey.Magnet) || !MagnetTargets.AtRest(__instance.AsEntity);
+            return __0 != ItemType.ElectroMagnet || !ChaosRules.On(ChaosKey.Magnet) || !MagnetTargets.AtRest(__instance.AsEntity);
         }
     }
 

@@ -14,6 +14,12 @@ internal static class CoffeeSurprise
 
     internal struct State : NetworkMessage { public Change Kind; public uint Id; public double Until; }
 
+    /// <summary>
+    /// The item a held parcel occupies in the inventory. Using it goes through the landmine command,
+    /// where CoffeeInventory turns an issued parcel into its surprise.
+    /// </summary>
+    internal static readonly ItemType CustomItem = ItemType.Landmine;
+
     internal delegate PhysicalItem SpawnPhysical(CourseManager manager, ItemType type, int uses,
         Vector3 position, Quaternion rotation, Vector3 velocity, Vector3 spin,
         PlayerInventory spawner, ItemUseId use, bool networkSpawn);

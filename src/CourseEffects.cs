@@ -82,7 +82,7 @@ internal static class CourseEffects
     internal static bool Movable(GolfBall ball)
         => !ball.IsHidden && !ball.Rigidbody.isKinematic && !ball.AsEntity.IsDestroyed
             && ball.OutOfBoundsReturnState == BallOutOfBoundsReturnState.None
-            && ball.AsEntity.AsHittable.FrozenState != FrozenState.Absolute;
+            && ball.AsEntity.AsHittable.FrozenState != FrozenState.Solid;
 
     [HarmonyPatch(typeof(GolfBall), nameof(GolfBall.OnWasHitByGolfSwing))]
     private static class Swing

@@ -106,7 +106,7 @@ static class CourseHazards
             lastMove = double.NaN;
         }
 
-        if (id != ChaosEvent.Field || !GameManager.AllItems.TryGetItemData(ItemType.LandMine, out ItemData mine))
+        if (id != ChaosEvent.Field || !GameManager.AllItems.TryGetItemData(ItemType.Landmine, out ItemData mine))
             return;
         PlayerInfo[] players = EventWorld.Players().ToArray();
         if (players.Length == 0)
@@ -168,7 +168,8 @@ static class CourseHazards
             PhysicalItem drop = HostItemDrop.Spawn(
                 mine,
                 hit.point + Vector3.up * .03f,
-                Quaternion.FromToRotation(Vector3.up, hit.normal)
+                Quaternion.FromToRotation(Vector3.up, hit.normal),
+                Vector3.zero
             );
             if (drop == null || !drop.TryGetComponent(out Landmine landmine))
                 continue;

@@ -83,7 +83,7 @@ internal static class EffectReveal
         // A value of 1 selects the VIP wording in Hint and the VIP name in Draw.
         if (option.Id == ChaosEvent.DriveThrough && DriveThrough.LastVip) message.Value = 1;
         if (option.Id == ChaosEvent.RandomHole)
-            message.Value = Mathf.RoundToInt(ChaosEvents.Read(MatchSetupRules.Rule.RandomHoleSize));
+            message.Value = Mathf.RoundToInt(ChaosEvents.Read(Expansion.RolledHoleSize));
 
         message.Detail = PercentageDetail(option);
         Receive(ForPlayer(message, GameManager.LocalPlayerInfo));
@@ -117,7 +117,7 @@ internal static class EffectReveal
             case ChaosEvent.Size: return Percent(100 * ChaosEvents.Size(1f));
             case ChaosEvent.Moon: return Percent(o.Read(2));
             case ChaosEvent.Knockback: return Percent(o.Read(2));
-            case ChaosEvent.Warp: return Percent(ChaosEvents.Read(MatchSetupRules.Rule.WarpAmount));
+            case ChaosEvent.Warp: return Percent(ChaosEvents.Read(Expansion.ClockRate));
             default: return null;
         }
     }
@@ -127,7 +127,7 @@ internal static class EffectReveal
         // Ids beyond the catalog are dropped because Hint and Draw index EventCatalog.All by id.
         if ((int)m.Id >= EventCatalog.All.Length) return;
         // A Shoot or Die card is dropped once its wheel is already under way.
-        if (m.Id == ChaosEvent.ShootOrDie && ShootOrDie.View.Phase != ShootOrDie.Phase.Idle) return;
+        if (m.Id == ChaosEvent.ShootOrDie && ShootOrDie.View.Phase != ShootOrDie.Phase.Hidden) return;
         // Clears the previous scene's queue before the new card joins it.
         if (scene != EventWorld.SceneHandle) Clear();
         scene = EventWorld.SceneHandle;
@@ -417,7 +417,7 @@ internal static class EffectReveal
         float leave = Mathf.InverseLerp(lifetime - 0.49f, lifetime, age);
         float opacity = enter * (1 - leave);
         float scale = pixel * CardScale * (Mathf.Lerp(0.96f, 1.015f, enter) - 0.015f * hold);
-        bool picking = ShootOrDie.View.Phase != ShootOrDie.Phase.Idle;
+        bool picking = ShootOrDie.View.Phase != ShootOrDie.Phase.Hidden;
         float bottom = Screen.height - area.yMax + (picking ? ShootWheel.Bottom(area) : area.height * 0.07f) + offset;
         bottom += (Mathf.Lerp(-10f, 2f, enter) - 2f * hold - 5f * leave) * pixel;
         float left = area.center.x - cardWidth * scale / 2;

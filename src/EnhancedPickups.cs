@@ -213,7 +213,7 @@ private static class FireImpact {
             float range = __state.Depth == 0
                 ? 11f * ChaosRules.Value(ChaosKey.FragmentSpread)
                 : 8f * ChaosRules.Value(ChaosKey.SecondFragmentSpread);
-            int count = (int)ChaosRules.Value(__state.Depth == 0 ? ChaosKey.Fragments : ChaosKey.SecondFragments);
+            int count = (int)ChaosRules.Value(__state.Depth == 0 ? ChaosKey.FirstSplitCount : ChaosKey.SecondSplitCount);
             for (int i = 0; i < count; i++) {
                 var direction = RingDirection(incoming, i, count);
                 var start = point + normal * (margin + .65f) + direction * margin;

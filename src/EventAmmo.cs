@@ -207,7 +207,7 @@ internal static class EventAmmo
                     Type = slot.itemType,
                     Seed = slot.validationSeed,
                     Capacity = slot.remainingUses,
-                    Parcel = slot.itemType == ItemType.CoffeeGrinder
+                    Parcel = slot.itemType == CoffeeSurprise.CustomItem
                         ? CoffeeInventory.KindInSlot(__instance, __0)
                         : ParcelKind.None
                 };

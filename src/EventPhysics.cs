@@ -1,3 +1,4 @@
+using Brimstone.BallDistanceJobs;
 using HarmonyLib;
 using Mirror;
 using System;
@@ -23,7 +24,7 @@ internal static class EventPhysics
     internal static GolfBall PreviewBall { get; private set; }
     internal static float SwingDragScale(PlayerGolfer hitter)
     {
-        var power = ChaosEvents.Active(ChaosEvent.Swing) ? Mathf.Max(1f, MatchSetupRules.GetValue(MatchSetupRules.Rule.LaunchPowerMultiplier)) : 1f;
+        var power = ChaosEvents.Active(ChaosEvent.Swing) ? Mathf.Max(1f, MatchSetupRules.GetValue(MatchSetupRules.Rule.SwingPower)) : 1f;
         var ball = ChaosGameplay.BallLaunchPower(1f, hitter);
         // Both launch multipliers count squared, so a launch power of 2 with a ball power of 1
         // gives 0.25 drag. The Max(1, …) means a launch power below 1 never increases drag.

@@ -270,9 +270,9 @@ internal static class EventWorld
                 if (option.Id == ChaosEvent.ZombieCarts)
                 {
                     showWakeCard = announce;
-                    // Grip duration is taken out of the stored rules while carts sleep. WakeCarts
+                    // The awake flag is taken out of the stored rules while carts sleep. WakeCarts
                     // puts it back as 1, and only if at least one cart woke.
-                    FenviTec.StoredRules(MatchSetupRules.Instance).Remove(MatchSetupRules.Rule.ItemGripDurationMultiplier);
+                    FenviTec.StoredRules(MatchSetupRules.Instance).Remove(ChaosEvents.ZombieAwake);
                     wake = now + option.Read(2);
                     // The multiplier is captured now, so the wake blindness uses the value from
                     // when the event began.
@@ -445,7 +445,7 @@ internal static class EventWorld
         }
         if (woke)
         {
-            (FenviTec.StoredRules(MatchSetupRules.Instance))[MatchSetupRules.Rule.ItemGripDurationMultiplier] = 1;
+            (FenviTec.StoredRules(MatchSetupRules.Instance))[ChaosEvents.ZombieAwake] = 1;
             ChaosEvents.Extend(ChaosEvent.ZombieCarts, now, blind * ChaosRules.Value(ChaosKey.CartBlindTime));
             if (showWakeCard) EffectReveal.Publish(EventCatalog.All[4]);
         }

@@ -321,7 +321,7 @@ internal static class GolferEffects
 	private static void Visuals()
 	{
 		NightLighting.Tick();
-		CourseBlur.SetStrength(ChaosEvents.Active(ChaosEvent.Blur) ? ((int)ChaosEvents.Read(MatchSetupRules.Rule.BlurStrength)) : 0);
+		CourseBlur.SetStrength(ChaosEvents.Active(ChaosEvent.Blur) ? ((int)ChaosEvents.Read(Expansion.BlurPercent)) : 0);
 		bool fever = ChaosEvents.Active(ChaosEvent.Fever);
 		bool night = ChaosEvents.Active(ChaosEvent.Night);
 		if (!fever && !night)
@@ -680,7 +680,7 @@ internal static class GolferEffects
 		{
 			if (ChaosEvents.Active(ChaosEvent.Reverse))
 			{
-				return ((int)ChaosEvents.Read(MatchSetupRules.Rule.ReverseControls) & mask) != 0;
+				return ((int)ChaosEvents.Read(Expansion.Reverse) & mask) != 0;
 			}
 			return false;
 		}
@@ -771,7 +771,7 @@ internal static class GolferEffects
 		{
 			// Mode 2 hides the preview completely. ClearData removes any preview already drawn,
 			// and skipping SetData stops a new one.
-			if (!ChaosEvents.Active(ChaosEvent.Blind) || ChaosEvents.Read(MatchSetupRules.Rule.BlindnessMode) != 2f)
+			if (!ChaosEvents.Active(ChaosEvent.Blind) || ChaosEvents.Read(Expansion.Blind) != 2f)
 			{
 				return true;
 			}
@@ -790,7 +790,7 @@ internal static class GolferEffects
 			bool blind = ChaosEvents.Active(ChaosEvent.Blind);
 			// Mode 2 hides the whole bar, while other blind modes hide only the fill, level and
 			// label.
-			bool hide = blind && ChaosEvents.Read(MatchSetupRules.Rule.BlindnessMode) == 2f;
+			bool hide = blind && ChaosEvents.Read(Expansion.Blind) == 2f;
 			Mask(__instance.gameObject, hide);
 			Mask(___powerFill.gameObject, blind);
 			Mask(___overchargeFill.gameObject, blind);

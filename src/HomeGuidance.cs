@@ -24,7 +24,7 @@ internal static class HomeGuidance
     struct Update : NetworkMessage
     {
         internal uint Ball;
-        // Zero is ended, so a clean late join cannot inherit a stale direction into the wrong phase.
+        // Zero is stopped, so a clean late join cannot inherit a stale direction into the wrong phase.
         internal ComingHome.Phase Phase;
         internal bool Drop;
         internal Vector3 Heading;
@@ -55,7 +55,7 @@ internal static class HomeGuidance
         {
             w.WriteUInt(m.Ball);
             w.WriteByte((byte)m.Phase);
-            if (m.Phase == ComingHome.Phase.Ended) {
+            if (m.Phase == ComingHome.Phase.Stopped) {
                 // A false drop flag is not written at all. The reader treats a missing byte as
                 // false.
                 if (m.Drop) w.WriteBool(true);
@@ -73,7 +73,7 @@ internal static class HomeGuidance
         };
         Reader<Update>.read = r => {
             var m = new Update { Ball = r.ReadUInt(), Phase = (ComingHome.Phase)r.ReadByte() };
-            if (m.Phase != ComingHome.Phase.Ended) {
+            if (m.Phase != ComingHome.Phase.Stopped) {
                 m.Heading = r.ReadVector3(); m.Speed = r.ReadFloat(); m.Side = r.ReadInt(); m.Acceleration = r.ReadFloat();
                 m.MaxSpeed = r.ReadFloat(); m.TurnRate = r.ReadFloat();
                 // A sample may end after the turn rate. The 20 bytes are the double timestamp (8)
@@ -97,7 +97,7 @@ internal static class HomeGuidance
         // Ball 0 comes only from StopAll's default update, because Stop never sends a zero netId.
         // It drops every prediction at once.
         if (m.Ball == 0) { predictions.Clear(); return; }
-        if (m.Phase == ComingHome.Phase.Ended) {
+        if (m.Phase == ComingHome.Phase.Stopped) {
             predictions.Remove(m.Ball);
             if (m.Drop && NetworkClient.spawned.TryGetValue(m.Ball, out var dropped) && dropped.TryGetComponent(out GolfBall droppedBall) && CourseEffects.Movable(droppedBall)) ComingHome.Drop(droppedBall);
             return;

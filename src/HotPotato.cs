@@ -1,6 +1,7 @@
 using Mirror;
 using UnityEngine;
 using UnityEngine.Localization;
+using HarmonyLib;
 
 using System.Collections.Generic;
 using System.Linq;
@@ -107,7 +108,7 @@ internal static class HotPotato {
     /// </summary>
     static void SeatInteraction(GolfCartInfo cart, PlayerInfo mover) {
         if (!NetworkServer.active || Holder == null || mover == null) return;
-        foreach (var rider in cart.passengers) {
+        foreach (var rider in FenviTec.Passengers(cart)) {
             if (rider == mover || !EventWorld.Playing(rider)) continue;
             if (mover == Holder || rider == Holder) { Interact(mover, rider); return; }
         }

@@ -1,4 +1,3 @@
-using Floors.Item;
 using HarmonyLib;
 using Mirror;
 using System;

@@ -1,5 +1,3 @@
-using Floors.Item;
-using FenviTec.Network;
 using HarmonyLib;
 using Mirror;
 using System;
@@ -10,7 +8,7 @@ using UnityEngine;
 internal static partial class InventoryEvents
 {
     private static bool Occupied(InventorySlot slot)
-    { return slot.itemType != ItemType.NONE && slot.remainingUses > 0; }
+    { return slot.itemType != ItemType.None && slot.remainingUses > 0; }
 
     /// <summary>
     /// At least two players must be able to take part by giving or receiving, and at least one must
@@ -33,11 +31,11 @@ internal static partial class InventoryEvents
         internal bool Strong;
         internal ParcelKind Parcel;
         internal PlayerInventory Inventory { get { return Player.Inventory; } }
-        internal bool Gives { get { return Outgoing.itemType != ItemType.NONE && Outgoing.remainingUses > 0; } }
+        internal bool Gives { get { return Outgoing.itemType != ItemType.None && Outgoing.remainingUses > 0; } }
         /// <summary>A parcel is not passed to a player without one who holds a carrier.</summary>
         internal bool Accepts(Bag giver)
         {
-            return giver.Parcel == ParcelKind.NONE || Parcel != ParcelKind.NONE ||
+            return giver.Parcel == ParcelKind.None || Parcel != ParcelKind.None ||
                 !Inventory.TryGetComponent<CoffeeCarrier>(out CoffeeCarrier cart) || !cart.Held;
         }
     }
@@ -121,7 +119,7 @@ internal static partial class InventoryEvents
             Bag receiver = move.Key;
             InventorySlot fill = ItemVariants.Carry(donor.Strong, () =>
                 EventAmmo.FillSlot(receiver.Inventory, receiver.Index, donor.Outgoing.itemType, donor.Outgoing.remainingUses));
-            if (donor.Parcel != ParcelKind.NONE)
+            if (donor.Parcel != ParcelKind.None)
                 CoffeeInventory.Mark(receiver.Inventory, CoffeeSurprise.Carrier(receiver.Player), receiver.Index, fill, donor.Parcel);
         }
     }

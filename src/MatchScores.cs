@@ -54,7 +54,7 @@ static class MatchScores
     {
         float chance=ChaosRules.Value(ChaosKey.StrongChance);CourseManager.PlayerState best,worst,own;
         if(p==null||!ChaosEvents.InPlay||Standings(out best,out worst)<2||!CourseManager.TryGetPlayerState(p,out own)||!Eligible(own))return chance;
-        return ScaleChance(chance,best.courseScore,worst.courseScore,own.courseScore,MatchSetupRules.GetValue(MatchSetupRules.Rule.LeaderCatchUpGap),MatchSetupRules.GetValue(MatchSetupRules.Rule.LeaderMaximumBonus));
+        return ScaleChance(chance,best.courseScore,worst.courseScore,own.courseScore,MatchSetupRules.GetValue(Expansion.Gap),MatchSetupRules.GetValue(Expansion.Bonus));
     }
     internal static float ScaleChance(float chance,int first,int last,int own,float minimumGap,float maximumBonus)
     {

@@ -46,7 +46,7 @@ sealed class MineCameraFade:MonoBehaviour
         disabledMaterials.Clear();closeCamera=false;
     }
     [HarmonyPatch(typeof(PhysicalItem),"Awake")]
-    static class WorldMine
+    internal static class WorldMine
     {
         static void Postfix(PhysicalItem __instance)
         {
@@ -54,7 +54,7 @@ sealed class MineCameraFade:MonoBehaviour
         }
     }
     [HarmonyPatch(typeof(Equipment),"Awake")]
-    static class HeldMine
+    internal static class HeldMine
     {
         static void Postfix(Equipment __instance)
         {

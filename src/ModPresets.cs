@@ -28,7 +28,7 @@ internal static class ModPresets
         MatchSetupRules.Rule.AmountIncrease_1,
         MatchSetupRules.Rule.AmountIncrease_2,
         MatchSetupRules.Rule.AmountIncrease_3,
-        MatchSetupRules.Rule.DistanceChaosIsActive
+        (MatchSetupRules.Rule)ChaosKey.DespawnLobbyWaterCarts
     };
 
     static ModPresets()

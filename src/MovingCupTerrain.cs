@@ -124,4 +124,10 @@ internal sealed class MovingCupTerrain
         data.SetHoles(next.x, next.y, opening);
         current = next;
     }
+
+    /// <summary>
+    /// Fills the moved cut and opens the original one again; nothing changes while the cut is at
+    /// its origin.
+    /// </summary>
+    internal void Restore() => Move(origin);
 }

@@ -126,11 +126,11 @@ internal static class NeedARide
     {
         get
         {
-            // In the driving range with distance chaos on, carts reaching water are removed
+            // In the driving range with lobby-water despawn on, carts reaching water are removed
             // instead of returned.
             return NetworkServer.active && SingletonBehaviour<DrivingRangeManager>.HasInstance &&
                    FenviTec.ModActive && !BNetworkManager.IsChangingSceneOrShuttingDown &&
-                   MatchSetupRules.GetValueAsBool(MatchSetupRules.Rule.DistanceChaosIsActive);
+                   MatchSetupRules.GetValueAsBool((MatchSetupRules.Rule)ChaosKey.DespawnLobbyWaterCarts);
         }
     }
 

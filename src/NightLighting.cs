@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using GolfWorldsChaos.Shared;
 using HarmonyLib;
 using UnityEngine;
 

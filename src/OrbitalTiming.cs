@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using GolfWorldsChaos.Shared;
 using HarmonyLib;
 using Mirror;
 using UnityEngine;

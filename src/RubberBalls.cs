@@ -18,8 +18,8 @@ internal static class RubberBalls
 
     private static bool Predicts(GolfBall ball)
     {
-        // The server always simulates; clients do so only when the BallPhysics rule is above zero.
-        return ball.isServer||ChaosEvents.Read(MatchSetupRules.BallPhysics)>0f;
+        // The server always simulates; clients do so only when the PredictedBallEffects rule is above zero.
+        return ball.isServer||ChaosEvents.Read(ChaosEvents.PredictedBallEffects)>0f;
     }
 
     internal static void Install(Harmony h)
@@ -54,7 +54,7 @@ internal static class RubberBalls
     {
         return Predicts(ball)&&ChaosEvents.Active(ChaosEvent.Rubber)&&!inHole&&!ball.IsHidden&&
             ball.OutOfBoundsReturnState==BallOutOfBoundsReturnState.None&&!ball.AsEntity.IsDestroyed&&
-            !ball.Rigidbody.isKinematic&&ball.AsEntity.AsHittable.FrozenState!=FrozenState.FullyFrozen;
+            !ball.Rigidbody.isKinematic&&ball.AsEntity.AsHittable.FrozenState!=FrozenState.Solid;
     }
 
     private static Flight Track(GolfBall ball)
@@ -188,7 +188,7 @@ internal static class RubberBalls
                 // Otherwise the impact-speed fallback applies.
                 float fall=normal.y>0.999f&&__0.rigidbody==null&&flight.SawAscent?
                     flight.Peak-body.position.y:0f;
-                float speed=LaunchSpeed(impact, ChaosEvents.Read(MatchSetupRules.FloorElasticity)/100f,
+                float speed=LaunchSpeed(impact, ChaosEvents.Read(ChaosEvents.ReboundPercent)/100f,
                     fall, flight.FallSpeed, -Physics.gravity.y, Time.fixedDeltaTime);
 
                 Vector3 host=__0.rigidbody!=null?__0.rigidbody.GetPointVelocity(__0.GetContact(i).point):

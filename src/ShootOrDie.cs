@@ -1,7 +1,6 @@
 // Shoot-Or-Die: listed players become safe by landing a hit. If every player
 // gets safe, each receives a random gift item; otherwise a networked wheel spins
 // and the selected player is struck by an orbital laser and eliminated.
-using Chaos.Messages;
 using HarmonyLib;
 using Mirror;
 using FMODUnity;
@@ -9,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using Expansion = Vfx.Expansion;
 
 internal static class ShootOrDie {
 	internal struct Wheel : NetworkMessage { internal Phase Phase; internal double Start; internal float Angle, StopOffset; internal uint Selected; internal uint[] Ids; }

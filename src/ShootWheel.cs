@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using HarmonyLib;
 using Mirror;
 using UnityEngine;
+using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 
 internal static class ShootWheel
@@ -89,7 +90,7 @@ internal static class ShootWheel
     internal static void Prepare()
     {
         ShootOrDie.Wheel wheel = ShootOrDie.View;
-        if (wheel.Phase == ShootOrDie.Phase.None) { if (disc || painting != null || portraits.Count > 0) Clear(); return; }
+        if (wheel.Phase == ShootOrDie.Phase.Hidden) { if (disc || painting != null || portraits.Count > 0) Clear(); return; }
         // The Null device means nothing can be rendered, so no capture or paint is attempted.
         if (wheel.Ids.Length == 0 || SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null) return;
         if (Time.unscaledTimeAsDouble >= nextCapture)
@@ -379,7 +380,7 @@ internal static class ShootWheel
     {
         ShootOrDie.Wheel wheel = ShootOrDie.View;
         // Draws only during Repaint, so layout and input events draw nothing.
-        if (wheel.Phase == ShootOrDie.Phase.None || Event.current.type != EventType.Repaint) return;
+        if (wheel.Phase == ShootOrDie.Phase.Hidden || Event.current.type != EventType.Repaint) return;
         LoadSkin(); Matrix4x4 globalMatrix = GUI.matrix; Color global = GUI.color;
         try
         {

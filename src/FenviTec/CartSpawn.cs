@@ -1,5 +1,3 @@
-namespace FenviTec;
-
 using HarmonyLib;
 using Mirror;
 using System.Collections.Generic;
@@ -260,6 +258,6 @@ internal static class CartSpawn {
     OutOfBoundsHazard hazard = default;
     int index = default;
     return !BoundsStateExtensions.IsInOutOfBoundsHazard(BoundsJobHelper.IsInOutOfBoundsHazard(ref point,
-      ref secondary, height, type, ref distance, ref hazard, ref index));
+      ref secondary, height, type, out distance, out hazard, out index));
   }
 }

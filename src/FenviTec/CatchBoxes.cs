@@ -1,6 +1,3 @@
-namespace FenviTec;
-
-using Obvezo;
 using HarmonyLib;
 using Mirror;
 using System;

@@ -4,8 +4,6 @@ using Mirror;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
-namespace FenviTec;
-
 /// <summary>
 /// Scales each hole by the event's size factor and cuts a matching opening in the terrain under it.
 /// </summary>
@@ -88,7 +86,7 @@ internal sealed class CupDimensions : MonoBehaviour
             // With the mod off, the clock resets so the idle time is not counted as elapsed on the
             // next activation, and the ramp snaps back to full size.
             if (!FenviTec.ModActive) { lastSizeTime = double.NaN; return Transition = 1f; }
-            var live = ChaosEvents.Read(MatchSetupRules.Rule.HoleSize);
+            var live = ChaosEvents.Read(Expansion.RolledHoleSize);
             // A live value above zero wins over the configured one. Both are percentages, so 150
             // becomes a factor of 1.5.
             var target = (live > 0 ? (float)live : ChaosRules.Value(ChaosKey.HoleSize)) * 0.01f;

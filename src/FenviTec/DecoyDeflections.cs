@@ -3,8 +3,6 @@ using Mirror;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 
-namespace FenviTec;
-
 /// <summary>
 /// Gives deflection reports filed by decoy balls on the server their own per-ball history, so they neither share nor
 /// consume the history of the real balls.

@@ -2,8 +2,6 @@ using HarmonyLib;
 using Mirror;
 using UnityEngine;
 
-namespace FenviTec;
-
 /// <summary>
 /// The burger-eating sequence, started by the host for every golfer. The host sends one message per golfer and the
 /// machine that golfer plays on runs the eating animation and its effects locally.

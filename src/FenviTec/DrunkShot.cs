@@ -2,8 +2,6 @@ using HarmonyLib;
 using Mirror;
 using UnityEngine;
 
-namespace FenviTec;
-
 /// <summary>
 /// The drunk shot: turns a moving ball's velocity about the ground normal, left or right in alternating spells. The
 /// direction comes from the ball's network id, the event's draw and the synchronized clock, so every machine curves a
@@ -65,7 +63,7 @@ internal static class DrunkShot
         var option = EventCatalog.All[39];
         // Rounded to whole hundredths, so every machine gets the same draw.
         var draw = Mathf.RoundToInt(ChaosEvents.End(ChaosEvent.Drunk) * 100);
-        var rate = Direction(ball.netId, draw, NetworkTime.predictedTime, option.Read(3), option.Read(4)) * ChaosEvents.Read(MatchSetupRules.Rule.DrunkShot);
+        var rate = Direction(ball.netId, draw, NetworkTime.predictedTime, option.Read(3), option.Read(4)) * ChaosEvents.Read(ChaosEvents.DrunkRate);
         // AngleAxis takes degrees, so a rate of 180 with a 0.02 s step turns 3.6 degrees.
         body.linearVelocity = Quaternion.AngleAxis(rate * Time.fixedDeltaTime, normal) * velocity;
         // Only when stock ball updates are needed, and once every 0.12 seconds rather than every fixed frame.

@@ -5,8 +5,6 @@ using FMODUnity;
 using Mirror;
 using UnityEngine;
 
-namespace FenviTec;
-
 /// <summary>
 /// Server-side steering for a swarm rocket. It follows its leader with a weave, then converges on
 /// the impact point plus its offset, or wanders when it has neither.

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-namespace GolfCartMod;
-
 /// <summary>
 /// Swaps a golf ball's look for a chaos-event stand-in: a plain white copy when
 /// anonymous, or a cube or egg shape whose own collider takes over the ball's contacts.
@@ -68,7 +66,7 @@ internal static class BallAppearance
 	{
 		var anonymous = ChaosEvents.Active(ChaosEvent.Communist);
 		var shape = ChaosEvents.Active(ChaosEvent.Shape)
-			? (int)ChaosEvents.Read(MatchSetupRules.Rule.GolfBallShape) : 0;
+			? (int)ChaosEvents.Read(Expansion.Shape) : 0;
 		if (skins.TryGetValue(ball, out var skin))
 		{
 			if (skin.Shape == skin.Shape && skin.Shape == shape && skin.Anonymous == anonymous)
@@ -201,7 +199,7 @@ internal static class BallAppearance
 	/// </summary>
 	internal static void Bounce(GolfBall ball, Collision collision)
 	{
-		if (!ball.isServer && ChaosEvents.Read(MatchSetupRules.Rule.NarwhalSize) < 3f) return;
+		if (!ball.isServer && ChaosEvents.Read(ChaosEvents.PredictedBallEffects) < 3f) return;
 		// Resimulated ticks don't bounce again; contacts with rigidbodies or non-groundable layers
 		// are ignored.
 		if (BPredictionManager.IsResimulating || !skins.TryGetValue(ball, out var skin)

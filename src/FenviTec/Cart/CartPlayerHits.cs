@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-namespace FenviTec.Cart;
-
 // Resolves player or cart contacts once per physics step.
 internal sealed class CartPlayerHits {
     private readonly GolfCartInfo cart;

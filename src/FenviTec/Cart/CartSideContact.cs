@@ -4,8 +4,6 @@ using System.Reflection.Emit;
 using HarmonyLib;
 using UnityEngine;
 
-namespace FenviTec.Cart;
-
 // Damps bounces off steep side contacts according to the configured side bounce.
 [DefaultExecutionOrder(1000)]
 internal sealed class CartSideContact : MonoBehaviour {

@@ -1,0 +1,4 @@
+// Stand-in for the game: DrivingRangeManager, present while the lobby's driving range is loaded.
+public class DrivingRangeManager : SingletonBehaviour<DrivingRangeManager>
+{
+}

@@ -1,0 +1,382 @@
+// Stand-in for the game: PlayerInventory (item slots, equipping, validated item uses, drops and the item actions) and PlayerInventorySettings.
+using System.Collections;
+using System.Collections.Generic;
+using Mirror;
+using UnityEngine;
+
+public class PlayerInventorySettings : ScriptableObject
+{
+    public int SlotCount { get; set; } = 3;
+    public float DropItemVerticalOffset { get; set; } = 1f;
+    public float DropItemForwardSpeed { get; set; } = 3f;
+}
+
+public class PlayerInventory : NetworkBehaviour
+{
+    private PlayerInfo playerInfo;
+    private readonly SyncList<InventorySlot> slots = new SyncList<InventorySlot>();
+    private readonly HashSet<ulong> serverValidItemUses = new HashSet<ulong>();
+    private readonly HashSet<Hittable> processedLockOnTargetBuffer = new HashSet<Hittable>();
+    private readonly RaycastHit[] firearmHitBuffer = new RaycastHit[16];
+    private int equippedItemIndex = -1;
+    private int currentItemUseIndex;
+    private ItemUseType currentItemUse;
+    [SyncVar(hook = nameof(InformNetworkedHasThunderstormSpiritChanged))] private bool networkedHasThunderstormSpirit;
+    private ThunderstormSpiritVfx thunderstormSpiritVfx;
+
+    public PlayerInfo PlayerInfo => playerInfo != null ? playerInfo : (playerInfo = GetComponent<PlayerInfo>());
+    public int EquippedItemIndex => equippedItemIndex;
+    public ItemType EquippedItem => GetEffectivelyEquippedItem();
+    public double ItemUseTimestamp { get; private set; }
+    public ItemUseType CurrentItemUse => currentItemUse;
+    public IReadOnlyList<InventorySlot> Slots => slots;
+
+    private static PlayerInventorySettings Settings => GameManager.PlayerInventorySettings;
+
+    public override void OnStartServer()
+    {
+        base.OnStartServer();
+        while (slots.Count < Settings.SlotCount) slots.Add(InventorySlot.Empty);
+        for (int i = 0; i < slots.Count; i++) if (slots[i].itemType != ItemType.None) ServerAddValidItemUsesForSlot(slots[i]);
+    }
+
+    private void OnDestroy() => OnWillBeDestroyed();
+
+    private void OnWillBeDestroyed()
+    {
+        if (thunderstormSpiritVfx != null) thunderstormSpiritVfx.gameObject.SetActive(false);
+    }
+
+    // Slots
+    private InventorySlot GetEffectiveSlot(int index) => index >= 0 && index < slots.Count ? slots[index] : InventorySlot.Empty;
+
+    public ItemType GetEffectivelyEquippedItem(bool ignoreUse = false) => GetEffectiveSlot(equippedItemIndex).itemType;
+
+    public bool HasSpaceForItem(out int index)
+    {
+        for (index = 0; index < slots.Count; index++) if (slots[index].itemType == ItemType.None) return true;
+        index = -1;
+        return false;
+    }
+
+    public bool ServerTryAddItem(ItemType itemType, int remainingUses)
+    {
+        if (!isServer || itemType == ItemType.None || !HasSpaceForItem(out int index)) return false;
+        InventorySlot slot = new InventorySlot(itemType, remainingUses);
+        slots[index] = slot;
+        ServerAddValidItemUsesForSlot(slot);
+        return true;
+    }
+
+    private void ServerAddValidItemUsesForSlot(InventorySlot slot)
+    {
+        for (int use = 1; use <= slot.remainingUses; use++) serverValidItemUses.Add(slot.GetUsageValidationHash(use));
+    }
+
+    private void ServerRemoveValidItemUsesForSlot(InventorySlot slot)
+    {
+        for (int use = 1; use <= slot.remainingUses; use++) serverValidItemUses.Remove(slot.GetUsageValidationHash(use));
+    }
+
+    private bool ServerValidateAndConsumeItemUse(ulong validationHash) => serverValidItemUses.Remove(validationHash);
+
+    private readonly System.Collections.Generic.Dictionary<ItemType, Sprite> icons = new System.Collections.Generic.Dictionary<ItemType, Sprite>();
+
+    public Sprite GetIconForSlot(int index)
+    {
+        InventorySlot slot = GetEffectiveSlot(index);
+        return slot.itemType != ItemType.None && icons.TryGetValue(slot.itemType, out Sprite icon) ? icon : null;
+    }
+
+    public int GetUsesForSlot(int index) => GetEffectiveSlot(index).remainingUses;
+
+    public bool CanSelectItemAt(int index)
+    {
+        if (index < 0 || index >= slots.Count || slots[index].itemType == ItemType.None) return false;
+        return !PlayerInfo.IsInJumboBurgerGiantForm;
+    }
+
+    public void SelectItemAt(int index)
+    {
+        if (index != -1 && !CanSelectItemAt(index)) return;
+        equippedItemIndex = index;
+        PlayerInfo.NetworknetworkedEquippedItemIndex = index;
+        PlayerInfo.SetEquippedItem(GetEffectivelyEquippedItem());
+        if (isLocalPlayer) LocalPlayerUpdateEquipmentSwitchers();
+    }
+
+    private void LocalPlayerUpdateEquipmentSwitchers()
+    {
+        ItemType item = PlayerInfo.IsInJumboBurgerGiantForm ? ItemType.None : GetEffectivelyEquippedItem();
+        if (PlayerInfo.RightHandEquipmentSwitcher != null)
+            PlayerInfo.RightHandEquipmentSwitcher.SetEquipment(item == ItemType.None ? EquipmentType.GOLF_CLUB : EquipmentType.None);
+    }
+
+    public void InformIsInJumboBurgerGiantFormChanged()
+    {
+        if (isLocalPlayer) LocalPlayerUpdateEquipmentSwitchers();
+    }
+
+    public void DecrementUseFromSlotAt(int index)
+    {
+        if (index < 0 || index >= slots.Count || slots[index].itemType == ItemType.None) return;
+        InventorySlot slot = slots[index];
+        slot.remainingUses--;
+        if (slot.remainingUses <= 0) RemoveItemAt(index);
+        else slots[index] = slot;
+    }
+
+    public void RemoveItemAt(int index)
+    {
+        if (index < 0 || index >= slots.Count) return;
+        ServerRemoveValidItemUsesForSlot(slots[index]);
+        slots[index] = InventorySlot.Empty;
+        if (index == equippedItemIndex) SelectItemAt(-1);
+    }
+
+    public void CmdRemoveItemAt(int index, bool finishedUse) => UserCode_CmdRemoveItemAt__Int32__Boolean(index, finishedUse);
+
+    protected void UserCode_CmdRemoveItemAt__Int32__Boolean(int index, bool finishedUse) => RemoveItemAt(index);
+
+    // Uses
+    private ItemUseId IncrementAndGetCurrentItemUseId(ItemType itemType)
+    {
+        currentItemUseIndex++;
+        return new ItemUseId(PlayerInfo.PlayerId != null ? PlayerInfo.PlayerId.Guid : 0UL, currentItemUseIndex, itemType, false);
+    }
+
+    private ulong GetEquippedItemUseHash() => GetEffectiveSlot(equippedItemIndex).GetUsageValidationHash(GetEffectiveSlot(equippedItemIndex).remainingUses);
+
+    private void SetCurrentItemUse(ItemUseType use) => currentItemUse = use;
+
+    private void CancelItemUse() => currentItemUse = ItemUseType.None;
+
+    private bool CanUseEquippedItem(bool altUse, bool ignoreCooldown, InventorySlot slot)
+    {
+        if (slot.itemType == ItemType.None || slot.remainingUses <= 0) return false;
+        if (PlayerInfo.IsInJumboBurgerGiantForm && slot.itemType != ItemType.JumboBurger) return false;
+        return PlayerInfo.Movement == null || !PlayerInfo.Movement.IsKnockedOutOrRecovering;
+    }
+
+    public bool TryUseItem(bool altUse)
+    {
+        InventorySlot slot = GetEffectiveSlot(equippedItemIndex);
+        if (!CanUseEquippedItem(altUse, false, slot)) return false;
+        ItemUseTimestamp = Time.timeAsDouble;
+        PlayerInfo.LocalPlayerCancelSmokeBombInvisibility();
+        ulong hash = GetEquippedItemUseHash();
+        ItemUseId id = IncrementAndGetCurrentItemUseId(slot.itemType);
+        switch (slot.itemType)
+        {
+            case ItemType.Coffee: CmdDrinkCoffee(hash); break;
+            case ItemType.Airhorn: CmdInformBlownAirhorn(FindHittablesInRange(GameManager.ItemSettings.AirhornRange), hash); break;
+            case ItemType.Camera: CmdInformUsedFlashCamera(FindHittablesInRange(GameManager.ItemSettings.FlashCameraMaxRange), new float[0], hash); break;
+            case ItemType.RocketLauncher: CmdInformShotRocket(transform.position + Vector3.up * 1.5f + transform.forward, transform.rotation, id, hash); break;
+            case ItemType.Landmine: CmdSpawnLandmine(transform.position + transform.forward, transform.rotation, Vector3.zero, Vector3.zero, LandmineArmType.BecomeArmedOnContact, id, hash); break;
+            case ItemType.ElectroMagnet: StartCoroutine(ActivateElectromagnetRoutine(id)); CmdConsumeUse(hash); break;
+            case ItemType.JumboBurger: StartCoroutine(EatJumboBurgerRoutine(id)); CmdConsumeUse(hash); break;
+            case ItemType.Pistol: case ItemType.ElephantGun: ShootFirearm(slot.itemType, id, hash); break;
+            case ItemType.Railgun: PlayRailgunShotEffects(GetRailgunBeamOriginPosition(), GetRailgunBeamOriginPosition() + transform.forward * GameManager.ItemSettings.RailgunMaxShotDistance); CmdConsumeUse(hash); break;
+            default: CmdConsumeUse(hash); break;
+        }
+        DecrementUseFromSlotAt(equippedItemIndex);
+        return true;
+    }
+
+    private Hittable[] FindHittablesInRange(float range)
+    {
+        List<Hittable> found = new List<Hittable>();
+        foreach (Collider collider in Physics.OverlapSphere(transform.position, range, -1, QueryTriggerInteraction.Ignore))
+        {
+            Hittable hittable = collider.GetComponentInParent<Hittable>();
+            if (hittable != null && hittable.transform != transform && !found.Contains(hittable)) found.Add(hittable);
+        }
+        return found.ToArray();
+    }
+
+    public void CmdConsumeUse(ulong hash) => UserCode_CmdConsumeUse__UInt64__NetworkConnectionToClient(hash, connectionToClient);
+
+    protected void UserCode_CmdConsumeUse__UInt64__NetworkConnectionToClient(ulong hash, NetworkConnectionToClient sender) => ServerValidateAndConsumeItemUse(hash);
+
+    public void CmdDrinkCoffee(ulong hash) => UserCode_CmdDrinkCoffee__UInt64__NetworkConnectionToClient(hash, connectionToClient);
+
+    protected void UserCode_CmdDrinkCoffee__UInt64__NetworkConnectionToClient(ulong hash, NetworkConnectionToClient sender)
+    {
+        if (ServerValidateAndConsumeItemUse(hash) && PlayerInfo.Movement != null) PlayerInfo.Movement.InformDrankCoffee();
+    }
+
+    // Airhorn
+    public void CmdInformBlownAirhorn(Hittable[] hits, ulong hash) => UserCode_CmdInformBlownAirhorn__Hittable_Arr__UInt64__NetworkConnectionToClient(hits, hash, connectionToClient);
+
+    protected void UserCode_CmdInformBlownAirhorn__Hittable_Arr__UInt64__NetworkConnectionToClient(Hittable[] hits, ulong hash, NetworkConnectionToClient sender)
+    {
+        bool accepted = ServerValidateAndConsumeItemUse(hash);
+        if (!accepted) return;
+        float range = GameManager.ItemSettings.AirhornRange;
+        foreach (Hittable hit in hits)
+        {
+            if (hit == null || hit.AsEntity == null || !hit.AsEntity.IsPlayer) continue;
+            if ((hit.transform.position - transform.position).sqrMagnitude > range * range) continue;
+            hit.AsEntity.PlayerInfo.RpcInformOfBlownAirhorn(this);
+        }
+    }
+
+    // Flash camera
+    public void CmdInformUsedFlashCamera(Hittable[] hits, float[] distances, ulong hash) => UserCode_CmdInformUsedFlashCamera__Hittable_Arr__Single_Arr__UInt64__NetworkConnectionToClient(hits, distances, hash, connectionToClient);
+
+    protected void UserCode_CmdInformUsedFlashCamera__Hittable_Arr__Single_Arr__UInt64__NetworkConnectionToClient(Hittable[] hits, float[] distances, ulong hash, NetworkConnectionToClient sender)
+    {
+        bool accepted = ServerValidateAndConsumeItemUse(hash);
+        if (!accepted) return;
+        foreach (Hittable hit in hits)
+            if (hit != null && hit.AsEntity != null && hit.AsEntity.IsPlayer && hit.AsEntity.PlayerInfo != PlayerInfo)
+                hit.AsEntity.PlayerInfo.ServerInformPlayerOfFlashCameraHit(this, transform.position);
+    }
+
+    private void LocalPlayerUpdateFlashCameraTargets()
+    {
+        HashSet<Hittable> targets = new HashSet<Hittable>();
+        LocalPlayerUpdateFlashCameraTargetIndicators();
+
+        void LocalPlayerUpdateFlashCameraTargetIndicators()
+        {
+            foreach (Hittable hittable in FindHittablesInRange(GameManager.ItemSettings.FlashCameraMaxRange)) targets.Add(hittable);
+            processedLockOnTargetBuffer.Clear();
+            foreach (Hittable hittable in targets) processedLockOnTargetBuffer.Add(hittable);
+        }
+    }
+
+    // Rockets
+    public void CmdInformShotRocket(Vector3 position, Quaternion rotation, ItemUseId itemUseId, ulong hash) =>
+        UserCode_CmdInformShotRocket__Vector3__Quaternion__ItemUseId__UInt64__NetworkConnectionToClient(position, rotation, itemUseId, hash, connectionToClient);
+
+    protected void UserCode_CmdInformShotRocket__Vector3__Quaternion__ItemUseId__UInt64__NetworkConnectionToClient(Vector3 position, Quaternion rotation, ItemUseId itemUseId, ulong hash, NetworkConnectionToClient sender)
+    {
+        if (!ServerValidateAndConsumeItemUse(hash)) return;
+        SpawnRocket(position, rotation);
+
+        void SpawnRocket(Vector3 at, Quaternion facing)
+        {
+            Rocket rocket = Instantiate(GameManager.ItemSettings.RocketPrefab, at, facing);
+            rocket.ServerInitialize(PlayerInfo, null, itemUseId);
+            NetworkServer.Spawn(rocket.gameObject);
+        }
+    }
+
+    // Landmines
+    public void CmdSpawnLandmine(Vector3 position, Quaternion rotation, Vector3 velocity, Vector3 angularVelocity, LandmineArmType armType, ItemUseId itemUseId, ulong hash) =>
+        UserCode_CmdSpawnLandmine__Vector3__Quaternion__Vector3__Vector3__LandmineArmType__ItemUseId__UInt64__NetworkConnectionToClient(position, rotation, velocity, angularVelocity, armType, itemUseId, hash, connectionToClient);
+
+    protected void UserCode_CmdSpawnLandmine__Vector3__Quaternion__Vector3__Vector3__LandmineArmType__ItemUseId__UInt64__NetworkConnectionToClient(Vector3 position, Quaternion rotation, Vector3 velocity, Vector3 angularVelocity, LandmineArmType armType, ItemUseId itemUseId, ulong hash, NetworkConnectionToClient sender)
+    {
+        if (!ServerValidateAndConsumeItemUse(hash)) return;
+        CourseManager.ServerSpawnLandmine(position, rotation, velocity, angularVelocity, armType, itemUseId, this);
+    }
+
+    // Drops
+    private void DropItem()
+    {
+        if (equippedItemIndex < 0) return;
+        Vector3 velocity = transform.forward * Settings.DropItemForwardSpeed;
+        CmdDropItemAt(equippedItemIndex, transform.position, velocity, IncrementAndGetCurrentItemUseId(GetEffectivelyEquippedItem()));
+    }
+
+    public void CmdDropItemAt(int index, Vector3 position, Vector3 velocity, ItemUseId itemUseId) =>
+        UserCode_CmdDropItemAt__Int32__Vector3__Vector3__ItemUseId(index, position, velocity, itemUseId);
+
+    protected void UserCode_CmdDropItemAt__Int32__Vector3__Vector3__ItemUseId(int index, Vector3 position, Vector3 velocity, ItemUseId itemUseId)
+    {
+        InventorySlot slot = GetEffectiveSlot(index);
+        if (slot.itemType == ItemType.None) return;
+        float height = Settings.DropItemVerticalOffset;
+        Vector3 side = GameManager.GolfSettings.GetLocalPlayerEffectiveSwingHitBoxLocalCenter();
+        Vector3 point = position + Vector3.up * height + transform.rotation * new Vector3(side.x, 0f, 0f);
+        RemoveItemAt(index);
+        CourseManager.ServerSpawnItem(slot.itemType, slot.remainingUses, point, transform.rotation, velocity, Vector3.zero, itemUseId, this);
+    }
+
+    // Firearms
+    internal Vector3 GetDuelingPistolBarrelEndPosition() => transform.position + Vector3.up * 1.4f + transform.forward * 0.6f;
+
+    private Vector3 GetRailgunBeamOriginPosition() => transform.position + Vector3.up * 1.4f + transform.forward * 0.8f;
+
+    private void ShootFirearm(ItemType itemType, ItemUseId itemUseId, ulong hash)
+    {
+        Vector3 origin = GetDuelingPistolBarrelEndPosition();
+        int count = Physics.RaycastNonAlloc(origin, transform.forward, firearmHitBuffer, GameManager.ItemSettings.DuelingPistolMaxShotDistance, -1, QueryTriggerInteraction.Ignore);
+        if (TryParseFirearmRaycastResults(firearmHitBuffer, count, PlayerInfo, out RaycastHit hit, out Hittable target))
+            VfxManager.PlayDuelingPistolHit(this, new VfxManager.GunShotHitVfxData { hitHittable = target, localHitPoint = target != null ? target.transform.InverseTransformPoint(hit.point) : hit.point, worldHitPoint = hit.point });
+        else VfxManager.PlayDuelingPistolMiss(this, transform.forward);
+        CmdConsumeUse(hash);
+        if (target != null) ProjectileHits.Hit(target, itemType, itemUseId, origin, this);
+        if (itemType == ItemType.ElephantGun && PlayerInfo.Movement != null) PlayerInfo.Movement.TryDive();
+    }
+
+    private bool TryParseFirearmRaycastResults(RaycastHit[] buffer, int count, PlayerInfo shooter, out RaycastHit hit, out Hittable target)
+    {
+        hit = default;
+        target = null;
+        float best = float.PositiveInfinity;
+        for (int i = 0; i < count; i++)
+        {
+            if (buffer[i].collider == null || buffer[i].collider.transform.IsChildOf(shooter.transform) || buffer[i].distance >= best) continue;
+            best = buffer[i].distance;
+            hit = buffer[i];
+            target = buffer[i].collider.GetComponentInParent<Hittable>();
+        }
+        return best < float.PositiveInfinity;
+    }
+
+    private void PlayRailgunShotEffects(Vector3 start, Vector3 end) => PlayRailgunShotEffectsInternal(start, end);
+
+    private void PlayRailgunShotEffectsInternal(Vector3 start, Vector3 end)
+    {
+        RailgunShootVfx vfx = GetComponentInChildren<RailgunShootVfx>(true);
+        if (vfx != null) vfx.SetPoints(start, end);
+    }
+
+    // Electromagnet and burger
+    private IEnumerator ActivateElectromagnetRoutine(ItemUseId itemUseId)
+    {
+        yield return null;
+        PlayerInfo.LocalPlayerActivateElectromagnetShield(itemUseId);
+    }
+
+    private IEnumerator EatJumboBurgerRoutine(ItemUseId itemUseId)
+    {
+        SetCurrentItemUse(ItemUseType.EatJumboBurger);
+        PlayJumboBurgerEatStartEffectsForAllClients();
+        ItemSettings settings = GameManager.ItemSettings;
+        for (float t = 0f; t < settings.JumboBurgerEffectStartTime; t += Time.deltaTime) yield return null;
+        ApplyEffect();
+        CancelItemUse();
+
+        void PlayJumboBurgerEatStartEffectsForAllClients()
+        {
+            if (PlayerInfo.AnimatorIo != null) PlayerInfo.AnimatorIo.SetEquippedItem(ItemType.JumboBurger);
+        }
+
+        void ApplyEffect() => PlayerInfo.LocalPlayerActivateJumboBurgerGiantForm(itemUseId);
+    }
+
+    // Thunderstorm spirit
+    private void InformNetworkedHasThunderstormSpiritChanged(bool hadSpirit, bool hasSpirit)
+    {
+        if (hasSpirit && thunderstormSpiritVfx == null)
+        {
+            thunderstormSpiritVfx = VfxPersistentData.GetUnusedThunderstormSpirit();
+            if (thunderstormSpiritVfx != null) thunderstormSpiritVfx.transform.SetParent(PlayerInfo.BonesParent, false);
+        }
+        else if (!hasSpirit && thunderstormSpiritVfx != null)
+        {
+            thunderstormSpiritVfx.gameObject.SetActive(false);
+            thunderstormSpiritVfx = null;
+        }
+    }
+
+    public bool NetworknetworkedHasThunderstormSpirit
+    {
+        get => networkedHasThunderstormSpirit;
+        set { bool old = networkedHasThunderstormSpirit; networkedHasThunderstormSpirit = value; if (old != value) InformNetworkedHasThunderstormSpiritChanged(old, value); }
+    }
+}
