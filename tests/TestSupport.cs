@@ -1,0 +1,21 @@
+// Shared test support: the engine, network and Harmony state are process-wide, so tests run one at a time
+// and each starts from a fresh engine with the plug-in loaded the way BepInEx loads it.
+using HarmonyLib;
+using Mirror;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+internal static class Plugin
+{
+    /// <summary>Clears the engine and the network, then loads the plug-in once more (its Awake applies
+    /// every patch, so the patches of the previous load are removed first).</summary>
+    internal static FenviTec Load()
+    {
+        MirrorHost.StopHost();
+        EngineLoop.Reset();
+        new Harmony("local.superbattlegolf.fenvitec").UnpatchAll("local.superbattlegolf.fenvitec");
+        return new GameObject("BepInEx_Manager").AddComponent<FenviTec>();
+    }
+}
