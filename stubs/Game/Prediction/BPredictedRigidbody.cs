@@ -1,6 +1,7 @@
 // Stand-in for the game: BPredictedRigidbody (client prediction of a rigidbody against server snapshots, with reconciliation) and BPredictionManager.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Mirror;
 using UnityEngine;
 
@@ -53,6 +54,7 @@ public class BPredictedRigidbody : NetworkBehaviour
         timestamp = NetworkTime.time, serverPosition = Body.position, serverLinearVelocity = Body.linearVelocity, isSleeping = Body.IsSleeping(),
     };
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool NeedsReconciliation(RemoteSnapshot remote)
     {
         int count = history.Count;
@@ -82,6 +84,7 @@ public class BPredictedRigidbody : NetworkBehaviour
         history.Clear();
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void EndReconcile()
     {
         IsReconciling = false;
