@@ -208,6 +208,7 @@ public class Hittable : NetworkBehaviour
         if (body == null || body.isKinematic) return;
         Vector3 velocity = body.linearVelocity;
         body.linearVelocity = velocity + impulse;
+        AsEntity.AsGolfBall?.OnWasHitByGolfSwing(hitter, swingType);
         if (!AsEntity.IsPlayer) BecomeSwingProjectile(hitter, isReflected);
     }
 
@@ -277,6 +278,9 @@ public class Hittable : NetworkBehaviour
                 return;
             case ItemType.Switcheroo:
                 ServerSwapPlaces(itemUser, itemUseId);
+                return;
+            case ItemType.Igniter:
+                ServerBurn(itemUser, itemUseId, direction, item.DefaultKnockbackSpeed, false, BurnReason.Fireball, reflectionData);
                 return;
             case ItemType.DomeBomb:
                 knockback = item.WallKnockbackSpeed * direction;

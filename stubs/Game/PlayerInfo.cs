@@ -36,6 +36,7 @@ public class PlayerInfo : NetworkBehaviour
     private PlayerVfx vfx;
     private PlayerCosmetics cosmetics;
     private GolfCartSeat activeGolfCartSeat;
+    private GolfCartExitType pendingExitType;
     private PoolableParticleSystem electromagnetShieldVfx;
     private SphereCollider electromagnetShieldCollider;
     [SyncVar(hook = nameof(OnIsElectromagnetShieldActiveChanged))] private bool isElectromagnetShieldActive;
@@ -165,16 +166,18 @@ public class PlayerInfo : NetworkBehaviour
         Rigidbody body = AsEntity != null ? AsEntity.Rigidbody : null;
         if (body != null) body.isKinematic = currentSeat.IsValid();
         if (previousSeat.IsValid() && !currentSeat.IsValid() && isLocalPlayer && Movement != null)
-            Movement.InformLocalPlayerExitedGolfCart(previousSeat, GolfCartExitType.Default);
+            Movement.InformLocalPlayerExitedGolfCart(previousSeat, pendingExitType);
+        pendingExitType = GolfCartExitType.Default;
     }
 
     public void ExitGolfCart(GolfCartExitType exitType = GolfCartExitType.Default)
     {
         GolfCartSeat seat = activeGolfCartSeat;
         if (!seat.IsValid()) return;
-        SetActiveGolfCartSeat(default);
+        if (isServer && seat.golfCart != null) seat.golfCart.OnServerPassengerLeftSeat(this);
         if (seat.golfCart != null) transform.position = seat.golfCart.transform.position + seat.golfCart.transform.right * -1.5f + Vector3.up * 0.5f;
-        if (isLocalPlayer && Movement != null) Movement.InformLocalPlayerExitedGolfCart(seat, exitType);
+        pendingExitType = exitType;
+        SetActiveGolfCartSeat(default);
     }
 
     // Equipped item (mirrors the inventory for remote clients)

@@ -88,7 +88,12 @@ public class PlayerInventory : NetworkBehaviour
         return slot.itemType != ItemType.None && icons.TryGetValue(slot.itemType, out Sprite icon) ? icon : null;
     }
 
-    public int GetUsesForSlot(int index) => GetEffectiveSlot(index).remainingUses;
+    public void GetUsesForSlot(int index, out int remainingUses, out int maxUses)
+    {
+        InventorySlot slot = GetEffectiveSlot(index);
+        remainingUses = slot.remainingUses;
+        maxUses = slot.itemType != ItemType.None && GameManager.AllItems != null && GameManager.AllItems.TryGetItemData(slot.itemType, out ItemData data) ? data.MaxUses : remainingUses;
+    }
 
     public bool CanSelectItemAt(int index)
     {
@@ -122,13 +127,19 @@ public class PlayerInventory : NetworkBehaviour
         if (index < 0 || index >= slots.Count || slots[index].itemType == ItemType.None) return;
         InventorySlot slot = slots[index];
         slot.remainingUses--;
-        if (slot.remainingUses <= 0) RemoveItemAt(index);
+        if (slot.remainingUses <= 0) RemoveItemAt(index, true, false);
         else slots[index] = slot;
     }
 
-    public void RemoveItemAt(int index)
+    // A client asks the server by command; the server empties the slot itself (serverOnly: never send the command).
+    public void RemoveItemAt(int index, bool finishedUse, bool serverOnly)
     {
         if (index < 0 || index >= slots.Count) return;
+        if (!isServer)
+        {
+            if (!serverOnly) CmdRemoveItemAt(index, finishedUse);
+            return;
+        }
         ServerRemoveValidItemUsesForSlot(slots[index]);
         slots[index] = InventorySlot.Empty;
         if (index == equippedItemIndex) SelectItemAt(-1);
@@ -136,7 +147,7 @@ public class PlayerInventory : NetworkBehaviour
 
     public void CmdRemoveItemAt(int index, bool finishedUse) => UserCode_CmdRemoveItemAt__Int32__Boolean(index, finishedUse);
 
-    protected void UserCode_CmdRemoveItemAt__Int32__Boolean(int index, bool finishedUse) => RemoveItemAt(index);
+    protected void UserCode_CmdRemoveItemAt__Int32__Boolean(int index, bool finishedUse) => RemoveItemAt(index, finishedUse, true);
 
     // Uses
     private ItemUseId IncrementAndGetCurrentItemUseId(ItemType itemType)
@@ -164,18 +175,20 @@ public class PlayerInventory : NetworkBehaviour
         if (!CanUseEquippedItem(altUse, false, slot)) return false;
         ItemUseTimestamp = Time.timeAsDouble;
         PlayerInfo.LocalPlayerCancelSmokeBombInvisibility();
+        // The magnet and the burger take their use (hash, id, slot) when they take effect.
+        if (slot.itemType == ItemType.ElectroMagnet) { StartCoroutine(ActivateElectromagnetRoutine()); return true; }
+        if (slot.itemType == ItemType.JumboBurger) { StartCoroutine(EatJumboBurgerRoutine()); return true; }
         ulong hash = GetEquippedItemUseHash();
         ItemUseId id = IncrementAndGetCurrentItemUseId(slot.itemType);
         switch (slot.itemType)
         {
             case ItemType.Coffee: CmdDrinkCoffee(hash); break;
             case ItemType.Airhorn: CmdInformBlownAirhorn(FindHittablesInRange(GameManager.ItemSettings.AirhornRange), hash); break;
-            case ItemType.Camera: CmdInformUsedFlashCamera(FindHittablesInRange(GameManager.ItemSettings.FlashCameraMaxRange), new float[0], hash); break;
+            case ItemType.Camera: UseFlashCamera(hash); break;
             case ItemType.RocketLauncher: CmdInformShotRocket(transform.position + Vector3.up * 1.5f + transform.forward, transform.rotation, id, hash); break;
             case ItemType.Landmine: CmdSpawnLandmine(transform.position + transform.forward, transform.rotation, Vector3.zero, Vector3.zero, LandmineArmType.BecomeArmedOnContact, id, hash); break;
-            case ItemType.ElectroMagnet: StartCoroutine(ActivateElectromagnetRoutine(id)); CmdConsumeUse(hash); break;
-            case ItemType.JumboBurger: StartCoroutine(EatJumboBurgerRoutine(id)); CmdConsumeUse(hash); break;
             case ItemType.Pistol: case ItemType.ElephantGun: ShootFirearm(slot.itemType, id, hash); break;
+            case ItemType.DomeBomb: StartCoroutine(PlaceWallRoutine(equippedItemIndex, id, hash)); return true;
             case ItemType.Railgun: PlayRailgunShotEffects(GetRailgunBeamOriginPosition(), GetRailgunBeamOriginPosition() + transform.forward * GameManager.ItemSettings.RailgunMaxShotDistance); CmdConsumeUse(hash); break;
             default: CmdConsumeUse(hash); break;
         }
@@ -233,16 +246,34 @@ public class PlayerInventory : NetworkBehaviour
                 hit.AsEntity.PlayerInfo.ServerInformPlayerOfFlashCameraHit(this, transform.position);
     }
 
+    private void Update()
+    {
+        if (isLocalPlayer && GetEffectivelyEquippedItem() == ItemType.Camera) LocalPlayerUpdateFlashCameraTargets();
+        else processedLockOnTargetBuffer.Clear();
+    }
+
+    private void UseFlashCamera(ulong hash)
+    {
+        LocalPlayerUpdateFlashCameraTargets();
+        Hittable[] hits = new Hittable[processedLockOnTargetBuffer.Count];
+        processedLockOnTargetBuffer.CopyTo(hits);
+        float[] distances = new float[hits.Length];
+        for (int i = 0; i < hits.Length; i++) distances[i] = Vector3.Distance(transform.position, hits[i].transform.position);
+        CmdInformUsedFlashCamera(hits, distances, hash);
+    }
+
+    // processedLockOnTargetBuffer holds the targets whose indicator is shown.
     private void LocalPlayerUpdateFlashCameraTargets()
     {
-        HashSet<Hittable> targets = new HashSet<Hittable>();
         LocalPlayerUpdateFlashCameraTargetIndicators();
 
         void LocalPlayerUpdateFlashCameraTargetIndicators()
         {
-            foreach (Hittable hittable in FindHittablesInRange(GameManager.ItemSettings.FlashCameraMaxRange)) targets.Add(hittable);
-            processedLockOnTargetBuffer.Clear();
-            foreach (Hittable hittable in targets) processedLockOnTargetBuffer.Add(hittable);
+            HashSet<Hittable> targets = new HashSet<Hittable>();
+            foreach (Hittable hittable in FindHittablesInRange(GameManager.ItemSettings.FlashCameraMaxRange))
+                if (hittable.AsEntity != null && hittable.AsEntity.IsPlayer && hittable.AsEntity.PlayerInfo != PlayerInfo) targets.Add(hittable);
+            processedLockOnTargetBuffer.IntersectWith(targets);
+            processedLockOnTargetBuffer.UnionWith(targets);
         }
     }
 
@@ -261,6 +292,27 @@ public class PlayerInventory : NetworkBehaviour
             rocket.ServerInitialize(PlayerInfo, null, itemUseId);
             NetworkServer.Spawn(rocket.gameObject);
         }
+    }
+
+    // Walls (the dome bomb item): placed after the use time; the last use empties the slot once placed.
+    private IEnumerator PlaceWallRoutine(int slotIndex, ItemUseId itemUseId, ulong hash)
+    {
+        float useTime = GameManager.ItemSettings.WallUseTime;
+        if (useTime > 0f) yield return new WaitForSeconds(useTime);
+        CmdPlaceWall(transform.position + transform.forward * 2f, transform.rotation, itemUseId, hash);
+        DecrementUseFromSlotAt(slotIndex);
+    }
+
+    public void CmdPlaceWall(Vector3 position, Quaternion rotation, ItemUseId itemUseId, ulong hash) =>
+        UserCode_CmdPlaceWall__Vector3__Quaternion__ItemUseId__UInt64__NetworkConnectionToClient(position, rotation, itemUseId, hash, connectionToClient);
+
+    protected void UserCode_CmdPlaceWall__Vector3__Quaternion__ItemUseId__UInt64__NetworkConnectionToClient(Vector3 position, Quaternion rotation, ItemUseId itemUseId, ulong hash, NetworkConnectionToClient sender)
+    {
+        if (!ServerValidateAndConsumeItemUse(hash)) return;
+        Wall wall = new GameObject("Wall").AddComponent<Wall>();
+        wall.transform.SetPositionAndRotation(position, rotation);
+        wall.ServerInitialize(this, itemUseId);
+        NetworkServer.Spawn(wall.gameObject);
     }
 
     // Landmines
@@ -291,7 +343,7 @@ public class PlayerInventory : NetworkBehaviour
         float height = Settings.DropItemVerticalOffset;
         Vector3 side = GameManager.GolfSettings.GetLocalPlayerEffectiveSwingHitBoxLocalCenter();
         Vector3 point = position + Vector3.up * height + transform.rotation * new Vector3(side.x, 0f, 0f);
-        RemoveItemAt(index);
+        RemoveItemAt(index, false, true);
         CourseManager.ServerSpawnItem(slot.itemType, slot.remainingUses, point, transform.rotation, velocity, Vector3.zero, itemUseId, this);
     }
 
@@ -336,13 +388,23 @@ public class PlayerInventory : NetworkBehaviour
     }
 
     // Electromagnet and burger
-    private IEnumerator ActivateElectromagnetRoutine(ItemUseId itemUseId)
+    private void ConsumeEquippedUse(ulong hash)
     {
-        yield return null;
-        PlayerInfo.LocalPlayerActivateElectromagnetShield(itemUseId);
+        CmdConsumeUse(hash);
+        DecrementUseFromSlotAt(equippedItemIndex);
     }
 
-    private IEnumerator EatJumboBurgerRoutine(ItemUseId itemUseId)
+    private IEnumerator ActivateElectromagnetRoutine()
+    {
+        yield return null;
+        if (GetEffectivelyEquippedItem() != ItemType.ElectroMagnet) yield break;
+        ulong hash = GetEquippedItemUseHash();
+        ItemUseId itemUseId = IncrementAndGetCurrentItemUseId(ItemType.ElectroMagnet);
+        PlayerInfo.LocalPlayerActivateElectromagnetShield(itemUseId);
+        ConsumeEquippedUse(hash);
+    }
+
+    private IEnumerator EatJumboBurgerRoutine()
     {
         SetCurrentItemUse(ItemUseType.EatJumboBurger);
         PlayJumboBurgerEatStartEffectsForAllClients();
@@ -356,7 +418,14 @@ public class PlayerInventory : NetworkBehaviour
             if (PlayerInfo.AnimatorIo != null) PlayerInfo.AnimatorIo.SetEquippedItem(ItemType.JumboBurger);
         }
 
-        void ApplyEffect() => PlayerInfo.LocalPlayerActivateJumboBurgerGiantForm(itemUseId);
+        void ApplyEffect()
+        {
+            if (GetEffectivelyEquippedItem() != ItemType.JumboBurger) return;
+            ulong hash = GetEquippedItemUseHash();
+            ItemUseId itemUseId = IncrementAndGetCurrentItemUseId(ItemType.JumboBurger);
+            PlayerInfo.LocalPlayerActivateJumboBurgerGiantForm(itemUseId);
+            ConsumeEquippedUse(hash);
+        }
     }
 
     // Thunderstorm spirit

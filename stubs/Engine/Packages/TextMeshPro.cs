@@ -24,8 +24,23 @@ namespace TMPro
     {
         protected string m_text = "";
         public virtual string text { get => m_text; set => m_text = value ?? ""; }
-        public TMP_FontAsset font { get; set; }
-        public Material fontSharedMaterial { get; set; }
+        // As in TMP, a text without a font uses the default font asset (TMP Settings) and that font's material.
+        static TMP_FontAsset defaultFont;
+        TMP_FontAsset m_fontAsset;
+        Material m_sharedMaterial;
+        public TMP_FontAsset font { get => m_fontAsset ??= DefaultFont; set => m_fontAsset = value; }
+        public Material fontSharedMaterial { get => m_sharedMaterial ?? font?.material; set => m_sharedMaterial = value; }
+        static TMP_FontAsset DefaultFont
+        {
+            get
+            {
+                if (defaultFont != null) return defaultFont;
+                defaultFont = ScriptableObject.CreateInstance<TMP_FontAsset>();
+                defaultFont.name = "LiberationSans SDF";
+                defaultFont.material = new Material(Shader.Find("TextMeshPro/Distance Field")) { name = "LiberationSans SDF Material" };
+                return defaultFont;
+            }
+        }
         public float fontSize { get; set; } = 36f;
         public float fontSizeMin { get; set; } = 18f;
         public float fontSizeMax { get; set; } = 72f;

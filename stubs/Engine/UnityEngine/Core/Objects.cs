@@ -134,12 +134,13 @@ namespace UnityEngine
             result.Clear();
             Collect(this, includeInactive, result, false);
         }
-        private static bool Collect<T>(GameObject go, bool includeInactive, List<T> into, bool first)
+        // The object searched from is always included; below it, an inactive child hides its subtree.
+        private static bool Collect<T>(GameObject go, bool includeInactive, List<T> into, bool first, bool root = true)
         {
-            if (!includeInactive && !go.activeInHierarchy) return false;
+            if (!includeInactive && !root && !go.m_Active) return false;
             foreach (Component c in go.components) if (c is T t) { into.Add(t); if (first) return true; }
             foreach (Transform child in go.transform.m_Children)
-                if (Collect(child.m_GameObject, includeInactive, into, first)) return true;
+                if (Collect(child.m_GameObject, includeInactive, into, first, false)) return true;
             return false;
         }
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
