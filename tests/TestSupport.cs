@@ -10,12 +10,15 @@ using Xunit;
 internal static class Plugin
 {
     /// <summary>Clears the engine and the network, then loads the plug-in once more (its Awake applies
-    /// every patch, so the patches of the previous load are removed first).</summary>
+    /// every patch, so the patches and tuning tables of the previous load are removed first).</summary>
     internal static FenviTec Load()
     {
         MirrorHost.StopHost();
         EngineLoop.Reset();
         new Harmony("local.superbattlegolf.fenvitec").UnpatchAll("local.superbattlegolf.fenvitec");
+        // ChaosTuning's tables take each mapping once per process, as the game loads the plug-in once.
+        foreach (string table in new[] { "indices", "factors" })
+            Traverse.Create(typeof(ChaosTuning)).Field(table).Method("Clear").GetValue();
         return new GameObject("BepInEx_Manager").AddComponent<FenviTec>();
     }
 }

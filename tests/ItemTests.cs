@@ -1,0 +1,29 @@
+using UnityEngine;
+using Xunit;
+
+public class ItemTests
+{
+    [Theory]
+    [InlineData(100f, 4, 4)]
+    [InlineData(0f, -1, -1)]
+    public void EnhancedElephantGunsGetTheConfiguredRounds(float chance, int rounds, int shownMax)
+    {
+        T2Match.Start();
+        T2Match.Set(ChaosKey.StrongChance, chance);
+        T2Match.Set(ChaosKey.AmmoMin, 4f);
+        T2Match.Set(ChaosKey.AmmoMax, 4f);
+        var inventory = T2Match.Golfer(Vector3.zero).GetComponent<PlayerInventory>();
+        EngineLoop.Step();
+        var gun = ScriptableObject.CreateInstance<ItemData>();
+        gun.Type = ItemType.ElephantGun;
+        gun.MaxUses = 2;
+        GameManager.AllItems.items.Add(gun);
+
+        Assert.True(inventory.ServerTryAddItem(ItemType.ElephantGun, gun.MaxUses));
+
+        int slot = System.Linq.Enumerable.ToList(inventory.Slots).FindIndex(s => s.itemType == ItemType.ElephantGun);
+        inventory.GetUsesForSlot(slot, out int remaining, out int max);
+        Assert.Equal(rounds < 0 ? gun.MaxUses : rounds, remaining);
+        Assert.Equal(shownMax < 0 ? gun.MaxUses : shownMax, max);
+    }
+}

@@ -1,0 +1,81 @@
+using System.Linq;
+using Mirror;
+using UnityEngine;
+using Xunit;
+
+public class NetworkTests
+{
+    [Fact]
+    public void ClientWithAnotherModVersionIsToldOursAndDropped()
+    {
+        T3.Host();
+        var conn = MirrorHost.AddClient(addPlayer: true);
+        MirrorHost.FromClient(conn, new ExpansionNetwork.Hello { Version = "3.9" });
+        Assert.Equal("4.0.0", Assert.IsType<ExpansionNetwork.Hello>(Assert.Single(T3.Got(conn, "Hello"))).Version);
+        Assert.DoesNotContain(conn, NetworkServer.connections.Values);
+    }
+
+    [Fact]
+    public void ParkedJoinIsReplayedOnceTheVersionMatches()
+    {
+        T3.Host();
+        var conn = MirrorHost.AddClient(addPlayer: true);
+        Assert.False(BNetworkManager.singleton.ServerTryGetPlayerGuidFromConnection(conn, out _));
+        MirrorHost.FromClient(conn, new ExpansionNetwork.Hello { Version = "4.0.0" });
+        Assert.True(BNetworkManager.singleton.ServerTryGetPlayerGuidFromConnection(conn, out _));
+    }
+
+    [Fact]
+    public void SilentClientIsKickedAboutTwentySecondsAfterJoining()
+    {
+        T3.Host();
+        var conn = MirrorHost.AddClient();
+        EngineLoop.Run(950);
+        Assert.Contains(conn, NetworkServer.connections.Values);
+        EngineLoop.Run(200);
+        Assert.DoesNotContain(conn, NetworkServer.connections.Values);
+    }
+
+    [Fact]
+    public void AimIsStoredForTheSenderOnlyAndBadDirectionsAreDropped()
+    {
+        var host = T3.Host();
+        var (guest, conn) = T3.Remote(new Vector3(5, 0, 0), 2);
+        MirrorHost.FromClient(conn, new ExpansionNetwork.Look { Player = host.netId, Direction = Vector3.right });
+        Assert.Equal(Vector3.right, ExpansionNetwork.Aim(guest));
+        MirrorHost.FromClient(conn, new ExpansionNetwork.Look { Direction = new Vector3(0, 0, 1.2f) });
+        Assert.Equal(Vector3.right, ExpansionNetwork.Aim(guest));
+    }
+
+    [Fact]
+    public void TeleportOfARemoteGolferGoesToItsOwnerWithFacing()
+    {
+        T3.Host();
+        var (guest, conn) = T3.Remote(new Vector3(5, 0, 0), 2);
+        var facing = Quaternion.Euler(0, 90, 0);
+        ExpansionNetwork.Teleport(guest, new Vector3(10, 0, 5), facing);
+        var m = Assert.IsType<ExpansionNetwork.Relocate>(Assert.Single(T3.Got(conn, "Relocate")));
+        Assert.Equal(new Vector3(10, 0, 5), m.Point);
+        Assert.False(m.ToBall);
+        Assert.Equal(facing, m.Facing);
+    }
+
+    [Fact]
+    public void PureClientRelocatesItsGolferOutOfTheCart()
+    {
+        T3.Client();
+        var me = new GameObject("Me");
+        me.AddComponent<Rigidbody>().useGravity = false;
+        var p = me.AddComponent<PlayerInfo>();
+        me.AddComponent<Entity>();
+        me.AddComponent<PlayerMovement>();
+        me.AddComponent<PlayerSpectator>();
+        MirrorHost.ClientSpawn(me, 5, isLocalPlayer: true);
+        var cart = T3.Cart(new Vector3(3, 0.5f, 0));
+        MirrorHost.ClientSpawn(cart.gameObject, 6);
+        p.SetActiveGolfCartSeat(new GolfCartSeat(cart, 0));
+        MirrorHost.FromServer(new ExpansionNetwork.Relocate { Point = new Vector3(10, 0, 5) });
+        Assert.Null(p.ActiveGolfCartSeat.golfCart);
+        Assert.Equal(new Vector3(10, 0, 5), p.transform.position);
+    }
+}
