@@ -1,7 +1,6 @@
 // The loader's and the game's part: loads the plug-in as BepInEx does and starts a hosted match in the stand-ins
 // (network manager, host server and local client, the course singletons, the rules object, the local player with a
 // ball, and a golf cart). Tests may reuse it by referencing this project.
-using HarmonyLib;
 using Mirror;
 using UnityEngine;
 
@@ -16,30 +15,12 @@ public static class HostedMatch
         public GolfCartInfo Cart;
     }
 
-    public const string HarmonyId = "local.superbattlegolf.fenvitec";
+    // Loads the plug-in as BepInEx does: a GameObject with the FenviTec component, whose Awake applies every patch.
+    public static FenviTec LoadPlugin() => new GameObject("BepInEx_Manager").AddComponent<FenviTec>();
 
-    static FenviTec loaded;
-
-    // Loads the plug-in once per process as BepInEx does: a GameObject with the FenviTec component, whose Awake applies
-    // every patch (its Awake is not meant to run twice). A later call stops the host and clears the scene but keeps
-    // the plug-in's object, as a scene change in the game does.
-    public static FenviTec LoadPlugin()
+    public static Handles Start(FenviTec plugin)
     {
-        try { MirrorHost.StopHost(); } catch (System.Exception e) { Debug.LogException(e); }
-        if (loaded != null)
-        {
-            foreach (Transform t in Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
-                if (t != null && t.parent == null && t.gameObject != loaded.gameObject) Object.Destroy(t.gameObject);
-            return loaded;
-        }
-        EngineLoop.Reset();
-        new Harmony(HarmonyId).UnpatchAll(HarmonyId);
-        return loaded = new GameObject("BepInEx_Manager").AddComponent<FenviTec>();
-    }
-
-    public static Handles Start()
-    {
-        var h = new Handles { Plugin = LoadPlugin() };
+        var h = new Handles { Plugin = plugin };
 
         // The course scene: ground, the game's singletons and the prefabs its settings point at.
         var ground = new GameObject("Terrain");

@@ -6,7 +6,7 @@ using Mirror;
 using UnityEngine;
 
 int frames = args.Length > 0 && int.TryParse(args[0], out int n) ? n : 600;
-HostedMatch.Handles match = HostedMatch.Start();
+HostedMatch.Handles match = HostedMatch.Start(HostedMatch.LoadPlugin());
 NetworkConnectionToClient remote = MirrorHost.AddClient();
 // The remote golfer runs the plug-in too: it sends the plug-in's handshake and subscribes to every kind of update
 // (the plug-in's own message types are internal, so they are made by name).

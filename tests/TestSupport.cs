@@ -19,6 +19,9 @@ internal static class Plugin
         // ChaosTuning's tables take each mapping once per process, as the game loads the plug-in once.
         foreach (string table in new[] { "indices", "factors" })
             Traverse.Create(typeof(ChaosTuning)).Field(table).Method("Clear").GetValue();
-        return new GameObject("BepInEx_Manager").AddComponent<FenviTec>();
+        return HostedMatch.LoadPlugin();
     }
+
+    /// <summary>Loads the plug-in anew and starts the example's hosted match (rules, local player, ball, cart).</summary>
+    internal static HostedMatch.Handles Match() => HostedMatch.Start(Load());
 }
