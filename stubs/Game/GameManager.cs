@@ -48,6 +48,9 @@ public class GameManager : SingletonBehaviour<GameManager>
     static PlayerInfo localPlayerInfo;
     static int playersScannedFrame = -1;
 
+    // Settings made for a manager without assets go with it.
+    protected override void OnDestroy() { base.OnDestroy(); fallbacks.Clear(); }
+
     static T Settings<T>(T assigned) where T : ScriptableObject
     {
         if (assigned != null) return assigned;

@@ -1,0 +1,361 @@
+using System.Linq;
+using HarmonyLib;
+using Mirror;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+internal static class W4
+{
+    internal static void Set(HostedMatch.Handles h, int rule, float value) => h.Rules.SetValue((MatchSetupRules.Rule)rule, value);
+    internal static void Set(HostedMatch.Handles h, ChaosKey key, float value) => Set(h, (int)key, value);
+
+    internal static GolfCartInfo[] Carts() => Object.FindObjectsByType<GolfCartInfo>(FindObjectsSortMode.None).Where(c => c.netId != 0).ToArray();
+
+    // An item prefab registered in the catalogue, as the game's item collection holds them.
+    internal static ItemData Item(ItemType type)
+    {
+        var prefabs = new GameObject("Prefabs");
+        prefabs.SetActive(false);
+        var data = ScriptableObject.CreateInstance<ItemData>();
+        data.Type = type;
+        data.Prefab = new GameObject(type.ToString());
+        data.Prefab.transform.SetParent(prefabs.transform, false);
+        data.Prefab.AddComponent<NetworkIdentity>();
+        data.Prefab.AddComponent<Rigidbody>().useGravity = false;
+        data.Prefab.AddComponent<Entity>();
+        data.Prefab.AddComponent<Hittable>();
+        data.Prefab.AddComponent<PhysicalItem>().ItemType = type;
+        GameManager.AllItems.items.Add(data);
+        return data;
+    }
+
+    internal static PhysicalItem Spawn(ItemData data, Vector3 at)
+    {
+        var item = Object.Instantiate(data.Prefab, at, Quaternion.identity).GetComponent<PhysicalItem>();
+        NetworkServer.Spawn(item.gameObject);
+        return item;
+    }
+
+    internal static NetworkConnectionToClient Guest()
+    {
+        var conn = MirrorHost.AddClient();
+        MirrorHost.FromClient(conn, new ExpansionNetwork.Hello { Version = "4.0.0" });
+        T3.Send(conn, typeof(ChaosCoffee), "Subscribe", true);
+        return conn;
+    }
+}
+
+public class GameplayTests
+{
+    [Theory]
+    [InlineData(1f, true)]
+    [InlineData(0f, false)]
+    public void FlipChatCommandUprightsTheDriversCartAndIsNotShown(float cartGroup, bool flipped)
+    {
+        var h = Plugin.Match();
+        W4.Set(h, 18248, 0f);
+        Assert.True(h.Cart.ServerTryAssignPassengerToSeat(h.Player));
+        W4.Set(h, ChaosKey.Cart, cartGroup);
+        var body = h.Cart.AsEntity.Rigidbody;
+        body.rotation = Quaternion.Euler(0f, 90f, 90f);
+        TextChatUi.Messages.Clear();
+
+        TextChatManager.SendChatMessage("  !FLIP ");
+
+        Assert.Equal(flipped, Vector3.Angle(body.rotation * Vector3.up, Vector3.up) < 0.1f);
+        Assert.Equal(flipped, TextChatUi.Messages.Count == 0);
+    }
+
+    [Theory]
+    [InlineData(1f, 1)]
+    [InlineData(0f, 0)]
+    public void F7SpawnsACartOneCartLengthAheadOfTheHost(float cheat, int spawned)
+    {
+        var h = Plugin.Match();
+        W4.Set(h, 18444, cheat);
+        h.Player.GetComponent<Rigidbody>().position = h.Player.transform.position = new Vector3(20f, 0f, 20f);
+        EngineLoop.Step();
+        int before = W4.Carts().Length;
+
+        Keyboard.Press(Key.F7);
+        EngineLoop.Step();
+
+        var carts = W4.Carts();
+        Assert.Equal(before + spawned, carts.Length);
+        if (spawned == 0) return;
+        var cart = carts.Single(c => c != h.Cart);
+        Assert.Equal(20f, cart.transform.position.x, 2);
+        Assert.Equal(23.5f, cart.transform.position.z, 2);
+    }
+
+    [Fact]
+    public void F8DropsOneOfEveryItemAheadOfTheHost()
+    {
+        var h = Plugin.Match();
+        W4.Item(ItemType.FreezeBomb);
+        W4.Item(ItemType.ElectroMagnet);
+
+        Keyboard.Press(Key.F8);
+        EngineLoop.Step();
+
+        var items = Object.FindObjectsByType<PhysicalItem>(FindObjectsSortMode.None).Where(i => i.netId != 0).ToArray();
+        Assert.Equal(new[] { ItemType.ElectroMagnet, ItemType.FreezeBomb }, items.Select(i => i.ItemType).Where(t => t != ItemType.RandomItem).OrderBy(t => t.ToString()));
+        Assert.All(items, i => Assert.True(i.transform.position.z >= 3.4f));
+    }
+
+    [Theory]
+    [InlineData(2.5f, 1f, 2.5f)]
+    [InlineData(0.5f, 1f, 1f)]
+    [InlineData(2.5f, 0f, 1f)]
+    public void BigGolfersLaunchTheirBallHarderWithTheSizeSwingRule(float size, float sizeSwing, float factor)
+    {
+        var h = Plugin.Match();
+        W4.Set(h, ChaosKey.SizeSwing, sizeSwing);
+        var body = h.Ball.AsEntity.Rigidbody;
+        body.linearVelocity = Vector3.zero;
+        h.Ball.AsEntity.AsHittable.HitWithGolfSwing(Vector3.zero, Vector3.forward, 1f, false, null, false, SwingType.Default, h.Player.AsGolfer);
+        float vanilla = body.linearVelocity.magnitude;
+        W4.Set(h, ChaosKey.PlayerSize, size);
+        EngineLoop.Run(150);
+        body.linearVelocity = Vector3.zero;
+
+        h.Ball.AsEntity.AsHittable.HitWithGolfSwing(Vector3.zero, Vector3.forward, 1f, false, null, false, SwingType.Default, h.Player.AsGolfer);
+
+        Assert.True(vanilla > 1f);
+        Assert.Equal(vanilla * factor, body.linearVelocity.magnitude, 2);
+    }
+
+    [Theory]
+    [InlineData(true, ItemType.JumboBurgerLaserGun, 12f)]
+    [InlineData(false, ItemType.JumboBurgerLaserGun, 4f)]
+    [InlineData(true, ItemType.DomeBomb, 8f)]
+    public void GiantsHitByTheLaserGunBlendTowardTheFullScaledKnockback(bool giant, ItemType item, float speed)
+    {
+        var h = Plugin.Match();
+        var hittable = h.Player.GetComponent<Hittable>();
+        Traverse.Create(hittable).Field("settings").Field("KnockbackReduction").SetValue(0.5f);
+        Traverse.Create(hittable).Field("settings").Field("ItemSettings").Property("WallKnockbackSpeed").SetValue(8f);
+        if (giant) h.Player.LocalPlayerActivateJumboBurgerGiantForm(default);
+        EngineLoop.Run(200);
+        var body = h.Player.GetComponent<Rigidbody>();
+        body.linearVelocity = Vector3.zero;
+
+        hittable.HitWithItem(item, default, Vector3.zero, Vector3.forward, Vector3.zero, 1f, null, default, false, false, 0d, 0);
+
+        Assert.Equal(giant ? 2f : 1f, h.Player.Movement.GetEffectiveCharacterScale(), 3);
+        Assert.Equal(speed, body.linearVelocity.z, 2);
+    }
+
+    [Theory]
+    [InlineData(2f, 2f)]
+    [InlineData(0.5f, 0.5f)]
+    public void DivesKnockGolfersBackInProportionToTheirSize(float size, float factor)
+    {
+        var h = Plugin.Match();
+        W4.Set(h, ChaosKey.PlayerSize, size);
+        EngineLoop.Run(150);
+        var body = h.Player.GetComponent<Rigidbody>();
+        body.linearVelocity = Vector3.zero;
+
+        h.Player.GetComponent<Hittable>().HitWithDive(new Vector3(0f, 0f, 4f), null);
+
+        Assert.Equal(4f * factor, body.linearVelocity.z, 2);
+    }
+
+    [Theory]
+    [InlineData(0.5f, 0.15f, 6f)]
+    [InlineData(1f, 0.3f, 7f)]
+    public void TheOrbitCameraFollowsASmallGolfersScale(float size, float nearClip, float distance)
+    {
+        var h = Plugin.Match();
+        W4.Set(h, ChaosKey.PlayerSize, size);
+        EngineLoop.Run(150);
+        var camera = new GameObject("Main Camera").AddComponent<Camera>();
+        GameManager.Camera = camera;
+        var orbit = new GameObject("Orbit").AddComponent<OrbitCameraModule>();
+        orbit.SetSubject(h.Player.transform);
+        new GameObject("Cameras").AddComponent<CameraModuleController>();
+        CameraModuleController.SetCurrentModule(orbit);
+
+        EngineLoop.Run(2);
+
+        Assert.Equal(nearClip, camera.nearClipPlane, 4);
+        Assert.Equal(distance, orbit.GetFovCorrectedDistance(7f), 3);
+    }
+
+    [Fact]
+    public void ItemSizeSettingResizesLooseAndNewItems()
+    {
+        var h = Plugin.Match();
+        var data = W4.Item(ItemType.FreezeBomb);
+        var loose = W4.Spawn(data, new Vector3(-3f, 0.5f, 0f));
+        EngineLoop.Step();
+
+        W4.Set(h, ChaosKey.ItemSize, 200f);
+        EngineLoop.Run(150);
+        var fresh = W4.Spawn(data, new Vector3(-5f, 0.5f, 0f));
+        EngineLoop.Run(150);
+
+        Assert.Equal(2f, loose.transform.localScale.x, 3);
+        Assert.Equal(2f, fresh.transform.localScale.x, 3);
+    }
+
+    [Fact]
+    public void TheBallFollowsItsOwnersSize()
+    {
+        var h = Plugin.Match();
+        float native = h.Ball.transform.localScale.x;
+
+        W4.Set(h, ChaosKey.PlayerSize, 2f);
+        EngineLoop.Run(200);
+
+        Assert.Equal(2f * native, h.Ball.transform.localScale.x, 3);
+    }
+
+    [Fact]
+    public void SizeCurvesReachSubscribedGuestsAndLateJoiners()
+    {
+        var h = Plugin.Match();
+        var early = W4.Guest();
+
+        W4.Set(h, ChaosKey.PlayerSize, 2f);
+        EngineLoop.Step();
+        var late = W4.Guest();
+
+        foreach (var conn in new[] { early, late })
+            Assert.Contains(T3.Got(conn, "Curve"), m => T3.Field<uint>(m, "Id") == h.Player.netId && T3.Field<float>(m, "Target") == 2f);
+    }
+
+    [Theory]
+    [InlineData(3f, true)]
+    [InlineData(1f, false)]
+    public void ABigGolfersSwingBoxReachesABallAtItsScaledClubSpot(float size, bool hit)
+    {
+        var h = Plugin.Match();
+        W4.Set(h, ChaosKey.PlayerSize, size);
+        EngineLoop.Run(150);
+        h.Ball.Rigidbody.isKinematic = true;
+        h.Ball.transform.position = new Vector3(0f, 0.3f, 1.8f);
+        var golfer = h.Player.AsGolfer;
+
+        golfer.SetIsAimingSwing(true);
+        golfer.StartChargingSwing();
+        EngineLoop.Run(10);
+        golfer.ReleaseSwing();
+        EngineLoop.Run(3);
+
+        Assert.Equal(hit, h.Ball.AsEntity.AsHittable.NetworkcurrentlySwungSwingType != SwingType.Default);
+    }
+
+    static Vector3 Flight(float size)
+    {
+        var h = Plugin.Match();
+        W4.Set(h, ChaosKey.SizeSwing, 1f);
+        W4.Set(h, ChaosKey.PlayerSize, size);
+        Traverse.Create(GameManager.GolfBallSettings).Property("LinearAirDragFactor").SetValue(0f);
+        EngineLoop.Run(150);
+        var body = h.Ball.Rigidbody;
+        body.position = h.Ball.transform.position = new Vector3(0f, 60f, 0f);
+        body.linearVelocity = Vector3.zero;
+        h.Ball.AsEntity.AsHittable.HitWithGolfSwing(Vector3.zero, new Vector3(0f, 1f, 1f), 1f, false, null, false, SwingType.Default, h.Player.AsGolfer);
+        EngineLoop.Run(40);
+        return body.position - new Vector3(0f, 60f, 0f);
+    }
+
+    [Fact]
+    public void ADoubleSizeShotFliesAsADoubleSizeCopyOfTheNormalArc()
+    {
+        var normal = Flight(1f);
+        var big = Flight(2f);
+
+        Assert.True(normal.z > 5f);
+        Assert.Equal(2f * normal.z, big.z, 1);
+        Assert.Equal(2f * normal.y, big.y, 1);
+    }
+
+    [Theory]
+    [InlineData(0.5f, 2f)]
+    [InlineData(1f, 4f)]
+    public void SideBounceDampsTheReboundOffASteepSideContact(float sideBounce, float after)
+    {
+        var h = Plugin.Match();
+        W4.Set(h, 18246, sideBounce);
+        var body = h.Cart.AsEntity.Rigidbody;
+        body.isKinematic = false;
+        body.useGravity = false;
+        body.position = h.Cart.transform.position = new Vector3(4f, 5f, 0f);
+        EngineLoop.Step();
+        var wall = new GameObject("Slope").AddComponent<BoxCollider>();
+        body.linearVelocity = new Vector3(4f, 4f, 0f);
+        body.angularVelocity = Vector3.zero;
+        var normal = new Vector3(1f, 1f, 0f).normalized;
+
+        Traverse.Create(h.Cart.GetComponent<CartSideContact>()).Method("OnCollisionEnter",
+            new Collision(wall, body.linearVelocity, new ContactPoint(body.position, normal, h.Cart.GetComponent<BoxCollider>()))).GetValue();
+        EngineLoop.Step();
+
+        Assert.Equal(after, body.linearVelocity.x, 2);
+    }
+
+    [Theory]
+    [InlineData(5f, 1.5f, false)]
+    [InlineData(5f, 2.5f, true)]
+    [InlineData(1f, 1.5f, true)]
+    public void AnEnlargedBallPuffsOnlyOnARealDrop(float size, float fall, bool puff)
+    {
+        var h = Plugin.Match();
+        W4.Set(h, ChaosKey.SizeSwing, 1f);
+        W4.Set(h, ChaosKey.PlayerSize, size);
+        EngineLoop.Run(250);
+        var ball = h.Ball.AsEntity.AsHittable;
+        ball.HitWithGolfSwing(Vector3.zero, Vector3.forward, 0.1f, false, null, false, SwingType.Default, h.Player.AsGolfer);
+        Traverse.Create(ball).Field("lastVelocity").SetValue(new Vector3(1f, -fall, 0f));
+        var ground = Object.FindFirstObjectByType<TerrainCollider>();
+
+        Traverse.Create(ball).Method("OnCollisionEnter", new Collision(ground, new Vector3(0f, fall, 0f),
+            new ContactPoint(h.Ball.transform.position, Vector3.up, h.Ball.Collider))).GetValue();
+
+        Assert.Equal(puff, Traverse.Create(ball).Field<double>("lastCollisionVfxTimestamp").Value > 0d);
+    }
+
+    [Theory]
+    [InlineData(2f, 2f, 80f)]
+    [InlineData(1f, 1f, 40f)]
+    public void TheAimLineOfABigGolferIsWiderAndLonger(float size, float width, float length)
+    {
+        var h = Plugin.Match();
+        W4.Set(h, ChaosKey.SizeSwing, 1f);
+        W4.Set(h, ChaosKey.PlayerSize, size);
+        EngineLoop.Run(150);
+        var line = new GameObject("Swing Preview").AddComponent<LineRenderer>();
+        line.gameObject.AddComponent<SwingTrajectoryPreview>();
+
+        h.Player.AsGolfer.SetIsAimingSwing(true);
+        EngineLoop.Run(2);
+
+        var points = Enumerable.Range(0, line.positionCount).Select(line.GetPosition).ToArray();
+        Assert.Equal(width, line.widthMultiplier, 3);
+        Assert.Equal(length, points[^1].z - points[0].z, 2);
+    }
+
+    [Theory]
+    [InlineData(true, 1f, 1.12f)]
+    [InlineData(false, 1.999f, 2.001f)]
+    public void ACartUnderARoofStopsGrowingAtTheRoof(bool roof, float low, float high)
+    {
+        var h = Plugin.Match();
+        Assert.True(h.Cart.ServerTryAssignPassengerToSeat(h.Player));
+        if (roof)
+        {
+            var box = new GameObject("Roof").AddComponent<BoxCollider>();
+            box.size = new Vector3(6f, 0.2f, 6f);
+            box.transform.position = new Vector3(4f, 1.6f, 0f);
+        }
+
+        W4.Set(h, ChaosKey.PlayerSize, 2f);
+        EngineLoop.Run(200);
+
+        Assert.InRange(h.Cart.transform.localScale.x, low, high);
+    }
+}
