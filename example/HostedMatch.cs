@@ -49,17 +49,8 @@ public static class HostedMatch
         try { h.Rules.Initialize(); } catch (System.Exception e) { Debug.LogException(e); }
 
         // The local player, added as the host connection's player, and its ball on the tee.
-        var player = new GameObject("Player");
-        player.AddComponent<NetworkIdentity>();
-        player.AddComponent<Rigidbody>();
-        h.Player = player.AddComponent<PlayerInfo>();
-        player.AddComponent<Entity>();
-        player.AddComponent<PlayerMovement>();
-        player.AddComponent<PlayerGolfer>();
-        player.AddComponent<PlayerInventory>();
-        player.AddComponent<PlayerId>().Networkguid = 1;
-        player.AddComponent<Hittable>();
-        player.AddComponent<PlayerSpectator>();
+        h.Player = Golfer("Player", Vector3.zero, 1);
+        var player = h.Player.gameObject;
         player.AddComponent<PlayerCosmetics>();
         player.AddComponent<PlayerInput>();
         player.AddComponent<LevelBoundsTracker>();
@@ -84,6 +75,25 @@ public static class HostedMatch
         h.Cart.AsEntity.Rigidbody.isKinematic = true;
         NetworkServer.Spawn(h.Cart.gameObject);
         return h;
+    }
+
+    // A golfer's body: the components every player object has, in order; the caller adds the rest and its connection.
+    public static PlayerInfo Golfer(string name, Vector3 at, ulong guid, bool gravity = true)
+    {
+        var go = new GameObject(name);
+        go.transform.position = at;
+        go.AddComponent<NetworkIdentity>();
+        var body = go.AddComponent<Rigidbody>();
+        if (!gravity) body.useGravity = false;
+        var player = go.AddComponent<PlayerInfo>();
+        go.AddComponent<Entity>();
+        go.AddComponent<PlayerMovement>();
+        go.AddComponent<PlayerGolfer>();
+        go.AddComponent<PlayerInventory>();
+        go.AddComponent<PlayerId>().Networkguid = guid;
+        go.AddComponent<Hittable>();
+        go.AddComponent<PlayerSpectator>();
+        return player;
     }
 
     static Transform Child(Transform parent, string name)

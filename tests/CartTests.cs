@@ -6,8 +6,6 @@ using Xunit;
 // T2's match setup: the plug-in loaded, a host with the rules object, flat ground, a local golfer and a cart.
 internal static class T2Match
 {
-    internal static MatchSetupRules Rules;
-
     internal static void Start()
     {
         Plugin.Load();
@@ -17,32 +15,9 @@ internal static class T2Match
         new GameObject("GameManager").AddComponent<GameManager>();
         new GameObject("NetworkManager").AddComponent<BNetworkManager>();
         new GameObject("GolfCartManager").AddComponent<GolfCartManager>();
-        Rules = new GameObject("MatchSetupRules").AddComponent<MatchSetupRules>();
+        var rules = new GameObject("MatchSetupRules").AddComponent<MatchSetupRules>();
         MirrorHost.StartHost();
-        NetworkServer.Spawn(Rules.gameObject);
-    }
-
-    internal static void Set(int rule, float value) => Rules.SetValue((MatchSetupRules.Rule)rule, value);
-    internal static void Set(ChaosKey key, float value) => Set((int)key, value);
-
-    internal static PlayerInfo Golfer(Vector3 at, bool local = true)
-    {
-        var go = new GameObject("Player");
-        go.transform.position = at;
-        go.AddComponent<NetworkIdentity>();
-        go.AddComponent<Rigidbody>();
-        var player = go.AddComponent<PlayerInfo>();
-        go.AddComponent<Entity>();
-        go.AddComponent<PlayerMovement>();
-        go.AddComponent<PlayerGolfer>();
-        go.AddComponent<PlayerInventory>();
-        go.AddComponent<PlayerId>();
-        go.AddComponent<Hittable>();
-        go.AddComponent<PlayerSpectator>();
-        go.AddComponent<PlayerInput>();
-        if (local) NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, go);
-        else NetworkServer.Spawn(go);
-        return player;
+        NetworkServer.Spawn(rules.gameObject);
     }
 
     internal static GolfCartInfo Cart(Vector3 at, Quaternion? rotation = null)
@@ -80,7 +55,7 @@ public class CartTests
     {
         T2Match.Start();
         var cart = T2Match.Cart(Vector3.zero);
-        var driver = T2Match.Golfer(new Vector3(0f, 0f, 5f));
+        var driver = Golfers.Local(new Vector3(0f, 0f, 5f));
         cart.ServerTryAssignPassengerToSeat(driver);
         EngineLoop.Step();
         return (cart, driver);
@@ -93,8 +68,8 @@ public class CartTests
     public void JumpSpeedFollowsTheJumpPowerRuleOnlyWithTheCartItemOn(float power, float cartGroup, float rise)
     {
         var (cart, _) = DrivenCart();
-        T2Match.Set(18247, power);
-        T2Match.Set(ChaosKey.Cart, cartGroup);
+        Plugin.Set(18247, power);
+        Plugin.Set(ChaosKey.Cart, cartGroup);
         cart.Movement.AsEntity.Rigidbody.linearVelocity = Vector3.zero;
 
         cart.Movement.Jump();
@@ -109,8 +84,8 @@ public class CartTests
     public void AccelerationRuleScalesMotorTorqueAndAddsTheSpeedTheWheelsCannot(float acceleration, float cartGroup, float torque, float gained)
     {
         var (cart, _) = DrivenCart();
-        T2Match.Set(18243, acceleration);
-        T2Match.Set(ChaosKey.Cart, cartGroup);
+        Plugin.Set(18243, acceleration);
+        Plugin.Set(ChaosKey.Cart, cartGroup);
         cart.Movement.SetForwardInput(1);
 
         EngineLoop.Step();
@@ -139,9 +114,9 @@ public class CartTests
     public void DrivenBrakingWheelsGetMoreForwardGripWithTheCartItem(float cartGroup, float stiffness, float asymptote)
     {
         T2Match.Start();
-        T2Match.Set(ChaosKey.Cart, cartGroup);
+        Plugin.Set(ChaosKey.Cart, cartGroup);
         var cart = T2Match.Cart(Vector3.zero);
-        cart.ServerTryAssignPassengerToSeat(T2Match.Golfer(new Vector3(0f, 0f, 5f)));
+        cart.ServerTryAssignPassengerToSeat(Golfers.Local(new Vector3(0f, 0f, 5f)));
 
         EngineLoop.Step();
 
@@ -157,8 +132,8 @@ public class CartTests
     public void GravityRuleScalesCartGravityAndStiffensTheSuspension(float gravity, float improved, float factor, float spring, float damper)
     {
         T2Match.Start();
-        T2Match.Set(18245, gravity);
-        T2Match.Set(18251, improved);
+        Plugin.Set(18245, gravity);
+        Plugin.Set(18251, improved);
         var cart = T2Match.Cart(new Vector3(0f, 10f, 0f));
 
         EngineLoop.Step();
@@ -176,7 +151,7 @@ public class CartTests
     public void JumpPressedInTheAirLiftsTheCartToTheJumpSpeed(float falling, float airJump, float rise)
     {
         var (cart, driver) = DrivenCart();
-        T2Match.Set(18250, airJump);
+        Plugin.Set(18250, airJump);
         var body = cart.Movement.AsEntity.Rigidbody;
         body.position = new Vector3(0f, 8f, 0f);
         body.linearVelocity = new Vector3(0f, falling, 0f);
@@ -193,9 +168,9 @@ public class CartTests
     public void EnteringACartOnItsSideStandsItUpWithTheSameHeading(float upright, float x, float y, float z, float w)
     {
         T2Match.Start();
-        T2Match.Set(18248, upright);
+        Plugin.Set(18248, upright);
         var cart = T2Match.Cart(Vector3.zero, Quaternion.Euler(0f, 90f, 90f));
-        var driver = T2Match.Golfer(new Vector3(0f, 0f, 5f));
+        var driver = Golfers.Local(new Vector3(0f, 0f, 5f));
 
         Assert.True(cart.ServerTryAssignPassengerToSeat(driver));
 
@@ -210,7 +185,7 @@ public class CartTests
     public void ACartTakesTheSizeOfItsDriver()
     {
         var (cart, _) = DrivenCart();
-        T2Match.Set(ChaosKey.PlayerSize, 0.5f);
+        Plugin.Set(ChaosKey.PlayerSize, 0.5f);
 
         EngineLoop.Run(150);
 

@@ -17,14 +17,7 @@ internal static class W1
         return M;
     }
 
-    internal static void Option(ChaosEvent id, int offset, float value) =>
-        FenviTec.StoredRules(M.Rules)[EventCatalog.All[(int)id].Key(offset)] = value;
-
-    internal static void Start(ChaosEvent id) => Assert.StartsWith("Testing", ChaosEvents.Test(EventCatalog.All[(int)id]));
-
     internal static float Rule(int key) => MatchSetupRules.GetValue((R)key);
-
-    internal static void Run(float seconds) => EngineLoop.Run(Mathf.RoundToInt(seconds / Time.fixedDeltaTime));
 
     internal static GolfHole Hole(Vector3 at)
     {
@@ -45,43 +38,6 @@ internal static class W1
         target.AsEntity.Rigidbody.linearVelocity = Vector3.zero;
         target.HitWithGolfSwing(Vector3.zero, direction, power, false, null, false, SwingType.FULL, hitter);
         return target.AsEntity.Rigidbody.linearVelocity;
-    }
-
-    internal static Rocket RocketPrefab()
-    {
-        var holder = new GameObject("Prefabs");
-        holder.SetActive(false);
-        var go = new GameObject("Rocket");
-        go.transform.SetParent(holder.transform, false);
-        go.AddComponent<NetworkIdentity>();
-        go.AddComponent<Entity>();
-        return GameManager.ItemSettings.RocketPrefab = go.AddComponent<Rocket>();
-    }
-
-    // The stand-in physics has no contact solver, so a contact is delivered as the engine would: a collision message.
-    internal static void Touch(GolfBall ball, Collider other, Vector3 normal) =>
-        HarmonyLib.Traverse.Create(ball).Method("OnCollisionEnter", new Collision(other, -ball.Rigidbody.linearVelocity,
-            new ContactPoint(ball.Rigidbody.position, normal, ball.Collider))).GetValue();
-
-    internal static void Items(params ItemType[] types)
-    {
-        var holder = new GameObject("Item prefabs");
-        holder.SetActive(false);
-        GameManager.AllItems.items.Clear();
-        foreach (var type in types)
-        {
-            var data = ScriptableObject.CreateInstance<ItemData>();
-            data.Type = type;
-            data.MaxUses = 3;
-            data.Prefab = new GameObject(type.ToString());
-            data.Prefab.transform.SetParent(holder.transform, false);
-            data.Prefab.AddComponent<NetworkIdentity>();
-            data.Prefab.AddComponent<Rigidbody>().useGravity = false;
-            data.Prefab.AddComponent<Entity>();
-            data.Prefab.AddComponent<Hittable>();
-            data.Prefab.AddComponent<PhysicalItem>().ItemType = type;
-            GameManager.AllItems.items.Add(data);
-        }
     }
 
     internal static PhysicalItem[] Loose => Object.FindObjectsByType<PhysicalItem>(FindObjectsSortMode.None).Where(i => i.gameObject.activeInHierarchy).ToArray();
@@ -110,10 +66,10 @@ public class EarlyEventTests
     public void SharedPlayerSizeGrowsEveryGolferToTheRolledSize()
     {
         var m = W1.Match();
-        W1.Option(ChaosEvent.Size, 2, 200);
-        W1.Option(ChaosEvent.Size, 3, 200);
-        W1.Start(ChaosEvent.Size);
-        W1.Run(3f);
+        Events.Option(ChaosEvent.Size, 2, 200);
+        Events.Option(ChaosEvent.Size, 3, 200);
+        Events.Start(ChaosEvent.Size);
+        Plugin.Run(3f);
         Assert.Equal(2f, m.Player.Movement.GetEffectiveCharacterScale(), 2);
     }
 
@@ -123,9 +79,9 @@ public class EarlyEventTests
         var m = W1.Match();
         var ball = m.Ball.AsEntity.AsHittable;
         float normal = W1.Swing(ball, m.Player.AsGolfer, Vector3.forward).magnitude;
-        W1.Option(ChaosEvent.Swing, 2, 250);
-        W1.Option(ChaosEvent.Swing, 3, 250);
-        W1.Start(ChaosEvent.Swing);
+        Events.Option(ChaosEvent.Swing, 2, 250);
+        Events.Option(ChaosEvent.Swing, 3, 250);
+        Events.Start(ChaosEvent.Swing);
         EngineLoop.Step();
         Assert.Equal(2.5f * normal, W1.Swing(ball, m.Player.AsGolfer, Vector3.forward).magnitude, 2);
     }
@@ -134,10 +90,10 @@ public class EarlyEventTests
     public void CrazyGolfCartsRaiseCartSpeedAccelerationAndBrakesUntilTheEnd()
     {
         W1.Match();
-        W1.Start(ChaosEvent.CrazyCarts);
+        Events.Start(ChaosEvent.CrazyCarts);
         EngineLoop.Step();
         Assert.Equal(new[] { 50f, 10f, 25f }, new[] { W1.Rule(4), W1.Rule(18243), W1.Rule(18244) });
-        W1.Run(30.5f);
+        Plugin.Run(30.5f);
         Assert.Equal(1f, W1.Rule(4));
     }
 
@@ -147,11 +103,11 @@ public class EarlyEventTests
         var m = W1.Match();
         var body = m.Player.AsEntity.Rigidbody;
         m.Player.GetComponent<PlayerInput>().MoveAction.Set(new Vector2(0f, 1f));
-        W1.Run(0.2f);
+        Plugin.Run(0.2f);
         float normal = body.linearVelocity.z;
-        W1.Option(ChaosEvent.Slow, 2, 60);
-        W1.Start(ChaosEvent.Slow);
-        W1.Run(0.2f);
+        Events.Option(ChaosEvent.Slow, 2, 60);
+        Events.Start(ChaosEvent.Slow);
+        Plugin.Run(0.2f);
         Assert.Equal(0.6f * normal, body.linearVelocity.z, 2);
     }
 
@@ -163,7 +119,7 @@ public class EarlyEventTests
         body.linearVelocity = Vector3.zero;
         m.Player.AsEntity.AsHittable.HitWithDive(new Vector3(4f, 0f, 0f), null);
         float normal = body.linearVelocity.x;
-        W1.Start(ChaosEvent.Knockback);
+        Events.Start(ChaosEvent.Knockback);
         EngineLoop.Step();
         body.linearVelocity = Vector3.zero;
         m.Player.AsEntity.AsHittable.HitWithDive(new Vector3(4f, 0f, 0f), null);
@@ -174,7 +130,7 @@ public class EarlyEventTests
     public void ShootingBackwardsSendsTheBallAwayFromTheAim()
     {
         var m = W1.Match();
-        W1.Start(ChaosEvent.Backwards);
+        Events.Start(ChaosEvent.Backwards);
         EngineLoop.Step();
         var v = W1.Swing(m.Ball.AsEntity.AsHittable, m.Player.AsGolfer, new Vector3(0f, 0.5f, 1f));
         Assert.True(v.z < 0f && v.y > 0f);
@@ -185,7 +141,7 @@ public class EarlyEventTests
     {
         W1.Match();
         W1.Hole(new Vector3(-100f, 0f, 0f));
-        W1.Start(ChaosEvent.Wind);
+        Events.Start(ChaosEvent.Wind);
         EngineLoop.Step();
         var wind = SingletonNetworkBehaviour<WindManager>.Instance;
         Assert.Equal((90, 300), (wind.NetworkcurrentWindAngle, wind.NetworkcurrentWindSpeed));
@@ -195,7 +151,7 @@ public class EarlyEventTests
     public void FreeGolfCartParksACartInFrontOfEachGolfer()
     {
         var m = W1.Match();
-        W1.Start(ChaosEvent.FreeCarts);
+        Events.Start(ChaosEvent.FreeCarts);
         EngineLoop.Step();
         var cart = Assert.Single(W1.Carts);
         Assert.InRange(Vector3.Distance(cart.transform.position, m.Player.transform.position), 1f, 12f);
@@ -205,7 +161,7 @@ public class EarlyEventTests
     public void GolfCartRainDropsCartsAroundEachGolfer()
     {
         var m = W1.Match();
-        W1.Start(ChaosEvent.CartRain);
+        Events.Start(ChaosEvent.CartRain);
         EngineLoop.Step();
         var carts = W1.Carts;
         Assert.Equal(2, carts.Length);
@@ -218,7 +174,7 @@ public class EarlyEventTests
         var other = Object.Instantiate(GameManager.GolfSettings.BallPrefab, new Vector3(0f, 0.05f, -0.6f), Quaternion.identity).GetComponent<Hittable>();
         NetworkServer.Spawn(other.gameObject);
         Assert.Equal(Vector3.zero, W1.Swing(other, m.Player.AsGolfer, Vector3.forward));
-        W1.Start(ChaosEvent.OtherBalls);
+        Events.Start(ChaosEvent.OtherBalls);
         EngineLoop.Step();
         Assert.True(W1.Swing(other, m.Player.AsGolfer, Vector3.forward).z > 1f);
     }
@@ -227,8 +183,8 @@ public class EarlyEventTests
     public void ExplosiveSwingBlastsAtTheHitPoint()
     {
         var m = W1.Match();
-        W1.RocketPrefab();
-        W1.Start(ChaosEvent.Explosive);
+        Items.RocketPrefab();
+        Events.Start(ChaosEvent.Explosive);
         EngineLoop.Step();
         var body = m.Player.AsEntity.Rigidbody;
         body.linearVelocity = Vector3.zero;
@@ -241,15 +197,15 @@ public class EarlyEventTests
     {
         var m = W1.Match();
         var wall = W1.Wall(new Vector3(0f, 1f, 3f), new Vector3(10f, 2f, 1f));
-        W1.Start(ChaosEvent.Bank);
+        Events.Start(ChaosEvent.Bank);
         EngineLoop.Step();
         W1.Swing(m.Ball.AsEntity.AsHittable, m.Player.AsGolfer, Vector3.forward, 0f);
         EngineLoop.Step();
         var incoming = m.Ball.Rigidbody.linearVelocity;
-        W1.Touch(m.Ball, wall, Vector3.back);
+        Contacts.Touch(m.Ball, wall, Vector3.back);
         Assert.Equal(-1.5f * incoming.z, m.Ball.Rigidbody.linearVelocity.z, 2);
         m.Ball.Rigidbody.linearVelocity = incoming;
-        W1.Touch(m.Ball, wall, Vector3.back);
+        Contacts.Touch(m.Ball, wall, Vector3.back);
         Assert.Equal(incoming, m.Ball.Rigidbody.linearVelocity);
     }
 
@@ -257,12 +213,12 @@ public class EarlyEventTests
     public void FollowThroughLaunchesTheGolferAfterTheirShot()
     {
         var m = W1.Match();
-        W1.Start(ChaosEvent.Follow);
+        Events.Start(ChaosEvent.Follow);
         EngineLoop.Step();
         var shot = W1.Swing(m.Ball.AsEntity.AsHittable, m.Player.AsGolfer, new Vector3(0f, 0.3f, 1f));
-        W1.Run(0.5f);
+        Plugin.Run(0.5f);
         Assert.True(m.Player.AsEntity.Rigidbody.linearVelocity.magnitude < 1f);
-        W1.Run(0.55f);
+        Plugin.Run(0.55f);
         Assert.Equal(Mathf.Min(0.6f * shot.magnitude, 35f), m.Player.AsEntity.Rigidbody.linearVelocity.magnitude, 0);
     }
 
@@ -272,8 +228,8 @@ public class EarlyEventTests
         var m = W1.Match();
         m.Ball.transform.position = new Vector3(0f, 0.05f, 12f);
         EngineLoop.Step();
-        W1.Start(ChaosEvent.ComingHome);
-        W1.Run(1f);
+        Events.Start(ChaosEvent.ComingHome);
+        Plugin.Run(1f);
         Assert.True(m.Ball.AsEntity.Rigidbody.linearVelocity.z < -2f);
     }
 
@@ -281,9 +237,9 @@ public class EarlyEventTests
     public void DrunkShotVeersAMovingBall()
     {
         var m = W1.Match();
-        W1.Option(ChaosEvent.Drunk, 5, 180);
-        W1.Option(ChaosEvent.Drunk, 2, 180);
-        W1.Start(ChaosEvent.Drunk);
+        Events.Option(ChaosEvent.Drunk, 5, 180);
+        Events.Option(ChaosEvent.Drunk, 2, 180);
+        Events.Start(ChaosEvent.Drunk);
         Assert.Equal(180f, W1.Rule(21519));
         var body = m.Ball.AsEntity.Rigidbody;
         body.useGravity = false;
@@ -297,13 +253,13 @@ public class EarlyEventTests
     public void RubberBallsBounceBackUpToTheRolledShareOfTheDrop()
     {
         var m = W1.Match();
-        W1.Option(ChaosEvent.Rubber, 3, 50);
-        W1.Option(ChaosEvent.Rubber, 4, 50);
-        W1.Start(ChaosEvent.Rubber);
+        Events.Option(ChaosEvent.Rubber, 3, 50);
+        Events.Option(ChaosEvent.Rubber, 4, 50);
+        Events.Start(ChaosEvent.Rubber);
         Assert.Equal(50f, W1.Rule(21744));
         m.Ball.transform.position = new Vector3(5f, 2f, 5f);
         while (m.Ball.transform.position.y > 0.05f) EngineLoop.Step();
-        W1.Touch(m.Ball, Object.FindFirstObjectByType<TerrainCollider>(), Vector3.up);
+        Contacts.Touch(m.Ball, Object.FindFirstObjectByType<TerrainCollider>(), Vector3.up);
         float rise = m.Ball.Rigidbody.linearVelocity.y;
         Assert.InRange(rise * rise / (2f * -Physics.gravity.y), 0.8f, 1.2f);
     }
@@ -311,12 +267,12 @@ public class EarlyEventTests
     public void ZombieGolfCartWakesTheFreeCartBlindAfterTheDelay()
     {
         W1.Match();
-        W1.Option(ChaosEvent.ZombieCarts, 2, 1);
-        W1.Start(ChaosEvent.ZombieCarts);
-        W1.Run(0.5f);
+        Events.Option(ChaosEvent.ZombieCarts, 2, 1);
+        Events.Start(ChaosEvent.ZombieCarts);
+        Plugin.Run(0.5f);
         var cart = Assert.Single(W1.Carts);
         Assert.Null(cart.GetComponent<BlindedCart>());
-        W1.Run(0.7f);
+        Plugin.Run(0.7f);
         Assert.NotNull(cart.GetComponent<BlindedCart>());
         Assert.Equal(1f, W1.Rule(21745));
     }
@@ -327,10 +283,10 @@ public class EarlyEventTests
         var m = W1.Match();
         W1.Hole(new Vector3(12f, 0f, 5f));
         m.Player.transform.position = new Vector3(6f, 0f, 5f);
-        W1.Start(ChaosEvent.Protection);
+        Events.Start(ChaosEvent.Protection);
         EngineLoop.Step();
         m.Player.GetComponent<PlayerInput>().MoveAction.Set(new Vector2(1f, 0f));
-        W1.Run(1.5f);
+        Plugin.Run(1.5f);
         Assert.True(m.Player.transform.position.x < 12f - 3.5f);
         Assert.True(m.Player.Movement.IsKnockedOut);
     }
@@ -339,10 +295,10 @@ public class EarlyEventTests
     public void CarpetBombDropsRocketsAlongTheLineFromTheCup()
     {
         W1.Match();
-        W1.RocketPrefab();
+        Items.RocketPrefab();
         W1.Hole(new Vector3(30f, 0f, 5f));
-        W1.Start(ChaosEvent.Carpet);
-        W1.Run(0.5f);
+        Events.Start(ChaosEvent.Carpet);
+        Plugin.Run(0.5f);
         var rockets = Object.FindObjectsByType<Rocket>(FindObjectsSortMode.None).Where(r => r.gameObject.activeInHierarchy).ToArray();
         Assert.InRange(rockets.Length, 2, 4);
         Assert.All(rockets, r => Assert.InRange(r.transform.position.x, -12f, 42f));
@@ -353,13 +309,13 @@ public class EarlyEventTests
     public void HotPotatoGoesToAGolferAndBlowsUpOnThemAtTheEnd()
     {
         var m = W1.Match();
-        W1.RocketPrefab();
-        W1.Option(ChaosEvent.Potato, 1, 1);
-        W1.Start(ChaosEvent.Potato);
+        Items.RocketPrefab();
+        Events.Option(ChaosEvent.Potato, 1, 1);
+        Events.Start(ChaosEvent.Potato);
         EngineLoop.Step();
         Assert.Contains(TextChatUi.Messages, t => t.Contains("has the Hot Potato!"));
         m.Player.AsEntity.Rigidbody.linearVelocity = Vector3.zero;
-        W1.Run(1.1f);
+        Plugin.Run(1.1f);
         Assert.True(m.Player.AsEntity.Rigidbody.linearVelocity.magnitude > 3f);
     }
 
@@ -368,9 +324,9 @@ public class EarlyEventTests
     {
         var m = W1.Match();
         m.Player.transform.position = new Vector3(10f, 0f, 10f);
-        W1.Items(ItemType.FreezeBomb, ItemType.Landmine, ItemType.Rocket, ItemType.Coffee, ItemType.Airhorn);
-        W1.Option(ChaosEvent.Feast, 2, 4);
-        W1.Start(ChaosEvent.Feast);
+        Items.Only(ItemType.FreezeBomb, ItemType.Landmine, ItemType.Rocket, ItemType.Coffee, ItemType.Airhorn);
+        Events.Option(ChaosEvent.Feast, 2, 4);
+        Events.Start(ChaosEvent.Feast);
         EngineLoop.Step();
         var items = W1.Loose;
         Assert.Equal(4, items.Select(i => i.ItemType).Distinct().Count());
@@ -382,13 +338,13 @@ public class EarlyEventTests
     {
         var m = W1.Match();
         m.Player.transform.position = new Vector3(5f, 0f, 5f);
-        W1.Items(ItemType.FreezeBomb, ItemType.Landmine, ItemType.Rocket);
-        W1.Start(ChaosEvent.Rain);
+        Items.Only(ItemType.FreezeBomb, ItemType.Landmine, ItemType.Rocket);
+        Events.Start(ChaosEvent.Rain);
         EngineLoop.Step();
         var first = Assert.Single(W1.Loose);
         Assert.True(first.transform.position.y > 5f);
         Assert.True(first.GetComponent<Rigidbody>().linearVelocity.y < -10f);
-        W1.Run(6.2f);
+        Plugin.Run(6.2f);
         Assert.Equal(3, W1.Loose.Length);
     }
 
@@ -397,8 +353,8 @@ public class EarlyEventTests
     {
         W1.Match();
         W1.Draws(30f, ChaosEvent.Knockback, ChaosEvent.Backwards);
-        W1.Start(ChaosEvent.Faster);
-        W1.Run(15.1f);
+        Events.Start(ChaosEvent.Faster);
+        Plugin.Run(15.1f);
         Assert.Equal(10f, W1.Rule(21511), 2);
     }
 
@@ -407,8 +363,8 @@ public class EarlyEventTests
     {
         W1.Match();
         W1.Draws(30f, ChaosEvent.Knockback);
-        W1.Start(ChaosEvent.MoreTime);
-        W1.Run(15.1f);
+        Events.Start(ChaosEvent.MoreTime);
+        Plugin.Run(15.1f);
         Assert.InRange(ChaosEvents.End(ChaosEvent.Knockback) - Expansion.Now, 29.5, 30.0);
     }
 
@@ -417,8 +373,8 @@ public class EarlyEventTests
     {
         W1.Match();
         W1.Draws(30f, ChaosEvent.Knockback, ChaosEvent.Backwards);
-        W1.Start(ChaosEvent.Double);
-        W1.Run(15.1f);
+        Events.Start(ChaosEvent.Double);
+        Plugin.Run(15.1f);
         Assert.True(ChaosEvents.Active(ChaosEvent.Knockback) && ChaosEvents.Active(ChaosEvent.Backwards));
     }
 
@@ -428,8 +384,8 @@ public class EarlyEventTests
         W1.Match();
         W1.Draws(30f, ChaosEvent.Knockback, ChaosEvent.MoreTime);
         W1.M.Rules.SetValue((R)20483, 34f);
-        W1.Start(ChaosEvent.LuckyDraw);
-        W1.Run(15.1f);
+        Events.Start(ChaosEvent.LuckyDraw);
+        Plugin.Run(15.1f);
         Assert.True(ChaosEvents.Active(ChaosEvent.Knockback) && ChaosEvents.Active(ChaosEvent.MoreTime));
     }
 
@@ -438,9 +394,9 @@ public class EarlyEventTests
     {
         W1.Match();
         var replayed = new[] { ChaosEvent.Knockback, ChaosEvent.Backwards, ChaosEvent.Moon };
-        foreach (var id in replayed) W1.Start(id);
+        foreach (var id in replayed) Events.Start(id);
         Assert.False(ChaosEvents.Active(ChaosEvent.Knockback) || ChaosEvents.Active(ChaosEvent.Backwards));
-        W1.Start(ChaosEvent.Recall);
+        Events.Start(ChaosEvent.Recall);
         EngineLoop.Step();
         Assert.All(replayed, id => Assert.True(ChaosEvents.Active(id)));
     }

@@ -8,12 +8,10 @@ internal static class W3Kit
     internal static HostedMatch.Handles Match(float chance)
     {
         var m = Plugin.Match();
-        Set(m, ChaosKey.StrongChance, chance);
+        Plugin.Set(ChaosKey.StrongChance, chance);
         EngineLoop.Step();
         return m;
     }
-
-    internal static void Set(HostedMatch.Handles m, ChaosKey key, float value) => m.Rules.SetValue((MatchSetupRules.Rule)(int)key, value);
 
     internal static PlayerInventory Equip(HostedMatch.Handles m, ItemType type, int uses = 1)
     {
@@ -33,21 +31,6 @@ internal static class W3Kit
         body.useGravity = false;
         return body;
     }
-
-    internal static void RocketPrefab()
-    {
-        var holder = new GameObject("Prefabs");
-        holder.SetActive(false);
-        var go = new GameObject("Rocket");
-        go.transform.SetParent(holder.transform, false);
-        go.AddComponent<NetworkIdentity>();
-        var body = go.AddComponent<Rigidbody>();
-        body.useGravity = false;
-        go.AddComponent<CapsuleCollider>().radius = 0.1f;
-        go.AddComponent<Entity>();
-        GameManager.ItemSettings.RocketPrefab = go.AddComponent<Rocket>();
-        GameManager.ItemSettings.RocketPrefab.speed = 0f;
-    }
 }
 
 public class EnhancedItemTests
@@ -58,8 +41,8 @@ public class EnhancedItemTests
     public void EnhancedAirhornPushesCartsForwardInItsWiderRange(float chance, float gained)
     {
         var m = W3Kit.Match(chance);
-        W3Kit.Set(m, ChaosKey.HornRange, 2.5f);
-        W3Kit.Set(m, ChaosKey.HornCartBoost, 200f);
+        Plugin.Set(ChaosKey.HornRange, 2.5f);
+        Plugin.Set(ChaosKey.HornCartBoost, 200f);
         var body = W3Kit.FreeCart(m, new Vector3(0f, 0f, 15f));
 
         W3Kit.Use(m, ItemType.Airhorn);
@@ -73,9 +56,9 @@ public class EnhancedItemTests
     public void EnhancedCoffeeShrinksTheDrinkerAndScalesTheBoostTime(float chance, float boost, float scale)
     {
         var m = W3Kit.Match(chance);
-        W3Kit.Set(m, ChaosKey.CoffeeDuration, 0.5f);
-        W3Kit.Set(m, ChaosKey.CoffeeSize, 0.4f);
-        W3Kit.Set(m, ChaosKey.ScalingSpeed, 1000f);
+        Plugin.Set(ChaosKey.CoffeeDuration, 0.5f);
+        Plugin.Set(ChaosKey.CoffeeSize, 0.4f);
+        Plugin.Set(ChaosKey.ScalingSpeed, 1000f);
 
         W3Kit.Use(m, ItemType.Coffee);
 
@@ -90,7 +73,7 @@ public class EnhancedItemTests
     public void EnhancedElectromagnetShieldLastsLonger(float chance, float lasts)
     {
         var m = W3Kit.Match(chance);
-        W3Kit.Set(m, ChaosKey.MagnetDuration, 2.5f);
+        Plugin.Set(ChaosKey.MagnetDuration, 2.5f);
         W3Kit.Use(m, ItemType.ElectroMagnet);
         EngineLoop.Step();
         Assert.True(m.Player.IsElectromagnetShieldActive);
@@ -108,9 +91,9 @@ public class EnhancedItemTests
     public void EnhancedBurgerMakesABiggerGiantThatMayUseItems(float chance, float giantItems, float scale, bool canUse)
     {
         var m = W3Kit.Match(chance);
-        W3Kit.Set(m, ChaosKey.GiantItems, giantItems);
-        W3Kit.Set(m, ChaosKey.GiantSize, 2f);
-        W3Kit.Set(m, ChaosKey.ScalingSpeed, 1000f);
+        Plugin.Set(ChaosKey.GiantItems, giantItems);
+        Plugin.Set(ChaosKey.GiantSize, 2f);
+        Plugin.Set(ChaosKey.ScalingSpeed, 1000f);
         W3Kit.Use(m, ItemType.JumboBurger);
         EngineLoop.Run(250);
         Assert.True(m.Player.IsInJumboBurgerGiantForm);
@@ -129,8 +112,8 @@ public class EnhancedItemTests
     public void EnhancedSpringBootsJumpHigherAndFarther(float chance, float up, float forward)
     {
         var m = W3Kit.Match(chance);
-        W3Kit.Set(m, ChaosKey.BootHeight, 4f);
-        W3Kit.Set(m, ChaosKey.BootForward, 3f);
+        Plugin.Set(ChaosKey.BootHeight, 4f);
+        Plugin.Set(ChaosKey.BootForward, 3f);
         W3Kit.Equip(m, ItemType.Boots);
 
         m.Player.Movement.TriggerSpringBootsJump();
@@ -146,8 +129,8 @@ public class EnhancedItemTests
     public void EnhancedWallIsPlacedAtOnceAndBigger(float chance, float width, float height)
     {
         var m = W3Kit.Match(chance);
-        W3Kit.Set(m, ChaosKey.WallWidth, 3f);
-        W3Kit.Set(m, ChaosKey.WallHeight, 2f);
+        Plugin.Set(ChaosKey.WallWidth, 3f);
+        Plugin.Set(ChaosKey.WallHeight, 2f);
 
         W3Kit.Use(m, ItemType.DomeBomb);
 
@@ -162,9 +145,9 @@ public class EnhancedItemTests
     public void EnhancedFlashCameraBlindsACartAheadForTheScaledTime(float chance, bool blinded, float stillAt, float overAt)
     {
         var m = W3Kit.Match(chance);
-        W3Kit.Set(m, ChaosKey.FlashRange, 5f);
-        W3Kit.Set(m, ChaosKey.FlashDuration, 1.5f);
-        W3Kit.Set(m, ChaosKey.CartBlindTime, 3f);
+        Plugin.Set(ChaosKey.FlashRange, 5f);
+        Plugin.Set(ChaosKey.FlashDuration, 1.5f);
+        Plugin.Set(ChaosKey.CartBlindTime, 3f);
         m.Cart.transform.position = new Vector3(0f, 0f, 30f);
         var reticle = new GameObject("Reticle").transform;
         reticle.SetParent(m.Cart.transform, false);
@@ -188,9 +171,9 @@ public class EnhancedItemTests
     public void EnhancedRocketLauncherFiresASalvoOfSmallerFollowers(float chance, int rockets, float size)
     {
         var m = W3Kit.Match(chance);
-        W3Kit.Set(m, ChaosKey.RocketCount, 20f);
-        W3Kit.Set(m, ChaosKey.RocketSize, 0.5f);
-        W3Kit.RocketPrefab();
+        Plugin.Set(ChaosKey.RocketCount, 20f);
+        Plugin.Set(ChaosKey.RocketSize, 0.5f);
+        Items.RocketPrefab(solid: true);
 
         W3Kit.Use(m, ItemType.RocketLauncher);
 
@@ -203,11 +186,11 @@ public class EnhancedItemTests
     public void SwarmFollowerClimbsThenTurnsAtTheTurnRateAndLandsAroundTheImpact()
     {
         var m = W3Kit.Match(100f);
-        W3Kit.Set(m, ChaosKey.RocketCount, 2f);
-        W3Kit.Set(m, ChaosKey.RandomFollowerPercent, 0f);
-        W3Kit.Set(m, ChaosKey.ClimbMillis, 100f);
-        W3Kit.Set(m, ChaosKey.TurnRate, 90f);
-        W3Kit.RocketPrefab();
+        Plugin.Set(ChaosKey.RocketCount, 2f);
+        Plugin.Set(ChaosKey.RandomFollowerPercent, 0f);
+        Plugin.Set(ChaosKey.ClimbMillis, 100f);
+        Plugin.Set(ChaosKey.TurnRate, 90f);
+        Items.RocketPrefab(solid: true);
         W3Kit.Use(m, ItemType.RocketLauncher);
         var follower = Object.FindObjectsByType<ChaosFollowerRocket>(FindObjectsSortMode.None).Single();
         var leader = Object.FindObjectsByType<Rocket>(FindObjectsSortMode.None).Single(r => r.gameObject != follower.gameObject);

@@ -27,14 +27,14 @@ public class EventEngineTests
         T1Match.OnlyEvent(0);
         Rules.SetValue((R)3, 1f);
         Rules.SetValue((R)20480, 1f);
-        T1Match.Run(15.1f);
+        Plugin.Run(15.1f);
         float speed = Stored(3);
         Assert.InRange(speed, 0.2f, 4f);
         Assert.True(ChaosEvents.Active(ChaosEvent.Speed));
         string chat = string.Join("\n", TextChatUi.Messages);
         Assert.Contains("[CHAOS] Next event in 10s.", chat);
         Assert.Contains($"[CHAOS] Player Speed · {Mathf.RoundToInt(speed * 100)}% for 10s.", chat);
-        T1Match.Run(10.2f);
+        Plugin.Run(10.2f);
         Assert.False(ChaosEvents.Active(ChaosEvent.Speed));
         Assert.Equal(1f, Stored(3));
         Assert.Contains("[CHAOS] Player Speed ended.", TextChatUi.Messages.Last());
@@ -51,7 +51,7 @@ public class EventEngineTests
         Rules.SetValue(EventCatalog.All[0].WeightKey, weight);
         Rules.SetValue((R)20487, repeatGap);
         Rules.SetValue((R)20480, 1f);
-        T1Match.Run(46f);
+        Plugin.Run(46f);
         Assert.Equal(draws, Stored(21746));
     }
 
@@ -63,7 +63,7 @@ public class EventEngineTests
         T1Match.OnlyEvent(0);
         Rules.SetValue((R)3, 1f);
         Rules.SetValue((R)20480, 1f);
-        T1Match.Run(15.1f);
+        Plugin.Run(15.1f);
         Assert.True(ChaosEvents.Active(ChaosEvent.Speed));
         if (hostEdits) Rules.SetValue((R)3, 0.7f);
         Rules.SetValue(EventCatalog.All[0].Key(0), 0f);
@@ -80,7 +80,7 @@ public class EventEngineTests
         T1Match.OnlyEvent(0);
         if (before >= 0f) Rules.SetValue((R)3, before); else T1Match.Stored.Remove((R)3);
         Rules.SetValue((R)20480, 1f);
-        T1Match.Run(15.1f);
+        Plugin.Run(15.1f);
         Assert.True(T1Match.Stored.ContainsKey((R)21520));
         var save = new MatchSetupMenu.ServerValues();
         Rules.Serialize(save);
@@ -119,7 +119,7 @@ public class EventEngineTests
         string drawn = Labels;
         foreach (string text in new[] { "LOBBY EVENT TEST", "EFFECTS", "Moon Gravity  50%", "10s", "CHAOS EFFECT", "Gravity has changed.  ·  50%" })
             Assert.Contains(text + "\n", drawn);
-        T1Match.Run(10.1f);
+        Plugin.Run(10.1f);
         Assert.DoesNotContain("Moon Gravity", Labels);
     }
 

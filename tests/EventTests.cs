@@ -4,9 +4,6 @@ using Xunit;
 
 public class EventTests
 {
-    static void Option(ChaosEvent id, int offset, float value) =>
-        FenviTec.StoredRules(T3.Rules)[EventCatalog.All[(int)id].Key(offset)] = value;
-
     [Theory]
     [InlineData((int)ChaosEvent.Blur, 100, 35, 26120)]
     [InlineData((int)ChaosEvent.RandomHole, 250, 250, 26123)]
@@ -14,9 +11,9 @@ public class EventTests
     {
         var id = (ChaosEvent)e;
         T3.Host();
-        Option(id, 2, a);
-        Option(id, 3, b);
-        Assert.StartsWith("Testing", T3.Test(id));
+        Events.Option(id, 2, a);
+        Events.Option(id, 3, b);
+        Assert.StartsWith("Testing", Events.Test(id));
         Assert.InRange(ChaosEvents.Read((MatchSetupRules.Rule)rule), System.Math.Min(a, b), System.Math.Max(a, b));
     }
 
@@ -24,9 +21,9 @@ public class EventTests
     public void TimeWarpRunsTheChaosClockAndTheGameAtTheRolledRate()
     {
         T3.Host();
-        Option(ChaosEvent.Warp, 2, 150);
-        Option(ChaosEvent.Warp, 3, 150);
-        Assert.StartsWith("Testing", T3.Test(ChaosEvent.Warp));
+        Events.Option(ChaosEvent.Warp, 2, 150);
+        Events.Option(ChaosEvent.Warp, 3, 150);
+        Assert.StartsWith("Testing", Events.Test(ChaosEvent.Warp));
         EngineLoop.Step();
         double start = Expansion.Now, real = NetworkTime.time;
         EngineLoop.Run(50);
@@ -50,13 +47,13 @@ public class EventTests
     public void TeleportToBallWarnsThreeSecondsThenSendsEachGolferToTheirBall()
     {
         T3.Host();
-        var (guest, conn) = T3.Remote(new Vector3(20, 0, 5), 2);
+        var (guest, conn) = Golfers.Remote(new Vector3(20, 0, 5), 2);
         guest.AsGolfer.ServerSpawnBall(new Vector3(40, 0.05f, 5), Quaternion.identity);
-        Assert.StartsWith("Testing", T3.Test(ChaosEvent.Teleport));
+        Assert.StartsWith("Testing", Events.Test(ChaosEvent.Teleport));
         Assert.Equal(NetworkTime.time + 3, TeleportWarning.Due(ChaosEvent.Teleport), 1);
         EngineLoop.Run(140);
-        Assert.Empty(T3.Got(conn, "Relocate"));
+        Assert.Empty(Messages.Got(conn, "Relocate"));
         EngineLoop.Run(20);
-        Assert.True(T3.Field<bool>(Assert.Single(T3.Got(conn, "Relocate")), "ToBall"));
+        Assert.True(Messages.Field<bool>(Assert.Single(Messages.Got(conn, "Relocate")), "ToBall"));
     }
 }

@@ -7,41 +7,13 @@ using Xunit;
 
 internal static class W4
 {
-    internal static void Set(HostedMatch.Handles h, int rule, float value) => h.Rules.SetValue((MatchSetupRules.Rule)rule, value);
-    internal static void Set(HostedMatch.Handles h, ChaosKey key, float value) => Set(h, (int)key, value);
-
     internal static GolfCartInfo[] Carts() => Object.FindObjectsByType<GolfCartInfo>(FindObjectsSortMode.None).Where(c => c.netId != 0).ToArray();
-
-    // An item prefab registered in the catalogue, as the game's item collection holds them.
-    internal static ItemData Item(ItemType type)
-    {
-        var prefabs = new GameObject("Prefabs");
-        prefabs.SetActive(false);
-        var data = ScriptableObject.CreateInstance<ItemData>();
-        data.Type = type;
-        data.Prefab = new GameObject(type.ToString());
-        data.Prefab.transform.SetParent(prefabs.transform, false);
-        data.Prefab.AddComponent<NetworkIdentity>();
-        data.Prefab.AddComponent<Rigidbody>().useGravity = false;
-        data.Prefab.AddComponent<Entity>();
-        data.Prefab.AddComponent<Hittable>();
-        data.Prefab.AddComponent<PhysicalItem>().ItemType = type;
-        GameManager.AllItems.items.Add(data);
-        return data;
-    }
-
-    internal static PhysicalItem Spawn(ItemData data, Vector3 at)
-    {
-        var item = Object.Instantiate(data.Prefab, at, Quaternion.identity).GetComponent<PhysicalItem>();
-        NetworkServer.Spawn(item.gameObject);
-        return item;
-    }
 
     internal static NetworkConnectionToClient Guest()
     {
         var conn = MirrorHost.AddClient();
         MirrorHost.FromClient(conn, new ExpansionNetwork.Hello { Version = "4.0.0" });
-        T3.Send(conn, typeof(ChaosCoffee), "Subscribe", true);
+        Messages.Send(conn, typeof(ChaosCoffee), "Subscribe", true);
         return conn;
     }
 }
@@ -54,9 +26,9 @@ public class GameplayTests
     public void FlipChatCommandUprightsTheDriversCartAndIsNotShown(float cartGroup, bool flipped)
     {
         var h = Plugin.Match();
-        W4.Set(h, 18248, 0f);
+        Plugin.Set(18248, 0f);
         Assert.True(h.Cart.ServerTryAssignPassengerToSeat(h.Player));
-        W4.Set(h, ChaosKey.Cart, cartGroup);
+        Plugin.Set(ChaosKey.Cart, cartGroup);
         var body = h.Cart.AsEntity.Rigidbody;
         body.rotation = Quaternion.Euler(0f, 90f, 90f);
         TextChatUi.Messages.Clear();
@@ -73,7 +45,7 @@ public class GameplayTests
     public void F7SpawnsACartOneCartLengthAheadOfTheHost(float cheat, int spawned)
     {
         var h = Plugin.Match();
-        W4.Set(h, 18444, cheat);
+        Plugin.Set(18444, cheat);
         h.Player.GetComponent<Rigidbody>().position = h.Player.transform.position = new Vector3(20f, 0f, 20f);
         EngineLoop.Step();
         int before = W4.Carts().Length;
@@ -93,8 +65,8 @@ public class GameplayTests
     public void F8DropsOneOfEveryItemAheadOfTheHost()
     {
         var h = Plugin.Match();
-        W4.Item(ItemType.FreezeBomb);
-        W4.Item(ItemType.ElectroMagnet);
+        Items.Add(ItemType.FreezeBomb);
+        Items.Add(ItemType.ElectroMagnet);
 
         Keyboard.Press(Key.F8);
         EngineLoop.Step();
@@ -111,12 +83,12 @@ public class GameplayTests
     public void BigGolfersLaunchTheirBallHarderWithTheSizeSwingRule(float size, float sizeSwing, float factor)
     {
         var h = Plugin.Match();
-        W4.Set(h, ChaosKey.SizeSwing, sizeSwing);
+        Plugin.Set(ChaosKey.SizeSwing, sizeSwing);
         var body = h.Ball.AsEntity.Rigidbody;
         body.linearVelocity = Vector3.zero;
         h.Ball.AsEntity.AsHittable.HitWithGolfSwing(Vector3.zero, Vector3.forward, 1f, false, null, false, SwingType.Default, h.Player.AsGolfer);
         float vanilla = body.linearVelocity.magnitude;
-        W4.Set(h, ChaosKey.PlayerSize, size);
+        Plugin.Set(ChaosKey.PlayerSize, size);
         EngineLoop.Run(150);
         body.linearVelocity = Vector3.zero;
 
@@ -153,7 +125,7 @@ public class GameplayTests
     public void DivesKnockGolfersBackInProportionToTheirSize(float size, float factor)
     {
         var h = Plugin.Match();
-        W4.Set(h, ChaosKey.PlayerSize, size);
+        Plugin.Set(ChaosKey.PlayerSize, size);
         EngineLoop.Run(150);
         var body = h.Player.GetComponent<Rigidbody>();
         body.linearVelocity = Vector3.zero;
@@ -169,7 +141,7 @@ public class GameplayTests
     public void TheOrbitCameraFollowsASmallGolfersScale(float size, float nearClip, float distance)
     {
         var h = Plugin.Match();
-        W4.Set(h, ChaosKey.PlayerSize, size);
+        Plugin.Set(ChaosKey.PlayerSize, size);
         EngineLoop.Run(150);
         var camera = new GameObject("Main Camera").AddComponent<Camera>();
         GameManager.Camera = camera;
@@ -188,13 +160,13 @@ public class GameplayTests
     public void ItemSizeSettingResizesLooseAndNewItems()
     {
         var h = Plugin.Match();
-        var data = W4.Item(ItemType.FreezeBomb);
-        var loose = W4.Spawn(data, new Vector3(-3f, 0.5f, 0f));
+        var data = Items.Add(ItemType.FreezeBomb);
+        var loose = Items.Spawn(data, new Vector3(-3f, 0.5f, 0f));
         EngineLoop.Step();
 
-        W4.Set(h, ChaosKey.ItemSize, 200f);
+        Plugin.Set(ChaosKey.ItemSize, 200f);
         EngineLoop.Run(150);
-        var fresh = W4.Spawn(data, new Vector3(-5f, 0.5f, 0f));
+        var fresh = Items.Spawn(data, new Vector3(-5f, 0.5f, 0f));
         EngineLoop.Run(150);
 
         Assert.Equal(2f, loose.transform.localScale.x, 3);
@@ -207,7 +179,7 @@ public class GameplayTests
         var h = Plugin.Match();
         float native = h.Ball.transform.localScale.x;
 
-        W4.Set(h, ChaosKey.PlayerSize, 2f);
+        Plugin.Set(ChaosKey.PlayerSize, 2f);
         EngineLoop.Run(200);
 
         Assert.Equal(2f * native, h.Ball.transform.localScale.x, 3);
@@ -219,12 +191,12 @@ public class GameplayTests
         var h = Plugin.Match();
         var early = W4.Guest();
 
-        W4.Set(h, ChaosKey.PlayerSize, 2f);
+        Plugin.Set(ChaosKey.PlayerSize, 2f);
         EngineLoop.Step();
         var late = W4.Guest();
 
         foreach (var conn in new[] { early, late })
-            Assert.Contains(T3.Got(conn, "Curve"), m => T3.Field<uint>(m, "Id") == h.Player.netId && T3.Field<float>(m, "Target") == 2f);
+            Assert.Contains(Messages.Got(conn, "Curve"), m => Messages.Field<uint>(m, "Id") == h.Player.netId && Messages.Field<float>(m, "Target") == 2f);
     }
 
     [Theory]
@@ -233,7 +205,7 @@ public class GameplayTests
     public void ABigGolfersSwingBoxReachesABallAtItsScaledClubSpot(float size, bool hit)
     {
         var h = Plugin.Match();
-        W4.Set(h, ChaosKey.PlayerSize, size);
+        Plugin.Set(ChaosKey.PlayerSize, size);
         EngineLoop.Run(150);
         h.Ball.Rigidbody.isKinematic = true;
         h.Ball.transform.position = new Vector3(0f, 0.3f, 1.8f);
@@ -251,8 +223,8 @@ public class GameplayTests
     static Vector3 Flight(float size)
     {
         var h = Plugin.Match();
-        W4.Set(h, ChaosKey.SizeSwing, 1f);
-        W4.Set(h, ChaosKey.PlayerSize, size);
+        Plugin.Set(ChaosKey.SizeSwing, 1f);
+        Plugin.Set(ChaosKey.PlayerSize, size);
         Traverse.Create(GameManager.GolfBallSettings).Property("LinearAirDragFactor").SetValue(0f);
         EngineLoop.Run(150);
         var body = h.Ball.Rigidbody;
@@ -280,7 +252,7 @@ public class GameplayTests
     public void SideBounceDampsTheReboundOffASteepSideContact(float sideBounce, float after)
     {
         var h = Plugin.Match();
-        W4.Set(h, 18246, sideBounce);
+        Plugin.Set(18246, sideBounce);
         var body = h.Cart.AsEntity.Rigidbody;
         body.isKinematic = false;
         body.useGravity = false;
@@ -291,8 +263,7 @@ public class GameplayTests
         body.angularVelocity = Vector3.zero;
         var normal = new Vector3(1f, 1f, 0f).normalized;
 
-        Traverse.Create(h.Cart.GetComponent<CartSideContact>()).Method("OnCollisionEnter",
-            new Collision(wall, body.linearVelocity, new ContactPoint(body.position, normal, h.Cart.GetComponent<BoxCollider>()))).GetValue();
+        Contacts.Touch(h.Cart.GetComponent<CartSideContact>(), wall, body.linearVelocity, body.position, normal, h.Cart.GetComponent<BoxCollider>());
         EngineLoop.Step();
 
         Assert.Equal(after, body.linearVelocity.x, 2);
@@ -305,16 +276,15 @@ public class GameplayTests
     public void AnEnlargedBallPuffsOnlyOnARealDrop(float size, float fall, bool puff)
     {
         var h = Plugin.Match();
-        W4.Set(h, ChaosKey.SizeSwing, 1f);
-        W4.Set(h, ChaosKey.PlayerSize, size);
+        Plugin.Set(ChaosKey.SizeSwing, 1f);
+        Plugin.Set(ChaosKey.PlayerSize, size);
         EngineLoop.Run(250);
         var ball = h.Ball.AsEntity.AsHittable;
         ball.HitWithGolfSwing(Vector3.zero, Vector3.forward, 0.1f, false, null, false, SwingType.Default, h.Player.AsGolfer);
         Traverse.Create(ball).Field("lastVelocity").SetValue(new Vector3(1f, -fall, 0f));
         var ground = Object.FindFirstObjectByType<TerrainCollider>();
 
-        Traverse.Create(ball).Method("OnCollisionEnter", new Collision(ground, new Vector3(0f, fall, 0f),
-            new ContactPoint(h.Ball.transform.position, Vector3.up, h.Ball.Collider))).GetValue();
+        Contacts.Touch(ball, ground, new Vector3(0f, fall, 0f), h.Ball.transform.position, Vector3.up, h.Ball.Collider);
 
         Assert.Equal(puff, Traverse.Create(ball).Field<double>("lastCollisionVfxTimestamp").Value > 0d);
     }
@@ -325,8 +295,8 @@ public class GameplayTests
     public void TheAimLineOfABigGolferIsWiderAndLonger(float size, float width, float length)
     {
         var h = Plugin.Match();
-        W4.Set(h, ChaosKey.SizeSwing, 1f);
-        W4.Set(h, ChaosKey.PlayerSize, size);
+        Plugin.Set(ChaosKey.SizeSwing, 1f);
+        Plugin.Set(ChaosKey.PlayerSize, size);
         EngineLoop.Run(150);
         var line = new GameObject("Swing Preview").AddComponent<LineRenderer>();
         line.gameObject.AddComponent<SwingTrajectoryPreview>();
@@ -353,7 +323,7 @@ public class GameplayTests
             box.transform.position = new Vector3(4f, 1.6f, 0f);
         }
 
-        W4.Set(h, ChaosKey.PlayerSize, 2f);
+        Plugin.Set(ChaosKey.PlayerSize, 2f);
         EngineLoop.Run(200);
 
         Assert.InRange(h.Cart.transform.localScale.x, low, high);

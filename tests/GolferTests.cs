@@ -6,18 +6,16 @@ public class GolferTests
     static PlayerInfo Golfer()
     {
         T2Match.Start();
-        var golfer = T2Match.Golfer(Vector3.zero);
+        var golfer = Golfers.Local(Vector3.zero);
         EngineLoop.Step();
         return golfer;
     }
-
-    static string Test(ChaosEvent id) => ChaosEvents.Test(System.Array.Find(EventCatalog.All, o => o.Id == id));
 
     [Fact]
     public void PlayerSizeSettingGrowsGolfersSmoothlyToTheTarget()
     {
         var golfer = Golfer();
-        T2Match.Set(ChaosKey.PlayerSize, 2f);
+        Plugin.Set(ChaosKey.PlayerSize, 2f);
 
         EngineLoop.Run(10);
         float midway = golfer.Movement.GetEffectiveCharacterScale();
@@ -31,7 +29,7 @@ public class GolferTests
     public void HalfSizeGolfersJumpAtHalfSpeed()
     {
         var golfer = Golfer();
-        T2Match.Set(ChaosKey.PlayerSize, 0.5f);
+        Plugin.Set(ChaosKey.PlayerSize, 0.5f);
         EngineLoop.Run(150);
 
         Assert.True(golfer.Movement.TryJump());
@@ -45,7 +43,7 @@ public class GolferTests
         Golfer();
         var normal = Physics.gravity;
 
-        Test(ChaosEvent.Moon);
+        Events.Test(ChaosEvent.Moon);
         EngineLoop.Step();
 
         Assert.Equal(normal.y * 0.5f, Physics.gravity.y, 3);
@@ -59,7 +57,7 @@ public class GolferTests
         EngineLoop.Step();
         Assert.False(golfer.Movement.CanJump());
 
-        Test(ChaosEvent.Jumps);
+        Events.Test(ChaosEvent.Jumps);
         EngineLoop.Step();
 
         Assert.True(golfer.Movement.CanJump());

@@ -12,31 +12,6 @@ internal static class W5
         h.Rules.SetValue((MatchSetupRules.Rule)18444, 1f);
         return h;
     }
-
-    // A remote modded golfer (handshake done, optionally subscribed) that is on the scoreboard.
-    internal static (PlayerInfo, NetworkConnectionToClient) Guest(ulong guid = 2, bool subscribe = true)
-    {
-        var (p, conn) = T3.Remote(new Vector3(8 * guid, 0, 5), guid, subscribe);
-        CourseManager.ServerAddPlayer(p);
-        return (p, conn);
-    }
-
-    internal static string Test(ChaosEvent id) => ChaosEvents.Test(EventCatalog.All[(int)id]);
-
-    // A private message of the plug-in from a remote client, with the named fields set.
-    internal static void Send(NetworkConnectionToClient conn, System.Type owner, string name, params (string, object)[] fields)
-    {
-        const System.Reflection.BindingFlags all = System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
-        var t = owner.GetNestedType(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public) ?? owner;
-        object m = System.Activator.CreateInstance(t);
-        foreach (var (f, v) in fields) t.GetField(f, all).SetValue(m, v);
-        typeof(MirrorHost).GetMethod("FromClient").MakeGenericMethod(t).Invoke(null, new[] { conn, m });
-    }
-
-    internal static void Option(ChaosEvent id, int slot, float value) =>
-        FenviTec.StoredRules(SingletonNetworkBehaviour<MatchSetupRules>.Instance)[EventCatalog.All[(int)id].Key(slot)] = value;
-
-    internal static int Score(ulong guid) => CourseManager.TryGetPlayerState(guid, out var s) ? s.courseScore : int.MinValue;
 }
 
 public class InfrastructureTests
@@ -50,56 +25,56 @@ public class InfrastructureTests
     public void EventStreamsReachSubscribedPeersOnly(int effect, string message)
     {
         W5.Match();
-        var (_, subscribed) = W5.Guest(2);
-        var (_, plain) = W5.Guest(3, subscribe: false);
-        Assert.StartsWith("Testing", W5.Test((ChaosEvent)effect));
+        var (_, subscribed) = Golfers.Rival(2);
+        var (_, plain) = Golfers.Rival(3, subscribe: false);
+        Assert.StartsWith("Testing", Events.Test((ChaosEvent)effect));
         EngineLoop.Run(30);
-        Assert.NotEmpty(T3.Got(subscribed, message));
-        Assert.Empty(T3.Got(plain, message));
+        Assert.NotEmpty(Messages.Got(subscribed, message));
+        Assert.Empty(Messages.Got(plain, message));
     }
 
     [Fact]
     public void AnnouncementCarriesTheEffectAndItsEnd()
     {
         W5.Match();
-        var (_, conn) = W5.Guest();
-        W5.Test(ChaosEvent.Moon);
-        var card = Assert.Single(T3.Got(conn, "Announcement"));
-        Assert.Equal(ChaosEvent.Moon, T3.Field<ChaosEvent>(card, "Id"));
-        Assert.Equal((float)ChaosEvents.End(ChaosEvent.Moon), T3.Field<float>(card, "Deadline"), 2);
+        var (_, conn) = Golfers.Rival();
+        Events.Test(ChaosEvent.Moon);
+        var card = Assert.Single(Messages.Got(conn, "Announcement"));
+        Assert.Equal(ChaosEvent.Moon, Messages.Field<ChaosEvent>(card, "Id"));
+        Assert.Equal((float)ChaosEvents.End(ChaosEvent.Moon), Messages.Field<float>(card, "Deadline"), 2);
     }
 
     [Fact]
     public void DriveThroughServesEveryGolferOneNumberedMeal()
     {
         W5.Match();
-        var (_, conn) = W5.Guest();
-        W5.Test(ChaosEvent.DriveThrough);
-        var meals = T3.Got(conn, "Meal");
-        Assert.Equal(new ulong[] { 1, 2 }, meals.Select(m => T3.Field<ulong>(m, "Golfer")).OrderBy(g => g));
-        Assert.All(meals, m => Assert.True(T3.Field<int>(m, "Order") > 0x40000000));
+        var (_, conn) = Golfers.Rival();
+        Events.Test(ChaosEvent.DriveThrough);
+        var meals = Messages.Got(conn, "Meal");
+        Assert.Equal(new ulong[] { 1, 2 }, meals.Select(m => Messages.Field<ulong>(m, "Golfer")).OrderBy(g => g));
+        Assert.All(meals, m => Assert.True(Messages.Field<int>(m, "Order") > 0x40000000));
     }
 
     [Fact]
     public void LateSubscriberGetsRunningSizeCurvesOnlyOnceVerified()
     {
         var h = W5.Match();
-        W5.Guest();
-        W5.Test(ChaosEvent.Size);
+        Golfers.Rival();
+        Events.Test(ChaosEvent.Size);
         EngineLoop.Run(5);
         var late = MirrorHost.AddClient();
-        T3.Send(late, typeof(ChaosCoffee), "Subscribe", true);
-        Assert.Empty(T3.Got(late, "Curve"));
+        Messages.Send(late, typeof(ChaosCoffee), "Subscribe", true);
+        Assert.Empty(Messages.Got(late, "Curve"));
         MirrorHost.FromClient(late, new ExpansionNetwork.Hello { Version = "4.0.0" });
-        T3.Send(late, typeof(ChaosCoffee), "Subscribe", true);
-        Assert.Contains(T3.Got(late, "Curve"), c => ((SizeEvents.Curve)c).Id == h.Player.netId);
+        Messages.Send(late, typeof(ChaosCoffee), "Subscribe", true);
+        Assert.Contains(Messages.Got(late, "Curve"), c => ((SizeEvents.Curve)c).Id == h.Player.netId);
     }
 
     [Fact]
     public void DisconnectedPeerLeavesEveryStream()
     {
         W5.Match();
-        var (_, conn) = W5.Guest();
+        var (_, conn) = Golfers.Rival();
         Assert.Contains(conn, CourseEffectNetwork.Peers);
         conn.Disconnect();
         Assert.DoesNotContain(conn, CourseEffectNetwork.Peers);
@@ -111,32 +86,32 @@ public class InfrastructureTests
     public void DroneRelaysAClientsAimToOtherPeersOnly()
     {
         W5.Match();
-        var (a, connA) = W5.Guest(2);
-        var (_, connB) = W5.Guest(3);
+        var (a, connA) = Golfers.Rival(2);
+        var (_, connB) = Golfers.Rival(3);
         MirrorHost.FromClient(connA, new ExpansionNetwork.Look { Direction = Vector3.left });
-        Assert.Empty(T3.Got(connB, "Look"));
-        W5.Test(ChaosEvent.Drone);
+        Assert.Empty(Messages.Got(connB, "Look"));
+        Events.Test(ChaosEvent.Drone);
         MirrorHost.FromClient(connA, new ExpansionNetwork.Look { Direction = Vector3.right });
-        var relayed = (ExpansionNetwork.Look)Assert.Single(T3.Got(connB, "Look"));
+        var relayed = (ExpansionNetwork.Look)Assert.Single(Messages.Got(connB, "Look"));
         Assert.Equal(a.netId, relayed.Player);
         Assert.Equal(Vector3.right, relayed.Direction);
-        Assert.Empty(T3.Got(connA, "Look"));
+        Assert.Empty(Messages.Got(connA, "Look"));
     }
 
     [Fact]
     public void DodgeballKnockoutConfirmedByTheVictimPaysTheShooter()
     {
         var h = W5.Match();
-        var (guest, conn) = W5.Guest();
-        W5.Test(ChaosEvent.Doge);
+        var (guest, conn) = Golfers.Rival();
+        Events.Test(ChaosEvent.Doge);
         CourseManager.InformPlayerKnockedOut(guest.Movement, h.Player, KnockoutType.BallToCollider, true, default);
-        int before = W5.Score(1);
+        int before = Golfers.Score(1);
         float draw = (float)ChaosEvents.End(ChaosEvent.Doge);
         MirrorHost.FromClient(conn, new ExpansionNetwork.BallKO { Ball = h.Ball.netId, Shooter = h.Player.netId, Draw = draw + 1 });
-        Assert.Equal(before, W5.Score(1));
+        Assert.Equal(before, Golfers.Score(1));
         MirrorHost.FromClient(conn, new ExpansionNetwork.BallKO { Ball = h.Ball.netId, Shooter = h.Player.netId, Draw = draw });
-        Assert.Equal(before + 15, W5.Score(1));
-        var notice = (ExpansionNetwork.Notice)Assert.Single(T3.Got(conn, "Notice"));
+        Assert.Equal(before + 15, Golfers.Score(1));
+        var notice = (ExpansionNetwork.Notice)Assert.Single(Messages.Got(conn, "Notice"));
         Assert.Equal((1ul, 15, "Dodgeball"), (notice.Player, notice.Points, notice.Reason));
     }
 
@@ -171,12 +146,7 @@ public class InfrastructureTests
         var prefab = new GameObject("Popup prefab");
         prefab.SetActive(false);
         HarmonyLib.Traverse.Create(popups).Field("popupPrefab").SetValue(prefab.AddComponent<TextPopupUi>());
-        var me = new GameObject("Me");
-        me.AddComponent<Rigidbody>().useGravity = false;
-        me.AddComponent<PlayerInfo>();
-        me.AddComponent<Entity>();
-        me.AddComponent<PlayerMovement>();
-        me.AddComponent<PlayerSpectator>();
+        var me = Golfers.ClientOwn().gameObject;
         me.AddComponent<PlayerId>().Networkguid = 7;
         MirrorHost.ClientSpawn(me, 5, isLocalPlayer: true);
         MirrorHost.FromServer(new ExpansionNetwork.Hello { Version = "4.0.0" });
@@ -189,32 +159,32 @@ public class InfrastructureTests
     public void SelfProtectionShieldGoesToEachRemoteGolfersOwnConnection()
     {
         W5.Match();
-        var (_, mine) = W5.Guest(2);
-        var (_, other) = W5.Guest(3, subscribe: false);
-        Assert.StartsWith("Testing", W5.Test(ChaosEvent.SelfProtection));
-        var a = Assert.Single(T3.Got(mine, "ShieldUse"));
-        var b = Assert.Single(T3.Got(other, "ShieldUse"));
-        Assert.Equal(1 << 30, T3.Field<int>(a, "Sequence") & (1 << 30));
-        Assert.Equal(T3.Field<int>(a, "Sequence"), T3.Field<int>(b, "Sequence"));
+        var (_, mine) = Golfers.Rival(2);
+        var (_, other) = Golfers.Rival(3, subscribe: false);
+        Assert.StartsWith("Testing", Events.Test(ChaosEvent.SelfProtection));
+        var a = Assert.Single(Messages.Got(mine, "ShieldUse"));
+        var b = Assert.Single(Messages.Got(other, "ShieldUse"));
+        Assert.Equal(1 << 30, Messages.Field<int>(a, "Sequence") & (1 << 30));
+        Assert.Equal(Messages.Field<int>(a, "Sequence"), Messages.Field<int>(b, "Sequence"));
     }
 
     [Fact]
     public void FollowThroughLaunchesARemoteGolferAfterItsShot()
     {
         W5.Match();
-        var (guest, conn) = W5.Guest();
+        var (guest, conn) = Golfers.Rival();
         guest.AsGolfer.ServerSpawnBall(new Vector3(16, 0.05f, 6), Quaternion.identity);
-        Assert.StartsWith("Testing", W5.Test(ChaosEvent.Follow));
+        Assert.StartsWith("Testing", Events.Test(ChaosEvent.Follow));
         var ball = guest.AsGolfer.OwnBall;
         ball.Rigidbody.linearVelocity = new Vector3(0, 2, 10);
         ball.OnWasHitByGolfSwing(guest.AsGolfer, SwingType.Default);
-        Assert.Empty(T3.Got(conn, "Launch"));
+        Assert.Empty(Messages.Got(conn, "Launch"));
         EngineLoop.Run(45);
-        Assert.Empty(T3.Got(conn, "Launch"));
+        Assert.Empty(Messages.Got(conn, "Launch"));
         EngineLoop.Run(10);
-        var launch = Assert.Single(T3.Got(conn, "Launch"));
-        Assert.Equal(guest.netId, T3.Field<uint>(launch, "Player"));
-        Assert.True(Vector3.Angle(new Vector3(0, 2, 10), T3.Field<Vector3>(launch, "Velocity")) < 1f);
+        var launch = Assert.Single(Messages.Got(conn, "Launch"));
+        Assert.Equal(guest.netId, Messages.Field<uint>(launch, "Player"));
+        Assert.True(Vector3.Angle(new Vector3(0, 2, 10), Messages.Field<Vector3>(launch, "Velocity")) < 1f);
     }
 
     [Fact]
@@ -233,31 +203,31 @@ public class InfrastructureTests
     public void RemoteDriverAirJumpsOnlyTheCartItDrives()
     {
         T2Match.Start();
-        T2Match.Set(18250, 1f);
+        Plugin.Set(18250, 1f);
         var cart = T2Match.Cart(Vector3.zero);
-        var (guest, conn) = T3.Remote(new Vector3(0, 0, 5), 2);
+        var (guest, conn) = Golfers.Remote(new Vector3(0, 0, 5), 2);
         cart.ServerTryAssignPassengerToSeat(guest);
         var body = cart.Movement.AsEntity.Rigidbody;
         body.position = new Vector3(0f, 8f, 0f);
         body.linearVelocity = new Vector3(0f, -3f, 0f);
-        W5.Send(conn, typeof(FenviTec), "AirJumpRequest", ("CartId", cart.netId + 1));
+        Messages.Send(conn, typeof(FenviTec), "AirJumpRequest", ("CartId", cart.netId + 1));
         Assert.Equal(-3f, body.linearVelocity.y, 3);
-        W5.Send(conn, typeof(FenviTec), "AirJumpRequest", ("CartId", cart.netId));
+        Messages.Send(conn, typeof(FenviTec), "AirJumpRequest", ("CartId", cart.netId));
         Assert.Equal(12f, body.linearVelocity.y, 3);
-        Assert.Equal(12f, T3.Field<float>(Assert.Single(T3.Got(conn, "AirJumpAccepted")), "RiseSpeed"), 3);
+        Assert.Equal(12f, Messages.Field<float>(Assert.Single(Messages.Got(conn, "AirJumpAccepted")), "RiseSpeed"), 3);
     }
 
     [Fact]
     public void UprightRequestStandsUpTheSendersCart()
     {
         T2Match.Start();
-        T2Match.Set(18248, 0f);
+        Plugin.Set(18248, 0f);
         var cart = T2Match.Cart(Vector3.zero, Quaternion.Euler(0f, 90f, 90f));
-        var (guest, conn) = T3.Remote(new Vector3(0, 0, 5), 2);
+        var (guest, conn) = Golfers.Remote(new Vector3(0, 0, 5), 2);
         cart.ServerTryAssignPassengerToSeat(guest);
         var body = cart.Movement.AsEntity.Rigidbody;
         Assert.True(Vector3.Angle(body.rotation * Vector3.up, Vector3.up) > 45f);
-        W5.Send(conn, typeof(UprightRequest), "UprightRequest");
+        Messages.Send(conn, typeof(UprightRequest), "UprightRequest");
         Assert.Equal(0f, Vector3.Angle(body.rotation * Vector3.up, Vector3.up), 1);
         Assert.Equal(90f, body.rotation.eulerAngles.y, 1);
     }
@@ -276,8 +246,8 @@ public class InfrastructureTests
         NetworkServer.Spawn(go);
         spawner.NetworkhasItemBox = false;
         HarmonyLib.Traverse.Create(spawner).Field("itemTakenTimestamp").SetValue(NetworkTime.time);
-        W5.Option(ChaosEvent.FasterPickups, 2, bonus);
-        Assert.StartsWith("Testing", W5.Test(ChaosEvent.FasterPickups));
+        Events.Option(ChaosEvent.FasterPickups, 2, bonus);
+        Assert.StartsWith("Testing", Events.Test(ChaosEvent.FasterPickups));
         EngineLoop.Run((int)(wait / 0.02f));
         Assert.Equal(refilled, spawner.NetworkhasItemBox);
     }
@@ -306,8 +276,8 @@ public class InfrastructureTests
     public void HoleShieldKeepsAGolferOutsideItsRadius(bool shield)
     {
         var host = T3.Host();
-        W5.Option(ChaosEvent.Protection, 2, 4f);
-        Assert.StartsWith("Testing", W5.Test(shield ? ChaosEvent.Protection : ChaosEvent.Moon));
+        Events.Option(ChaosEvent.Protection, 2, 4f);
+        Assert.StartsWith("Testing", Events.Test(shield ? ChaosEvent.Protection : ChaosEvent.Moon));
         Vector3 cup = EventWorld.Cup;
         var body = host.GetComponent<Rigidbody>();
         body.position = cup + new Vector3(6f, 0f, 0f);

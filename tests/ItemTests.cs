@@ -9,10 +9,10 @@ public class ItemTests
     public void EnhancedElephantGunsGetTheConfiguredRounds(float chance, int rounds, int shownMax)
     {
         T2Match.Start();
-        T2Match.Set(ChaosKey.StrongChance, chance);
-        T2Match.Set(ChaosKey.AmmoMin, 4f);
-        T2Match.Set(ChaosKey.AmmoMax, 4f);
-        var inventory = T2Match.Golfer(Vector3.zero).GetComponent<PlayerInventory>();
+        Plugin.Set(ChaosKey.StrongChance, chance);
+        Plugin.Set(ChaosKey.AmmoMin, 4f);
+        Plugin.Set(ChaosKey.AmmoMax, 4f);
+        var inventory = Golfers.Local(Vector3.zero).GetComponent<PlayerInventory>();
         EngineLoop.Step();
         var gun = ScriptableObject.CreateInstance<ItemData>();
         gun.Type = ItemType.ElephantGun;

@@ -17,21 +17,6 @@ internal static class W2
         return M;
     }
 
-    internal static void Set(ChaosEvent id, int offset, float value) =>
-        FenviTec.StoredRules(M.Rules)[EventCatalog.All[(int)id].Key(offset)] = value;
-
-    internal static void Test(ChaosEvent id) =>
-        Assert.StartsWith("Testing", ChaosEvents.Test(EventCatalog.All[(int)id]));
-
-    internal static void Run(float seconds) => EngineLoop.Run(Mathf.RoundToInt(seconds / Time.fixedDeltaTime));
-
-    internal static PlayerInfo Rival(Vector3 at, ulong guid)
-    {
-        var (p, _) = T3.Remote(at, guid);
-        CourseManager.ServerAddPlayer(p);
-        return p;
-    }
-
     internal static void Score(ulong guid, int score)
     {
         var states = CourseManager.PlayerStates;
@@ -60,8 +45,6 @@ internal static class W2
     internal static float Heading(Vector3 v) => Mathf.Atan2(v.x, v.z) * Mathf.Rad2Deg;
 
     internal static int Strokes(ulong guid) => CourseManager.TryGetPlayerState(guid, out var s) ? s.courseStrokes : -1;
-
-    internal static int ScoreOf(ulong guid) => CourseManager.TryGetPlayerState(guid, out var s) ? s.courseScore : int.MinValue;
 }
 
 // The stand-in physics has no contact solver: this holds a ball on flat ground at y = 0 after each step.
@@ -86,11 +69,11 @@ public class LateEventTests
         W2.Match();
         var wind = SingletonNetworkBehaviour<WindManager>.Instance;
         wind.NetworkcurrentWindSpeed = 50;
-        W2.Set(ChaosEvent.Calm, 1, 2);
-        W2.Test(ChaosEvent.Calm);
+        Events.Option(ChaosEvent.Calm, 1, 2);
+        Events.Start(ChaosEvent.Calm);
         EngineLoop.Step();
         Assert.Equal(Vector3.zero, WindManager.Wind);
-        W2.Run(2.5f);
+        Plugin.Run(2.5f);
         Assert.Equal(50, wind.NetworkcurrentWindSpeed);
     }
 
@@ -98,14 +81,14 @@ public class LateEventTests
     public void RotatingWindEasesTowardItsTargetSpeed()
     {
         W2.Match();
-        W2.Set(ChaosEvent.Rotate, 2, 100);
-        W2.Set(ChaosEvent.Rotate, 4, 20);
-        W2.Set(ChaosEvent.Rotate, 5, 50);
-        W2.Set(ChaosEvent.Rotate, 6, 50);
-        W2.Test(ChaosEvent.Rotate);
-        W2.Run(1f);
+        Events.Option(ChaosEvent.Rotate, 2, 100);
+        Events.Option(ChaosEvent.Rotate, 4, 20);
+        Events.Option(ChaosEvent.Rotate, 5, 50);
+        Events.Option(ChaosEvent.Rotate, 6, 50);
+        Events.Start(ChaosEvent.Rotate);
+        Plugin.Run(1f);
         Assert.InRange(SingletonNetworkBehaviour<WindManager>.Instance.NetworkcurrentWindSpeed, 78, 82);
-        W2.Run(2f);
+        Plugin.Run(2f);
         Assert.Equal(50, SingletonNetworkBehaviour<WindManager>.Instance.NetworkcurrentWindSpeed);
     }
 
@@ -113,10 +96,10 @@ public class LateEventTests
     public void IceAgeFreezesGolfersSolidAndThawsThemAfterwards()
     {
         var m = W2.Match();
-        W2.Test(ChaosEvent.IceAge);
+        Events.Start(ChaosEvent.IceAge);
         EngineLoop.Step();
         Assert.Equal(FrozenState.Solid, m.Player.AsHittable.FrozenState);
-        W2.Run(4.2f);
+        Plugin.Run(4.2f);
         Assert.Equal(FrozenState.NOT_FROZEN, m.Player.AsHittable.FrozenState);
     }
 
@@ -124,8 +107,8 @@ public class LateEventTests
     public void GettingHotSetsEveryGolferOnFire()
     {
         var m = W2.Match();
-        var rival = W2.Rival(new Vector3(10, 0, 0), 2);
-        W2.Test(ChaosEvent.GettingHot);
+        var (rival, _) = Golfers.Rival(new Vector3(10, 0, 0), 2);
+        Events.Start(ChaosEvent.GettingHot);
         foreach (var p in new[] { m.Player, rival })
             Assert.True(Traverse.Create(p.AsHittable).Field<bool>("isBurning").Value);
     }
@@ -134,7 +117,7 @@ public class LateEventTests
     public void SelfProtectionRaisesTheShieldOfTheHost()
     {
         var m = W2.Match();
-        W2.Test(ChaosEvent.SelfProtection);
+        Events.Start(ChaosEvent.SelfProtection);
         EngineLoop.Step();
         Assert.True(m.Player.IsElectromagnetShieldActive);
         Assert.NotEqual(0, m.Player.ElectromagnetShieldItemUseId.useIndex & 1 << 30);
@@ -147,8 +130,8 @@ public class LateEventTests
     {
         W2.Match();
         var bar = new GameObject("Swing power bar").AddComponent<SwingPowerBarUi>();
-        W2.Set(ChaosEvent.Blind, 2, extra);
-        W2.Test(ChaosEvent.Blind);
+        Events.Option(ChaosEvent.Blind, 2, extra);
+        Events.Start(ChaosEvent.Blind);
         EngineLoop.Step();
         var group = bar.GetComponent<CanvasGroup>();
         Assert.Equal(barAlpha, group == null ? 1f : group.alpha);
@@ -160,8 +143,8 @@ public class LateEventTests
     {
         var m = W2.Match();
         var input = m.Player.GetComponent<PlayerInput>();
-        W2.Set(ChaosEvent.Reverse, 3, 100);
-        W2.Test(ChaosEvent.Reverse);
+        Events.Option(ChaosEvent.Reverse, 3, 100);
+        Events.Start(ChaosEvent.Reverse);
         input.MoveAction.Set(new Vector2(1, 0.5f));
         input.LookAction.Set(new Vector2(30, 0));
         EngineLoop.Step();
@@ -173,12 +156,12 @@ public class LateEventTests
     public void DiveManiaMakesTheGolferDiveAfterTheDelay()
     {
         var m = W2.Match();
-        W2.Set(ChaosEvent.Dive, 2, 1);
-        W2.Set(ChaosEvent.Dive, 3, 1);
-        W2.Test(ChaosEvent.Dive);
-        W2.Run(0.8f);
+        Events.Option(ChaosEvent.Dive, 2, 1);
+        Events.Option(ChaosEvent.Dive, 3, 1);
+        Events.Start(ChaosEvent.Dive);
+        Plugin.Run(0.8f);
         Assert.Equal(DivingState.None, m.Player.Movement.DivingState);
-        W2.Run(0.4f);
+        Plugin.Run(0.4f);
         Assert.NotEqual(DivingState.None, m.Player.Movement.DivingState);
     }
 
@@ -186,9 +169,9 @@ public class LateEventTests
     public void NightTimeDarkensTheCameraAndHangsLampsOverGolfersAndBalls()
     {
         var m = W2.Match();
-        W2.Set(ChaosEvent.Night, 2, 80);
-        W2.Test(ChaosEvent.Night);
-        W2.Run(0.3f);
+        Events.Option(ChaosEvent.Night, 2, 80);
+        Events.Start(ChaosEvent.Night);
+        Plugin.Run(0.3f);
         Assert.Equal(6.4f, NightLighting.ExposureLoss, 3);
         var lights = Object.FindObjectsByType<Light>(FindObjectsSortMode.None);
         Assert.Contains(lights, l => (l.transform.position - (m.Player.transform.position + Vector3.up * 5)).magnitude < 0.01f);
@@ -202,14 +185,14 @@ public class LateEventTests
     public void FairwayFeverShiftsTheHueAndEndsWithItsVolume()
     {
         W2.Match();
-        W2.Set(ChaosEvent.Fever, 1, 1);
-        W2.Test(ChaosEvent.Fever);
-        W2.Run(0.5f);
+        Events.Option(ChaosEvent.Fever, 1, 1);
+        Events.Start(ChaosEvent.Fever);
+        Plugin.Run(0.5f);
         var volume = Object.FindObjectsByType<UnityEngine.Rendering.Volume>(FindObjectsSortMode.None).Single();
         var colors = volume.sharedProfile.components.OfType<UnityEngine.Rendering.Universal.ColorAdjustments>().Single();
         Assert.True(colors.hueShift.overrideState);
         Assert.Equal(Mathf.Sin(Time.time * 1.6f) * 140f * 0.55f, colors.hueShift.value, 1);
-        W2.Run(1f);
+        Plugin.Run(1f);
         Assert.Empty(Object.FindObjectsByType<UnityEngine.Rendering.Volume>(FindObjectsSortMode.None));
     }
 
@@ -217,10 +200,10 @@ public class LateEventTests
     public void IndividualPlayerSizeGrowsTheGolferToItsRoll()
     {
         var m = W2.Match();
-        W2.Set(ChaosEvent.RandomPlayerSize, 2, 200);
-        W2.Set(ChaosEvent.RandomPlayerSize, 3, 200);
-        W2.Test(ChaosEvent.RandomPlayerSize);
-        W2.Run(5f);
+        Events.Option(ChaosEvent.RandomPlayerSize, 2, 200);
+        Events.Option(ChaosEvent.RandomPlayerSize, 3, 200);
+        Events.Start(ChaosEvent.RandomPlayerSize);
+        Plugin.Run(5f);
         Assert.Equal(2f, m.Player.Movement.GetEffectiveCharacterScale(), 2);
     }
 
@@ -228,14 +211,14 @@ public class LateEventTests
     public void GhostGolfersHideOtherGolfersButNotYourself()
     {
         var m = W2.Match();
-        var rival = W2.Rival(new Vector3(5, 0, 0), 2);
+        var (rival, _) = Golfers.Rival(new Vector3(5, 0, 0), 2);
         var vfx = rival.gameObject.AddComponent<PlayerVfx>();
-        W2.Set(ChaosEvent.GhostGolfers, 1, 1);
-        W2.Test(ChaosEvent.GhostGolfers);
+        Events.Option(ChaosEvent.GhostGolfers, 1, 1);
+        Events.Start(ChaosEvent.GhostGolfers);
         EngineLoop.Step();
         Assert.Equal(PlayerVfx.InvisibilityVfxType.Hidden, vfx.CurrentInvisibilityVfxType);
         Assert.Equal(PlayerVfx.InvisibilityVfxType.Transparent, m.Player.Vfx.CurrentInvisibilityVfxType);
-        W2.Run(1.2f);
+        Plugin.Run(1.2f);
         Assert.Equal(PlayerVfx.InvisibilityVfxType.None, vfx.CurrentInvisibilityVfxType);
     }
 
@@ -243,34 +226,34 @@ public class LateEventTests
     public void LeaderHuntMovesTheStolenShareToWhoeverKnocksTheLeaderOut()
     {
         var m = W2.Match();
-        var rival = W2.Rival(new Vector3(5, 0, 0), 2);
+        var (rival, _) = Golfers.Rival(new Vector3(5, 0, 0), 2);
         W2.Score(2, 100);
         W2.Score(1, 20);
-        W2.Test(ChaosEvent.Leader);
+        Events.Start(ChaosEvent.Leader);
         rival.Movement.TryKnockOut(m.Player, KnockoutType.None, false, Vector3.zero, 0, Vector3.zero, ElectromagnetShieldHitBlockType.None,
             ItemUseId.Invalid, false, ProjectileReflectionData.NotReflected, false, out _, out _);
-        Assert.Equal(95, W2.ScoreOf(2));
-        Assert.Equal(20 + 1 + 5, W2.ScoreOf(1));
+        Assert.Equal(95, Golfers.Score(2));
+        Assert.Equal(20 + 1 + 5, Golfers.Score(1));
     }
 
     [Fact]
     public void ComebackIsRealGivesLastPlaceAShareOfTheLeaderScore()
     {
         W2.Match();
-        W2.Rival(new Vector3(5, 0, 0), 2);
+        Golfers.Rival(new Vector3(5, 0, 0), 2);
         W2.Score(2, 40);
-        W2.Set(ChaosEvent.Comeback, 2, 25);
-        W2.Test(ChaosEvent.Comeback);
-        Assert.Equal(10, W2.ScoreOf(1));
-        Assert.Equal(40, W2.ScoreOf(2));
+        Events.Option(ChaosEvent.Comeback, 2, 25);
+        Events.Start(ChaosEvent.Comeback);
+        Assert.Equal(10, Golfers.Score(1));
+        Assert.Equal(40, Golfers.Score(2));
     }
 
     [Fact]
     public void MysteryRunsAHiddenTimedEffect()
     {
         W2.Match();
-        foreach (var o in EventCatalog.All) W2.Set(o.Id, 0, o.Id == ChaosEvent.Moon || o.Id == ChaosEvent.Mystery ? 1 : 0);
-        W2.Test(ChaosEvent.Mystery);
+        foreach (var o in EventCatalog.All) Events.Option(o.Id, 0, o.Id == ChaosEvent.Moon || o.Id == ChaosEvent.Mystery ? 1 : 0);
+        Events.Start(ChaosEvent.Mystery);
         EngineLoop.Step();
         Assert.Equal(ChaosEvent.Moon, Expansion.Hidden);
         Assert.True(ChaosEvents.Active(ChaosEvent.Moon));
@@ -280,13 +263,13 @@ public class LateEventTests
     public void GetLostSendsTheGolferToASpotAtTheSetDistance()
     {
         var m = W2.Match();
-        W2.Set(ChaosEvent.LostGolfers, 2, 20);
-        W2.Set(ChaosEvent.LostGolfers, 3, 20);
+        Events.Option(ChaosEvent.LostGolfers, 2, 20);
+        Events.Option(ChaosEvent.LostGolfers, 3, 20);
         var start = m.Player.transform.position;
-        W2.Test(ChaosEvent.LostGolfers);
-        W2.Run(2.5f);
+        Events.Start(ChaosEvent.LostGolfers);
+        Plugin.Run(2.5f);
         Assert.Equal(start, m.Player.transform.position);
-        W2.Run(1f);
+        Plugin.Run(1f);
         Assert.Equal(20f, Vector3.ProjectOnPlane(m.Player.transform.position - start, Vector3.up).magnitude, 0);
     }
 
@@ -297,8 +280,8 @@ public class LateEventTests
         var bag = m.Player.Inventory;
         Assert.True(bag.ServerTryAddItem(ItemType.FreezeBomb, 1));
         bag.SelectItemAt(0);
-        W2.Set(ChaosEvent.Slippery, 2, 100);
-        W2.Test(ChaosEvent.Slippery);
+        Events.Option(ChaosEvent.Slippery, 2, 100);
+        Events.Start(ChaosEvent.Slippery);
         Assert.True(bag.TryUseItem(false));
         Assert.Equal(ItemType.None, bag.GetEffectivelyEquippedItem());
         Assert.Equal(0d, bag.ItemUseTimestamp);
@@ -308,15 +291,15 @@ public class LateEventTests
     public void SlipperyCourseTripsARunningGolferIntoASlideAndAFall()
     {
         var m = W2.Match();
-        W2.Set(ChaosEvent.Slip, 2, 30);
-        W2.Set(ChaosEvent.Slip, 3, 30);
-        W2.Set(ChaosEvent.Slip, 4, 9);
+        Events.Option(ChaosEvent.Slip, 2, 30);
+        Events.Option(ChaosEvent.Slip, 3, 30);
+        Events.Option(ChaosEvent.Slip, 4, 9);
         m.Player.GetComponent<PlayerInput>().MoveAction.Set(new Vector2(0, 1));
-        W2.Run(0.3f);
-        W2.Test(ChaosEvent.Slip);
-        W2.Run(0.6f);
+        Plugin.Run(0.3f);
+        Events.Start(ChaosEvent.Slip);
+        Plugin.Run(0.6f);
         Assert.Equal(DivingState.Sliding, m.Player.Movement.DivingState);
-        W2.Run(0.5f);
+        Plugin.Run(0.5f);
         Assert.True(m.Player.Movement.IsKnockedOut);
     }
 
@@ -324,13 +307,13 @@ public class LateEventTests
     public void BumperGolfersBounceTwoGolfersApartWhenTheyMeet()
     {
         var m = W2.Match();
-        var (rival, conn) = T3.Remote(m.Player.transform.position + new Vector3(0.6f, 0, 0), 2);
+        var (rival, conn) = Golfers.Remote(m.Player.transform.position + new Vector3(0.6f, 0, 0), 2);
         m.Player.GetComponent<PlayerInput>().MoveAction.Set(new Vector2(1, 0));
-        W2.Test(ChaosEvent.Bumper);
+        Events.Start(ChaosEvent.Bumper);
         EngineLoop.Run(2);
         var v = m.Player.AsEntity.Rigidbody.linearVelocity;
         Assert.True(v.x < -2f && v.y > 1f, v.ToString());
-        Assert.NotEmpty(T3.Got(conn, "Launch"));
+        Assert.NotEmpty(Messages.Got(conn, "Launch"));
     }
 
     [Fact]
@@ -338,11 +321,11 @@ public class LateEventTests
     {
         var m = W2.Match();
         W2.Hole(new Vector3(0, 0, 60));
-        W2.Set(ChaosEvent.Seek, 3, 90);
-        W2.Set(ChaosEvent.Seek, 4, 90);
-        W2.Test(ChaosEvent.Seek);
+        Events.Option(ChaosEvent.Seek, 3, 90);
+        Events.Option(ChaosEvent.Seek, 4, 90);
+        Events.Start(ChaosEvent.Seek);
         W2.Swing(m.Ball, new Vector3(1, 0.3f, 1), m.Player.AsGolfer);
-        W2.Run(0.3f);
+        Plugin.Run(0.3f);
         Assert.InRange(W2.Heading(m.Ball.Rigidbody.linearVelocity), 0f, 30f);
     }
 
@@ -353,10 +336,10 @@ public class LateEventTests
         var eye = new GameObject("Camera").AddComponent<Camera>();
         eye.transform.rotation = Quaternion.LookRotation(Vector3.left);
         GameManager.Camera = eye;
-        W2.Set(ChaosEvent.Drone, 2, 180);
-        W2.Test(ChaosEvent.Drone);
+        Events.Option(ChaosEvent.Drone, 2, 180);
+        Events.Start(ChaosEvent.Drone);
         W2.Swing(m.Ball, new Vector3(0, 1, 1), m.Player.AsGolfer, 1f);
-        W2.Run(0.3f);
+        Plugin.Run(0.3f);
         Assert.InRange(W2.Heading(m.Ball.Rigidbody.linearVelocity), -70f, -20f);
     }
 
@@ -366,13 +349,12 @@ public class LateEventTests
         var m = W2.Match();
         var wall = new GameObject("Wall").AddComponent<BoxCollider>();
         wall.transform.position = new Vector3(3, 1, 0.6f);
-        W2.Test(ChaosEvent.Sticky);
+        Events.Start(ChaosEvent.Sticky);
         W2.Swing(m.Ball, new Vector3(1, 0.2f, 0), m.Player.AsGolfer);
         EngineLoop.Step();
         var at = m.Ball.Rigidbody.position;
-        Traverse.Create(m.Ball).Method("OnCollisionEnter", new Collision(wall, m.Ball.Rigidbody.linearVelocity,
-            new ContactPoint(at, Vector3.left, m.Ball.Collider))).GetValue();
-        W2.Run(0.5f);
+        Contacts.Touch(m.Ball, wall, m.Ball.Rigidbody.linearVelocity, at, Vector3.left, m.Ball.Collider);
+        Plugin.Run(0.5f);
         Assert.True(Vector3.Distance(at, m.Ball.Rigidbody.position) < 0.01f);
     }
 
@@ -380,10 +362,10 @@ public class LateEventTests
     public void CommunistBallsLetYouHitARivalBallForAPenaltyStroke()
     {
         var m = W2.Match();
-        var rival = W2.Rival(new Vector3(10, 0, 0), 2);
+        var (rival, _) = Golfers.Rival(new Vector3(10, 0, 0), 2);
         rival.AsGolfer.ServerSpawnBall(new Vector3(1, 0.05f, 0), Quaternion.identity);
         var ball = rival.AsGolfer.OwnBall;
-        W2.Test(ChaosEvent.Communist);
+        Events.Start(ChaosEvent.Communist);
         W2.Swing(ball, Vector3.forward, m.Player.AsGolfer);
         Assert.True(ball.Rigidbody.linearVelocity.z > 1f);
         Assert.Equal(1, W2.Strokes(1));
@@ -393,13 +375,13 @@ public class LateEventTests
     public void ScammerBallsSurroundYourBallWithDecoysUntilTheEventEnds()
     {
         var m = W2.Match();
-        W2.Set(ChaosEvent.Scammer, 1, 1);
-        W2.Test(ChaosEvent.Scammer);
+        Events.Option(ChaosEvent.Scammer, 1, 1);
+        Events.Start(ChaosEvent.Scammer);
         EngineLoop.Step();
         var decoys = Object.FindObjectsByType<GolfBall>(FindObjectsSortMode.None).Where(BallEffects.IsDecoy).ToArray();
         Assert.Equal(6, decoys.Length);
         Assert.All(decoys, d => Assert.True(Vector3.Distance(d.transform.position, m.Ball.transform.position) >= 0.4f));
-        W2.Run(1.2f);
+        Plugin.Run(1.2f);
         Assert.DoesNotContain(Object.FindObjectsByType<GolfBall>(FindObjectsSortMode.None), BallEffects.IsDecoy);
     }
 
@@ -410,10 +392,10 @@ public class LateEventTests
     {
         var m = W2.Match();
         m.Ball.gameObject.AddComponent<W2Hold>();
-        if (icy) W2.Test(ChaosEvent.Ice);
-        W2.Run(0.2f);
+        if (icy) Events.Start(ChaosEvent.Ice);
+        Plugin.Run(0.2f);
         m.Ball.Rigidbody.linearVelocity = new Vector3(5, 0, 0);
-        W2.Run(1f);
+        Plugin.Run(1f);
         Assert.InRange(Vector3.ProjectOnPlane(m.Ball.Rigidbody.linearVelocity, Vector3.up).magnitude, low, high);
     }
 
@@ -422,10 +404,10 @@ public class LateEventTests
     {
         var m = W2.Match();
         W2.Hole(new Vector3(0, 0, 10.6f));
-        W2.Run(0.5f);
+        Plugin.Run(0.5f);
         float start = m.Ball.transform.position.z;
-        W2.Test(ChaosEvent.MagnetCup);
-        W2.Run(1f);
+        Events.Start(ChaosEvent.MagnetCup);
+        Plugin.Run(1f);
         Assert.True(m.Ball.transform.position.z > start + 0.1f);
     }
 
@@ -433,10 +415,10 @@ public class LateEventTests
     public void RandomCartSizeGivesTheCartItsRolledSize()
     {
         var m = W2.Match();
-        W2.Set(ChaosEvent.RandomCartSize, 2, 250);
-        W2.Set(ChaosEvent.RandomCartSize, 3, 250);
-        W2.Test(ChaosEvent.RandomCartSize);
-        W2.Run(5f);
+        Events.Option(ChaosEvent.RandomCartSize, 2, 250);
+        Events.Option(ChaosEvent.RandomCartSize, 3, 250);
+        Events.Start(ChaosEvent.RandomCartSize);
+        Plugin.Run(5f);
         Assert.Equal(2.5f, m.Cart.transform.localScale.x, 2);
     }
 
@@ -449,10 +431,10 @@ public class LateEventTests
         go.AddComponent<Rigidbody>();
         go.AddComponent<PhysicalItem>().ItemType = ItemType.FreezeBomb;
         NetworkServer.Spawn(go);
-        W2.Set(ChaosEvent.RandomItemSize, 2, 40);
-        W2.Set(ChaosEvent.RandomItemSize, 3, 40);
-        W2.Test(ChaosEvent.RandomItemSize);
-        W2.Run(5f);
+        Events.Option(ChaosEvent.RandomItemSize, 2, 40);
+        Events.Option(ChaosEvent.RandomItemSize, 3, 40);
+        Events.Start(ChaosEvent.RandomItemSize);
+        Plugin.Run(5f);
         Assert.Equal(0.4f, go.transform.localScale.x, 2);
     }
 
@@ -463,20 +445,9 @@ public class LateEventTests
         var cup = new Vector3(60, 0, 60);
         W2.Hole(cup);
         W2.Layer(cup, 60, 1);
-        var data = ScriptableObject.CreateInstance<ItemData>();
-        data.Type = ItemType.Landmine;
-        var prefabs = new GameObject("Prefabs");
-        prefabs.SetActive(false);
-        data.Prefab = new GameObject("Landmine");
-        data.Prefab.transform.SetParent(prefabs.transform, false);
-        data.Prefab.AddComponent<NetworkIdentity>();
-        data.Prefab.AddComponent<Rigidbody>().useGravity = false;
-        data.Prefab.AddComponent<Entity>();
-        data.Prefab.AddComponent<PhysicalItem>().ItemType = ItemType.Landmine;
-        data.Prefab.AddComponent<Landmine>();
-        GameManager.AllItems.items.Add(data);
+        Items.Add(ItemType.Landmine, hittable: false).Prefab.AddComponent<Landmine>();
         m.Player.transform.position = cup + new Vector3(10, 0, 0);
-        W2.Test(ChaosEvent.Field);
+        Events.Start(ChaosEvent.Field);
         var mines = Object.FindObjectsByType<Landmine>(FindObjectsSortMode.None).Where(x => x.gameObject.activeInHierarchy).Select(x => x.transform.position).ToArray();
         Assert.InRange(mines.Length, 8, 12);
         foreach (var a in mines)
@@ -498,7 +469,7 @@ public class LateEventTests
         AccessTools.FieldRefAccess<GolfHole, Collider>("groundCollider")(hole) = ground;
         W2.Layer(cup, 20, 2);
         Object.FindFirstObjectByType<Terrain>().terrainData.SetHoles(20, 20, new bool[1, 1]);
-        W2.Test(ChaosEvent.MoveCup);
+        Events.Start(ChaosEvent.MoveCup);
         EngineLoop.Run(2);
         Assert.Equal(1f, ChaosEvents.Read(Expansion.CupMoved));
         var moved = Vector3.ProjectOnPlane(hole.transform.position - cup, Vector3.up).magnitude;
@@ -514,7 +485,7 @@ public class LateEventTests
         spot.transform.position = new Vector3(20, 0, 20);
         m.Player.AsGolfer.ServerSetTeeingSpot(spot);
         m.Player.transform.position = new Vector3(40, 0, 40);
-        W2.Test(ChaosEvent.BackToSpawn);
+        Events.Start(ChaosEvent.BackToSpawn);
         EngineLoop.Step();
         Assert.Equal(new Vector3(20, 0, 20), m.Player.transform.position);
         Assert.True(Vector3.Distance(new Vector3(20, 0, 21), m.Ball.transform.position) < 0.5f);
@@ -528,8 +499,8 @@ public class LateEventTests
         var cup = new Vector3(60, 0, 60);
         W2.Hole(cup);
         W2.Layer(cup, 15, 2);
-        W2.Rival(new Vector3(5, 0, 5), 2).AsGolfer.ServerSpawnBall(new Vector3(5, 0.05f, 6), Quaternion.identity);
-        W2.Test(ChaosEvent.JustFinish);
+        Golfers.Rival(new Vector3(5, 0, 5), 2).Item1.AsGolfer.ServerSpawnBall(new Vector3(5, 0.05f, 6), Quaternion.identity);
+        Events.Start(ChaosEvent.JustFinish);
         EngineLoop.Step();
         var balls = Object.FindObjectsByType<GolfBall>(FindObjectsSortMode.None);
         Assert.Equal(2, balls.Length);

@@ -11,7 +11,7 @@ public class NetworkTests
         T3.Host();
         var conn = MirrorHost.AddClient(addPlayer: true);
         MirrorHost.FromClient(conn, new ExpansionNetwork.Hello { Version = "3.9" });
-        Assert.Equal("4.0.0", Assert.IsType<ExpansionNetwork.Hello>(Assert.Single(T3.Got(conn, "Hello"))).Version);
+        Assert.Equal("4.0.0", Assert.IsType<ExpansionNetwork.Hello>(Assert.Single(Messages.Got(conn, "Hello"))).Version);
         Assert.DoesNotContain(conn, NetworkServer.connections.Values);
     }
 
@@ -40,7 +40,7 @@ public class NetworkTests
     public void AimIsStoredForTheSenderOnlyAndBadDirectionsAreDropped()
     {
         var host = T3.Host();
-        var (guest, conn) = T3.Remote(new Vector3(5, 0, 0), 2);
+        var (guest, conn) = Golfers.Remote(new Vector3(5, 0, 0), 2);
         MirrorHost.FromClient(conn, new ExpansionNetwork.Look { Player = host.netId, Direction = Vector3.right });
         Assert.Equal(Vector3.right, ExpansionNetwork.Aim(guest));
         MirrorHost.FromClient(conn, new ExpansionNetwork.Look { Direction = new Vector3(0, 0, 1.2f) });
@@ -51,10 +51,10 @@ public class NetworkTests
     public void TeleportOfARemoteGolferGoesToItsOwnerWithFacing()
     {
         T3.Host();
-        var (guest, conn) = T3.Remote(new Vector3(5, 0, 0), 2);
+        var (guest, conn) = Golfers.Remote(new Vector3(5, 0, 0), 2);
         var facing = Quaternion.Euler(0, 90, 0);
         ExpansionNetwork.Teleport(guest, new Vector3(10, 0, 5), facing);
-        var m = Assert.IsType<ExpansionNetwork.Relocate>(Assert.Single(T3.Got(conn, "Relocate")));
+        var m = Assert.IsType<ExpansionNetwork.Relocate>(Assert.Single(Messages.Got(conn, "Relocate")));
         Assert.Equal(new Vector3(10, 0, 5), m.Point);
         Assert.False(m.ToBall);
         Assert.Equal(facing, m.Facing);
@@ -64,13 +64,8 @@ public class NetworkTests
     public void PureClientRelocatesItsGolferOutOfTheCart()
     {
         T3.Client();
-        var me = new GameObject("Me");
-        me.AddComponent<Rigidbody>().useGravity = false;
-        var p = me.AddComponent<PlayerInfo>();
-        me.AddComponent<Entity>();
-        me.AddComponent<PlayerMovement>();
-        me.AddComponent<PlayerSpectator>();
-        MirrorHost.ClientSpawn(me, 5, isLocalPlayer: true);
+        var p = Golfers.ClientOwn();
+        MirrorHost.ClientSpawn(p.gameObject, 5, isLocalPlayer: true);
         var cart = T3.Cart(new Vector3(3, 0.5f, 0));
         MirrorHost.ClientSpawn(cart.gameObject, 6);
         p.SetActiveGolfCartSeat(new GolfCartSeat(cart, 0));

@@ -1,14 +1,10 @@
-using System;
 using System.Linq;
-using System.Reflection;
 using Mirror;
 using UnityEngine;
 using Xunit;
 
 internal static class T3
 {
-    internal static MatchSetupRules Rules;
-
     // A hosted lobby (driving range): rules, course singletons and the host golfer at the origin.
     internal static PlayerInfo Host()
     {
@@ -18,10 +14,10 @@ internal static class T3
         new GameObject("NetworkManager").AddComponent<BNetworkManager>();
         new GameObject("GolfCartManager").AddComponent<GolfCartManager>();
         new GameObject("DrivingRange").AddComponent<DrivingRangeManager>();
-        Rules = new GameObject("MatchSetupRules").AddComponent<MatchSetupRules>();
+        var rules = new GameObject("MatchSetupRules").AddComponent<MatchSetupRules>();
         MirrorHost.StartHost();
-        NetworkServer.Spawn(Rules.gameObject);
-        var host = Golfer(Vector3.zero, 1, NetworkServer.localConnection);
+        NetworkServer.Spawn(rules.gameObject);
+        var host = Golfers.Join(Vector3.zero, 1, NetworkServer.localConnection);
         EngineLoop.Step();
         return host;
     }
@@ -36,48 +32,6 @@ internal static class T3
         new GameObject("TerrainManager").AddComponent<TerrainManager>();
     }
 
-    internal static PlayerInfo Golfer(Vector3 at, ulong guid, NetworkConnectionToClient conn)
-    {
-        var go = new GameObject("Player " + guid);
-        go.transform.position = at;
-        go.AddComponent<NetworkIdentity>();
-        go.AddComponent<Rigidbody>().useGravity = false;
-        var p = go.AddComponent<PlayerInfo>();
-        go.AddComponent<Entity>();
-        go.AddComponent<PlayerMovement>();
-        go.AddComponent<PlayerGolfer>();
-        go.AddComponent<PlayerInventory>();
-        go.AddComponent<PlayerId>().Networkguid = guid;
-        go.AddComponent<Hittable>();
-        go.AddComponent<PlayerSpectator>();
-        p.RightHandEquipmentSwitcher = new GameObject("Right hand").AddComponent<EquipmentSwitcher>();
-        p.RightHandEquipmentSwitcher.transform.SetParent(p.BonesParent, false);
-        NetworkServer.AddPlayerForConnection(conn, go);
-        BNetworkManager.singleton.ServerSetPlayerGuid(conn, guid);
-        return p;
-    }
-
-    // A modded client that joined, passed the version handshake and subscribed to every stream.
-    internal static (PlayerInfo, NetworkConnectionToClient) Remote(Vector3 at, ulong guid, bool subscribe = true)
-    {
-        var conn = MirrorHost.AddClient();
-        var p = Golfer(at, guid, conn);
-        MirrorHost.FromClient(conn, new ExpansionNetwork.Hello { Version = "4.0.0" });
-        if (subscribe) Send(conn, typeof(ChaosCoffee), "Subscribe", true);
-        EngineLoop.Step();
-        return (p, conn);
-    }
-
-    // Sends a private message type of the plug-in from a remote client; bool fields all take `flags`.
-    internal static void Send(NetworkConnectionToClient conn, Type owner, string name, bool flags)
-    {
-        var t = owner.GetNestedType(name, BindingFlags.NonPublic | BindingFlags.Public);
-        object m = Activator.CreateInstance(t);
-        foreach (var f in t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
-            if (f.FieldType == typeof(bool)) f.SetValue(m, flags);
-        typeof(MirrorHost).GetMethod("FromClient").MakeGenericMethod(t).Invoke(null, new[] { conn, m });
-    }
-
     internal static void Client()
     {
         Plugin.Load();
@@ -86,22 +40,6 @@ internal static class T3
         new GameObject("NetworkManager").AddComponent<BNetworkManager>();
         MirrorHost.StartClient();
     }
-
-    // A private message of the plug-in arriving from the server, its uint field set to `id`.
-    internal static void FromServer(Type owner, string name, uint id)
-    {
-        var t = owner.GetNestedType(name, BindingFlags.NonPublic | BindingFlags.Public);
-        object m = Activator.CreateInstance(t);
-        foreach (var f in t.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
-            if (f.FieldType == typeof(uint)) f.SetValue(m, id);
-        typeof(MirrorHost).GetMethod("FromServer").MakeGenericMethod(t).Invoke(null, new[] { m });
-    }
-
-    internal static object[] Got(NetworkConnectionToClient conn, string type) =>
-        conn.Sent.Where(m => m.GetType().Name == type).ToArray();
-
-    internal static T Field<T>(object m, string name) =>
-        (T)m.GetType().GetField(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m);
 
     internal static GolfCartInfo Cart(Vector3 at)
     {
@@ -128,8 +66,6 @@ internal static class T3
         if (NetworkServer.active) NetworkServer.Spawn(go);
         return cart;
     }
-
-    internal static string Test(ChaosEvent id) => ChaosEvents.Test(EventCatalog.All[(int)id]);
 }
 
 // Flat ground for a cart: the stand-in physics has no contact solver, so the test holds the chassis on the ground.
@@ -153,14 +89,14 @@ public class OwnClassTests
         var cart = T3.Cart(new Vector3(3, 0.5f, 0));
         cart.ServerTryAssignPassengerToSeat(host);
         var seat = host.transform.position;
-        var (guest, conn) = T3.Remote(new Vector3(20, 0, 5), 2);
-        Assert.Equal("Testing Trading Places.", T3.Test(ChaosEvent.Swap));
+        var (guest, conn) = Golfers.Remote(new Vector3(20, 0, 5), 2);
+        Assert.Equal("Testing Trading Places.", Events.Test(ChaosEvent.Swap));
         EngineLoop.Run(140);
-        Assert.Empty(T3.Got(conn, "Move"));
+        Assert.Empty(Messages.Got(conn, "Move"));
         EngineLoop.Run(40);
         Assert.Equal(new Vector3(20, 0, 5), host.transform.position);
         Assert.Null(host.ActiveGolfCartSeat.golfCart);
-        Assert.Equal(seat, T3.Field<Vector3>(Assert.Single(T3.Got(conn, "Move")), "Point"));
+        Assert.Equal(seat, Messages.Field<Vector3>(Assert.Single(Messages.Got(conn, "Move")), "Point"));
         Assert.True(cart.TryGetDriver(out var driver));
         Assert.Same(guest, driver);
     }
@@ -169,8 +105,8 @@ public class OwnClassTests
     public void TradingPlacesWaitsForEveryRemoteGolferToSubscribe()
     {
         T3.Host();
-        T3.Remote(new Vector3(20, 0, 5), 2, subscribe: false);
-        Assert.StartsWith("Not enough eligible players", T3.Test(ChaosEvent.Swap));
+        Golfers.Remote(new Vector3(20, 0, 5), 2, subscribe: false);
+        Assert.StartsWith("Not enough eligible players", Events.Test(ChaosEvent.Swap));
     }
 
     [Fact]
@@ -178,26 +114,26 @@ public class OwnClassTests
     {
         T3.Host();
         var cart = T3.Cart(new Vector3(0, 0.5f, -15));
-        var (_, early) = T3.Remote(new Vector3(10, 0, 30), 2);
-        var (_, plain) = T3.Remote(new Vector3(-10, 0, 30), 3, subscribe: false);
-        Assert.Equal("Testing Need a Ride?.", T3.Test(ChaosEvent.Ride));
+        var (_, early) = Golfers.Remote(new Vector3(10, 0, 30), 2);
+        var (_, plain) = Golfers.Remote(new Vector3(-10, 0, 30), 3, subscribe: false);
+        Assert.Equal("Testing Need a Ride?.", Events.Test(ChaosEvent.Ride));
         EngineLoop.Run(50);
-        var sent = T3.Got(early, "Input").Cast<VehicleGuidance.Input>().Where(i => i.Id == cart.netId).ToArray();
+        var sent = Messages.Got(early, "Input").Cast<VehicleGuidance.Input>().Where(i => i.Id == cart.netId).ToArray();
         Assert.NotEmpty(sent);
         Assert.Contains(sent, i => i.Speed > 0);
-        Assert.Empty(T3.Got(plain, "Input"));
+        Assert.Empty(Messages.Got(plain, "Input"));
         Assert.True(cart.GetComponent<Rigidbody>().linearVelocity.magnitude > 1);
 
-        T3.Send(plain, typeof(ChaosCoffee), "Subscribe", true);
-        Assert.Single(T3.Got(plain, "Input"));
-        T3.Send(plain, typeof(ChaosCoffee), "Subscribe", true);
-        Assert.Single(T3.Got(plain, "Input"));
+        Messages.Send(plain, typeof(ChaosCoffee), "Subscribe", true);
+        Assert.Single(Messages.Got(plain, "Input"));
+        Messages.Send(plain, typeof(ChaosCoffee), "Subscribe", true);
+        Assert.Single(Messages.Got(plain, "Input"));
 
         NetworkServer.Destroy(cart.gameObject);
         EngineLoop.Step();
-        Assert.Equal(cart.netId, T3.Field<uint>(Assert.Single(T3.Got(early, "Stopped")), "Id"));
-        var (_, late) = T3.Remote(new Vector3(5, 0, 5), 4);
-        Assert.Empty(T3.Got(late, "Input"));
+        Assert.Equal(cart.netId, Messages.Field<uint>(Assert.Single(Messages.Got(early, "Stopped")), "Id"));
+        var (_, late) = Golfers.Remote(new Vector3(5, 0, 5), 4);
+        Assert.Empty(Messages.Got(late, "Input"));
     }
 
     [Fact]
@@ -212,7 +148,7 @@ public class OwnClassTests
         var body = cart.GetComponent<Rigidbody>();
         Assert.Equal(8f, Vector3.Dot(body.linearVelocity, Vector3.forward), 2);
 
-        T3.FromServer(typeof(VehicleGuidance), "Stopped", 7u);
+        Messages.FromServer(typeof(VehicleGuidance), "Stopped", 7u);
         body.linearVelocity = Vector3.zero;
         EngineLoop.Run(10);
         Assert.Equal(0f, Vector3.ProjectOnPlane(body.linearVelocity, Vector3.up).magnitude, 2);
@@ -252,9 +188,9 @@ public class OwnClassTests
             data.Prefab = new GameObject(type.ToString());
             GameManager.AllItems.items.Add(data);
         }
-        Assert.StartsWith("Not enough eligible players", T3.Test(ChaosEvent.Reroll));
+        Assert.StartsWith("Not enough eligible players", Events.Test(ChaosEvent.Reroll));
         Assert.True(host.Inventory.ServerTryAddItem(ItemType.FreezeBomb, 1));
-        Assert.Equal("Testing Random Inventory.", T3.Test(ChaosEvent.Reroll));
+        Assert.Equal("Testing Random Inventory.", Events.Test(ChaosEvent.Reroll));
         var slot = Assert.Single(EventAmmo.Slots(host.Inventory), s => s.itemType != ItemType.None);
         Assert.Equal(ItemType.ElectroMagnet, slot.itemType);
     }
@@ -283,19 +219,8 @@ public class OwnClassTests
     public void FartParcelPickedUpBecomesTheParcelItemInTheBag()
     {
         var host = T3.Host();
-        var data = ScriptableObject.CreateInstance<ItemData>();
-        data.Type = ItemType.RandomItem;
-        data.Prefab = new GameObject("Random item");
-        var prefabs = new GameObject("Prefabs");
-        prefabs.SetActive(false);
-        data.Prefab.transform.SetParent(prefabs.transform, false);
-        data.Prefab.AddComponent<NetworkIdentity>();
-        data.Prefab.AddComponent<Rigidbody>().useGravity = false;
-        data.Prefab.AddComponent<Entity>();
-        data.Prefab.AddComponent<Hittable>();
-        data.Prefab.AddComponent<PhysicalItem>().ItemType = ItemType.RandomItem;
-        GameManager.AllItems.items.Add(data);
-        Assert.Equal("Testing Fart.", T3.Test(ChaosEvent.Fart));
+        Items.Add(ItemType.RandomItem);
+        Assert.Equal("Testing Fart.", Events.Test(ChaosEvent.Fart));
         var parcel = Assert.Single(UnityEngine.Object.FindObjectsByType<CoffeeParcel>(FindObjectsSortMode.None));
         Assert.True((parcel.transform.position - host.transform.position).magnitude < 1.5f);
         parcel.GetComponent<PhysicalItem>().CmdGiveToPlayer(host.Inventory);

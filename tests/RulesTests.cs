@@ -179,18 +179,8 @@ internal static class T1Match
         NetworkServer.Spawn(new GameObject("TextChatManager").AddComponent<TextChatManager>().gameObject);
         CourseManager.PlayerStates.Clear();
         if (course) NetworkServer.Spawn(new GameObject("CourseManager").AddComponent<CourseManager>().gameObject);
-        var go = new GameObject("Player");
-        go.AddComponent<NetworkIdentity>();
-        go.AddComponent<Rigidbody>();
-        var player = go.AddComponent<PlayerInfo>();
-        go.AddComponent<Entity>();
-        go.AddComponent<PlayerMovement>();
-        go.AddComponent<PlayerGolfer>();
-        go.AddComponent<PlayerInventory>();
-        go.AddComponent<PlayerId>().Networkguid = 1;
-        go.AddComponent<Hittable>();
-        go.AddComponent<PlayerSpectator>();
-        NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, go);
+        var player = HostedMatch.Golfer("Player", Vector3.zero, 1);
+        NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, player.gameObject);
         CourseManager.ServerAddPlayer(player);
         return player;
     }
@@ -200,8 +190,6 @@ internal static class T1Match
         foreach (var option in EventCatalog.All)
             SingletonNetworkBehaviour<MatchSetupRules>.Instance.SetValue(option.Key(0), (int)option.Id == id ? 1f : 0f);
     }
-
-    internal static void Run(float seconds) => EngineLoop.Run(Mathf.RoundToInt(seconds / Time.fixedDeltaTime));
 
     internal static SortedDictionary<int, float> Pairs(MatchSetupMenu.ServerValues save)
     {

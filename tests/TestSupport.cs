@@ -1,5 +1,8 @@
 // Shared test support: the engine, network and Harmony state are process-wide, so tests run one at a time
 // and each starts from a fresh engine with the plug-in loaded the way BepInEx loads it.
+using System;
+using System.Linq;
+using System.Reflection;
 using HarmonyLib;
 using Mirror;
 using UnityEngine;
@@ -24,4 +27,193 @@ internal static class Plugin
 
     /// <summary>Loads the plug-in anew and starts the example's hosted match (rules, local player, ball, cart).</summary>
     internal static HostedMatch.Handles Match() => HostedMatch.Start(Load());
+
+    internal static MatchSetupRules Rules => SingletonNetworkBehaviour<MatchSetupRules>.Instance;
+
+    internal static void Set(int rule, float value) => Rules.SetValue((MatchSetupRules.Rule)rule, value);
+    internal static void Set(ChaosKey key, float value) => Set((int)key, value);
+
+    // Runs the engine for the given game time in fixed steps.
+    internal static void Run(float seconds) => EngineLoop.Run(Mathf.RoundToInt(seconds / Time.fixedDeltaTime));
+}
+
+// Chaos events started as the host's test command starts them.
+internal static class Events
+{
+    internal static void Option(ChaosEvent id, int offset, float value) =>
+        FenviTec.StoredRules(Plugin.Rules)[EventCatalog.All[(int)id].Key(offset)] = value;
+
+    internal static string Test(ChaosEvent id) => ChaosEvents.Test(EventCatalog.All[(int)id]);
+
+    internal static void Start(ChaosEvent id) => Assert.StartsWith("Testing", Test(id));
+}
+
+internal static class Golfers
+{
+    // The example's golfer body with a PlayerInput, added as the host's player or spawned as a server object.
+    internal static PlayerInfo Local(Vector3 at, bool local = true)
+    {
+        var player = HostedMatch.Golfer("Player", at, 0);
+        player.gameObject.AddComponent<PlayerInput>();
+        if (local) NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, player.gameObject);
+        else NetworkServer.Spawn(player.gameObject);
+        return player;
+    }
+
+    // A golfer without gravity and with a right-hand switcher, added as the player of a connection.
+    internal static PlayerInfo Join(Vector3 at, ulong guid, NetworkConnectionToClient conn)
+    {
+        var p = HostedMatch.Golfer("Player " + guid, at, guid, gravity: false);
+        p.RightHandEquipmentSwitcher = new GameObject("Right hand").AddComponent<EquipmentSwitcher>();
+        p.RightHandEquipmentSwitcher.transform.SetParent(p.BonesParent, false);
+        NetworkServer.AddPlayerForConnection(conn, p.gameObject);
+        BNetworkManager.singleton.ServerSetPlayerGuid(conn, guid);
+        return p;
+    }
+
+    // A modded client that joined, passed the version handshake and subscribed to every stream.
+    internal static (PlayerInfo, NetworkConnectionToClient) Remote(Vector3 at, ulong guid, bool subscribe = true)
+    {
+        var conn = MirrorHost.AddClient();
+        var p = Join(at, guid, conn);
+        MirrorHost.FromClient(conn, new ExpansionNetwork.Hello { Version = "4.0.0" });
+        if (subscribe) Messages.Send(conn, typeof(ChaosCoffee), "Subscribe", true);
+        EngineLoop.Step();
+        return (p, conn);
+    }
+
+    // A remote modded golfer (handshake done, optionally subscribed) that is on the scoreboard.
+    internal static (PlayerInfo, NetworkConnectionToClient) Rival(Vector3 at, ulong guid, bool subscribe = true)
+    {
+        var (p, conn) = Remote(at, guid, subscribe);
+        CourseManager.ServerAddPlayer(p);
+        return (p, conn);
+    }
+
+    internal static (PlayerInfo, NetworkConnectionToClient) Rival(ulong guid = 2, bool subscribe = true) =>
+        Rival(new Vector3(8 * guid, 0, 5), guid, subscribe);
+
+    // A pure client's own golfer as its spawn message builds it.
+    internal static PlayerInfo ClientOwn()
+    {
+        var me = new GameObject("Me");
+        me.AddComponent<Rigidbody>().useGravity = false;
+        var p = me.AddComponent<PlayerInfo>();
+        me.AddComponent<Entity>();
+        me.AddComponent<PlayerMovement>();
+        me.AddComponent<PlayerSpectator>();
+        return p;
+    }
+
+    internal static int Score(ulong guid) => CourseManager.TryGetPlayerState(guid, out var s) ? s.courseScore : int.MinValue;
+}
+
+// The plug-in's private messages, sent from a remote client or the server, or read from a connection's outbox.
+internal static class Messages
+{
+    const BindingFlags Fields = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
+
+    // Sends a private message type of the plug-in from a remote client; bool fields all take `flags`.
+    internal static void Send(NetworkConnectionToClient conn, Type owner, string name, bool flags)
+    {
+        var t = owner.GetNestedType(name, BindingFlags.NonPublic | BindingFlags.Public);
+        object m = Activator.CreateInstance(t);
+        foreach (var f in t.GetFields(Fields))
+            if (f.FieldType == typeof(bool)) f.SetValue(m, flags);
+        typeof(MirrorHost).GetMethod("FromClient").MakeGenericMethod(t).Invoke(null, new[] { conn, m });
+    }
+
+    // A private message of the plug-in from a remote client, with the named fields set.
+    internal static void Send(NetworkConnectionToClient conn, Type owner, string name, params (string, object)[] fields)
+    {
+        var t = owner.GetNestedType(name, BindingFlags.NonPublic | BindingFlags.Public) ?? owner;
+        object m = Activator.CreateInstance(t);
+        foreach (var (f, v) in fields) t.GetField(f, Fields).SetValue(m, v);
+        typeof(MirrorHost).GetMethod("FromClient").MakeGenericMethod(t).Invoke(null, new[] { conn, m });
+    }
+
+    // A private message of the plug-in arriving from the server, its uint field set to `id`.
+    internal static void FromServer(Type owner, string name, uint id)
+    {
+        var t = owner.GetNestedType(name, BindingFlags.NonPublic | BindingFlags.Public);
+        object m = Activator.CreateInstance(t);
+        foreach (var f in t.GetFields(Fields))
+            if (f.FieldType == typeof(uint)) f.SetValue(m, id);
+        typeof(MirrorHost).GetMethod("FromServer").MakeGenericMethod(t).Invoke(null, new[] { m });
+    }
+
+    internal static object[] Got(NetworkConnectionToClient conn, string type) =>
+        conn.Sent.Where(m => m.GetType().Name == type).ToArray();
+
+    internal static T Field<T>(object m, string name) => (T)m.GetType().GetField(name, Fields).GetValue(m);
+}
+
+internal static class Items
+{
+    // An item prefab registered in the catalogue, as the game's item collection holds them.
+    internal static ItemData Add(ItemType type, Transform holder = null, int? maxUses = null, bool hittable = true)
+    {
+        if (holder == null)
+        {
+            holder = new GameObject("Prefabs").transform;
+            holder.gameObject.SetActive(false);
+        }
+        var data = ScriptableObject.CreateInstance<ItemData>();
+        data.Type = type;
+        if (maxUses is int uses) data.MaxUses = uses;
+        data.Prefab = new GameObject(type.ToString());
+        data.Prefab.transform.SetParent(holder, false);
+        data.Prefab.AddComponent<NetworkIdentity>();
+        data.Prefab.AddComponent<Rigidbody>().useGravity = false;
+        data.Prefab.AddComponent<Entity>();
+        if (hittable) data.Prefab.AddComponent<Hittable>();
+        data.Prefab.AddComponent<PhysicalItem>().ItemType = type;
+        GameManager.AllItems.items.Add(data);
+        return data;
+    }
+
+    // The catalogue replaced by these items, three uses each.
+    internal static void Only(params ItemType[] types)
+    {
+        var holder = new GameObject("Item prefabs");
+        holder.SetActive(false);
+        GameManager.AllItems.items.Clear();
+        foreach (var type in types) Add(type, holder.transform, 3);
+    }
+
+    internal static PhysicalItem Spawn(ItemData data, Vector3 at)
+    {
+        var item = UnityEngine.Object.Instantiate(data.Prefab, at, Quaternion.identity).GetComponent<PhysicalItem>();
+        NetworkServer.Spawn(item.gameObject);
+        return item;
+    }
+
+    // The rocket prefab; a solid one has a gravity-free body, a collider and no speed of its own.
+    internal static Rocket RocketPrefab(bool solid = false)
+    {
+        var holder = new GameObject("Prefabs");
+        holder.SetActive(false);
+        var go = new GameObject("Rocket");
+        go.transform.SetParent(holder.transform, false);
+        go.AddComponent<NetworkIdentity>();
+        if (solid)
+        {
+            go.AddComponent<Rigidbody>().useGravity = false;
+            go.AddComponent<CapsuleCollider>().radius = 0.1f;
+        }
+        go.AddComponent<Entity>();
+        var rocket = GameManager.ItemSettings.RocketPrefab = go.AddComponent<Rocket>();
+        if (solid) rocket.speed = 0f;
+        return rocket;
+    }
+}
+
+internal static class Contacts
+{
+    // The stand-in physics has no contact solver, so a contact is delivered as the engine would: a collision message.
+    internal static void Touch(object target, Collider other, Vector3 velocity, Vector3 point, Vector3 normal, Collider own) =>
+        Traverse.Create(target).Method("OnCollisionEnter", new Collision(other, velocity, new ContactPoint(point, normal, own))).GetValue();
+
+    internal static void Touch(GolfBall ball, Collider other, Vector3 normal) =>
+        Touch(ball, other, -ball.Rigidbody.linearVelocity, ball.Rigidbody.position, normal, ball.Collider);
 }

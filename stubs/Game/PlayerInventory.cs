@@ -127,8 +127,8 @@ public class PlayerInventory : NetworkBehaviour
         if (index < 0 || index >= slots.Count || slots[index].itemType == ItemType.None) return;
         InventorySlot slot = slots[index];
         slot.remainingUses--;
+        slots[index] = slot;
         if (slot.remainingUses <= 0) RemoveItemAt(index, true, false);
-        else slots[index] = slot;
     }
 
     // A client asks the server by command; the server empties the slot itself (serverOnly: never send the command).
@@ -189,7 +189,7 @@ public class PlayerInventory : NetworkBehaviour
             case ItemType.Landmine: CmdSpawnLandmine(transform.position + transform.forward, transform.rotation, Vector3.zero, Vector3.zero, LandmineArmType.BecomeArmedOnContact, id, hash); break;
             case ItemType.Pistol: case ItemType.ElephantGun: ShootFirearm(slot.itemType, id, hash); break;
             case ItemType.DomeBomb: StartCoroutine(PlaceWallRoutine(equippedItemIndex, id, hash)); return true;
-            case ItemType.Railgun: PlayRailgunShotEffects(GetRailgunBeamOriginPosition(), GetRailgunBeamOriginPosition() + transform.forward * GameManager.ItemSettings.RailgunMaxShotDistance); CmdConsumeUse(hash); break;
+            case ItemType.Railgun: PlayRailgunShotEffects(new ItemAimPoint { worldPoint = GetRailgunBeamOriginPosition() + transform.forward * GameManager.ItemSettings.RailgunMaxShotDistance }); CmdConsumeUse(hash); break;
             default: CmdConsumeUse(hash); break;
         }
         DecrementUseFromSlotAt(equippedItemIndex);
@@ -379,12 +379,12 @@ public class PlayerInventory : NetworkBehaviour
         return best < float.PositiveInfinity;
     }
 
-    private void PlayRailgunShotEffects(Vector3 start, Vector3 end) => PlayRailgunShotEffectsInternal(start, end);
+    private void PlayRailgunShotEffects(ItemAimPoint aim) => PlayRailgunShotEffectsInternal(aim);
 
-    private void PlayRailgunShotEffectsInternal(Vector3 start, Vector3 end)
+    private void PlayRailgunShotEffectsInternal(ItemAimPoint aim)
     {
         RailgunShootVfx vfx = GetComponentInChildren<RailgunShootVfx>(true);
-        if (vfx != null) vfx.SetPoints(start, end);
+        if (vfx != null) vfx.SetPoints(GetRailgunBeamOriginPosition(), aim.GetEffectiveWorldPoint());
     }
 
     // Electromagnet and burger
