@@ -190,6 +190,9 @@ public class PlayerInventory : NetworkBehaviour
             case ItemType.Pistol: case ItemType.ElephantGun: ShootFirearm(slot.itemType, id, hash); break;
             case ItemType.DomeBomb: StartCoroutine(PlaceWallRoutine(equippedItemIndex, id, hash)); return true;
             case ItemType.Railgun: PlayRailgunShotEffects(new ItemAimPoint { worldPoint = GetRailgunBeamOriginPosition() + transform.forward * GameManager.ItemSettings.RailgunMaxShotDistance }); CmdConsumeUse(hash); break;
+            case ItemType.OrbitalLaser: CmdConsumeUse(hash); OrbitalLaserManager.ServerActivateLaser(this, null, transform.position + transform.forward * 10f, id); break;
+            case ItemType.Igniter: CmdConsumeUse(hash); ShootFireball(id); break;
+            case ItemType.Switcheroo: CmdConsumeUse(hash); ThrowSwitcheroo(id); break;
             default: CmdConsumeUse(hash); break;
         }
         DecrementUseFromSlotAt(equippedItemIndex);
@@ -377,6 +380,26 @@ public class PlayerInventory : NetworkBehaviour
             target = buffer[i].collider.GetComponentInParent<Hittable>();
         }
         return best < float.PositiveInfinity;
+    }
+
+    // Igniter and switcheroo: the projectile leaves from chest height in front, flying forward.
+    private void ShootFireball(ItemUseId itemUseId)
+    {
+        Fireball fireball = Instantiate(GameManager.ItemSettings.FireballProjectilePrefab, transform.position + Vector3.up * 1.2f + transform.forward * 1.5f, transform.rotation);
+        fireball.ServerInitializeSpawn(PlayerInfo);
+        fireball.ServerInitialize(PlayerInfo, transform.rotation, transform.forward * 20f, itemUseId);
+        NetworkServer.Spawn(fireball.gameObject);
+    }
+
+    private void ThrowSwitcheroo(ItemUseId itemUseId)
+    {
+        GameObject go = new GameObject("Switcheroo projectile");
+        go.transform.position = transform.position + Vector3.up * 1.2f + transform.forward * 1.5f;
+        go.AddComponent<NetworkIdentity>();
+        go.AddComponent<Rigidbody>().useGravity = false;
+        SwitcherooProjectile projectile = go.AddComponent<SwitcherooProjectile>();
+        projectile.ServerInitialize(PlayerInfo, transform.rotation, transform.forward * 40f, itemUseId);
+        NetworkServer.Spawn(go);
     }
 
     private void PlayRailgunShotEffects(ItemAimPoint aim) => PlayRailgunShotEffectsInternal(aim);

@@ -1,0 +1,115 @@
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+public class ItemGroupTests
+{
+    static HostedMatch.Handles Match(float chance)
+    {
+        var m = Plugin.Match();
+        Plugin.Set(ChaosKey.StrongChance, chance);
+        EngineLoop.Step();
+        return m;
+    }
+
+    static PlayerInventory Give(HostedMatch.Handles m, ItemType type)
+    {
+        var inv = m.Player.Inventory;
+        Assert.True(inv.ServerTryAddItem(type, 1));
+        inv.SelectItemAt(inv.Slots.ToList().FindIndex(s => s.itemType == type));
+        return inv;
+    }
+
+    [Theory]
+    [InlineData(100f, 54f)]
+    [InlineData(0f, 18f)]
+    public void EnhancedRocketDriverLaunchesAMissingGolferFaster(float chance, float forward)
+    {
+        var m = Match(chance);
+        Plugin.Set(ChaosKey.DriverPlayer, 3f);
+        Give(m, ItemType.DuckDevil);
+
+        m.Player.Movement.InformMissedRocketDriverSwing(1f);
+
+        Assert.Equal(forward, m.Player.AsEntity.Rigidbody.linearVelocity.z, 1);
+    }
+
+    [Theory]
+    [InlineData(100f, OrbitalLaserState.Anticipation)]
+    [InlineData(0f, OrbitalLaserState.Exploding)]
+    public void EnhancedOrbitalLaserWarnsLonger(float chance, OrbitalLaserState at4s)
+    {
+        var m = Match(chance);
+        Plugin.Set(ChaosKey.LaserDelay, 2f);
+        Plugin.Set(ChaosKey.StrikeCount, 0f);
+        new GameObject("Lasers").AddComponent<OrbitalLaserManager>();
+
+        Assert.True(Give(m, ItemType.OrbitalLaser).TryUseItem(false));
+        Plugin.Run(4f);
+
+        var laser = Object.FindObjectsByType<OrbitalLaser>(FindObjectsSortMode.None).Single();
+        Assert.Equal(at4s, Traverse.Create(laser).Field("state").GetValue<OrbitalLaserState>());
+    }
+
+    [Theory]
+    [InlineData(100f, 5)]
+    [InlineData(0f, 0)]
+    public void EnhancedFireballSplitsIntoFragmentsOnImpact(float chance, int fragments)
+    {
+        var m = Match(chance);
+        Plugin.Set(ChaosKey.FirstSplitCount, 5f);
+        var holder = new GameObject("Prefabs");
+        holder.SetActive(false);
+        var prefab = new GameObject("Fireball");
+        prefab.transform.SetParent(holder.transform, false);
+        prefab.AddComponent<Mirror.NetworkIdentity>();
+        prefab.AddComponent<Rigidbody>().useGravity = false;
+        prefab.AddComponent<Entity>();
+        GameManager.ItemSettings.FireballProjectilePrefab = prefab.AddComponent<Fireball>();
+        var wall = new GameObject("Wall").AddComponent<BoxCollider>();
+        wall.transform.position = new Vector3(0f, 1f, 8f);
+        wall.size = new Vector3(10f, 4f, 1f);
+
+        Assert.True(Give(m, ItemType.Igniter).TryUseItem(false));
+        var shot = Object.FindObjectsByType<Fireball>(FindObjectsSortMode.None).Single();
+        for (int i = 0; i < 100 && shot != null; i++) EngineLoop.Step();
+
+        Assert.True(shot == null);
+        Assert.Equal(fragments, Object.FindObjectsByType<Fireball>(FindObjectsSortMode.None).Length);
+    }
+
+    [Theory]
+    [InlineData(100f, 121.5f)]
+    [InlineData(0f, 0f)]
+    public void EnhancedSwitcherooFliesFartherAndSwapsTheThrowerToWhereItMissed(float chance, float landed)
+    {
+        var m = Match(chance);
+        Plugin.Set(ChaosKey.SwitcherooRange, 3f);
+
+        Assert.True(Give(m, ItemType.Switcheroo).TryUseItem(false));
+        Plugin.Run(4f);
+
+        Assert.Null(Object.FindFirstObjectByType<SwitcherooProjectile>());
+        Assert.Equal(landed, m.Player.transform.position.z, 1);
+    }
+
+    [Theory]
+    [InlineData(100f, true)]
+    [InlineData(0f, false)]
+    public void EnhancedPistolPelletsHitACartBesideTheAimLine(float chance, bool pushed)
+    {
+        var m = Match(chance);
+        Plugin.Set(ChaosKey.Pellets, 20f);
+        Plugin.Set(ChaosKey.PelletSpread, 15f);
+        new GameObject("Vfx").AddComponent<VfxManager>();
+        var body = m.Cart.AsEntity.Rigidbody;
+        m.Cart.transform.position = new Vector3(2f, 0f, 12f);
+        body.isKinematic = false;
+        body.useGravity = false;
+
+        Assert.True(Give(m, ItemType.Pistol).TryUseItem(false));
+
+        Assert.Equal(pushed, body.linearVelocity.magnitude > 1f);
+    }
+}
