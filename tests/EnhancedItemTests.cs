@@ -5,23 +5,7 @@ using Xunit;
 
 internal static class W3Kit
 {
-    internal static HostedMatch.Handles Match(float chance)
-    {
-        var m = Plugin.Match();
-        Plugin.Set(ChaosKey.StrongChance, chance);
-        EngineLoop.Step();
-        return m;
-    }
-
-    internal static PlayerInventory Equip(HostedMatch.Handles m, ItemType type, int uses = 1)
-    {
-        var inv = m.Player.Inventory;
-        Assert.True(inv.ServerTryAddItem(type, uses));
-        inv.SelectItemAt(inv.Slots.ToList().FindIndex(s => s.itemType == type));
-        return inv;
-    }
-
-    internal static void Use(HostedMatch.Handles m, ItemType type, int uses = 1) => Assert.True(Equip(m, type, uses).TryUseItem(false));
+    internal static void Use(HostedMatch.Handles m, ItemType type, int uses = 1) => Assert.True(Items.Give(m, type, uses).TryUseItem(false));
 
     internal static Rigidbody FreeCart(HostedMatch.Handles m, Vector3 at)
     {
@@ -40,7 +24,7 @@ public class EnhancedItemTests
     [InlineData(0f, 0f)]
     public void EnhancedAirhornPushesCartsForwardInItsWiderRange(float chance, float gained)
     {
-        var m = W3Kit.Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.HornRange, 2.5f);
         Plugin.Set(ChaosKey.HornCartBoost, 200f);
         var body = W3Kit.FreeCart(m, new Vector3(0f, 0f, 15f));
@@ -55,7 +39,7 @@ public class EnhancedItemTests
     [InlineData(0f, 6f, 1f)]
     public void EnhancedCoffeeShrinksTheDrinkerAndScalesTheBoostTime(float chance, float boost, float scale)
     {
-        var m = W3Kit.Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.CoffeeDuration, 0.5f);
         Plugin.Set(ChaosKey.CoffeeSize, 0.4f);
         Plugin.Set(ChaosKey.ScalingSpeed, 1000f);
@@ -72,7 +56,7 @@ public class EnhancedItemTests
     [InlineData(0f, 8f)]
     public void EnhancedElectromagnetShieldLastsLonger(float chance, float lasts)
     {
-        var m = W3Kit.Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.MagnetDuration, 2.5f);
         W3Kit.Use(m, ItemType.ElectroMagnet);
         EngineLoop.Step();
@@ -90,7 +74,7 @@ public class EnhancedItemTests
     [InlineData(0f, 1f, 2f, false)]
     public void EnhancedBurgerMakesABiggerGiantThatMayUseItems(float chance, float giantItems, float scale, bool canUse)
     {
-        var m = W3Kit.Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.GiantItems, giantItems);
         Plugin.Set(ChaosKey.GiantSize, 2f);
         Plugin.Set(ChaosKey.ScalingSpeed, 1000f);
@@ -111,10 +95,10 @@ public class EnhancedItemTests
     [InlineData(0f, 14f, 6f)]
     public void EnhancedSpringBootsJumpHigherAndFarther(float chance, float up, float forward)
     {
-        var m = W3Kit.Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.BootHeight, 4f);
         Plugin.Set(ChaosKey.BootForward, 3f);
-        W3Kit.Equip(m, ItemType.Boots);
+        Items.Give(m, ItemType.Boots);
 
         m.Player.Movement.TriggerSpringBootsJump();
 
@@ -128,7 +112,7 @@ public class EnhancedItemTests
     [InlineData(0f, 0f, 0f)]
     public void EnhancedWallIsPlacedAtOnceAndBigger(float chance, float width, float height)
     {
-        var m = W3Kit.Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.WallWidth, 3f);
         Plugin.Set(ChaosKey.WallHeight, 2f);
 
@@ -144,7 +128,7 @@ public class EnhancedItemTests
     [InlineData(0f, false, 0f, 0f)]
     public void EnhancedFlashCameraBlindsACartAheadForTheScaledTime(float chance, bool blinded, float stillAt, float overAt)
     {
-        var m = W3Kit.Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.FlashRange, 5f);
         Plugin.Set(ChaosKey.FlashDuration, 1.5f);
         Plugin.Set(ChaosKey.CartBlindTime, 3f);
@@ -170,7 +154,7 @@ public class EnhancedItemTests
     [InlineData(0f, 1, 1f)]
     public void EnhancedRocketLauncherFiresASalvoOfSmallerFollowers(float chance, int rockets, float size)
     {
-        var m = W3Kit.Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.RocketCount, 20f);
         Plugin.Set(ChaosKey.RocketSize, 0.5f);
         Items.RocketPrefab(solid: true);
@@ -185,7 +169,7 @@ public class EnhancedItemTests
     [Fact]
     public void SwarmFollowerClimbsThenTurnsAtTheTurnRateAndLandsAroundTheImpact()
     {
-        var m = W3Kit.Match(100f);
+        var m = Items.Match(100f);
         Plugin.Set(ChaosKey.RocketCount, 2f);
         Plugin.Set(ChaosKey.RandomFollowerPercent, 0f);
         Plugin.Set(ChaosKey.ClimbMillis, 100f);
@@ -219,7 +203,7 @@ public class EnhancedItemTests
     [InlineData(0f, false)]
     public void EnhancedSmokeInvisibilitySurvivesUsingAnotherItem(float chance, bool hidden)
     {
-        var m = W3Kit.Match(chance);
+        var m = Items.Match(chance);
         W3Kit.Use(m, ItemType.SmokeBomb);
         m.Player.LocalPlayerActivateSmokeBombInvisibility(new ItemUseId(1UL, 1, ItemType.SmokeBomb, false));
         Assert.True(m.Player.IsSmokeBombInvisibilityActive);

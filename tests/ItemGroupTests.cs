@@ -5,30 +5,14 @@ using Xunit;
 
 public class ItemGroupTests
 {
-    static HostedMatch.Handles Match(float chance)
-    {
-        var m = Plugin.Match();
-        Plugin.Set(ChaosKey.StrongChance, chance);
-        EngineLoop.Step();
-        return m;
-    }
-
-    static PlayerInventory Give(HostedMatch.Handles m, ItemType type)
-    {
-        var inv = m.Player.Inventory;
-        Assert.True(inv.ServerTryAddItem(type, 1));
-        inv.SelectItemAt(inv.Slots.ToList().FindIndex(s => s.itemType == type));
-        return inv;
-    }
-
     [Theory]
     [InlineData(100f, 54f)]
     [InlineData(0f, 18f)]
     public void EnhancedRocketDriverLaunchesAMissingGolferFaster(float chance, float forward)
     {
-        var m = Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.DriverPlayer, 3f);
-        Give(m, ItemType.DuckDevil);
+        Items.Give(m, ItemType.DuckDevil);
 
         m.Player.Movement.InformMissedRocketDriverSwing(1f);
 
@@ -40,12 +24,12 @@ public class ItemGroupTests
     [InlineData(0f, OrbitalLaserState.Exploding)]
     public void EnhancedOrbitalLaserWarnsLonger(float chance, OrbitalLaserState at4s)
     {
-        var m = Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.LaserDelay, 2f);
         Plugin.Set(ChaosKey.StrikeCount, 0f);
         new GameObject("Lasers").AddComponent<OrbitalLaserManager>();
 
-        Assert.True(Give(m, ItemType.OrbitalLaser).TryUseItem(false));
+        Assert.True(Items.Give(m, ItemType.OrbitalLaser).TryUseItem(false));
         Plugin.Run(4f);
 
         var laser = Object.FindObjectsByType<OrbitalLaser>(FindObjectsSortMode.None).Single();
@@ -57,7 +41,7 @@ public class ItemGroupTests
     [InlineData(0f, 0)]
     public void EnhancedFireballSplitsIntoFragmentsOnImpact(float chance, int fragments)
     {
-        var m = Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.FirstSplitCount, 5f);
         var holder = new GameObject("Prefabs");
         holder.SetActive(false);
@@ -71,7 +55,7 @@ public class ItemGroupTests
         wall.transform.position = new Vector3(0f, 1f, 8f);
         wall.size = new Vector3(10f, 4f, 1f);
 
-        Assert.True(Give(m, ItemType.Igniter).TryUseItem(false));
+        Assert.True(Items.Give(m, ItemType.Igniter).TryUseItem(false));
         var shot = Object.FindObjectsByType<Fireball>(FindObjectsSortMode.None).Single();
         for (int i = 0; i < 100 && shot != null; i++) EngineLoop.Step();
 
@@ -84,10 +68,10 @@ public class ItemGroupTests
     [InlineData(0f, 0f)]
     public void EnhancedSwitcherooFliesFartherAndSwapsTheThrowerToWhereItMissed(float chance, float landed)
     {
-        var m = Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.SwitcherooRange, 3f);
 
-        Assert.True(Give(m, ItemType.Switcheroo).TryUseItem(false));
+        Assert.True(Items.Give(m, ItemType.Switcheroo).TryUseItem(false));
         Plugin.Run(4f);
 
         Assert.Null(Object.FindFirstObjectByType<SwitcherooProjectile>());
@@ -99,7 +83,7 @@ public class ItemGroupTests
     [InlineData(0f, false)]
     public void EnhancedPistolPelletsHitACartBesideTheAimLine(float chance, bool pushed)
     {
-        var m = Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.Pellets, 20f);
         Plugin.Set(ChaosKey.PelletSpread, 15f);
         new GameObject("Vfx").AddComponent<VfxManager>();
@@ -108,7 +92,7 @@ public class ItemGroupTests
         body.isKinematic = false;
         body.useGravity = false;
 
-        Assert.True(Give(m, ItemType.Pistol).TryUseItem(false));
+        Assert.True(Items.Give(m, ItemType.Pistol).TryUseItem(false));
 
         Assert.Equal(pushed, body.linearVelocity.magnitude > 1f);
     }

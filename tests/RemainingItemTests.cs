@@ -5,22 +5,6 @@ using Xunit;
 
 public class RemainingItemTests
 {
-    static HostedMatch.Handles Match(float chance)
-    {
-        var m = Plugin.Match();
-        Plugin.Set(ChaosKey.StrongChance, chance);
-        EngineLoop.Step();
-        return m;
-    }
-
-    static PlayerInventory Give(HostedMatch.Handles m, ItemType type)
-    {
-        var inv = m.Player.Inventory;
-        Assert.True(inv.ServerTryAddItem(type, 1));
-        inv.SelectItemAt(inv.Slots.ToList().FindIndex(s => s.itemType == type));
-        return inv;
-    }
-
     static T Prefab<T>(ItemType type) where T : Component
     {
         var holder = new GameObject("Prefabs");
@@ -39,7 +23,7 @@ public class RemainingItemTests
     [InlineData(0f, 1f)]
     public void EnhancedLandmineLiesInTheWorldAtTheMineSize(float chance, float size)
     {
-        var m = Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.MineSize, 2.5f);
         Prefab<Landmine>(ItemType.Landmine);
 
@@ -51,7 +35,7 @@ public class RemainingItemTests
     }
     static PlayerInventory Use(HostedMatch.Handles m, ItemType type)
     {
-        var inv = Give(m, type);
+        var inv = Items.Give(m, type);
         Assert.True(inv.TryUseItem(false));
         return inv;
     }
@@ -72,7 +56,7 @@ public class RemainingItemTests
     [InlineData(0f, FrozenState.NOT_FROZEN, 1f)]
     public void EnhancedFreezeBombFreezesInItsWiderRadius(float chance, FrozenState cart, float scale)
     {
-        var m = Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.FreezeRadius, 5f);
         GameManager.ItemSettings.FreezeBombBombPrefab = Spawn<FreezeBomb>("Freeze prefab", Vector3.zero);
         var inv = Use(m, ItemType.FreezeBomb);
@@ -91,7 +75,7 @@ public class RemainingItemTests
     [InlineData(0f, 1)]
     public void EnhancedThunderstormStrikesWithSeveralBolts(float chance, int bolts)
     {
-        var m = Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.Strikes, 6f);
         var inv = Use(m, ItemType.Thunderstorm);
 
@@ -108,7 +92,7 @@ public class RemainingItemTests
     [InlineData(0f, 1f)]
     public void EnhancedRailgunFiresAWiderBeam(float chance, float width)
     {
-        var m = Match(chance);
+        var m = Items.Match(chance);
         Plugin.Set(ChaosKey.BeamWidth, 5f);
         var vfx = new GameObject("Rail vfx").AddComponent<RailgunShootVfx>();
         vfx.transform.SetParent(m.Player.transform, false);

@@ -150,6 +150,24 @@ internal static class Messages
 
 internal static class Items
 {
+    // A hosted match whose new items are enhanced with the given chance (StrongChance, percent).
+    internal static HostedMatch.Handles Match(float chance)
+    {
+        var m = Plugin.Match();
+        Plugin.Set(ChaosKey.StrongChance, chance);
+        EngineLoop.Step();
+        return m;
+    }
+
+    // The item is added to the local player's bag and selected.
+    internal static PlayerInventory Give(HostedMatch.Handles m, ItemType type, int uses = 1)
+    {
+        var inv = m.Player.Inventory;
+        Assert.True(inv.ServerTryAddItem(type, uses));
+        inv.SelectItemAt(inv.Slots.ToList().FindIndex(s => s.itemType == type));
+        return inv;
+    }
+
     // An item prefab registered in the catalogue, as the game's item collection holds them.
     internal static ItemData Add(ItemType type, Transform holder = null, int? maxUses = null, bool hittable = true)
     {
