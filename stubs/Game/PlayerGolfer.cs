@@ -166,9 +166,12 @@ public class PlayerGolfer : NetworkBehaviour
         }
     }
 
-    private void UpdateSwingStanceButtonPrompt() { }
+    public bool SwingStancePromptShown { get; private set; }
+    public bool AdjustAnglePromptShown { get; private set; }
 
-    private void UpdateAdjustAnglePrompt() { }
+    private void UpdateSwingStanceButtonPrompt() => SwingStancePromptShown = isLocalPlayer && isAimingSwing;
+
+    private void UpdateAdjustAnglePrompt() => AdjustAnglePromptShown = isLocalPlayer && isAimingSwing;
 
     private float GetSwingHitSpeedEstimate()
     {
