@@ -21,19 +21,13 @@ public class DropdownOption : MonoBehaviour
 
     void Build()
     {
-        RectTransform Child(Transform parent, string name)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            return (RectTransform)go.transform;
-        }
-        Child(transform, "Label Background");
-        nameLabel = Child(transform, "Name").gameObject.AddComponent<TextMeshProUGUI>();
+        SliderOption.Child(transform, "Label Background");
+        nameLabel = SliderOption.Child(transform, "Name").gameObject.AddComponent<TextMeshProUGUI>();
         nameLabel.text = name;
-        RectTransform box = Child(Child(transform, "Dropdown Area"), "Dropdown");
+        RectTransform box = SliderOption.Child(SliderOption.Child(transform, "Dropdown Area"), "Dropdown");
         box.gameObject.AddComponent<Image>();
-        TextMeshProUGUI caption = Child(Child(box, "Caption Area"), "Caption").gameObject.AddComponent<TextMeshProUGUI>();
-        Child(box, "Arrow");
+        TextMeshProUGUI caption = SliderOption.Child(SliderOption.Child(box, "Caption Area"), "Caption").gameObject.AddComponent<TextMeshProUGUI>();
+        SliderOption.Child(box, "Arrow");
         Dropdown = box.gameObject.AddComponent<TMP_Dropdown>();
         Dropdown.captionText = caption;
         Dropdown.options = new List<TMP_Dropdown.OptionData> { new TMP_Dropdown.OptionData("On"), new TMP_Dropdown.OptionData("Off") };

@@ -20,14 +20,16 @@ public class SliderOption : MonoBehaviour
         Slider.onValueChanged.AddListener(_ => onChanged?.Invoke());
     }
 
+    // A named UI child of a rules-menu row (shared with DropdownOption).
+    internal static RectTransform Child(Transform parent, string name)
+    {
+        GameObject go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        return (RectTransform)go.transform;
+    }
+
     private void Build()
     {
-        RectTransform Child(Transform parent, string name)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            return (RectTransform)go.transform;
-        }
         Child(transform, "Label Background");
         nameLabel = Child(transform, "Name").gameObject.AddComponent<TextMeshProUGUI>();
         nameLabel.text = name;
