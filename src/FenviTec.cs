@@ -1348,7 +1348,8 @@ public sealed partial class FenviTec : BaseUnityPlugin
                     () => TextChatUi.ShowMessage(ChaosEvents.Test(option))));
             }
             Header(categories, "All players need the same mod version");
-            // Every synced rule change triggers a menu refresh.
+            // Every synced rule change marks the preset highlight for an update and triggers a menu refresh.
+            StoredRules(Menu).OnChange += (_, _, _) => presetDirty = true;
             StoredRules(Menu).OnChange += OnRuleChanged;
         }
 

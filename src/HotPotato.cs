@@ -270,7 +270,9 @@ internal static class HotPotato {
                 direction = CarrierDirection(Holder.transform.forward);
         }
     }
+    // Runs before RailBall's BallImpulse, which replaces the reduction call this transpiler follows.
     [HarmonyLib.HarmonyPatch(typeof(Hittable), nameof(Hittable.HitWithItemInternal))]
+    [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.First)]
     static class BlastForce {
         /// <summary>
         /// Applies only to the ownerless potato blast. A use index from -10 to -1000 maps to a 0.1x

@@ -320,6 +320,25 @@ public class EarlyEventTests
     }
 
     [Fact]
+    public void HotPotatoBlastKnockbackFollowsItsSetting()
+    {
+        float Blast(float percent)
+        {
+            var m = W1.Match();
+            Items.RocketPrefab();
+            Events.Option(ChaosEvent.Potato, 1, 1);
+            Events.Option(ChaosEvent.Potato, 3, percent);
+            Events.Start(ChaosEvent.Potato);
+            EngineLoop.Step();
+            m.Player.AsEntity.Rigidbody.linearVelocity = Vector3.zero;
+            Plugin.Run(1.1f);
+            return Vector3.ProjectOnPlane(m.Player.AsEntity.Rigidbody.linearVelocity, Vector3.up).magnitude;
+        }
+        float normal = Blast(100f);
+        Assert.Equal(normal * 3f, Blast(300f), 1);
+    }
+
+    [Fact]
     public void ItemFeastLaysDifferentItemsInFrontOfTheGolfer()
     {
         var m = W1.Match();

@@ -84,4 +84,16 @@ public class MenuTests
         Assert.Equal(1f, stored[(R)18249]);
         foreach (int key in new[] { 18243, 18444, 20785, 18443 }) Assert.Equal(7f, stored[(R)key]);
     }
+
+    [Fact]
+    public void PresetButtonHighlightFollowsTheAppliedPreset()
+    {
+        var rules = T1Match.Host();
+        foreach (string preset in new[] { "Light", "Heavy", "Normal" })
+        {
+            Row<Button>(rules, preset).onClick.Invoke();
+            foreach (string other in new[] { "Light", "Normal", "Heavy" })
+                Assert.Equal(other == preset ? MatchCardStyle.Green : MatchCardStyle.Soft, Row<Button>(rules, other).GetComponent<Image>().color);
+        }
+    }
 }
