@@ -409,7 +409,7 @@ internal static class ChaosProjectiles
     {
         private static void Postfix(PlayerInventory __instance, InventorySlot __0)
         {
-            if (__0.itemType != ItemType.Shotgun && __0.itemType != ItemType.SyringeOfAdrenaline && __0.itemType != ItemType.RailS)
+            if (__0.itemType != ItemType.Pistol && __0.itemType != ItemType.Coffee && __0.itemType != ItemType.Railgun)
             {
                 return;
             }
@@ -457,12 +457,12 @@ internal static class ChaosProjectiles
 
             // The hash is removed so a consumed use triggers its effect only once.
             issued.Remove(__0);
-            if (item == ItemType.RailS)
+            if (item == ItemType.Railgun)
             {
                 RailBall.Accept(__instance);
                 return;
             }
-            if (item == ItemType.SyringeOfAdrenaline)
+            if (item == ItemType.Coffee)
             {
                 ChaosCoffee.Start(__instance.PlayerInfo.Movement, true);
                 return;
@@ -524,9 +524,9 @@ internal static class ChaosProjectiles
             PelletHit pellet = hit.Value;
             // Each target gets its own fresh use id and a single hit at the average pellet point;
             // the direction is the unnormalized sum.
-            ItemUseId use = NextUse(inventory, ItemType.Shotgun);
+            ItemUseId use = NextUse(inventory, ItemType.Pistol);
             ItemVariants.CopyUse(use, true);
-            ChaosGameplay.Hit(hit.Key, ItemType.Shotgun, use, inventory,
+            ChaosGameplay.Hit(hit.Key, ItemType.Pistol, use, inventory,
                 origin, pellet.Point / pellet.Count, pellet.Direction);
         }
     }

@@ -60,9 +60,9 @@ internal static class LostItems
                     CoffeeSurprise.Spawn(at, UnityEngine.Vector3.zero, null, b.Parcel);
                     continue;
                 }
-                // Only SHELL_ROUND takes its use count from the variant; every other item drops
+                // Only the elephant gun takes its use count from the variant; every other item drops
                 // with one use.
-                int uses = item.Type == ItemType.SHELL_ROUND ? ItemVariants.NewUses(item, b.Strong) : 1;
+                int uses = item.Type == ItemType.ElephantGun ? ItemVariants.NewUses(item, b.Strong) : 1;
                 ItemVariants.Carry<PhysicalItem>(b.Strong, () =>
                     HostItemDrop.Spawn(item, at, (UnityEngine.Quaternion)p.transform.rotation * item.DroppedLocalRotation,
                         UnityEngine.Vector3.zero, true, false, uses));

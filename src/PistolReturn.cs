@@ -16,7 +16,7 @@ internal sealed class PistolReturn : MonoBehaviour
 
         victim.TryGetComponent(out PistolReturn watch);
         bool fresh = (cause == KnockoutType.Bullet || cause == KnockoutType.PistolCriticalHit)
-            && use.IsValid() && use.itemType == ItemType.Firearm
+            && use.IsValid() && use.itemType == ItemType.Pistol
             && shooter != null && shooter != victim.PlayerInfo
             && RuleEnabled && ItemVariants.FromUse(use);
         // A knockout not caused by another player's firearm disarms any pending return.

@@ -353,6 +353,17 @@ public class EarlyEventTests
     }
 
     [Fact]
+    public void ItemFeastListsEachRegisteredItemOnce()
+    {
+        W1.Match();
+        Items.Only(ItemType.Pistol, ItemType.Coffee);
+        Events.Option(ChaosEvent.Feast, 2, 5);
+        Events.Start(ChaosEvent.Feast);
+        EngineLoop.Step();
+        Assert.Equal(new[] { ItemType.Coffee, ItemType.Pistol }, W1.Loose.Select(i => i.ItemType).OrderBy(t => t));
+    }
+
+    [Fact]
     public void ItemRainDropsItemsFromAboveTheGolferOneAfterAnother()
     {
         var m = W1.Match();

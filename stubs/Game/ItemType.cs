@@ -33,11 +33,6 @@ public enum ItemType
     Plunger,
     Well,
     ElectromagneticBeltShield,
-    SyringeOfAdrenaline = Coffee,
-    Shotgun = Pistol,
-    Firearm = Pistol,
-    RailS = Railgun,
-    SHELL_ROUND = ElephantGun,
 }
 
 public enum ItemUseType { None, EatJumboBurger }
