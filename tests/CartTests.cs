@@ -118,7 +118,7 @@ public class CartTests
         var cart = T2Match.Cart(Vector3.zero);
         cart.ServerTryAssignPassengerToSeat(Golfers.Local(new Vector3(0f, 0f, 5f)));
 
-        EngineLoop.Step();
+        EngineLoop.Run(5);
 
         var friction = cart.GetComponentInChildren<WheelCollider>().forwardFriction;
         Assert.Equal(stiffness, friction.stiffness, 3);

@@ -174,12 +174,12 @@ public class EnhancedItemTests
         Plugin.Set(ChaosKey.RandomFollowerPercent, 0f);
         Plugin.Set(ChaosKey.ClimbMillis, 100f);
         Plugin.Set(ChaosKey.TurnRate, 90f);
-        Items.RocketPrefab(solid: true);
+        Items.RocketPrefab(solid: true).speed = 20f;
         W3Kit.Use(m, ItemType.RocketLauncher);
         var follower = Object.FindObjectsByType<ChaosFollowerRocket>(FindObjectsSortMode.None).Single();
         var leader = Object.FindObjectsByType<Rocket>(FindObjectsSortMode.None).Single(r => r.gameObject != follower.gameObject);
         var body = follower.GetComponent<Rigidbody>();
-        Vector3 launch = body.linearVelocity = follower.transform.forward * 20f;
+        Vector3 launch = follower.transform.forward * 20f;
 
         EngineLoop.Run(4);
         Assert.Equal(0f, Vector3.Angle(launch, body.linearVelocity), 1);
@@ -205,7 +205,6 @@ public class EnhancedItemTests
     {
         var m = Items.Match(chance);
         W3Kit.Use(m, ItemType.SmokeBomb);
-        m.Player.LocalPlayerActivateSmokeBombInvisibility(new ItemUseId(1UL, 1, ItemType.SmokeBomb, false));
         Assert.True(m.Player.IsSmokeBombInvisibilityActive);
 
         W3Kit.Use(m, ItemType.Airhorn);

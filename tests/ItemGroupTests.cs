@@ -13,8 +13,14 @@ public class ItemGroupTests
         var m = Items.Match(chance);
         Plugin.Set(ChaosKey.DriverPlayer, 3f);
         Items.Give(m, ItemType.DuckDevil);
+        m.Ball.transform.position = new Vector3(5f, 0.05f, 5f);
+        var golfer = m.Player.AsGolfer;
+        golfer.SetIsAimingSwing(true);
+        golfer.StartChargingSwing();
+        Plugin.Run(1f);
 
-        m.Player.Movement.InformMissedRocketDriverSwing(1f);
+        golfer.ReleaseSwing();
+        EngineLoop.Step();
 
         Assert.Equal(forward, m.Player.AsEntity.Rigidbody.linearVelocity.z, 1);
     }

@@ -58,14 +58,14 @@ public class RemainingItemTests
     {
         var m = Items.Match(chance);
         Plugin.Set(ChaosKey.FreezeRadius, 5f);
-        GameManager.ItemSettings.FreezeBombBombPrefab = Spawn<FreezeBomb>("Freeze prefab", Vector3.zero);
-        var inv = Use(m, ItemType.FreezeBomb);
+        var prefab = GameManager.ItemSettings.FreezeBombBombPrefab = Spawn<FreezeBomb>("Freeze prefab", Vector3.zero);
+        Use(m, ItemType.FreezeBomb);
 
-        var bomb = Spawn<FreezeBomb>("Freeze bomb", new Vector3(14f, 0f, 0f));
-        bomb.ServerInitialize(inv, default, Vector3.zero);
-        NetworkServer.Spawn(bomb.gameObject);
+        var bomb = Object.FindObjectsByType<FreezeBomb>(FindObjectsSortMode.None).Single(b => b != prefab);
         Assert.Equal(scale, bomb.transform.localScale.x, 2);
-        Plugin.Run(3.2f);
+        Plugin.Run(2.9f);
+        m.Cart.transform.position = bomb.transform.position + Vector3.right * 10f;
+        Plugin.Run(0.3f);
 
         Assert.Equal(cart, m.Cart.GetComponent<Hittable>().FrozenState);
     }
@@ -77,11 +77,7 @@ public class RemainingItemTests
     {
         var m = Items.Match(chance);
         Plugin.Set(ChaosKey.Strikes, 6f);
-        var inv = Use(m, ItemType.Thunderstorm);
-
-        var storm = Spawn<Thunderstorm>("Storm", new Vector3(0f, 10f, 30f));
-        storm.ServerInitialize(inv, default);
-        NetworkServer.Spawn(storm.gameObject);
+        Use(m, ItemType.Thunderstorm);
         EngineLoop.Step();
 
         Assert.Equal(bolts, Object.FindObjectsByType<ThunderstormLightningStrike>(FindObjectsSortMode.None).Length);
@@ -103,5 +99,38 @@ public class RemainingItemTests
 
         Assert.Equal(width, beam.transform.localScale.x, 2);
         Assert.Equal(100f, beam.transform.localScale.z, 1);
+    }
+
+    [Theory]
+    [InlineData(100f, 0f, -15f)]
+    [InlineData(0f, 6f, -10f)]
+    public void EnhancedElephantGunShootsWithItsSpreadAndKicksTheShooterBack(float chance, float spread, float back)
+    {
+        var m = Items.Match(chance);
+        Plugin.Set(ChaosKey.Inaccuracy, 0f);
+        Plugin.Set(ChaosKey.ElephantRecoil, 1.5f);
+        new GameObject("Vfx").AddComponent<VfxManager>();
+        new GameObject("Vfx pools").AddComponent<VfxPersistentData>();
+
+        Use(m, ItemType.ElephantGun);
+
+        var shot = Object.FindObjectsByType<PoolableParticleSystem>(FindObjectsSortMode.None).Single(v => v.name == nameof(VfxType.SingleshotHit));
+        float angle = Vector3.Angle(m.Player.transform.forward, shot.transform.forward);
+        Assert.Equal(spread > 0f, angle > 0.05f);
+        Assert.True(angle <= spread + 0.05f);
+        Assert.Equal(back, m.Player.AsEntity.Rigidbody.linearVelocity.z, 1);
+    }
+
+    [Fact]
+    public void EnhancedRailgunPushesARestingBallOnTheBeam()
+    {
+        var m = Items.Match(100f);
+        Plugin.Set(ChaosKey.BeamWidth, 5f);
+        m.Ball.transform.position = new Vector3(0f, 0.05f, 10f);
+        Plugin.Run(0.5f);
+
+        Use(m, ItemType.Railgun);
+
+        Assert.True(m.Ball.Rigidbody.linearVelocity.z > 1f);
     }
 }

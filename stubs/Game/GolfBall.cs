@@ -194,6 +194,8 @@ public class GolfBall : NetworkBehaviour
     void UpdateIsStationary()
     {
         IsStationary = ShouldBeStationary();
+        // A resting ball lies on the stationary-ball layer, a moving one on the dynamic-ball layer.
+        gameObject.layer = IsStationary ? GameManager.LayerSettings.StationaryBallLayer : GameManager.LayerSettings.DynamicBallLayer;
 
         bool ShouldBeStationary() => IsGrounded && Rigidbody.linearVelocity.sqrMagnitude < GameManager.GolfBallSettings.StationaryStateSpeedThresholdSquared;
     }

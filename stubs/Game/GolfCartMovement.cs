@@ -33,6 +33,7 @@ public class GolfCartMovementSettings : ScriptableObject
     public float MaxSpeedExceededMaxWheelDamping { get; private set; } = 5f;
     public float MaxSteeringAngle { get; private set; } = 30f;
     public float DriverSpeedBoostSpeedFactor { get; private set; } = 1.5f;
+    public WheelFrictionCurve WheelForwardFriction { get; private set; } = new WheelFrictionCurve { extremumValue = 1f, asymptoteValue = 0.5f, stiffness = 1f };
 }
 
 public class GolfCartMovement : NetworkBehaviour
@@ -177,6 +178,7 @@ public class GolfCartMovement : NetworkBehaviour
         {
             if (wheel == null) return;
             bool grounded = wheel.isGrounded;
+            wheel.forwardFriction = settings.WheelForwardFriction;
             if (IsOnTerrain(wheel, grounded, out TerrainLayerSettings terrainLayer))
             {
                 WheelFrictionCurve sideways = wheel.sidewaysFriction;

@@ -222,7 +222,8 @@ public class PlayerGolfer : NetworkBehaviour
             hittable.HitWithGolfSwing(hittable.transform.InverseTransformPoint(box.center), direction, power, false, null, false, swingType, this);
         }
         if (hitOwnBall) HoleProgressBarUi.IncrementStrokes();
-        if (count == 0 && swingType == SwingType.DRIVER && PlayerInfo != null) PlayerInfo.Movement.InformMissedRocketDriverSwing(power);
+        // A swing that hit nothing hittable (the golfer's own body and the ground are no hits) missed.
+        if (processedHittableBuffer.Count == 0 && swingType == SwingType.DRIVER && PlayerInfo != null) PlayerInfo.Movement.InformMissedRocketDriverSwing(power);
         swingNormalizedPower = 0f;
         isSwinging = false;
         SetSwinger(null);

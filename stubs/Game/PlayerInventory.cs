@@ -193,6 +193,9 @@ public class PlayerInventory : NetworkBehaviour
             case ItemType.OrbitalLaser: CmdConsumeUse(hash); OrbitalLaserManager.ServerActivateLaser(this, null, transform.position + transform.forward * 10f, id); break;
             case ItemType.Igniter: CmdConsumeUse(hash); ShootFireball(id); break;
             case ItemType.Switcheroo: CmdConsumeUse(hash); ThrowSwitcheroo(id); break;
+            case ItemType.FreezeBomb: CmdConsumeUse(hash); ThrowFreezeBomb(id); break;
+            case ItemType.SmokeBomb: CmdConsumeUse(hash); PlayerInfo.LocalPlayerActivateSmokeBombInvisibility(id); break;
+            case ItemType.Thunderstorm: CmdConsumeUse(hash); SpawnThunderstorm(id); break;
             default: CmdConsumeUse(hash); break;
         }
         DecrementUseFromSlotAt(equippedItemIndex);
@@ -358,13 +361,17 @@ public class PlayerInventory : NetworkBehaviour
     private void ShootFirearm(ItemType itemType, ItemUseId itemUseId, ulong hash)
     {
         Vector3 origin = GetDuelingPistolBarrelEndPosition();
-        int count = Physics.RaycastNonAlloc(origin, transform.forward, firearmHitBuffer, GameManager.ItemSettings.DuelingPistolMaxShotDistance, -1, QueryTriggerInteraction.Ignore);
+        // The elephant gun's shot leaves up to its max inaccuracy angle off the aim, to a random side.
+        Vector3 direction = itemType != ItemType.ElephantGun ? transform.forward
+            : Quaternion.AngleAxis(Random.Range(0f, 360f), transform.forward) * Quaternion.AngleAxis(Random.Range(0f, GameManager.ItemSettings.ElephantGunMaxInaccuracyAngle), transform.up) * transform.forward;
+        int count = Physics.RaycastNonAlloc(origin, direction, firearmHitBuffer, GameManager.ItemSettings.DuelingPistolMaxShotDistance, -1, QueryTriggerInteraction.Ignore);
         if (TryParseFirearmRaycastResults(firearmHitBuffer, count, PlayerInfo, out RaycastHit hit, out Hittable target))
             VfxManager.PlayDuelingPistolHit(this, new VfxManager.GunShotHitVfxData { hitHittable = target, localHitPoint = target != null ? target.transform.InverseTransformPoint(hit.point) : hit.point, worldHitPoint = hit.point });
-        else VfxManager.PlayDuelingPistolMiss(this, transform.forward);
+        else VfxManager.PlayDuelingPistolMiss(this, direction);
         CmdConsumeUse(hash);
         if (target != null) ProjectileHits.Hit(target, itemType, itemUseId, origin, this);
-        if (itemType == ItemType.ElephantGun && PlayerInfo.Movement != null) PlayerInfo.Movement.TryDive();
+        // The recoil throws the shooter back against the aim.
+        if (itemType == ItemType.ElephantGun && PlayerInfo.Movement != null) PlayerInfo.Movement.TryDive(DiveType.ElephantGun, transform.forward);
     }
 
     private bool TryParseFirearmRaycastResults(RaycastHit[] buffer, int count, PlayerInfo shooter, out RaycastHit hit, out Hittable target)
@@ -400,6 +407,23 @@ public class PlayerInventory : NetworkBehaviour
         SwitcherooProjectile projectile = go.AddComponent<SwitcherooProjectile>();
         projectile.ServerInitialize(PlayerInfo, transform.rotation, transform.forward * 40f, itemUseId);
         NetworkServer.Spawn(go);
+    }
+
+    // Freeze bomb: thrown forward from chest height; it explodes when its fuse runs out or it meets a hittable.
+    private void ThrowFreezeBomb(ItemUseId itemUseId)
+    {
+        FreezeBomb bomb = Instantiate(GameManager.ItemSettings.FreezeBombBombPrefab, transform.position + Vector3.up * 1.2f + transform.forward * 1.5f, transform.rotation);
+        bomb.ServerInitialize(this, itemUseId, transform.forward * 10f + Vector3.up * 4f);
+        NetworkServer.Spawn(bomb.gameObject);
+    }
+
+    // Thunderstorm: the storm is spawned over the user and strikes around there until it ends.
+    private void SpawnThunderstorm(ItemUseId itemUseId)
+    {
+        Thunderstorm storm = new GameObject("Thunderstorm").AddComponent<Thunderstorm>();
+        storm.transform.position = transform.position;
+        storm.ServerInitialize(this, itemUseId);
+        NetworkServer.Spawn(storm.gameObject);
     }
 
     private void PlayRailgunShotEffects(ItemAimPoint aim) => PlayRailgunShotEffectsInternal(aim);

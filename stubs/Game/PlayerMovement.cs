@@ -293,6 +293,8 @@ public class PlayerMovement : NetworkBehaviour
 
     public bool TryDive() => TryDiveInternal(DiveType.Regular, transform.forward);
 
+    public bool TryDive(DiveType diveType, Vector3 direction) => TryDiveInternal(diveType, direction);
+
     private bool TryDiveInternal(DiveType diveType, Vector3 direction)
     {
         if (divingState != DivingState.None || IsKnockedOutOrRecovering || IsRespawningOrDrowning) return false;

@@ -57,17 +57,18 @@ public class Rocket : NetworkBehaviour
 
     private void FixedUpdate() => OnFixedBUpdate();
 
+    // The rocket flies by its body's velocity, along its nose at its speed; the physics step moves it.
     private void OnFixedBUpdate()
     {
-        if (exploded) return;
-        Vector3 step = transform.forward * speed * Time.fixedDeltaTime;
+        if (exploded || asEntity == null || asEntity.Rigidbody == null) return;
         if (lockOnTarget != null) transform.rotation = Quaternion.LookRotation(lockOnTarget.transform.position - transform.position);
+        asEntity.Rigidbody.linearVelocity = transform.forward * speed;
+        Vector3 step = asEntity.Rigidbody.linearVelocity * Time.fixedDeltaTime;
         if (isServer && Physics.Raycast(transform.position, step.normalized, out RaycastHit hit, step.magnitude, -1, QueryTriggerInteraction.Ignore) && CheckCollision(hit.collider))
         {
             ServerExplode(hit.point);
             return;
         }
-        transform.position += step;
 
         bool CheckCollision(Collider collider)
         {
