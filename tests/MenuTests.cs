@@ -84,4 +84,30 @@ public class MenuTests
         Assert.Equal(1f, stored[(R)18249]);
         foreach (int key in new[] { 18243, 18444, 20785, 18443 }) Assert.Equal(7f, stored[(R)key]);
     }
+
+    [Fact]
+    public void AnEventSpeedBelowTheSliderRangeStaysAndIsRestoredAfterwards()
+    {
+        Plugin.Match();
+        Events.Option(ChaosEvent.Speed, 2, 40);
+        Events.Option(ChaosEvent.Speed, 3, 40);
+        Events.Start(ChaosEvent.Speed);
+        Assert.Equal(0.4f, MatchSetupRules.GetValue(R.MoveSpeed));
+        Plugin.Run(11f);
+        Assert.Equal(1f, MatchSetupRules.GetValue(R.MoveSpeed));
+    }
+
+    [Fact]
+    public void ASaveWithoutTheMasterSwitchKeepsItOff()
+    {
+        var m = Plugin.Match();
+        Master(m.Rules, false);
+        var save = new MatchSetupMenu.ServerValues();
+        m.Rules.Serialize(save);
+        int i = save.ruleKeys.IndexOf((R)18249);
+        save.ruleKeys.RemoveAt(i);
+        save.ruleValues.RemoveAt(i);
+        m.Rules.Deserialize(save);
+        Assert.Equal(0f, T1Match.Stored[(R)18249]);
+    }
 }

@@ -59,6 +59,7 @@ public class MatchSetupRules : SingletonNetworkBehaviour<MatchSetupRules>
     readonly Dictionary<Rule, SliderOption> sliderLookup = new Dictionary<Rule, SliderOption>();
     readonly Dictionary<Rule, DropdownOption> onOffDropdownLookup = new Dictionary<Rule, DropdownOption>();
     bool isPresetSuppressed;
+    bool isRefreshing;
     Preset preset;
 
     public SliderOption sliderOptionTemplate;
@@ -141,7 +142,7 @@ public class MatchSetupRules : SingletonNetworkBehaviour<MatchSetupRules>
         {
             float rounded = roundingFunction != null ? roundingFunction(value) : value;
             ShowText();
-            if (isServer && (!rules.TryGetValue(rule, out float old) || old != rounded)) SetValue(rule, rounded);
+            if (isServer && !isRefreshing && (!rules.TryGetValue(rule, out float old) || old != rounded)) SetValue(rule, rounded);
         });
         sliderOption.SetValue(GetValue(rule));
         ShowText();
@@ -154,7 +155,7 @@ public class MatchSetupRules : SingletonNetworkBehaviour<MatchSetupRules>
         dropdownOption.Dropdown.onValueChanged.AddListener(index =>
         {
             float value = index == 0 ? 1f : 0f;
-            if (isServer && (!rules.TryGetValue(rule, out float old) || old != value)) SetValue(rule, value);
+            if (isServer && !isRefreshing && (!rules.TryGetValue(rule, out float old) || old != value)) SetValue(rule, value);
             onChanged?.Invoke(value != 0f);
         });
         dropdownOption.SetValue(GetValueAsBool(rule) ? 0 : 1);
@@ -168,13 +169,15 @@ public class MatchSetupRules : SingletonNetworkBehaviour<MatchSetupRules>
         foreach (Rule rule in onOffDropdownLookup.Keys) RefreshRow(rule);
     }
 
+    // A refresh shows the synced value; the rows' listeners write only a user's change.
     void RefreshRow(Rule rule)
     {
-        bool suppressed = isPresetSuppressed;
-        isPresetSuppressed = true;
+        bool suppressed = isPresetSuppressed, refreshing = isRefreshing;
+        isPresetSuppressed = isRefreshing = true;
         if (sliderLookup.TryGetValue(rule, out SliderOption slider) && slider != null && slider.value != GetValue(rule)) slider.SetValue(GetValue(rule));
         if (onOffDropdownLookup.TryGetValue(rule, out DropdownOption dropdown) && dropdown != null) dropdown.SetValue(GetValueAsBool(rule) ? 0 : 1);
         isPresetSuppressed = suppressed;
+        isRefreshing = refreshing;
     }
 
     public void Serialize(MatchSetupMenu.ServerValues values)
