@@ -202,4 +202,18 @@ public class CartTests
 
         Assert.Contains(GUIDriver.Frame, d => d.Text == "36 km/h");
     }
+
+    [Fact]
+    public void NeedARideBringsAHuntingCartBackOutOfTheWater()
+    {
+        var m = W1.Match();
+        W1.Hole(new Vector3(0f, 0f, 60f));
+        Events.Start(ChaosEvent.Ride);
+        new GameObject("Bounds").AddComponent<BoundsManager>();
+        new GameObject("Water").AddComponent<MainOutOfBoundsHazard>().transform.position = Vector3.down;
+        m.Cart.transform.position = new Vector3(30f, -2f, 30f);
+        EngineLoop.Step();
+        Assert.False(m.Cart.AsEntity.IsDestroyed);
+        Assert.True(m.Cart.transform.position.y > -1f);
+    }
 }

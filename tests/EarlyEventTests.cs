@@ -234,6 +234,17 @@ public class EarlyEventTests
     }
 
     [Fact]
+    public void ComingHomeKnocksOutTheGolferItsBallReaches()
+    {
+        var m = W1.Match();
+        m.Ball.transform.position = new Vector3(0f, 0.05f, 12f);
+        EngineLoop.Step();
+        Events.Start(ChaosEvent.ComingHome);
+        Plugin.Run(2.5f);
+        Assert.True(m.Player.Movement.IsKnockedOut);
+    }
+
+    [Fact]
     public void DrunkShotVeersAMovingBall()
     {
         var m = W1.Match();

@@ -104,6 +104,18 @@ public class LateEventTests
     }
 
     [Fact]
+    public void IceAgeFreezesARunningGolferWithItsMomentum()
+    {
+        var m = W2.Match();
+        m.Player.GetComponent<PlayerInput>().MoveAction.Set(Vector2.up);
+        Plugin.Run(0.5f);
+        var running = m.Player.AsEntity.Rigidbody.linearVelocity;
+        Assert.True(running.z > 3f);
+        Events.Start(ChaosEvent.IceAge);
+        Assert.Equal(running, m.Player.AsEntity.Rigidbody.linearVelocity);
+    }
+
+    [Fact]
     public void GettingHotSetsEveryGolferOnFire()
     {
         var m = W2.Match();
@@ -456,6 +468,25 @@ public class LateEventTests
             Assert.True(Vector3.Distance(a, m.Player.transform.position) >= 8f);
             Assert.All(mines, b => Assert.True(a == b || Vector3.Distance(a, b) >= 6f));
         }
+    }
+
+    [Fact]
+    public void MinefieldMinesLieArmedUntilAGolferComesNear()
+    {
+        var m = W2.Match();
+        var cup = new Vector3(60, 0, 60);
+        W2.Hole(cup);
+        W2.Layer(cup, 60, 1);
+        Items.Add(ItemType.Landmine, hittable: false).Prefab.AddComponent<Landmine>();
+        m.Player.transform.position = cup + new Vector3(10, 0, 0);
+        Events.Start(ChaosEvent.Field);
+        Plugin.Run(6f);
+        var mines = Object.FindObjectsByType<Landmine>(FindObjectsSortMode.None).Where(x => x.gameObject.activeInHierarchy).ToArray();
+        Assert.All(mines, x => Assert.Equal(LandmineArmState.Armed, x.ArmingState));
+        m.Player.transform.position = mines[0].transform.position + Vector3.right * 0.3f;
+        Plugin.Run(0.2f);
+        Assert.Equal(mines.Length - 1, mines.Count(x => x != null));
+        Assert.True(m.Player.AsEntity.Rigidbody.linearVelocity.magnitude > 5f);
     }
 
     [Fact]

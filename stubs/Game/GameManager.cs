@@ -13,7 +13,7 @@ public class GameLayerSettings : ScriptableObject
     public LayerMask GunHittablesMask = ~0;
     public LayerMask RailgunAimablesMask = ~0;
     public LayerMask FreezeBombHittablesMask = ~0;
-    public LayerMask LandmineDetectableMask = ~0;
+    public LayerMask LandmineDetectableMask = 1 << 8 | 1 << 9 | 1 << 10 | 1 << 11; // players, balls, carts; not the ground
     public LayerMask PlayerOcclusionMask = ~0;
     public LayerMask PlayersMask = 1 << 8;
     public LayerMask BallMask = 1 << 9;

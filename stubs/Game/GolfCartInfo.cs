@@ -36,6 +36,7 @@ public class GolfCartInfo : NetworkBehaviour
 
     void Awake()
     {
+        gameObject.layer = 11; // the cart prefab's layer
         for (int i = 0; i < SeatCount; i++) passengers.Add(null);
         passengers.Callback += (operation, index, oldItem, newItem) => OnPassengersChanged();
     }
@@ -157,7 +158,7 @@ public class GolfCartInfo : NetworkBehaviour
         }
     }
 
-    void ServerDisappearOutOfBounds(EliminationReason reason)
+    internal void ServerDisappearOutOfBounds(EliminationReason reason)
     {
         for (int i = 0; i < passengers.Count; i++)
             if (passengers[i] != null) passengers[i].ExitGolfCart(GolfCartExitType.Default);

@@ -84,6 +84,8 @@ public class Hittable : NetworkBehaviour
             Destroy(iceBlock.gameObject);
             iceBlock = null;
         }
+        if (AsEntity != null && AsEntity.IsPlayer && AsEntity.PlayerInfo.isLocalPlayer)
+            AsEntity.PlayerInfo.Movement.OnLocalPlayerFrozenStateChanged(oldState, newState);
     }
 
     void FixedUpdate()
@@ -226,9 +228,13 @@ public class Hittable : NetworkBehaviour
         ApplyKnockback(ApplyDefaultKnockbackReduction(direction.normalized * speed));
     }
 
+    // A golfer's own ball coming back knocks the golfer out, as a ball hit does.
     public void ServerHitWithReturnedBall()
     {
-        ApplyKnockback(ApplyDefaultKnockbackReduction(Vector3.up * ItemSettings.DefaultKnockbackSpeed * 0.5f));
+        Vector3 knockback = ApplyDefaultKnockbackReduction(Vector3.up * ItemSettings.DefaultKnockbackSpeed * 0.5f);
+        if (AsEntity == null || !AsEntity.IsPlayer) { ApplyKnockback(knockback); return; }
+        AsEntity.PlayerInfo.Movement.TryKnockOut(null, KnockoutType.BallToCollider, false, Vector3.zero, 0f, knockback,
+            ElectromagnetShieldHitBlockType.None, ItemUseId.Invalid, false, ProjectileReflectionData.NotReflected, false, out _, out _);
     }
 
     public void HitWithDive(Vector3 relativeVelocity, PlayerMovement diver) => HitWithDiveInternal(relativeVelocity, diver);

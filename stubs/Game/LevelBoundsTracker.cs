@@ -65,7 +65,8 @@ public class LevelBoundsTracker : NetworkBehaviour
         void OnServerAuthoritativeBoundsStateChanged()
         {
             if (asEntity == null || authoritativeBoundsState == BoundsState.Valid || authoritativeBoundsState == BoundsState.LeavingValid) return;
-            if (!asEntity.IsPlayer && !asEntity.IsGolfBall) asEntity.DestroyEntity();
+            if (asEntity.IsGolfCart) asEntity.AsGolfCart.ServerDisappearOutOfBounds(EliminationReason.GolfCartOutOfBounds);
+            else if (!asEntity.IsPlayer && !asEntity.IsGolfBall) asEntity.DestroyEntity();
         }
     }
 }

@@ -402,7 +402,6 @@ public class PlayerMovement : NetworkBehaviour
     public void OnLocalPlayerFrozenStateChanged(FrozenState previous, FrozenState current)
     {
         if (rigidbody == null) return;
-        rigidbody.isKinematic = current == FrozenState.Solid;
         if (current != FrozenState.NOT_FROZEN) { rigidbody.linearVelocity = Vector3.zero; rigidbody.angularVelocity = Vector3.zero; }
     }
 
