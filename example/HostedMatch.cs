@@ -1,6 +1,7 @@
 // The loader's and the game's part: loads the plug-in as BepInEx does and starts a hosted match in the stand-ins
-// (network manager, host server and local client, the course singletons, the rules object, the local player with a
-// ball, and a golf cart). Tests may reuse it by referencing this project.
+// (network manager, host server and local client, the course singletons, the item catalogue and prefabs, effect pools,
+// the HUD, the rules object, the local player with a ball, and a golf cart). Tests may reuse it by referencing this project.
+using System.Reflection;
 using Mirror;
 using UnityEngine;
 
@@ -22,11 +23,16 @@ public static class HostedMatch
     {
         var h = new Handles { Plugin = plugin };
 
-        // The course scene: ground, the game's singletons and the prefabs its settings point at.
+        // The course scene: ground around the tee (the 1 km terrain centred on it), the game's singletons, the main
+        // camera, and the prefabs its settings point at.
         var ground = new GameObject("Terrain");
+        ground.transform.position = new Vector3(-500f, 0f, -500f);
         ground.AddComponent<Terrain>().terrainData = new TerrainData();
         ground.AddComponent<TerrainCollider>();
         new GameObject("GameManager").AddComponent<GameManager>();
+        var camera = new GameObject("Main Camera").AddComponent<Camera>();
+        camera.transform.SetPositionAndRotation(new Vector3(0f, 2f, -4f), Quaternion.Euler(15f, 0f, 0f));
+        GameManager.Camera = camera;
         new GameObject("NetworkManager").AddComponent<BNetworkManager>();
         new GameObject("GolfCartManager").AddComponent<GolfCartManager>();
         new GameObject("TerrainManager").AddComponent<TerrainManager>();
@@ -34,10 +40,28 @@ public static class HostedMatch
         prefabs.SetActive(false);
         GameManager.GolfSettings.BallPrefab = BallPrefab(prefabs.transform);
         GameManager.GolfCartSettings.Prefab = CartPrefab(prefabs.transform);
+        var rocket = Projectile<Rocket>(prefabs.transform, "Rocket");
+        rocket.gameObject.AddComponent<CapsuleCollider>().radius = 0.1f;
+        GameManager.ItemSettings.RocketPrefab = rocket;
+        GameManager.ItemSettings.FireballProjectilePrefab = Projectile<Fireball>(prefabs.transform, "Fireball");
+        Items();
+        // Effect pools and their network player; the HUD: the gameplay canvas with the hole progress bar and name tags.
+        var vfx = new GameObject("VfxPersistentData").AddComponent<VfxPersistentData>();
+        Serialized(vfx, "thunderstormSpiritPrefab", Child(prefabs.transform, "Thunderstorm Spirit").gameObject.AddComponent<ThunderstormSpiritVfx>());
+        var effects = new GameObject("VfxManager").AddComponent<VfxManager>();
+        var hud = new GameObject("GameplayScreenspaceUiCanvas");
+        hud.AddComponent<Canvas>();
+        hud.AddComponent<GameplayScreenspaceUiCanvas>();
+        Serialized(UiChild(hud.transform, "Hole Progress Bar").AddComponent<HoleProgressBarUi>(), "playerEntryPrefab",
+            UiChild(prefabs.transform, "Player Entry").AddComponent<HoleProgressBarPlayerEntryUi>());
+        Serialized(UiChild(hud.transform, "Name Tags").AddComponent<NameTagManager>(), "nameTagPrefab",
+            UiChild(prefabs.transform, "Name Tag").AddComponent<NameTagUi>());
         var course = new GameObject("CourseManager").AddComponent<CourseManager>();
         var wind = new GameObject("WindManager").AddComponent<WindManager>();
         var chat = new GameObject("TextChatManager").AddComponent<TextChatManager>();
         h.Rules = new GameObject("MatchSetupRules").AddComponent<MatchSetupRules>();
+        // The setup menu's controller navigation sits above its rules list.
+        h.Rules.gameObject.AddComponent<GridNavigationGroup>();
 
         // Host start, then the scene's network objects are spawned and the setup menu builds its rows.
         MirrorHost.StartHost();
@@ -45,6 +69,7 @@ public static class HostedMatch
         NetworkServer.Spawn(course.gameObject);
         NetworkServer.Spawn(wind.gameObject);
         NetworkServer.Spawn(chat.gameObject);
+        NetworkServer.Spawn(effects.gameObject);
         // The setup menu builds its rows; as in Unity, an exception in the game's call is logged, not thrown.
         try { h.Rules.Initialize(); } catch (System.Exception e) { Debug.LogException(e); }
 
@@ -55,14 +80,12 @@ public static class HostedMatch
         player.AddComponent<PlayerInput>();
         player.AddComponent<LevelBoundsTracker>();
         player.AddComponent<LockOnTarget>();
-        // The model: animator, effects, cosmetics (with a head) and a switcher in each hand.
+        // The model: animator, effects and cosmetics (with a head).
         var model = Child(player.transform, "Model");
         model.gameObject.AddComponent<PlayerAnimatorIo>();
         model.gameObject.AddComponent<PlayerVfx>();
         model.gameObject.AddComponent<PlayerCosmeticsSwitcher>();
         Child(model, "Head").gameObject.AddComponent<SkinnedMeshRenderer>();
-        h.Player.LeftHandEquipmentSwitcher = Child(h.Player.BonesParent, "Left Hand").gameObject.AddComponent<EquipmentSwitcher>();
-        h.Player.RightHandEquipmentSwitcher = Child(h.Player.BonesParent, "Right Hand").gameObject.AddComponent<EquipmentSwitcher>();
         NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, player);
         BNetworkManager.singleton.ServerSetPlayerGuid(NetworkServer.localConnection, 1);
         CourseManager.ServerAddPlayer(h.Player);
@@ -77,7 +100,8 @@ public static class HostedMatch
         return h;
     }
 
-    // A golfer's body: the components every player object has, in order; the caller adds the rest and its connection.
+    // A golfer's body: the components every player object has, in order, and a switcher in each hand at hand height;
+    // the caller adds the rest and its connection.
     public static PlayerInfo Golfer(string name, Vector3 at, ulong guid, bool gravity = true)
     {
         var go = new GameObject(name);
@@ -93,7 +117,39 @@ public static class HostedMatch
         go.AddComponent<PlayerId>().Networkguid = guid;
         go.AddComponent<Hittable>();
         go.AddComponent<PlayerSpectator>();
+        player.LeftHandEquipmentSwitcher = Hand(player, "Left Hand", -0.3f);
+        player.RightHandEquipmentSwitcher = Hand(player, "Right Hand", 0.3f);
         return player;
+    }
+
+    static EquipmentSwitcher Hand(PlayerInfo player, string name, float side)
+    {
+        Transform hand = Child(player.BonesParent, name);
+        hand.localPosition = new Vector3(side, 1.1f, 0.35f);
+        return hand.gameObject.AddComponent<EquipmentSwitcher>();
+    }
+
+    // The game's item catalogue: each item a golfer can pick up and carry (Coffee to Dome Bomb) and the random item,
+    // one use each, its prefab a physical item with a body (a landmine's is a mine).
+    public static void Items()
+    {
+        var holder = new GameObject("Item Prefabs").transform;
+        holder.gameObject.SetActive(false);
+        var types = new System.Collections.Generic.List<ItemType> { ItemType.RandomItem };
+        for (ItemType type = ItemType.Coffee; type <= ItemType.DomeBomb; type++) types.Add(type);
+        foreach (ItemType type in types)
+        {
+            var data = ScriptableObject.CreateInstance<ItemData>();
+            data.Type = type;
+            data.Prefab = Child(holder, type.ToString()).gameObject;
+            data.Prefab.AddComponent<NetworkIdentity>();
+            data.Prefab.AddComponent<Rigidbody>().useGravity = false;
+            data.Prefab.AddComponent<Entity>();
+            if (type == ItemType.Landmine) data.Prefab.AddComponent<Landmine>();
+            else data.Prefab.AddComponent<Hittable>();
+            data.Prefab.AddComponent<PhysicalItem>().ItemType = type;
+            GameManager.AllItems.items.Add(data);
+        }
     }
 
     static Transform Child(Transform parent, string name)
@@ -103,9 +159,26 @@ public static class HostedMatch
         return child;
     }
 
+    static GameObject UiChild(Transform parent, string name)
+    {
+        var child = new GameObject(name, typeof(RectTransform));
+        child.transform.SetParent(parent, false);
+        return child;
+    }
+
+    // A serialized private field, set as the scene file sets it when it loads.
+    static void Serialized(Object target, string field, Object value) =>
+        target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
+
     static GameObject BallPrefab(Transform holder)
     {
         var go = Child(holder, "Golf Ball").gameObject;
+        // The model: a sphere mesh as wide as the ball, with no collider of its own.
+        Transform model = GameObject.CreatePrimitive(PrimitiveType.Sphere).transform;
+        Object.Destroy(model.GetComponent<Collider>());
+        model.name = "Model";
+        model.SetParent(go.transform, false);
+        model.localScale = Vector3.one * 0.1f;
         go.AddComponent<NetworkIdentity>();
         go.AddComponent<Rigidbody>();
         go.AddComponent<SphereCollider>().radius = 0.05f;
@@ -131,12 +204,25 @@ public static class HostedMatch
             wheel.localPosition = corner;
             wheel.gameObject.AddComponent<WheelCollider>().radius = 0.3f;
         }
-        go.AddComponent<Entity>();
+        // The point that targeting (lock-on, the flash camera) aims at, above the seats.
+        Transform target = Child(go.transform, "Target Point");
+        target.localPosition = new Vector3(0f, 1f, 0f);
+        go.AddComponent<Entity>().TargetReticlePosition = target;
         go.AddComponent<BPredictedRigidbody>();
         go.AddComponent<Hittable>();
         go.AddComponent<LevelBoundsTracker>();
         go.AddComponent<LockOnTarget>();
         go.AddComponent<GolfCartMovement>();
         return go.AddComponent<GolfCartInfo>();
+    }
+
+    // A projectile the items fire (the rocket, with a slim collider, and the igniter's fireball): a gravity-free body.
+    static T Projectile<T>(Transform holder, string name) where T : Component
+    {
+        var go = Child(holder, name).gameObject;
+        go.AddComponent<NetworkIdentity>();
+        go.AddComponent<Rigidbody>().useGravity = false;
+        go.AddComponent<Entity>();
+        return go.AddComponent<T>();
     }
 }

@@ -183,7 +183,6 @@ public class EarlyEventTests
     public void ExplosiveSwingBlastsAtTheHitPoint()
     {
         var m = W1.Match();
-        Items.RocketPrefab();
         Events.Start(ChaosEvent.Explosive);
         EngineLoop.Step();
         var body = m.Player.AsEntity.Rigidbody;
@@ -295,7 +294,6 @@ public class EarlyEventTests
     public void CarpetBombDropsRocketsAlongTheLineFromTheCup()
     {
         W1.Match();
-        Items.RocketPrefab();
         W1.Hole(new Vector3(30f, 0f, 5f));
         Events.Start(ChaosEvent.Carpet);
         Plugin.Run(0.5f);
@@ -309,7 +307,6 @@ public class EarlyEventTests
     public void HotPotatoGoesToAGolferAndBlowsUpOnThemAtTheEnd()
     {
         var m = W1.Match();
-        Items.RocketPrefab();
         Events.Option(ChaosEvent.Potato, 1, 1);
         Events.Start(ChaosEvent.Potato);
         EngineLoop.Step();
@@ -324,7 +321,6 @@ public class EarlyEventTests
     {
         var m = W1.Match();
         m.Player.transform.position = new Vector3(10f, 0f, 10f);
-        Items.Only(ItemType.FreezeBomb, ItemType.Landmine, ItemType.Rocket, ItemType.Coffee, ItemType.Airhorn);
         Events.Option(ChaosEvent.Feast, 2, 4);
         Events.Start(ChaosEvent.Feast);
         EngineLoop.Step();
@@ -338,7 +334,6 @@ public class EarlyEventTests
     {
         var m = W1.Match();
         m.Player.transform.position = new Vector3(5f, 0f, 5f);
-        Items.Only(ItemType.FreezeBomb, ItemType.Landmine, ItemType.Rocket);
         Events.Start(ChaosEvent.Rain);
         EngineLoop.Step();
         var first = Assert.Single(W1.Loose);

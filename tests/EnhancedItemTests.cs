@@ -133,11 +133,6 @@ public class EnhancedItemTests
         Plugin.Set(ChaosKey.FlashDuration, 1.5f);
         Plugin.Set(ChaosKey.CartBlindTime, 3f);
         m.Cart.transform.position = new Vector3(0f, 0f, 30f);
-        var reticle = new GameObject("Reticle").transform;
-        reticle.SetParent(m.Cart.transform, false);
-        reticle.localPosition = Vector3.up;
-        m.Cart.AsEntity.TargetReticlePosition = reticle;
-        m.Player.RightHandEquipmentSwitcher.transform.position = new Vector3(0.3f, 1.2f, 0.8f);
 
         W3Kit.Use(m, ItemType.Camera);
 
@@ -157,7 +152,6 @@ public class EnhancedItemTests
         var m = Items.Match(chance);
         Plugin.Set(ChaosKey.RocketCount, 20f);
         Plugin.Set(ChaosKey.RocketSize, 0.5f);
-        Items.RocketPrefab(solid: true);
 
         W3Kit.Use(m, ItemType.RocketLauncher);
 
@@ -174,7 +168,6 @@ public class EnhancedItemTests
         Plugin.Set(ChaosKey.RandomFollowerPercent, 0f);
         Plugin.Set(ChaosKey.ClimbMillis, 100f);
         Plugin.Set(ChaosKey.TurnRate, 90f);
-        Items.RocketPrefab(solid: true);
         W3Kit.Use(m, ItemType.RocketLauncher);
         var follower = Object.FindObjectsByType<ChaosFollowerRocket>(FindObjectsSortMode.None).Single();
         var leader = Object.FindObjectsByType<Rocket>(FindObjectsSortMode.None).Single(r => r.gameObject != follower.gameObject);

@@ -65,14 +65,12 @@ public class GameplayTests
     public void F8DropsOneOfEveryItemAheadOfTheHost()
     {
         var h = Plugin.Match();
-        Items.Add(ItemType.FreezeBomb);
-        Items.Add(ItemType.ElectroMagnet);
 
         Keyboard.Press(Key.F8);
         EngineLoop.Step();
 
         var items = Object.FindObjectsByType<PhysicalItem>(FindObjectsSortMode.None).Where(i => i.netId != 0).ToArray();
-        Assert.Equal(new[] { ItemType.ElectroMagnet, ItemType.FreezeBomb }, items.Select(i => i.ItemType).Where(t => t != ItemType.RandomItem).OrderBy(t => t.ToString()));
+        Assert.Equal(GameManager.AllItems.items.Select(d => d.Type).Order(), items.Select(i => i.ItemType).Distinct().Order());
         Assert.All(items, i => Assert.True(i.transform.position.z >= 3.4f));
     }
 
@@ -160,13 +158,12 @@ public class GameplayTests
     public void ItemSizeSettingResizesLooseAndNewItems()
     {
         var h = Plugin.Match();
-        var data = Items.Add(ItemType.FreezeBomb);
-        var loose = Items.Spawn(data, new Vector3(-3f, 0.5f, 0f));
+        var loose = Items.Spawn(ItemType.FreezeBomb, new Vector3(-3f, 0.5f, 0f));
         EngineLoop.Step();
 
         Plugin.Set(ChaosKey.ItemSize, 200f);
         EngineLoop.Run(150);
-        var fresh = Items.Spawn(data, new Vector3(-5f, 0.5f, 0f));
+        var fresh = Items.Spawn(ItemType.FreezeBomb, new Vector3(-5f, 0.5f, 0f));
         EngineLoop.Run(150);
 
         Assert.Equal(2f, loose.transform.localScale.x, 3);

@@ -37,20 +37,13 @@ public class ItemGroupTests
     }
 
     [Theory]
-    [InlineData(100f, 5)]
-    [InlineData(0f, 0)]
-    public void EnhancedFireballSplitsIntoFragmentsOnImpact(float chance, int fragments)
+    [InlineData(100f, 5, 15)]
+    [InlineData(0f, 0, 0)]
+    public void EnhancedFireballSplitsIntoFragmentsOnImpactAndAgainOnTheGround(float chance, int fragments, int second)
     {
         var m = Items.Match(chance);
         Plugin.Set(ChaosKey.FirstSplitCount, 5f);
-        var holder = new GameObject("Prefabs");
-        holder.SetActive(false);
-        var prefab = new GameObject("Fireball");
-        prefab.transform.SetParent(holder.transform, false);
-        prefab.AddComponent<Mirror.NetworkIdentity>();
-        prefab.AddComponent<Rigidbody>().useGravity = false;
-        prefab.AddComponent<Entity>();
-        GameManager.ItemSettings.FireballProjectilePrefab = prefab.AddComponent<Fireball>();
+        Plugin.Set(ChaosKey.SecondSplitCount, 3f);
         var wall = new GameObject("Wall").AddComponent<BoxCollider>();
         wall.transform.position = new Vector3(0f, 1f, 8f);
         wall.size = new Vector3(10f, 4f, 1f);
@@ -61,6 +54,11 @@ public class ItemGroupTests
 
         Assert.True(shot == null);
         Assert.Equal(fragments, Object.FindObjectsByType<Fireball>(FindObjectsSortMode.None).Length);
+        // The fragments fly back past the tee and split again where they land.
+        var seen = new System.Collections.Generic.Dictionary<Fireball, float>();
+        for (int i = 0; i < 300; i++, EngineLoop.Step())
+            foreach (var f in Object.FindObjectsByType<Fireball>(FindObjectsSortMode.None)) seen[f] = f.transform.localScale.x;
+        Assert.Equal(second, seen.Values.Count(s => s < 0.6f));
     }
 
     [Theory]
@@ -86,7 +84,6 @@ public class ItemGroupTests
         var m = Items.Match(chance);
         Plugin.Set(ChaosKey.Pellets, 20f);
         Plugin.Set(ChaosKey.PelletSpread, 15f);
-        new GameObject("Vfx").AddComponent<VfxManager>();
         var body = m.Cart.AsEntity.Rigidbody;
         m.Cart.transform.position = new Vector3(2f, 0f, 12f);
         body.isKinematic = false;

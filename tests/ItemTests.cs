@@ -14,10 +14,8 @@ public class ItemTests
         Plugin.Set(ChaosKey.AmmoMax, 4f);
         var inventory = Golfers.Local(Vector3.zero).GetComponent<PlayerInventory>();
         EngineLoop.Step();
-        var gun = ScriptableObject.CreateInstance<ItemData>();
-        gun.Type = ItemType.ElephantGun;
-        gun.MaxUses = 2;
-        GameManager.AllItems.items.Add(gun);
+        HostedMatch.Items();
+        Assert.True(GameManager.AllItems.TryGetItemData(ItemType.ElephantGun, out ItemData gun));
 
         Assert.True(inventory.ServerTryAddItem(ItemType.ElephantGun, gun.MaxUses));
 

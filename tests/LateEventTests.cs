@@ -445,7 +445,6 @@ public class LateEventTests
         var cup = new Vector3(60, 0, 60);
         W2.Hole(cup);
         W2.Layer(cup, 60, 1);
-        Items.Add(ItemType.Landmine, hittable: false).Prefab.AddComponent<Landmine>();
         m.Player.transform.position = cup + new Vector3(10, 0, 0);
         Events.Start(ChaosEvent.Field);
         var mines = Object.FindObjectsByType<Landmine>(FindObjectsSortMode.None).Where(x => x.gameObject.activeInHierarchy).Select(x => x.transform.position).ToArray();
@@ -468,7 +467,7 @@ public class LateEventTests
         ground.size = new Vector3(3, 0.2f, 3);
         AccessTools.FieldRefAccess<GolfHole, Collider>("groundCollider")(hole) = ground;
         W2.Layer(cup, 20, 2);
-        Object.FindFirstObjectByType<Terrain>().terrainData.SetHoles(20, 20, new bool[1, 1]);
+        Object.FindFirstObjectByType<Terrain>().terrainData.SetHoles(276, 276, new bool[1, 1]);
         Events.Start(ChaosEvent.MoveCup);
         EngineLoop.Run(2);
         Assert.Equal(1f, ChaosEvents.Read(Expansion.CupMoved));

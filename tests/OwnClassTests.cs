@@ -181,13 +181,8 @@ public class OwnClassTests
     public void RandomInventoryNeedsSomeoneWithItemsAndThenRerollsTheirSlot()
     {
         var host = T3.Host();
-        foreach (var type in new[] { ItemType.FreezeBomb, ItemType.ElectroMagnet })
-        {
-            var data = ScriptableObject.CreateInstance<ItemData>();
-            data.Type = type;
-            data.Prefab = new GameObject(type.ToString());
-            GameManager.AllItems.items.Add(data);
-        }
+        HostedMatch.Items();
+        Items.Only(ItemType.FreezeBomb, ItemType.ElectroMagnet);
         Assert.StartsWith("Not enough eligible players", Events.Test(ChaosEvent.Reroll));
         Assert.True(host.Inventory.ServerTryAddItem(ItemType.FreezeBomb, 1));
         Assert.Equal("Testing Random Inventory.", Events.Test(ChaosEvent.Reroll));
@@ -219,7 +214,7 @@ public class OwnClassTests
     public void FartParcelPickedUpBecomesTheParcelItemInTheBag()
     {
         var host = T3.Host();
-        Items.Add(ItemType.RandomItem);
+        HostedMatch.Items();
         Assert.Equal("Testing Fart.", Events.Test(ChaosEvent.Fart));
         var parcel = Assert.Single(UnityEngine.Object.FindObjectsByType<CoffeeParcel>(FindObjectsSortMode.None));
         Assert.True((parcel.transform.position - host.transform.position).magnitude < 1.5f);

@@ -19,8 +19,7 @@ public class RemainingEventTests
     {
         Match();
         Plugin.Set(18432, 1);
-        Items.Add(ItemType.Landmine, hittable: false).Prefab.AddComponent<Landmine>();
-        var mine = Items.Spawn(GameManager.AllItems.items.Last(), new Vector3(3, 0, 3)).GetComponent<Landmine>();
+        var mine = Items.Spawn(ItemType.Landmine, new Vector3(3, 0, 3)).GetComponent<Landmine>();
         EngineLoop.Step();
         Assert.Equal(1f, mine.transform.localScale.x);
         Events.Option(ChaosEvent.Mines, 2, 4);
@@ -61,7 +60,6 @@ public class RemainingEventTests2
     {
         var m = Plugin.Match();
         EngineLoop.Step();
-        Items.Add(ItemType.Airhorn);
         Assert.Equal("Use an item first.", Events.Test(ChaosEvent.Lost));
         var bag = m.Player.Inventory;
         Assert.True(bag.ServerTryAddItem(ItemType.Airhorn, 1));
@@ -123,8 +121,6 @@ public class RemainingEventTests2
     public void BallShapeTurnsTheBallIntoACubeThatTakesItsContacts()
     {
         var m = Plugin.Match();
-        m.Ball.gameObject.AddComponent<MeshRenderer>();
-        m.Ball.OnModelOverride();
         Events.Option(ChaosEvent.Shape, 3, 100);
         Events.Option(ChaosEvent.Shape, 4, 0);
         Events.Start(ChaosEvent.Shape);
@@ -133,7 +129,7 @@ public class RemainingEventTests2
         Assert.NotNull(cube.GetComponent<BoxCollider>());
         Assert.Equal(0.1f, cube.localScale.x, 3);
         Assert.True(m.Ball.Collider.isTrigger);
-        Assert.True(m.Ball.GetComponent<MeshRenderer>().forceRenderingOff);
+        Assert.True(m.Ball.transform.Find("Model").GetComponent<MeshRenderer>().forceRenderingOff);
     }
 
     [Fact]
@@ -159,7 +155,6 @@ public class RemainingEventTests2
     {
         var m = Plugin.Match();
         Plugin.Set(ChaosKey.StrongChance, 0f);
-        Items.Add(ItemType.Airhorn);
         EngineLoop.Step();
         if (only) Events.Start(ChaosEvent.Only);
         var inv = m.Player.Inventory;
@@ -211,18 +206,22 @@ public class RemainingEventTests2
     }
 
     [Fact]
-    public void BlurryVisionBlursAtTheRolledStrengthUntilItEnds()
+    public void BlurryVisionBlursAtTheRolledStrengthWithTheHudUntilItEnds()
     {
         Plugin.Match();
         EngineLoop.Step();
         Events.Option(ChaosEvent.Blur, 2, 40);
         Events.Option(ChaosEvent.Blur, 3, 40);
+        Events.Option(ChaosEvent.Blur, 4, 0);
         Events.Start(ChaosEvent.Blur);
         EngineLoop.Step();
         var blur = Traverse.Create(typeof(CourseBlur)).Field("active").GetValue();
         Assert.Equal(40, Traverse.Create(blur).Field<int>("percent").Value);
+        var hud = GameplayScreenspaceUiCanvas.Canvas;
+        Assert.Equal((RenderMode.ScreenSpaceCamera, GameManager.Camera), (hud.renderMode, hud.worldCamera));
         Plugin.Run(15.5f);
         Assert.Null(Traverse.Create(typeof(CourseBlur)).Field("active").GetValue());
+        Assert.Equal(RenderMode.ScreenSpaceOverlay, hud.renderMode);
     }
 
     [Fact]

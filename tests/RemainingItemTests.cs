@@ -5,19 +5,6 @@ using Xunit;
 
 public class RemainingItemTests
 {
-    static T Prefab<T>(ItemType type) where T : Component
-    {
-        var holder = new GameObject("Prefabs");
-        holder.SetActive(false);
-        var data = ScriptableObject.CreateInstance<ItemData>();
-        data.Type = type;
-        data.Prefab = new GameObject(type.ToString());
-        data.Prefab.transform.SetParent(holder.transform, false);
-        data.Prefab.AddComponent<NetworkIdentity>();
-        GameManager.AllItems.items.Add(data);
-        return data.Prefab.AddComponent<T>();
-    }
-
     [Theory]
     [InlineData(100f, 2.5f)]
     [InlineData(0f, 1f)]
@@ -25,7 +12,6 @@ public class RemainingItemTests
     {
         var m = Items.Match(chance);
         Plugin.Set(ChaosKey.MineSize, 2.5f);
-        Prefab<Landmine>(ItemType.Landmine);
 
         Use(m, ItemType.Landmine);
         EngineLoop.Step();

@@ -60,12 +60,10 @@ internal static class Golfers
         return player;
     }
 
-    // A golfer without gravity and with a right-hand switcher, added as the player of a connection.
+    // A golfer without gravity, added as the player of a connection.
     internal static PlayerInfo Join(Vector3 at, ulong guid, NetworkConnectionToClient conn)
     {
         var p = HostedMatch.Golfer("Player " + guid, at, guid, gravity: false);
-        p.RightHandEquipmentSwitcher = new GameObject("Right hand").AddComponent<EquipmentSwitcher>();
-        p.RightHandEquipmentSwitcher.transform.SetParent(p.BonesParent, false);
         NetworkServer.AddPlayerForConnection(conn, p.gameObject);
         BNetworkManager.singleton.ServerSetPlayerGuid(conn, guid);
         return p;
@@ -168,61 +166,15 @@ internal static class Items
         return inv;
     }
 
-    // An item prefab registered in the catalogue, as the game's item collection holds them.
-    internal static ItemData Add(ItemType type, Transform holder = null, int? maxUses = null, bool hittable = true)
-    {
-        if (holder == null)
-        {
-            holder = new GameObject("Prefabs").transform;
-            holder.gameObject.SetActive(false);
-        }
-        var data = ScriptableObject.CreateInstance<ItemData>();
-        data.Type = type;
-        if (maxUses is int uses) data.MaxUses = uses;
-        data.Prefab = new GameObject(type.ToString());
-        data.Prefab.transform.SetParent(holder, false);
-        data.Prefab.AddComponent<NetworkIdentity>();
-        data.Prefab.AddComponent<Rigidbody>().useGravity = false;
-        data.Prefab.AddComponent<Entity>();
-        if (hittable) data.Prefab.AddComponent<Hittable>();
-        data.Prefab.AddComponent<PhysicalItem>().ItemType = type;
-        GameManager.AllItems.items.Add(data);
-        return data;
-    }
+    // The start's catalogue narrowed to these items.
+    internal static void Only(params ItemType[] types) => GameManager.AllItems.items.RemoveAll(d => !types.Contains(d.Type));
 
-    // The catalogue replaced by these items, three uses each.
-    internal static void Only(params ItemType[] types)
+    internal static PhysicalItem Spawn(ItemType type, Vector3 at)
     {
-        var holder = new GameObject("Item prefabs");
-        holder.SetActive(false);
-        GameManager.AllItems.items.Clear();
-        foreach (var type in types) Add(type, holder.transform, 3);
-    }
-
-    internal static PhysicalItem Spawn(ItemData data, Vector3 at)
-    {
+        var data = GameManager.AllItems.items.Single(d => d.Type == type);
         var item = UnityEngine.Object.Instantiate(data.Prefab, at, Quaternion.identity).GetComponent<PhysicalItem>();
         NetworkServer.Spawn(item.gameObject);
         return item;
-    }
-
-    // The rocket prefab; a solid one has a gravity-free body, a collider and no speed of its own.
-    internal static Rocket RocketPrefab(bool solid = false)
-    {
-        var holder = new GameObject("Prefabs");
-        holder.SetActive(false);
-        var go = new GameObject("Rocket");
-        go.transform.SetParent(holder.transform, false);
-        go.AddComponent<NetworkIdentity>();
-        if (solid)
-        {
-            go.AddComponent<Rigidbody>().useGravity = false;
-            go.AddComponent<CapsuleCollider>().radius = 0.1f;
-        }
-        go.AddComponent<Entity>();
-        var rocket = GameManager.ItemSettings.RocketPrefab = go.AddComponent<Rocket>();
-        if (solid) rocket.speed = 0f;
-        return rocket;
     }
 }
 

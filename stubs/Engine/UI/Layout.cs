@@ -20,6 +20,7 @@ namespace UnityEngine.UI
     public interface ILayoutController { void SetLayoutHorizontal(); void SetLayoutVertical(); }
     public interface ILayoutIgnorer { bool ignoreLayout { get; } }
 
+    [RequireComponent(typeof(RectTransform))]
     public class LayoutElement : UIBehaviour, ILayoutElement, ILayoutIgnorer
     {
         public bool ignoreLayout { get; set; }

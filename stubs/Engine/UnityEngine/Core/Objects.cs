@@ -155,11 +155,12 @@ namespace UnityEngine
             return default;
         }
 
+        // As Unity's: the shape's shared built-in mesh, the shared default material and a collider.
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<MeshFilter>();
-            go.AddComponent<MeshRenderer>();
+            go.AddComponent<MeshFilter>().sharedMesh = BuiltinMesh(type);
+            go.AddComponent<MeshRenderer>().sharedMaterial = defaultMaterial ??= new Material(Shader.Find("Standard")) { name = "Default-Material" };
             switch (type)
             {
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
@@ -167,6 +168,47 @@ namespace UnityEngine
                 default: go.AddComponent<BoxCollider>(); break;
             }
             return go;
+        }
+
+        static readonly Dictionary<PrimitiveType, Mesh> builtinMeshes = new Dictionary<PrimitiveType, Mesh>();
+        static Material defaultMaterial;
+
+        // Unity's primitive meshes: a cube one unit across, a 10 x 10 plane facing up and a unit quad facing -z; the
+        // sphere (one across), capsule and cylinder (one across, two high) as rings of 24 vertices about the y axis.
+        static Mesh BuiltinMesh(PrimitiveType type)
+        {
+            if (builtinMeshes.TryGetValue(type, out Mesh mesh)) return mesh;
+            var vertices = new List<Vector3>();
+            var triangles = new List<int>();
+            if (type == PrimitiveType.Cube || type == PrimitiveType.Plane || type == PrimitiveType.Quad)
+            {
+                Vector3 size = type == PrimitiveType.Cube ? Vector3.one : type == PrimitiveType.Plane ? new Vector3(10f, 0f, 10f) : new Vector3(1f, 1f, 0f);
+                for (int i = 0; i < 8; i++) vertices.Add(Vector3.Scale(size, new Vector3((i & 1) - 0.5f, ((i >> 1) & 1) - 0.5f, ((i >> 2) & 1) - 0.5f)));
+                int[][] faces = { new[] { 0, 2, 3, 1 }, new[] { 2, 6, 7, 3 }, new[] { 4, 5, 7, 6 }, new[] { 0, 1, 5, 4 }, new[] { 0, 4, 6, 2 }, new[] { 1, 3, 7, 5 } };
+                foreach (int[] f in type == PrimitiveType.Cube ? faces : type == PrimitiveType.Plane ? new[] { faces[1] } : new[] { faces[0] })
+                    triangles.AddRange(new[] { f[0], f[1], f[2], f[0], f[2], f[3] });
+            }
+            else
+            {
+                var rings = new List<Vector2>();
+                if (type == PrimitiveType.Cylinder) rings.AddRange(new[] { new Vector2(0f, -1f), new Vector2(0.5f, -1f), new Vector2(0.5f, 1f), new Vector2(0f, 1f) });
+                else for (int i = 0; i <= 16; i++)
+                {
+                    float a = Mathf.PI * i / 16f, r = 0.5f * Mathf.Sin(a), y = -0.5f * Mathf.Cos(a);
+                    if (type == PrimitiveType.Sphere) rings.Add(new Vector2(r, y));
+                    else { if (i <= 8) rings.Add(new Vector2(r, y - 0.5f)); if (i >= 8) rings.Add(new Vector2(r, y + 0.5f)); }
+                }
+                for (int i = 0; i < rings.Count; i++)
+                    for (int k = 0; k < 24; k++)
+                    {
+                        float b = Mathf.PI * k / 12f;
+                        vertices.Add(new Vector3(rings[i].x * Mathf.Cos(b), rings[i].y, rings[i].x * Mathf.Sin(b)));
+                        if (i > 0) triangles.AddRange(new[] { (i - 1) * 24 + k, i * 24 + k, (i - 1) * 24 + (k + 1) % 24, (i - 1) * 24 + (k + 1) % 24, i * 24 + k, i * 24 + (k + 1) % 24 });
+                    }
+            }
+            mesh = new Mesh { name = type.ToString(), vertices = vertices.ToArray(), triangles = triangles.ToArray() };
+            mesh.RecalculateNormals();
+            return builtinMeshes[type] = mesh;
         }
     }
 
