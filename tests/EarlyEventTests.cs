@@ -183,7 +183,6 @@ public class EarlyEventTests
     public void ExplosiveSwingBlastsAtTheHitPoint()
     {
         var m = W1.Match();
-        Items.RocketPrefab();
         Events.Start(ChaosEvent.Explosive);
         EngineLoop.Step();
         var body = m.Player.AsEntity.Rigidbody;
@@ -306,7 +305,6 @@ public class EarlyEventTests
     public void CarpetBombDropsRocketsAlongTheLineFromTheCup()
     {
         W1.Match();
-        Items.RocketPrefab();
         W1.Hole(new Vector3(30f, 0f, 5f));
         Events.Start(ChaosEvent.Carpet);
         Plugin.Run(0.5f);
@@ -320,7 +318,6 @@ public class EarlyEventTests
     public void HotPotatoGoesToAGolferAndBlowsUpOnThemAtTheEnd()
     {
         var m = W1.Match();
-        Items.RocketPrefab();
         Events.Option(ChaosEvent.Potato, 1, 1);
         Events.Start(ChaosEvent.Potato);
         EngineLoop.Step();
@@ -336,7 +333,6 @@ public class EarlyEventTests
         float Blast(float percent)
         {
             var m = W1.Match();
-            Items.RocketPrefab();
             Events.Option(ChaosEvent.Potato, 1, 1);
             Events.Option(ChaosEvent.Potato, 3, percent);
             Events.Start(ChaosEvent.Potato);
@@ -354,7 +350,6 @@ public class EarlyEventTests
     {
         var m = W1.Match();
         m.Player.transform.position = new Vector3(10f, 0f, 10f);
-        Items.Only(ItemType.FreezeBomb, ItemType.Landmine, ItemType.Rocket, ItemType.Coffee, ItemType.Airhorn);
         Events.Option(ChaosEvent.Feast, 2, 4);
         Events.Start(ChaosEvent.Feast);
         EngineLoop.Step();
@@ -379,7 +374,6 @@ public class EarlyEventTests
     {
         var m = W1.Match();
         m.Player.transform.position = new Vector3(5f, 0f, 5f);
-        Items.Only(ItemType.FreezeBomb, ItemType.Landmine, ItemType.Rocket);
         Events.Start(ChaosEvent.Rain);
         EngineLoop.Step();
         var first = Assert.Single(W1.Loose);

@@ -5,19 +5,6 @@ using Xunit;
 
 public class RemainingItemTests
 {
-    static T Prefab<T>(ItemType type) where T : Component
-    {
-        var holder = new GameObject("Prefabs");
-        holder.SetActive(false);
-        var data = ScriptableObject.CreateInstance<ItemData>();
-        data.Type = type;
-        data.Prefab = new GameObject(type.ToString());
-        data.Prefab.transform.SetParent(holder.transform, false);
-        data.Prefab.AddComponent<NetworkIdentity>();
-        GameManager.AllItems.items.Add(data);
-        return data.Prefab.AddComponent<T>();
-    }
-
     [Theory]
     [InlineData(100f, 2.5f)]
     [InlineData(0f, 1f)]
@@ -25,7 +12,6 @@ public class RemainingItemTests
     {
         var m = Items.Match(chance);
         Plugin.Set(ChaosKey.MineSize, 2.5f);
-        Prefab<Landmine>(ItemType.Landmine);
 
         Use(m, ItemType.Landmine);
         EngineLoop.Step();
@@ -41,16 +27,6 @@ public class RemainingItemTests
     }
 
 
-    static T Spawn<T>(string name, Vector3 at) where T : Component
-    {
-        var go = new GameObject(name);
-        go.transform.position = at;
-        go.AddComponent<NetworkIdentity>();
-        go.AddComponent<Rigidbody>().useGravity = false;
-        go.AddComponent<Entity>();
-        return go.AddComponent<T>();
-    }
-
     [Theory]
     [InlineData(100f, FrozenState.Frozen, 5f)]
     [InlineData(0f, FrozenState.NOT_FROZEN, 1f)]
@@ -58,10 +34,9 @@ public class RemainingItemTests
     {
         var m = Items.Match(chance);
         Plugin.Set(ChaosKey.FreezeRadius, 5f);
-        var prefab = GameManager.ItemSettings.FreezeBombBombPrefab = Spawn<FreezeBomb>("Freeze prefab", Vector3.zero);
         Use(m, ItemType.FreezeBomb);
 
-        var bomb = Object.FindObjectsByType<FreezeBomb>(FindObjectsSortMode.None).Single(b => b != prefab);
+        var bomb = Object.FindObjectsByType<FreezeBomb>(FindObjectsSortMode.None).Single();
         Assert.Equal(scale, bomb.transform.localScale.x, 2);
         Plugin.Run(2.9f);
         m.Cart.transform.position = bomb.transform.position + Vector3.right * 10f;
