@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Mirror;
 using UnityEngine;
@@ -72,5 +73,36 @@ public class NetworkTests
         MirrorHost.FromServer(new ExpansionNetwork.Relocate { Point = new Vector3(10, 0, 5) });
         Assert.Null(p.ActiveGolfCartSeat.golfCart);
         Assert.Equal(new Vector3(10, 0, 5), p.transform.position);
+    }
+
+    [Fact]
+    public void PureClientsDrawTheHostsEventFromTheSyncedRulesOfASubscriberAndOfALateJoiner()
+    {
+        var m = Plugin.Match();
+        var (_, early) = Golfers.Remote(new Vector3(5, 0, 0), 2);
+        Events.Option(ChaosEvent.Speed, 2, 150);
+        Events.Option(ChaosEvent.Speed, 3, 150);
+        int before = early.Sent.Count;
+        Events.Start(ChaosEvent.Speed);
+        Assert.Contains(early.Sent.Skip(before), x => x is EntityStateMessage s && s.netId == m.Rules.netId);
+        var late = MirrorHost.AddClient();
+        var host = new Dictionary<MatchSetupRules.Rule, float>(FenviTec.StoredRules(m.Rules));
+        uint id = m.Rules.netId;
+        // What each remote was sent for the rules object by now: the subscriber's spawn and changes, the late joiner's spawn.
+        var sent = new[] { early, late }.Select(c => c.Sent.Where(x => x is SpawnMessage s ? s.netId == id : x is EntityStateMessage e && e.netId == id).ToArray()).ToArray();
+        Assert.IsType<SpawnMessage>(Assert.Single(sent[1]));
+        foreach (object[] messages in sent)
+        {
+            T3.Client();
+            // The round the host is in (the stand-in's match state is not a SyncVar).
+            new GameObject("CourseManager").AddComponent<CourseManager>().NetworkmatchState = MatchState.HoleInProgress;
+            var rules = new GameObject("MatchSetupRules").AddComponent<MatchSetupRules>();
+            MirrorHost.ClientSpawn(rules.gameObject, id);
+            foreach (object x in messages)
+                if (x is SpawnMessage s) MirrorHost.FromServer(s); else MirrorHost.FromServer((EntityStateMessage)x);
+            Assert.Equal(host, FenviTec.StoredRules(rules));
+            EngineLoop.Step();
+            Assert.Contains(GUIDriver.Frame, d => d.Text == "Player Speed  150%");
+        }
     }
 }

@@ -1,6 +1,8 @@
-// Stand-in for Mirror: NetworkIdentity, NetworkBehaviour, NetworkManager, SyncDirection and the Mirror attributes.
+// Stand-in for Mirror: NetworkIdentity, NetworkBehaviour (with its synced state), NetworkManager, SyncDirection and the Mirror attributes.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 namespace Mirror
@@ -30,19 +32,54 @@ namespace Mirror
         internal void OnStartClient() => Each(b => b.OnStartClient());
         internal void OnStopClient() => Each(b => b.OnStopClient());
 
+        // This identity's components, in order: the sync payloads follow it (both sides must have the same components).
+        internal NetworkBehaviour[] NetworkBehaviours
+        {
+            get
+            {
+                try { return GetComponentsInChildren<NetworkBehaviour>(true).Where(b => ReferenceEquals(b.netIdentity, this)).ToArray(); }
+                catch (Exception) { return new NetworkBehaviour[0]; }
+            }
+        }
+
         // Mirror logs a failing callback and carries on with the other components.
         void Each(Action<NetworkBehaviour> call)
         {
-            NetworkBehaviour[] behaviours;
-            try { behaviours = GetComponentsInChildren<NetworkBehaviour>(true); }
-            catch (Exception) { return; }
-            foreach (NetworkBehaviour b in behaviours)
+            foreach (NetworkBehaviour b in NetworkBehaviours)
             {
-                if (!ReferenceEquals(b.netIdentity, this)) continue;
                 try { call(b); }
                 catch (Exception e) { Debug.LogException(e); }
             }
         }
+
+        // The spawn payload (every component's full state) or a state payload (the components with recorded changes,
+        // whose changes are then cleared): a mask of the components written, then each one's state.
+        internal ArraySegment<byte> Serialize(bool initialState)
+        {
+            NetworkBehaviour[] behaviours = NetworkBehaviours;
+            ulong mask = 0;
+            for (int i = 0; i < behaviours.Length && i < 64; i++)
+                if (initialState || behaviours[i].syncObjectDirtyBits != 0) mask |= 1UL << i;
+            var writer = new NetworkWriter();
+            writer.WriteULong(mask);
+            for (int i = 0; i < behaviours.Length && i < 64; i++)
+                if ((mask & (1UL << i)) != 0) behaviours[i].OnSerialize(writer, initialState);
+            return new ArraySegment<byte>(writer.ToArray());
+        }
+
+        internal void Deserialize(ArraySegment<byte> payload, bool initialState)
+        {
+            var reader = new NetworkReader(payload.ToArray());
+            ulong mask = reader.ReadULong();
+            NetworkBehaviour[] behaviours = NetworkBehaviours;
+            for (int i = 0; i < behaviours.Length && i < 64; i++)
+                if ((mask & (1UL << i)) != 0) behaviours[i].OnDeserialize(reader, initialState);
+        }
+
+        // The host's own client shares the server's objects; only remote observers are sent state.
+        internal bool HasRemoteObservers => observers.Values.Any(c => !ReferenceEquals(c, NetworkServer.localConnection));
+
+        internal void InitSyncObjects() { foreach (NetworkBehaviour b in NetworkBehaviours) b.InitSyncObjects(); }
 
         // An object destroyed without NetworkServer.Destroy still leaves the spawned lists.
         void OnDestroy() => NetworkServer.Despawn(this, false);
@@ -84,6 +121,77 @@ namespace Mirror
         public virtual void OnStopServer() { }
         public virtual void OnStartClient() { }
         public virtual void OnStopClient() { }
+
+        // What Mirror's weaver lists for a component: its synced collections and its SyncVars (instance fields, base
+        // class first, in declaration order).
+        static readonly Dictionary<Type, (FieldInfo[] objects, FieldInfo[] vars)> syncFields = new Dictionary<Type, (FieldInfo[], FieldInfo[])>();
+        [NonSerialized] internal ulong syncObjectDirtyBits;
+
+        static (FieldInfo[] objects, FieldInfo[] vars) SyncFields(Type type)
+        {
+            if (syncFields.TryGetValue(type, out var known)) return known;
+            var fields = new List<FieldInfo>();
+            for (Type t = type; t != null && t != typeof(NetworkBehaviour); t = t.BaseType)
+                fields.InsertRange(0, t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                    .OrderBy(f => f.MetadataToken));
+            return syncFields[type] = (fields.Where(f => typeof(SyncObject).IsAssignableFrom(f.FieldType)).ToArray(),
+                fields.Where(f => f.IsDefined(typeof(SyncVarAttribute))).ToArray());
+        }
+
+        SyncObject[] SyncObjects => SyncFields(GetType()).objects.Select(f => (SyncObject)f.GetValue(this)).ToArray();
+
+        // On the server each synced collection records its changes; a change marks it dirty and goes out at once.
+        internal void InitSyncObjects()
+        {
+            SyncObject[] objects = SyncObjects;
+            for (int i = 0; i < objects.Length && i < 64; i++)
+            {
+                ulong bit = 1UL << i;
+                if (objects[i] == null) continue;
+                objects[i].IsRecording = () => isServer && netIdentity.HasRemoteObservers;
+                objects[i].OnDirty = () => { syncObjectDirtyBits |= bit; NetworkServer.SendChanges(netIdentity); };
+            }
+        }
+
+        // The full state (every collection, then every SyncVar) or the changes: a mask of the dirty collections, then
+        // each one's recorded changes, which are cleared. SyncVars have no dirty bits here (the game stand-in's setters
+        // store plainly), so they go with the full state only.
+        public virtual void OnSerialize(NetworkWriter writer, bool initialState)
+        {
+            SyncObject[] objects = SyncObjects;
+            if (initialState)
+            {
+                foreach (SyncObject o in objects) o.OnSerializeAll(writer);
+                foreach (FieldInfo f in SyncFields(GetType()).vars) Weaved.Write(writer, f.FieldType, f.GetValue(this));
+                return;
+            }
+            writer.WriteULong(syncObjectDirtyBits);
+            for (int i = 0; i < objects.Length && i < 64; i++)
+                if ((syncObjectDirtyBits & (1UL << i)) != 0) { objects[i].OnSerializeDelta(writer); objects[i].ClearChanges(); }
+            syncObjectDirtyBits = 0;
+        }
+
+        // A SyncVar whose value changes calls its hook with the old and the new value.
+        public virtual void OnDeserialize(NetworkReader reader, bool initialState)
+        {
+            SyncObject[] objects = SyncObjects;
+            if (initialState)
+            {
+                foreach (SyncObject o in objects) o.OnDeserializeAll(reader);
+                foreach (FieldInfo f in SyncFields(GetType()).vars)
+                {
+                    object old = f.GetValue(this), value = Weaved.Read(reader, f.FieldType);
+                    f.SetValue(this, value);
+                    string hook = f.GetCustomAttribute<SyncVarAttribute>().hook;
+                    if (hook != null && !Equals(old, value))
+                        f.DeclaringType.GetMethod(hook, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, new[] { old, value });
+                }
+                return;
+            }
+            ulong dirty = reader.ReadULong();
+            for (int i = 0; i < objects.Length && i < 64; i++)
+                if ((dirty & (1UL << i)) != 0) objects[i].OnDeserializeDelta(reader);
+        }
     }
 
     public class NetworkManager : MonoBehaviour

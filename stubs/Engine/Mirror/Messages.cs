@@ -1,8 +1,11 @@
-// Stand-in for Mirror: NetworkMessage, Writer<T>/Reader<T>, NetworkWriter/NetworkReader (real byte buffers), channels, message ids.
+// Stand-in for Mirror: NetworkMessage, Writer<T>/Reader<T>, NetworkWriter/NetworkReader (real byte buffers), channels, message ids,
+// and the writers/readers Mirror's weaver generates for the types of SyncVars and synced collections.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Text;
 using UnityEngine;
 
@@ -78,6 +81,17 @@ namespace Mirror
             bytes.CopyTo(w.Take(bytes.Length));
         }
 
+        // Length prefix is byte count + 1, so 0 stands for null.
+        public static void WriteBytesAndSizeSegment(this NetworkWriter w, ArraySegment<byte> value)
+        {
+            if (value.Array == null) { w.WriteUInt(0); return; }
+            w.WriteUInt((uint)value.Count + 1);
+            value.AsSpan().CopyTo(w.Take(value.Count));
+        }
+
+        // Through Writer<T> when one is registered, else as the weaver writes T.
+        public static void Write<T>(this NetworkWriter w, T value) => Weaved.Write(w, typeof(T), value);
+
         public static void WriteVector3(this NetworkWriter w, Vector3 value) { w.WriteFloat(value.x); w.WriteFloat(value.y); w.WriteFloat(value.z); }
 
         public static void WriteQuaternion(this NetworkWriter w, Quaternion value)
@@ -102,6 +116,14 @@ namespace Mirror
             ushort size = r.ReadUShort();
             return size == 0 ? null : Encoding.UTF8.GetString(r.Take(size - 1));
         }
+
+        public static ArraySegment<byte> ReadBytesAndSizeSegment(this NetworkReader r)
+        {
+            uint size = r.ReadUInt();
+            return size == 0 ? default : new ArraySegment<byte>(r.Take((int)size - 1).ToArray());
+        }
+
+        public static T Read<T>(this NetworkReader r) => (T)Weaved.Read(r, typeof(T));
 
         public static Vector3 ReadVector3(this NetworkReader r) => new Vector3(r.ReadFloat(), r.ReadFloat(), r.ReadFloat());
         public static Quaternion ReadQuaternion(this NetworkReader r) => new Quaternion(r.ReadFloat(), r.ReadFloat(), r.ReadFloat(), r.ReadFloat());
@@ -151,6 +173,86 @@ namespace Mirror
             var reader = new NetworkReader(data);
             reader.ReadUShort();
             return Reader<T>.read != null ? Reader<T>.read(reader) : data;
+        }
+    }
+
+    // Mirror's built-in writers/readers and what its weaver generates for a synced type: the built-in types, a
+    // registered Writer<T>/Reader<T>, enums as their underlying type, nullables (a presence flag first), network
+    // components by netId and component index, and other structs and classes by their public fields in order (a class
+    // with a null flag first).
+    internal static class Weaved
+    {
+        static readonly Dictionary<Type, (Action<NetworkWriter, object> write, Func<NetworkReader, object> read)> builtIn =
+            new Dictionary<Type, (Action<NetworkWriter, object>, Func<NetworkReader, object>)>
+            {
+                [typeof(bool)] = ((w, v) => w.WriteBool((bool)v), r => r.ReadBool()),
+                [typeof(byte)] = ((w, v) => w.WriteByte((byte)v), r => r.ReadByte()),
+                [typeof(sbyte)] = ((w, v) => w.WriteByte((byte)(sbyte)v), r => (sbyte)r.ReadByte()),
+                [typeof(short)] = ((w, v) => w.WriteUShort((ushort)(short)v), r => (short)r.ReadUShort()),
+                [typeof(ushort)] = ((w, v) => w.WriteUShort((ushort)v), r => r.ReadUShort()),
+                [typeof(int)] = ((w, v) => w.WriteInt((int)v), r => r.ReadInt()),
+                [typeof(uint)] = ((w, v) => w.WriteUInt((uint)v), r => r.ReadUInt()),
+                [typeof(long)] = ((w, v) => w.WriteULong((ulong)(long)v), r => (long)r.ReadULong()),
+                [typeof(ulong)] = ((w, v) => w.WriteULong((ulong)v), r => r.ReadULong()),
+                [typeof(float)] = ((w, v) => w.WriteFloat((float)v), r => r.ReadFloat()),
+                [typeof(double)] = ((w, v) => w.WriteDouble((double)v), r => r.ReadDouble()),
+                [typeof(string)] = ((w, v) => w.WriteString((string)v), r => r.ReadString()),
+                [typeof(Vector3)] = ((w, v) => w.WriteVector3((Vector3)v), r => r.ReadVector3()),
+                [typeof(Quaternion)] = ((w, v) => w.WriteQuaternion((Quaternion)v), r => r.ReadQuaternion()),
+            };
+
+        static Delegate Registered(Type io, Type type, string field) => (Delegate)io.MakeGenericType(type).GetField(field).GetValue(null);
+
+        static FieldInfo[] Fields(Type type) =>
+            type.GetFields(BindingFlags.Public | BindingFlags.Instance).OrderBy(f => f.MetadataToken).ToArray();
+
+        internal static void Write(NetworkWriter w, Type type, object value)
+        {
+            if (builtIn.TryGetValue(type, out var io)) { io.write(w, value); return; }
+            if (Registered(typeof(Writer<>), type, "write") is Delegate writer) { writer.DynamicInvoke(w, value); return; }
+            if (type.IsEnum) { Type under = Enum.GetUnderlyingType(type); Write(w, under, Convert.ChangeType(value, under)); return; }
+            if (Nullable.GetUnderlyingType(type) is Type inner)
+            {
+                w.WriteBool(value != null);
+                if (value != null) Write(w, inner, value);
+                return;
+            }
+            if (typeof(NetworkBehaviour).IsAssignableFrom(type))
+            {
+                var behaviour = (NetworkBehaviour)value;
+                uint netId = behaviour != null ? behaviour.netId : 0;
+                w.WriteUInt(netId);
+                if (netId != 0) w.WriteByte((byte)Array.IndexOf(behaviour.netIdentity.NetworkBehaviours, behaviour));
+                return;
+            }
+            if (typeof(UnityEngine.Object).IsAssignableFrom(type)) throw new NotSupportedException($"No writer for {type}.");
+            if (!type.IsValueType)
+            {
+                w.WriteBool(value != null);
+                if (value == null) return;
+            }
+            foreach (FieldInfo f in Fields(type)) Write(w, f.FieldType, f.GetValue(value));
+        }
+
+        internal static object Read(NetworkReader r, Type type)
+        {
+            if (builtIn.TryGetValue(type, out var io)) return io.read(r);
+            if (Registered(typeof(Reader<>), type, "read") is Delegate reader) return reader.DynamicInvoke(r);
+            if (type.IsEnum) return Enum.ToObject(type, Read(r, Enum.GetUnderlyingType(type)));
+            if (Nullable.GetUnderlyingType(type) is Type inner) return r.ReadBool() ? Read(r, inner) : null;
+            if (typeof(NetworkBehaviour).IsAssignableFrom(type))
+            {
+                uint netId = r.ReadUInt();
+                if (netId == 0) return null;
+                int index = r.ReadByte();
+                NetworkBehaviour[] behaviours = NetworkClient.spawned.TryGetValue(netId, out var identity) ? identity.NetworkBehaviours : new NetworkBehaviour[0];
+                return index < behaviours.Length && type.IsInstanceOfType(behaviours[index]) ? behaviours[index] : null;
+            }
+            if (typeof(UnityEngine.Object).IsAssignableFrom(type)) throw new NotSupportedException($"No reader for {type}.");
+            if (!type.IsValueType && !r.ReadBool()) return null;
+            object value = Activator.CreateInstance(type, true);
+            foreach (FieldInfo f in Fields(type)) f.SetValue(value, Read(r, f.FieldType));
+            return value;
         }
     }
 }

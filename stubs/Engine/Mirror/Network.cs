@@ -74,7 +74,9 @@ namespace Mirror
         public override string ToString() => "connection(server)";
     }
 
-    public struct SpawnMessage : NetworkMessage { public uint netId; public bool isOwner; }
+    // A spawn carries the object's full synced state; each later change goes out as an EntityStateMessage.
+    public struct SpawnMessage : NetworkMessage { public uint netId; public bool isOwner; public ArraySegment<byte> payload; }
+    public struct EntityStateMessage : NetworkMessage { public uint netId; public ArraySegment<byte> payload; }
     public struct ObjectHideMessage : NetworkMessage { public uint netId; }
     public struct ObjectDestroyMessage : NetworkMessage { public uint netId; }
 
@@ -91,8 +93,10 @@ namespace Mirror
 
         static NetworkServer()
         {
-            Writer<SpawnMessage>.write = (w, m) => { w.WriteUInt(m.netId); w.WriteBool(m.isOwner); };
-            Reader<SpawnMessage>.read = r => new SpawnMessage { netId = r.ReadUInt(), isOwner = r.ReadBool() };
+            Writer<SpawnMessage>.write = (w, m) => { w.WriteUInt(m.netId); w.WriteBool(m.isOwner); w.WriteBytesAndSizeSegment(m.payload); };
+            Reader<SpawnMessage>.read = r => new SpawnMessage { netId = r.ReadUInt(), isOwner = r.ReadBool(), payload = r.ReadBytesAndSizeSegment() };
+            Writer<EntityStateMessage>.write = (w, m) => { w.WriteUInt(m.netId); w.WriteBytesAndSizeSegment(m.payload); };
+            Reader<EntityStateMessage>.read = r => new EntityStateMessage { netId = r.ReadUInt(), payload = r.ReadBytesAndSizeSegment() };
             Writer<ObjectHideMessage>.write = (w, m) => w.WriteUInt(m.netId);
             Reader<ObjectHideMessage>.read = r => new ObjectHideMessage { netId = r.ReadUInt() };
             Writer<ObjectDestroyMessage>.write = (w, m) => w.WriteUInt(m.netId);
@@ -143,6 +147,7 @@ namespace Mirror
             identity.isServer = true;
             identity.connectionToClient = ownerConnection as NetworkConnectionToClient;
             spawned[identity.netId] = identity;
+            identity.InitSyncObjects();
             identity.OnStartServer();
             foreach (NetworkConnectionToClient conn in connections.Values.ToArray())
                 if (conn.isReady) AddObserver(identity, conn);
@@ -221,7 +226,15 @@ namespace Mirror
                 if (owner && ReferenceEquals(conn.identity, identity)) NetworkClient.localPlayer = identity;
                 identity.OnStartClient();
             }
-            else conn.Send(new SpawnMessage { netId = identity.netId, isOwner = owner });
+            else conn.Send(new SpawnMessage { netId = identity.netId, isOwner = owner, payload = identity.Serialize(true) });
+        }
+
+        // The recorded changes of a spawned object's synced state, sent at once to its remote observers.
+        internal static void SendChanges(NetworkIdentity identity)
+        {
+            var message = new EntityStateMessage { netId = identity.netId, payload = identity.Serialize(false) };
+            foreach (NetworkConnectionToClient conn in identity.observers.Values.ToArray())
+                if (!ReferenceEquals(conn, localConnection)) conn.Send(message);
         }
 
         internal static void HideForConnection(NetworkIdentity identity, NetworkConnectionToClient conn)
@@ -291,6 +304,19 @@ namespace Mirror
                 return;
             }
             connection.Send(message, channelId);
+        }
+
+        // A pure client applies the server's state to the object it has under that netId (MirrorHost.ClientSpawn makes it).
+        internal static void RegisterSystemHandlers()
+        {
+            RegisterHandler<SpawnMessage>(m => Apply(m.netId, m.payload, true));
+            RegisterHandler<EntityStateMessage>(m => Apply(m.netId, m.payload, false));
+        }
+
+        static void Apply(uint netId, ArraySegment<byte> payload, bool initialState)
+        {
+            if (spawned.TryGetValue(netId, out var identity) && identity != null) identity.Deserialize(payload, initialState);
+            else Debug.LogWarning($"Client: no spawned object with netId {netId} for its state.");
         }
 
         internal static void Receive(byte[] data)
@@ -386,6 +412,7 @@ namespace Mirror
             NetworkClient.active = true;
             NetworkClient.connection = new NetworkConnectionToServer { isAuthenticated = true, isReady = true };
             NetworkClient.isConnected = true;
+            NetworkClient.RegisterSystemHandlers();
             Manager?.OnStartClient();
             NetworkClient.ready = true;
         }

@@ -1,15 +1,40 @@
-// Stand-in for Mirror: SyncList, SyncIDictionary/SyncDictionary, SyncSet/SyncHashSet as real collections with their change callbacks.
+// Stand-in for Mirror: SyncObject; SyncList, SyncIDictionary/SyncDictionary, SyncSet/SyncHashSet as real collections with their change
+// callbacks, their full state and their recorded changes written and read through NetworkWriter/NetworkReader.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 
 namespace Mirror
 {
-    public class SyncList<T> : IList<T>, IReadOnlyList<T>
+    public abstract class SyncObject
+    {
+        // Set by the owning NetworkBehaviour when it is spawned on the server: whether changes are recorded, and the
+        // call that a recorded change makes (the stand-in sends the delta at once).
+        public Func<bool> IsRecording = () => false;
+        public Action OnDirty;
+
+        public abstract void ClearChanges();
+        public abstract void OnSerializeAll(NetworkWriter writer);
+        public abstract void OnSerializeDelta(NetworkWriter writer);
+        // The full state replaces the contents without callbacks; a delta is applied with its callbacks.
+        public abstract void OnDeserializeAll(NetworkReader reader);
+        public abstract void OnDeserializeDelta(NetworkReader reader);
+
+        // A change is recorded (and the owner told) before the callbacks run, as Mirror does.
+        protected void Record<TChange>(List<TChange> changes, TChange change)
+        {
+            if (!IsRecording()) return;
+            changes.Add(change);
+            OnDirty?.Invoke();
+        }
+    }
+
+    public class SyncList<T> : SyncObject, IList<T>, IReadOnlyList<T>
     {
         public enum Operation : byte { OP_ADD, OP_SET, OP_INSERT, OP_REMOVEAT, OP_CLEAR }
 
         readonly List<T> objects;
+        readonly List<(Operation op, int index, T item)> changes = new List<(Operation, int, T)>();
         readonly IEqualityComparer<T> comparer = EqualityComparer<T>.Default;
         // OnChange gets the new item for add/insert and the old item for set/remove.
         public Action<Operation, int, T> OnChange;
@@ -24,6 +49,7 @@ namespace Mirror
 
         void Changed(Operation op, int index, T oldItem, T newItem)
         {
+            Record(changes, (op, index, newItem));
             switch (op)
             {
                 case Operation.OP_ADD: OnAdd?.Invoke(index); break;
@@ -70,6 +96,49 @@ namespace Mirror
             return true;
         }
 
+        public override void ClearChanges() => changes.Clear();
+
+        public override void OnSerializeAll(NetworkWriter writer)
+        {
+            writer.WriteUInt((uint)objects.Count);
+            foreach (T item in objects) writer.Write(item);
+        }
+
+        public override void OnSerializeDelta(NetworkWriter writer)
+        {
+            writer.WriteUInt((uint)changes.Count);
+            foreach (var (op, index, item) in changes)
+            {
+                writer.WriteByte((byte)op);
+                if (op != Operation.OP_ADD && op != Operation.OP_CLEAR) writer.WriteUInt((uint)index);
+                if (op != Operation.OP_REMOVEAT && op != Operation.OP_CLEAR) writer.Write(item);
+            }
+        }
+
+        public override void OnDeserializeAll(NetworkReader reader)
+        {
+            objects.Clear();
+            for (uint count = reader.ReadUInt(); count > 0; count--) objects.Add(reader.Read<T>());
+        }
+
+        public override void OnDeserializeDelta(NetworkReader reader)
+        {
+            for (uint count = reader.ReadUInt(); count > 0; count--)
+            {
+                var op = (Operation)reader.ReadByte();
+                int index = op != Operation.OP_ADD && op != Operation.OP_CLEAR ? (int)reader.ReadUInt() : 0;
+                T item = op != Operation.OP_REMOVEAT && op != Operation.OP_CLEAR ? reader.Read<T>() : default;
+                switch (op)
+                {
+                    case Operation.OP_ADD: Add(item); break;
+                    case Operation.OP_SET: this[index] = item; break;
+                    case Operation.OP_INSERT: Insert(index, item); break;
+                    case Operation.OP_REMOVEAT: RemoveAt(index); break;
+                    case Operation.OP_CLEAR: Clear(); break;
+                }
+            }
+        }
+
         public int IndexOf(T item) => objects.IndexOf(item);
         public bool Contains(T item) => objects.Contains(item);
         public void CopyTo(T[] array, int index) => objects.CopyTo(array, index);
@@ -78,11 +147,12 @@ namespace Mirror
         IEnumerator IEnumerable.GetEnumerator() => objects.GetEnumerator();
     }
 
-    public class SyncIDictionary<TKey, TValue> : IDictionary<TKey, TValue>, IReadOnlyDictionary<TKey, TValue>
+    public class SyncIDictionary<TKey, TValue> : SyncObject, IDictionary<TKey, TValue>, IReadOnlyDictionary<TKey, TValue>
     {
         public enum Operation : byte { OP_ADD, OP_CLEAR, OP_REMOVE, OP_SET }
 
         protected readonly IDictionary<TKey, TValue> objects;
+        readonly List<(Operation op, TKey key, TValue value)> changes = new List<(Operation, TKey, TValue)>();
         // OnChange gets the new value for add/set and the old value for remove.
         public Action<Operation, TKey, TValue> OnChange;
         public Action<TKey> OnAdd;
@@ -94,6 +164,7 @@ namespace Mirror
 
         void Changed(Operation op, TKey key, TValue oldValue, TValue value)
         {
+            Record(changes, (op, key, value));
             switch (op)
             {
                 case Operation.OP_ADD: OnAdd?.Invoke(key); break;
@@ -144,6 +215,43 @@ namespace Mirror
             objects.TryGetValue(item.Key, out TValue v) && EqualityComparer<TValue>.Default.Equals(v, item.Value) && Remove(item.Key);
 
         public void Clear() { objects.Clear(); Changed(Operation.OP_CLEAR, default, default, default); }
+
+        public override void ClearChanges() => changes.Clear();
+
+        public override void OnSerializeAll(NetworkWriter writer)
+        {
+            writer.WriteUInt((uint)objects.Count);
+            foreach (KeyValuePair<TKey, TValue> pair in objects) { writer.Write(pair.Key); writer.Write(pair.Value); }
+        }
+
+        public override void OnSerializeDelta(NetworkWriter writer)
+        {
+            writer.WriteUInt((uint)changes.Count);
+            foreach (var (op, key, value) in changes)
+            {
+                writer.WriteByte((byte)op);
+                if (op != Operation.OP_CLEAR) writer.Write(key);
+                if (op == Operation.OP_ADD || op == Operation.OP_SET) writer.Write(value);
+            }
+        }
+
+        public override void OnDeserializeAll(NetworkReader reader)
+        {
+            objects.Clear();
+            for (uint count = reader.ReadUInt(); count > 0; count--) objects[reader.Read<TKey>()] = reader.Read<TValue>();
+        }
+
+        public override void OnDeserializeDelta(NetworkReader reader)
+        {
+            for (uint count = reader.ReadUInt(); count > 0; count--)
+            {
+                var op = (Operation)reader.ReadByte();
+                if (op == Operation.OP_CLEAR) Clear();
+                else if (op == Operation.OP_REMOVE) Remove(reader.Read<TKey>());
+                else { TKey key = reader.Read<TKey>(); this[key] = reader.Read<TValue>(); }
+            }
+        }
+
         public bool ContainsKey(TKey key) => objects.ContainsKey(key);
         public bool TryGetValue(TKey key, out TValue value) => objects.TryGetValue(key, out value);
         public bool Contains(KeyValuePair<TKey, TValue> item) => objects.Contains(item);
@@ -157,11 +265,12 @@ namespace Mirror
         public SyncDictionary() : base(new Dictionary<TKey, TValue>()) { }
     }
 
-    public class SyncSet<T> : ICollection<T>, IReadOnlyCollection<T>
+    public class SyncSet<T> : SyncObject, ICollection<T>, IReadOnlyCollection<T>
     {
         public enum Operation : byte { OP_ADD, OP_REMOVE, OP_CLEAR }
 
         protected readonly ISet<T> objects;
+        readonly List<(Operation op, T item)> changes = new List<(Operation, T)>();
         public Action<Operation, T> OnChange;
         public Action<T> OnAdd;
         public Action<T> OnRemove;
@@ -171,6 +280,7 @@ namespace Mirror
 
         void Changed(Operation op, T item)
         {
+            Record(changes, (op, item));
             switch (op)
             {
                 case Operation.OP_ADD: OnAdd?.Invoke(item); break;
@@ -200,6 +310,42 @@ namespace Mirror
         }
 
         public void Clear() { objects.Clear(); Changed(Operation.OP_CLEAR, default); }
+
+        public override void ClearChanges() => changes.Clear();
+
+        public override void OnSerializeAll(NetworkWriter writer)
+        {
+            writer.WriteUInt((uint)objects.Count);
+            foreach (T item in objects) writer.Write(item);
+        }
+
+        public override void OnSerializeDelta(NetworkWriter writer)
+        {
+            writer.WriteUInt((uint)changes.Count);
+            foreach (var (op, item) in changes)
+            {
+                writer.WriteByte((byte)op);
+                if (op != Operation.OP_CLEAR) writer.Write(item);
+            }
+        }
+
+        public override void OnDeserializeAll(NetworkReader reader)
+        {
+            objects.Clear();
+            for (uint count = reader.ReadUInt(); count > 0; count--) objects.Add(reader.Read<T>());
+        }
+
+        public override void OnDeserializeDelta(NetworkReader reader)
+        {
+            for (uint count = reader.ReadUInt(); count > 0; count--)
+            {
+                var op = (Operation)reader.ReadByte();
+                if (op == Operation.OP_CLEAR) Clear();
+                else if (op == Operation.OP_ADD) Add(reader.Read<T>());
+                else Remove(reader.Read<T>());
+            }
+        }
+
         public bool Contains(T item) => objects.Contains(item);
         public void CopyTo(T[] array, int index) => objects.CopyTo(array, index);
         public IEnumerator<T> GetEnumerator() => objects.GetEnumerator();
