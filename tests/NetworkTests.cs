@@ -79,7 +79,12 @@ public class NetworkTests
     public void PureClientsDrawTheHostsEventFromTheSyncedRulesOfASubscriberAndOfALateJoiner()
     {
         var m = Plugin.Match();
+        // The subscriber joins before the hole starts, so the match state reaches it as a change.
+        var course = SingletonNetworkBehaviour<CourseManager>.Instance;
+        course.NetworkmatchState = MatchState.None;
         var (_, early) = Golfers.Remote(new Vector3(5, 0, 0), 2);
+        course.ServerStartNextHole();
+        EngineLoop.Step();
         Events.Option(ChaosEvent.Speed, 2, 150);
         Events.Option(ChaosEvent.Speed, 3, 150);
         int before = early.Sent.Count;
@@ -87,15 +92,16 @@ public class NetworkTests
         Assert.Contains(early.Sent.Skip(before), x => x is EntityStateMessage s && s.netId == m.Rules.netId);
         var late = MirrorHost.AddClient();
         var host = new Dictionary<MatchSetupRules.Rule, float>(FenviTec.StoredRules(m.Rules));
-        uint id = m.Rules.netId;
-        // What each remote was sent for the rules object by now: the subscriber's spawn and changes, the late joiner's spawn.
-        var sent = new[] { early, late }.Select(c => c.Sent.Where(x => x is SpawnMessage s ? s.netId == id : x is EntityStateMessage e && e.netId == id).ToArray()).ToArray();
-        Assert.IsType<SpawnMessage>(Assert.Single(sent[1]));
+        uint id = m.Rules.netId, courseId = course.netId;
+        // What each remote was sent for the rules and course objects by now: the subscriber's spawns and changes, the
+        // late joiner's spawns.
+        var sent = new[] { early, late }.Select(c => c.Sent.Where(x => x is SpawnMessage s ? s.netId == id || s.netId == courseId
+            : x is EntityStateMessage e && (e.netId == id || e.netId == courseId)).ToArray()).ToArray();
+        Assert.Equal(2, sent[1].Count(x => x is SpawnMessage));
         foreach (object[] messages in sent)
         {
             T3.Client();
-            // The round the host is in (the stand-in's match state is not a SyncVar).
-            new GameObject("CourseManager").AddComponent<CourseManager>().NetworkmatchState = MatchState.HoleInProgress;
+            MirrorHost.ClientSpawn(new GameObject("CourseManager").AddComponent<CourseManager>().gameObject, courseId);
             var rules = new GameObject("MatchSetupRules").AddComponent<MatchSetupRules>();
             MirrorHost.ClientSpawn(rules.gameObject, id);
             foreach (object x in messages)

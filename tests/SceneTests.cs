@@ -91,4 +91,22 @@ public class SceneTests
         var entry = Assert.Single(Object.FindObjectsByType<HoleProgressBarPlayerEntryUi>(FindObjectsSortMode.None));
         Assert.Equal((m.Player, 1), (entry.Player, entry.Strokes));
     }
+
+    [Fact]
+    public void UnderScammerBallsASwingThatHitsOnlyADecoyStillCountsAStroke()
+    {
+        var m = Plugin.Match();
+        Events.Start(ChaosEvent.Scammer);
+        EngineLoop.Step();
+        var decoy = Object.FindObjectsByType<GolfBall>(FindObjectsSortMode.None).First(BallEffects.IsDecoy);
+        foreach (var ball in new[] { m.Ball, decoy }) ball.Rigidbody.isKinematic = true;
+        decoy.Rigidbody.position = decoy.transform.position = m.Ball.transform.position;
+        m.Ball.Rigidbody.position = m.Ball.transform.position = new Vector3(0f, 0.05f, -20f);
+        var golfer = m.Player.AsGolfer;
+        golfer.SetIsAimingSwing(true);
+        golfer.StartChargingSwing();
+        golfer.ReleaseSwing();
+        EngineLoop.Run(3);
+        Assert.Equal(1, Object.FindObjectsByType<HoleProgressBarPlayerEntryUi>(FindObjectsSortMode.None).Single().Strokes);
+    }
 }

@@ -23,7 +23,7 @@ public class CourseManager : SingletonNetworkBehaviour<CourseManager>
 
     [SerializeField] float holeDuration = 300f;
     float countdownRemainingTime;
-    MatchState matchState;
+    [SyncVar] MatchState matchState;
 
     public static SyncList<PlayerState> PlayerStates => playerStates;
     public static HashSet<GolfBall> OvertimeActiveBalls => overtimeActiveBalls;

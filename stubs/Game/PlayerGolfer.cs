@@ -197,19 +197,20 @@ public class PlayerGolfer : NetworkBehaviour
         hittable = collider != null ? collider.GetComponentInParent<Hittable>() : null;
         if (hittable == null || hittable.transform == transform || hittable.AsEntity == null) return false;
         GolfBall ball = hittable.AsEntity.AsGolfBall;
-        if (ball != null && ball != ownBall && !MatchSetupRules.GetValueAsBool(MatchSetupRules.Rule.HitOtherPlayersBalls)) return false;
+        if (ball != null && ball.Owner != this && !MatchSetupRules.GetValueAsBool(MatchSetupRules.Rule.HitOtherPlayersBalls)) return false;
         return true;
     }
 
     private IEnumerator SwingRoutine()
     {
         if (isSwinging) yield break;
-        SetSwinger(GetSwingType() switch { SwingType.JUMBO_BURGER_GIANT => this, _ => this });
         isSwinging = true;
         float power = swingNormalizedPower;
         SwingType swingType = GetSwingType();
         PlaySwingVfx();
         yield return null;
+        // The swinger is set in the frame of the hit, so the golfer's local holds it through that frame's work.
+        SetSwinger(GetSwingType() switch { SwingType.JUMBO_BURGER_GIANT => this, _ => this });
         processedHittableBuffer.Clear();
         Box box = GetSwingHitBox();
         int count = Physics.OverlapBoxNonAlloc(box.center, box.HalfSize, swingHitBuffer, box.orientation, -1, QueryTriggerInteraction.Ignore);

@@ -59,7 +59,7 @@ namespace Mirror
             NetworkBehaviour[] behaviours = NetworkBehaviours;
             ulong mask = 0;
             for (int i = 0; i < behaviours.Length && i < 64; i++)
-                if (initialState || behaviours[i].syncObjectDirtyBits != 0) mask |= 1UL << i;
+                if (initialState || behaviours[i].syncObjectDirtyBits != 0 || behaviours[i].syncVarDirtyBits != 0) mask |= 1UL << i;
             var writer = new NetworkWriter();
             writer.WriteULong(mask);
             for (int i = 0; i < behaviours.Length && i < 64; i++)
@@ -125,7 +125,8 @@ namespace Mirror
         // What Mirror's weaver lists for a component: its synced collections and its SyncVars (instance fields, base
         // class first, in declaration order).
         static readonly Dictionary<Type, (FieldInfo[] objects, FieldInfo[] vars)> syncFields = new Dictionary<Type, (FieldInfo[], FieldInfo[])>();
-        [NonSerialized] internal ulong syncObjectDirtyBits;
+        [NonSerialized] internal ulong syncObjectDirtyBits, syncVarDirtyBits;
+        [NonSerialized] object[] syncVarsSent;
 
         static (FieldInfo[] objects, FieldInfo[] vars) SyncFields(Type type)
         {
@@ -153,44 +154,65 @@ namespace Mirror
             }
         }
 
+        // The game stand-in's SyncVar setters store plainly, so the server's late update marks each SyncVar whose value
+        // differs from the one last seen dirty, as the weaver's setters do; true when one is.
+        internal bool CheckSyncVars()
+        {
+            FieldInfo[] vars = SyncFields(GetType()).vars;
+            object[] values = vars.Select(f => f.GetValue(this)).ToArray();
+            for (int i = 0; syncVarsSent != null && i < vars.Length && i < 64; i++)
+                if (!Equals(values[i], syncVarsSent[i])) syncVarDirtyBits |= 1UL << i;
+            syncVarsSent = values;
+            return syncVarDirtyBits != 0;
+        }
+
         // The full state (every collection, then every SyncVar) or the changes: a mask of the dirty collections, then
-        // each one's recorded changes, which are cleared. SyncVars have no dirty bits here (the game stand-in's setters
-        // store plainly), so they go with the full state only.
+        // each one's recorded changes, which are cleared, then a mask of the dirty SyncVars and their values.
         public virtual void OnSerialize(NetworkWriter writer, bool initialState)
         {
             SyncObject[] objects = SyncObjects;
+            FieldInfo[] vars = SyncFields(GetType()).vars;
             if (initialState)
             {
                 foreach (SyncObject o in objects) o.OnSerializeAll(writer);
-                foreach (FieldInfo f in SyncFields(GetType()).vars) Weaved.Write(writer, f.FieldType, f.GetValue(this));
+                foreach (FieldInfo f in vars) Weaved.Write(writer, f.FieldType, f.GetValue(this));
                 return;
             }
             writer.WriteULong(syncObjectDirtyBits);
             for (int i = 0; i < objects.Length && i < 64; i++)
                 if ((syncObjectDirtyBits & (1UL << i)) != 0) { objects[i].OnSerializeDelta(writer); objects[i].ClearChanges(); }
-            syncObjectDirtyBits = 0;
+            writer.WriteULong(syncVarDirtyBits);
+            for (int i = 0; i < vars.Length && i < 64; i++)
+                if ((syncVarDirtyBits & (1UL << i)) != 0) Weaved.Write(writer, vars[i].FieldType, vars[i].GetValue(this));
+            syncObjectDirtyBits = syncVarDirtyBits = 0;
         }
 
         // A SyncVar whose value changes calls its hook with the old and the new value.
         public virtual void OnDeserialize(NetworkReader reader, bool initialState)
         {
             SyncObject[] objects = SyncObjects;
+            FieldInfo[] vars = SyncFields(GetType()).vars;
             if (initialState)
             {
                 foreach (SyncObject o in objects) o.OnDeserializeAll(reader);
-                foreach (FieldInfo f in SyncFields(GetType()).vars)
-                {
-                    object old = f.GetValue(this), value = Weaved.Read(reader, f.FieldType);
-                    f.SetValue(this, value);
-                    string hook = f.GetCustomAttribute<SyncVarAttribute>().hook;
-                    if (hook != null && !Equals(old, value))
-                        f.DeclaringType.GetMethod(hook, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, new[] { old, value });
-                }
+                foreach (FieldInfo f in vars) Read(f);
                 return;
             }
             ulong dirty = reader.ReadULong();
             for (int i = 0; i < objects.Length && i < 64; i++)
                 if ((dirty & (1UL << i)) != 0) objects[i].OnDeserializeDelta(reader);
+            dirty = reader.ReadULong();
+            for (int i = 0; i < vars.Length && i < 64; i++)
+                if ((dirty & (1UL << i)) != 0) Read(vars[i]);
+
+            void Read(FieldInfo f)
+            {
+                object old = f.GetValue(this), value = Weaved.Read(reader, f.FieldType);
+                f.SetValue(this, value);
+                string hook = f.GetCustomAttribute<SyncVarAttribute>().hook;
+                if (hook != null && !Equals(old, value))
+                    f.DeclaringType.GetMethod(hook, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(this, new[] { old, value });
+            }
         }
     }
 

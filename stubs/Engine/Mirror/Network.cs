@@ -237,6 +237,15 @@ namespace Mirror
                 if (!ReferenceEquals(conn, localConnection)) conn.Send(message);
         }
 
+        // Mirror's late update: the spawned objects whose SyncVars changed send those changes to their remote observers.
+        internal static void NetworkLateUpdate()
+        {
+            if (!active) return;
+            foreach (NetworkIdentity identity in spawned.Values.ToArray())
+                if (identity != null && identity.HasRemoteObservers && identity.NetworkBehaviours.Count(b => b.CheckSyncVars()) > 0)
+                    SendChanges(identity);
+        }
+
         internal static void HideForConnection(NetworkIdentity identity, NetworkConnectionToClient conn)
         {
             if (!ReferenceEquals(conn, localConnection)) conn.Send(new ObjectHideMessage { netId = identity.netId });

@@ -100,6 +100,7 @@ namespace UnityEngine
                 Lifecycle.Each("Update");
                 Coroutines.Resume(3);
                 Lifecycle.Each("LateUpdate");
+                Mirror.NetworkServer.NetworkLateUpdate();
                 GUI.BeginFrame();
                 Lifecycle.Each("OnGUI");
                 UnityEngine.InputSystem.Keyboard.EndFrame();
