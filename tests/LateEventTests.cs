@@ -451,7 +451,7 @@ public class LateEventTests
     }
 
     [Fact]
-    public void MinefieldLaysSpacedMinesAroundTheCupAwayFromGolfers()
+    public void MinefieldLaysSpacedMinesAroundTheCupAwayFromGolfersThatLieArmedUntilAGolferComesNear()
     {
         var m = W2.Match();
         var cup = new Vector3(60, 0, 60);
@@ -459,27 +459,16 @@ public class LateEventTests
         W2.Layer(cup, 60, 1);
         m.Player.transform.position = cup + new Vector3(10, 0, 0);
         Events.Start(ChaosEvent.Field);
-        var mines = Object.FindObjectsByType<Landmine>(FindObjectsSortMode.None).Where(x => x.gameObject.activeInHierarchy).Select(x => x.transform.position).ToArray();
-        Assert.InRange(mines.Length, 8, 12);
-        foreach (var a in mines)
+        var mines = Object.FindObjectsByType<Landmine>(FindObjectsSortMode.None).Where(x => x.gameObject.activeInHierarchy).ToArray();
+        var spots = mines.Select(x => x.transform.position).ToArray();
+        Assert.InRange(spots.Length, 8, 12);
+        foreach (var a in spots)
         {
             Assert.InRange(Vector3.Distance(a, cup), 7f, 50.1f);
             Assert.True(Vector3.Distance(a, m.Player.transform.position) >= 8f);
-            Assert.All(mines, b => Assert.True(a == b || Vector3.Distance(a, b) >= 6f));
+            Assert.All(spots, b => Assert.True(a == b || Vector3.Distance(a, b) >= 6f));
         }
-    }
-
-    [Fact]
-    public void MinefieldMinesLieArmedUntilAGolferComesNear()
-    {
-        var m = W2.Match();
-        var cup = new Vector3(60, 0, 60);
-        W2.Hole(cup);
-        W2.Layer(cup, 60, 1);
-        m.Player.transform.position = cup + new Vector3(10, 0, 0);
-        Events.Start(ChaosEvent.Field);
         Plugin.Run(6f);
-        var mines = Object.FindObjectsByType<Landmine>(FindObjectsSortMode.None).Where(x => x.gameObject.activeInHierarchy).ToArray();
         Assert.All(mines, x => Assert.Equal(LandmineArmState.Armed, x.ArmingState));
         m.Player.transform.position = mines[0].transform.position + Vector3.right * 0.3f;
         Plugin.Run(0.2f);
