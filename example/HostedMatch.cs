@@ -107,6 +107,7 @@ public static class HostedMatch
     {
         var go = new GameObject(name);
         go.transform.position = at;
+        go.layer = 8; // the players' layer (GameLayerSettings.PlayersMask)
         go.AddComponent<NetworkIdentity>();
         var body = go.AddComponent<Rigidbody>();
         if (!gravity) body.useGravity = false;
@@ -194,6 +195,7 @@ public static class HostedMatch
     static GolfCartInfo CartPrefab(Transform holder)
     {
         var go = Child(holder, "Golf Cart").gameObject;
+        go.layer = 11; // the carts' layer
         go.AddComponent<NetworkIdentity>();
         go.AddComponent<Rigidbody>().mass = 400f;
         var body = go.AddComponent<BoxCollider>();

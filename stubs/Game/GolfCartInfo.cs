@@ -36,7 +36,6 @@ public class GolfCartInfo : NetworkBehaviour
 
     void Awake()
     {
-        gameObject.layer = 11; // the cart prefab's layer
         for (int i = 0; i < SeatCount; i++) passengers.Add(null);
         passengers.Callback += (operation, index, oldItem, newItem) => OnPassengersChanged();
     }

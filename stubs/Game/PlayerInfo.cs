@@ -98,7 +98,6 @@ public class PlayerInfo : NetworkBehaviour
 
     private void Awake()
     {
-        gameObject.layer = 8; // the player prefab's layer (GameLayerSettings.PlayersMask)
         if (BonesParent == null)
         {
             BonesParent = new GameObject("Bones").transform;
