@@ -73,7 +73,7 @@ public class SceneTests
         Plugin.Set(18249, 0f);
         EngineLoop.Step();
         Assert.Equal(17, on);
-        Assert.Equal(1, grid.rows.Count);
+        Assert.Single(grid.rows);
     }
 
     [Fact]
