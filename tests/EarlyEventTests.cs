@@ -222,7 +222,7 @@ public class EarlyEventTests
     }
 
     [Fact]
-    public void ComingHomeSendsTheGolfersOwnBallAfterThem()
+    public void ComingHomeSendsTheGolfersOwnBallAfterThemAndKnocksThemOut()
     {
         var m = W1.Match();
         m.Ball.transform.position = new Vector3(0f, 0.05f, 12f);
@@ -230,16 +230,7 @@ public class EarlyEventTests
         Events.Start(ChaosEvent.ComingHome);
         Plugin.Run(1f);
         Assert.True(m.Ball.AsEntity.Rigidbody.linearVelocity.z < -2f);
-    }
-
-    [Fact]
-    public void ComingHomeKnocksOutTheGolferItsBallReaches()
-    {
-        var m = W1.Match();
-        m.Ball.transform.position = new Vector3(0f, 0.05f, 12f);
-        EngineLoop.Step();
-        Events.Start(ChaosEvent.ComingHome);
-        Plugin.Run(2.5f);
+        Plugin.Run(1.5f);
         Assert.True(m.Player.Movement.IsKnockedOut);
     }
 

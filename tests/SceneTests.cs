@@ -83,13 +83,19 @@ public class SceneTests
         Events.Start(ChaosEvent.Scammer);
         EngineLoop.Step();
         m.Ball.Rigidbody.isKinematic = true;
+        var entry = Swing(m);
+        Assert.Equal((m.Player, 1), (entry.Player, entry.Strokes));
+    }
+
+    // The local golfer aims, charges and releases a swing; the HUD's one stroke entry afterwards.
+    static HoleProgressBarPlayerEntryUi Swing(HostedMatch.Handles m)
+    {
         var golfer = m.Player.AsGolfer;
         golfer.SetIsAimingSwing(true);
         golfer.StartChargingSwing();
         golfer.ReleaseSwing();
         EngineLoop.Run(3);
-        var entry = Assert.Single(Object.FindObjectsByType<HoleProgressBarPlayerEntryUi>(FindObjectsSortMode.None));
-        Assert.Equal((m.Player, 1), (entry.Player, entry.Strokes));
+        return Assert.Single(Object.FindObjectsByType<HoleProgressBarPlayerEntryUi>(FindObjectsSortMode.None));
     }
 
     [Fact]
@@ -102,11 +108,6 @@ public class SceneTests
         foreach (var ball in new[] { m.Ball, decoy }) ball.Rigidbody.isKinematic = true;
         decoy.Rigidbody.position = decoy.transform.position = m.Ball.transform.position;
         m.Ball.Rigidbody.position = m.Ball.transform.position = new Vector3(0f, 0.05f, -20f);
-        var golfer = m.Player.AsGolfer;
-        golfer.SetIsAimingSwing(true);
-        golfer.StartChargingSwing();
-        golfer.ReleaseSwing();
-        EngineLoop.Run(3);
-        Assert.Equal(1, Object.FindObjectsByType<HoleProgressBarPlayerEntryUi>(FindObjectsSortMode.None).Single().Strokes);
+        Assert.Equal(1, Swing(m).Strokes);
     }
 }

@@ -237,7 +237,8 @@ namespace Mirror
                 if (!ReferenceEquals(conn, localConnection)) conn.Send(message);
         }
 
-        // Mirror's late update: the spawned objects whose SyncVars changed send those changes to their remote observers.
+        // Mirror's late update: the spawned objects whose SyncVars changed send those changes to their remote observers
+        // (every component is checked, so each marks its own changed SyncVars).
         internal static void NetworkLateUpdate()
         {
             if (!active) return;

@@ -20,6 +20,19 @@ namespace Mirror
         public abstract void OnDeserializeAll(NetworkReader reader);
         public abstract void OnDeserializeDelta(NetworkReader reader);
 
+        // The full state of a list or a set: the count, then each item.
+        protected static void WriteAll<T>(NetworkWriter writer, ICollection<T> items)
+        {
+            writer.WriteUInt((uint)items.Count);
+            foreach (T item in items) writer.Write(item);
+        }
+
+        protected static void ReadAll<T>(NetworkReader reader, ICollection<T> items)
+        {
+            items.Clear();
+            for (uint count = reader.ReadUInt(); count > 0; count--) items.Add(reader.Read<T>());
+        }
+
         // A change is recorded (and the owner told) before the callbacks run, as Mirror does.
         protected void Record<TChange>(List<TChange> changes, TChange change)
         {
@@ -98,11 +111,7 @@ namespace Mirror
 
         public override void ClearChanges() => changes.Clear();
 
-        public override void OnSerializeAll(NetworkWriter writer)
-        {
-            writer.WriteUInt((uint)objects.Count);
-            foreach (T item in objects) writer.Write(item);
-        }
+        public override void OnSerializeAll(NetworkWriter writer) => WriteAll(writer, objects);
 
         public override void OnSerializeDelta(NetworkWriter writer)
         {
@@ -115,11 +124,7 @@ namespace Mirror
             }
         }
 
-        public override void OnDeserializeAll(NetworkReader reader)
-        {
-            objects.Clear();
-            for (uint count = reader.ReadUInt(); count > 0; count--) objects.Add(reader.Read<T>());
-        }
+        public override void OnDeserializeAll(NetworkReader reader) => ReadAll(reader, objects);
 
         public override void OnDeserializeDelta(NetworkReader reader)
         {
@@ -313,11 +318,7 @@ namespace Mirror
 
         public override void ClearChanges() => changes.Clear();
 
-        public override void OnSerializeAll(NetworkWriter writer)
-        {
-            writer.WriteUInt((uint)objects.Count);
-            foreach (T item in objects) writer.Write(item);
-        }
+        public override void OnSerializeAll(NetworkWriter writer) => WriteAll(writer, objects);
 
         public override void OnSerializeDelta(NetworkWriter writer)
         {
@@ -329,11 +330,7 @@ namespace Mirror
             }
         }
 
-        public override void OnDeserializeAll(NetworkReader reader)
-        {
-            objects.Clear();
-            for (uint count = reader.ReadUInt(); count > 0; count--) objects.Add(reader.Read<T>());
-        }
+        public override void OnDeserializeAll(NetworkReader reader) => ReadAll(reader, objects);
 
         public override void OnDeserializeDelta(NetworkReader reader)
         {
