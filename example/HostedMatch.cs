@@ -60,6 +60,9 @@ public static class HostedMatch
         var course = new GameObject("CourseManager").AddComponent<CourseManager>();
         var wind = new GameObject("WindManager").AddComponent<WindManager>();
         var chat = new GameObject("TextChatManager").AddComponent<TextChatManager>();
+        // The course's main hole down the course from the tee, and its persistent data (inventories kept from hole to hole).
+        var hole = Hole(new Vector3(0f, 0f, 60f));
+        new GameObject("ServerPersistentCourseData").AddComponent<ServerPersistentCourseData>();
         h.Rules = new GameObject("MatchSetupRules").AddComponent<MatchSetupRules>();
         // The setup menu's controller navigation sits above its rules list.
         h.Rules.gameObject.AddComponent<GridNavigationGroup>();
@@ -71,6 +74,7 @@ public static class HostedMatch
         NetworkServer.Spawn(wind.gameObject);
         NetworkServer.Spawn(chat.gameObject);
         NetworkServer.Spawn(effects.gameObject);
+        NetworkServer.Spawn(hole.gameObject);
         // The setup menu builds its rows; as in Unity, an exception in the game's call is logged, not thrown.
         try { h.Rules.Initialize(); } catch (System.Exception e) { Debug.LogException(e); }
 
@@ -121,6 +125,9 @@ public static class HostedMatch
         go.AddComponent<PlayerSpectator>();
         player.LeftHandEquipmentSwitcher = Hand(player, "Left Hand", -0.3f);
         player.RightHandEquipmentSwitcher = Hand(player, "Right Hand", 0.3f);
+        // The railgun's shot effect, with its beam.
+        var rail = Child(go.transform, "Railgun Shoot Vfx").gameObject.AddComponent<RailgunShootVfx>();
+        Serialized(rail, "beams", new[] { Child(rail.transform, "Beam").gameObject.AddComponent<ParticleSystem>() });
         return player;
     }
 
@@ -169,7 +176,7 @@ public static class HostedMatch
     }
 
     // A serialized private field, set as the scene file sets it when it loads.
-    static void Serialized(Object target, string field, Object value) =>
+    static void Serialized(Object target, string field, object value) =>
         target.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(target, value);
 
     static GameObject BallPrefab(Transform holder)
@@ -217,6 +224,30 @@ public static class HostedMatch
         go.AddComponent<LockOnTarget>();
         go.AddComponent<GolfCartMovement>();
         return go.AddComponent<GolfCartInfo>();
+    }
+
+    // A golf hole: the ground round its cup, the flag with its collider, and the green's trigger.
+    static GolfHole Hole(Vector3 at)
+    {
+        var go = new GameObject("Golf Hole");
+        go.transform.position = at;
+        go.AddComponent<NetworkIdentity>();
+        var ground = go.AddComponent<BoxCollider>();
+        ground.size = new Vector3(3f, 0.2f, 3f);
+        Transform flag = Child(go.transform, "Flag");
+        var pole = flag.gameObject.AddComponent<CapsuleCollider>();
+        pole.radius = 0.05f;
+        pole.height = 2.5f;
+        pole.center = new Vector3(0f, 1.25f, 0f);
+        var green = Child(go.transform, "Green").gameObject.AddComponent<BoxCollider>();
+        green.isTrigger = true;
+        green.size = new Vector3(20f, 2f, 20f);
+        green.gameObject.AddComponent<GolfHoleGreenTrigger>();
+        var hole = go.AddComponent<GolfHole>();
+        Serialized(hole, "flag", flag);
+        Serialized(hole, "flagCollider", pole);
+        Serialized(hole, "groundCollider", ground);
+        return hole;
     }
 
     // A projectile the items fire (the rocket, with a slim collider, and the igniter's fireball): a gravity-free body.

@@ -207,7 +207,6 @@ public class CartTests
     public void NeedARideBringsAHuntingCartBackOutOfTheWater()
     {
         var m = W1.Match();
-        W1.Hole(new Vector3(0f, 0f, 60f));
         Events.Start(ChaosEvent.Ride);
         new GameObject("Bounds").AddComponent<BoundsManager>();
         new GameObject("Water").AddComponent<MainOutOfBoundsHazard>().transform.position = Vector3.down;

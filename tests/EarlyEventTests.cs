@@ -19,14 +19,11 @@ internal static class W1
 
     internal static float Rule(int key) => MatchSetupRules.GetValue((R)key);
 
+    // The start's hole, moved to the given spot.
     internal static GolfHole Hole(Vector3 at)
     {
-        var hole = new GameObject("Hole").AddComponent<GolfHole>();
+        var hole = Object.FindFirstObjectByType<GolfHole>();
         hole.transform.position = at;
-        var ground = hole.gameObject.AddComponent<BoxCollider>();
-        ground.size = new Vector3(3, 0.2f, 3);
-        HarmonyLib.AccessTools.FieldRefAccess<GolfHole, Collider>("groundCollider")(hole) = ground;
-        NetworkServer.Spawn(hole.gameObject.AddComponent<NetworkIdentity>().gameObject);
         EngineLoop.Step();
         return hole;
     }

@@ -19,6 +19,21 @@ internal static class W3Kit
 
 public class EnhancedItemTests
 {
+    [Fact]
+    public void AnEnhancedItemIsStillEnhancedWhenItsGolferSpawnsOnTheNextHole()
+    {
+        var m = Items.Match(100f);
+        Items.Give(m, ItemType.FreezeBomb);
+        SingletonNetworkBehaviour<CourseManager>.Instance.ServerStartNextHole();
+        Plugin.Set(ChaosKey.StrongChance, 0f);
+        NetworkServer.Destroy(m.Player.gameObject);
+        var golfer = HostedMatch.Golfer("Player", Vector3.zero, 1);
+        NetworkServer.AddPlayerForConnection(NetworkServer.localConnection, golfer.gameObject);
+        var slot = golfer.Inventory.Slots[0];
+        Assert.Equal(ItemType.FreezeBomb, slot.itemType);
+        Assert.True(ItemVariants.Strong(golfer.Inventory, slot));
+    }
+
     [Theory]
     [InlineData(100f, 55.56f)]
     [InlineData(0f, 0f)]

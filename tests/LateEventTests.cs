@@ -24,17 +24,6 @@ internal static class W2
             if (states[i].playerGuid == guid) { var s = states[i]; s.courseScore = score; states[i] = s; }
     }
 
-    internal static GolfHole Hole(Vector3 at)
-    {
-        var go = new GameObject("Hole");
-        go.transform.position = at;
-        go.AddComponent<NetworkIdentity>();
-        var hole = go.AddComponent<GolfHole>();
-        NetworkServer.Spawn(go);
-        EngineLoop.Step();
-        return hole;
-    }
-
     // Marks a square of terrain around a point as a level layer (1 fairway, 2 green).
     internal static void Layer(Vector3 centre, float half, int layer) =>
         TerrainManager.Instance.regions.Insert(0, new TerrainManager.LayerRegion { bounds = new Bounds(centre, new Vector3(2 * half, 10, 2 * half)), levelLayerIndex = layer });
@@ -332,7 +321,6 @@ public class LateEventTests
     public void FlagSeekerBendsTheShotTowardTheFlag()
     {
         var m = W2.Match();
-        W2.Hole(new Vector3(0, 0, 60));
         Events.Option(ChaosEvent.Seek, 3, 90);
         Events.Option(ChaosEvent.Seek, 4, 90);
         Events.Start(ChaosEvent.Seek);
@@ -415,7 +403,7 @@ public class LateEventTests
     public void MagnetHolePullsARestingBallTowardTheCup()
     {
         var m = W2.Match();
-        W2.Hole(new Vector3(0, 0, 10.6f));
+        W1.Hole(new Vector3(0, 0, 10.6f));
         Plugin.Run(0.5f);
         float start = m.Ball.transform.position.z;
         Events.Start(ChaosEvent.MagnetCup);
@@ -455,7 +443,7 @@ public class LateEventTests
     {
         var m = W2.Match();
         var cup = new Vector3(60, 0, 60);
-        W2.Hole(cup);
+        W1.Hole(cup);
         W2.Layer(cup, 60, 1);
         m.Player.transform.position = cup + new Vector3(10, 0, 0);
         Events.Start(ChaosEvent.Field);
@@ -481,10 +469,7 @@ public class LateEventTests
     {
         W2.Match();
         var cup = new Vector3(40, 0, 40);
-        var hole = W2.Hole(cup);
-        var ground = hole.gameObject.AddComponent<BoxCollider>();
-        ground.size = new Vector3(3, 0.2f, 3);
-        AccessTools.FieldRefAccess<GolfHole, Collider>("groundCollider")(hole) = ground;
+        var hole = W1.Hole(cup);
         W2.Layer(cup, 20, 2);
         Object.FindFirstObjectByType<Terrain>().terrainData.SetHoles(276, 276, new bool[1, 1]);
         Events.Start(ChaosEvent.MoveCup);
@@ -498,7 +483,6 @@ public class LateEventTests
     public void BackToSpawnReturnsGolferAndBallToTheTeeAndClearsTheCountdown()
     {
         var m = W2.Match();
-        W2.Hole(new Vector3(60, 0, 60));
         var spot = new GameObject("Tee spot").AddComponent<TeeingSpot>();
         spot.transform.position = new Vector3(20, 0, 20);
         m.Player.AsGolfer.ServerSetTeeingSpot(spot);
@@ -515,7 +499,7 @@ public class LateEventTests
     {
         var m = W2.Match();
         var cup = new Vector3(60, 0, 60);
-        W2.Hole(cup);
+        W1.Hole(cup);
         W2.Layer(cup, 15, 2);
         Golfers.Rival(new Vector3(5, 0, 5), 2).Item1.AsGolfer.ServerSpawnBall(new Vector3(5, 0.05f, 6), Quaternion.identity);
         Events.Start(ChaosEvent.JustFinish);

@@ -191,17 +191,27 @@ public class OwnClassTests
     }
 
     [Fact]
+    public void InPracticeAnAimedEventTargetsThePracticeHoleNearestTheHost()
+    {
+        T3.Host();
+        foreach (var at in new[] { new Vector3(-80, 0, 0), new Vector3(12, 0, 16) })
+        {
+            var hole = new GameObject("Practice hole").AddComponent<GolfHole>();
+            hole.transform.position = at;
+            HarmonyLib.Traverse.Create(hole).Field("isMainHole").SetValue(false);
+        }
+        EngineLoop.Step();
+        Events.Start(ChaosEvent.Wind);
+        Assert.Equal(new Vector3(12, 0, 16), EventWorld.PracticeTarget);
+    }
+
+    [Fact]
     public void MovedCupCutIsFilledAndTheOriginalOpenedAgainOnRestore()
     {
-        Plugin.Load();
-        T3.Ground();
+        Plugin.Match();
         var data = UnityEngine.Object.FindFirstObjectByType<Terrain>().terrainData;
         data.SetHoles(256, 256, new bool[1, 1]);
-        var hole = new GameObject("Hole").AddComponent<GolfHole>();
-        var green = hole.gameObject.AddComponent<BoxCollider>();
-        green.size = new Vector3(3, 0.2f, 3);
-        HarmonyLib.AccessTools.FieldRefAccess<GolfHole, Collider>("groundCollider")(hole) = green;
-        var cup = MovingCupTerrain.Capture(hole);
+        var cup = MovingCupTerrain.Capture(W1.Hole(Vector3.zero));
         cup.Move(new Vector3(10, 0, 0));
         Assert.True(data.IsHole(261, 256));
         Assert.False(data.IsHole(256, 256));

@@ -97,12 +97,7 @@ public class RemainingEventTests2
     {
         var m = Plugin.Match();
         var cup = new Vector3(0, 0, 20);
-        var hole = new GameObject("Hole");
-        hole.transform.position = cup;
-        hole.AddComponent<NetworkIdentity>();
-        hole.AddComponent<GolfHole>();
-        NetworkServer.Spawn(hole);
-        EngineLoop.Step();
+        W1.Hole(cup);
         Events.Option(ChaosEvent.WrongWay, 2, 270);
         Events.Option(ChaosEvent.WrongWay, 3, 20);
         Events.Start(ChaosEvent.WrongWay);
@@ -229,18 +224,12 @@ public class RemainingEventTests2
     {
         Plugin.Match();
         Plugin.Set(ChaosKey.ScalingSpeed, 1000f);
-        var go = new GameObject("Hole");
-        go.AddComponent<NetworkIdentity>();
-        var ground = go.AddComponent<BoxCollider>();
-        var hole = go.AddComponent<GolfHole>();
-        Traverse.Create(hole).Field("groundCollider").SetValue(ground);
-        NetworkServer.Spawn(go);
-        EngineLoop.Step();
+        var hole = Object.FindFirstObjectByType<GolfHole>();
         Events.Option(ChaosEvent.RandomHole, 2, 200);
         Events.Option(ChaosEvent.RandomHole, 3, 200);
         Events.Start(ChaosEvent.RandomHole);
         Plugin.Run(1f);
-        Assert.Equal(2f, go.transform.localScale.x, 2);
-        Assert.Equal(1f, go.transform.localScale.y);
+        Assert.Equal(2f, hole.transform.localScale.x, 2);
+        Assert.Equal(1f, hole.transform.localScale.y);
     }
 }

@@ -65,15 +65,13 @@ public class RemainingItemTests
     {
         var m = Items.Match(chance);
         Plugin.Set(ChaosKey.BeamWidth, 5f);
-        var vfx = new GameObject("Rail vfx").AddComponent<RailgunShootVfx>();
-        vfx.transform.SetParent(m.Player.transform, false);
-        var beam = new GameObject("Beam").AddComponent<ParticleSystem>();
-        HarmonyLib.Traverse.Create(vfx).Field("beams").SetValue(new[] { beam });
 
         Use(m, ItemType.Railgun);
 
-        Assert.Equal(width, beam.transform.localScale.x, 2);
-        Assert.Equal(100f, beam.transform.localScale.z, 1);
+        var beam = m.Player.GetComponentInChildren<RailgunShootVfx>().transform.Find("Beam");
+        Assert.Equal(width, beam.localScale.x, 2);
+        Assert.Equal(100f, beam.localScale.z, 1);
+        Assert.Equal(chance > 0f, Object.FindFirstObjectByType<RailAfterglow>() != null);
     }
 
     [Theory]

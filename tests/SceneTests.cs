@@ -27,10 +27,10 @@ public class SceneTests
         var bag = m.Player.Inventory;
         var spirit = Traverse.Create(bag).Field<ThunderstormSpiritVfx>("thunderstormSpiritVfx");
         bag.NetworknetworkedHasThunderstormSpirit = true;
-        Assert.Equal(2f, spirit.Value.transform.localScale.x, 3);
+        Assert.Equal(2f, spirit.Value.transform.lossyScale.x, 3);
         bag.NetworknetworkedHasThunderstormSpirit = false;
         bag.NetworknetworkedHasThunderstormSpirit = true;
-        Assert.Equal(2f, spirit.Value.transform.localScale.x, 3);
+        Assert.Equal(2f, spirit.Value.transform.lossyScale.x, 3);
     }
 
     [Fact]

@@ -51,6 +51,8 @@ public class CourseManager : SingletonNetworkBehaviour<CourseManager>
 
     public void ServerStartNextHole()
     {
+        // Each golfer's inventory is kept for the next hole.
+        ServerPersistentCourseData.ServerWritePlayerInventories();
         currentHoleGlobalIndex++;
         StartCourseInternal();
     }

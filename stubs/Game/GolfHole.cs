@@ -64,13 +64,13 @@ public static class GolfHoleManager
         if (hole == null || holes.Contains(hole)) return;
         holes.Add(hole);
         if (hole.FlagCollider != null) flagColliders.Add(hole.FlagCollider);
-        if (main || MainHole == null) MainHole = hole;
+        if (main) MainHole = hole;
     }
 
     public static void Deregister(GolfHole hole)
     {
         holes.Remove(hole);
         if (hole != null && hole.FlagCollider != null) flagColliders.Remove(hole.FlagCollider);
-        if (MainHole == hole) MainHole = holes.Count > 0 ? holes[0] : null;
+        if (MainHole == hole) MainHole = null;
     }
 }

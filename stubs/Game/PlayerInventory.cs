@@ -36,6 +36,9 @@ public class PlayerInventory : NetworkBehaviour
     public override void OnStartServer()
     {
         base.OnStartServer();
+        // A golfer spawning on the next hole takes the slots kept for it.
+        if (BNetworkManager.singleton.ServerTryGetPlayerGuidFromConnection(connectionToClient, out ulong guid) && ServerPersistentCourseData.TryGetPlayerInventory(guid, out InventorySlot[] kept))
+            foreach (InventorySlot slot in kept) slots.Add(slot);
         while (slots.Count < Settings.SlotCount) slots.Add(InventorySlot.Empty);
         for (int i = 0; i < slots.Count; i++) if (slots[i].itemType != ItemType.None) ServerAddValidItemUsesForSlot(slots[i]);
     }
@@ -481,7 +484,7 @@ public class PlayerInventory : NetworkBehaviour
         if (hasSpirit && thunderstormSpiritVfx == null)
         {
             thunderstormSpiritVfx = VfxPersistentData.GetUnusedThunderstormSpirit();
-            if (thunderstormSpiritVfx != null) thunderstormSpiritVfx.transform.SetParent(PlayerInfo.BonesParent, false);
+            if (thunderstormSpiritVfx != null) thunderstormSpiritVfx.transform.SetParent(transform, false);
         }
         else if (!hasSpirit && thunderstormSpiritVfx != null)
         {
