@@ -31,13 +31,23 @@ public static class HostedMatch
         ground.AddComponent<TerrainCollider>();
         new GameObject("GameManager").AddComponent<GameManager>();
         var camera = new GameObject("Main Camera").AddComponent<Camera>();
+        camera.gameObject.AddComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>();
         camera.transform.SetPositionAndRotation(new Vector3(0f, 2f, -4f), Quaternion.Euler(15f, 0f, 0f));
         GameManager.Camera = camera;
+        // The camera rig: the orbit module, which follows the local golfer (below), and the module controller with the camera.
+        var orbit = new GameObject("Orbit Camera Module").AddComponent<OrbitCameraModule>();
+        Serialized(new GameObject("CameraModuleController").AddComponent<CameraModuleController>(), "camera", camera);
+        CameraModuleController.SetCurrentModule(orbit);
         new GameObject("NetworkManager").AddComponent<BNetworkManager>();
         new GameObject("GolfCartManager").AddComponent<GolfCartManager>();
         new GameObject("TerrainManager").AddComponent<TerrainManager>();
+        new GameObject("OrbitalLaserManager").AddComponent<OrbitalLaserManager>();
         var prefabs = new GameObject("Prefabs");
         prefabs.SetActive(false);
+        // The thunderstorm manager and its lightning strike prefab.
+        var strike = Child(prefabs.transform, "Lightning Strike").gameObject;
+        strike.AddComponent<NetworkIdentity>();
+        Serialized(new GameObject("ThunderstormManager").AddComponent<ThunderstormManager>(), "lightningStrikePrefab", strike.AddComponent<ThunderstormLightningStrike>());
         GameManager.GolfSettings.BallPrefab = BallPrefab(prefabs.transform);
         GameManager.GolfCartSettings.Prefab = CartPrefab(prefabs.transform);
         var rocket = Projectile<Rocket>(prefabs.transform, "Rocket");
@@ -92,6 +102,7 @@ public static class HostedMatch
         CourseManager.ServerAddPlayer(h.Player);
         h.Player.AsGolfer.ServerSpawnBall(new Vector3(0f, 0.05f, 0.6f), Quaternion.identity);
         h.Ball = h.Player.AsGolfer.OwnBall;
+        orbit.SetSubject(h.Player.transform);
 
         // A golf cart next to the tee, spawned from the prefab as the game does.
         // It is parked kinematic: the stand-in physics has no contact solver to hold it up on its wheels.
@@ -132,7 +143,7 @@ public static class HostedMatch
     }
 
     // The game's item catalogue: each item a golfer can pick up and carry (Coffee to Dome Bomb) and the random item,
-    // one use each, its prefab a physical item with a body (a landmine's is a mine).
+    // one use each, its prefab a physical item with a body that can be hit (a landmine's is also a mine).
     public static void Items()
     {
         var holder = new GameObject("Item Prefabs").transform;
@@ -147,11 +158,30 @@ public static class HostedMatch
             data.Prefab.AddComponent<NetworkIdentity>();
             data.Prefab.AddComponent<Rigidbody>().useGravity = false;
             data.Prefab.AddComponent<Entity>();
-            if (type == ItemType.Landmine) data.Prefab.AddComponent<Landmine>();
-            else data.Prefab.AddComponent<Hittable>();
+            data.Prefab.AddComponent<Hittable>();
+            if (type == ItemType.Landmine) Mine(data.Prefab);
             data.Prefab.AddComponent<PhysicalItem>().ItemType = type;
             GameManager.AllItems.items.Add(data);
         }
+    }
+
+    // The mine: its art (a flat cylinder, its material faded near the camera as the game's is) and its vfx, the warning
+    // light and the armed beep.
+    static void Mine(GameObject go)
+    {
+        Transform model = GameObject.CreatePrimitive(PrimitiveType.Cylinder).transform;
+        Object.Destroy(model.GetComponent<Collider>());
+        model.name = "Model";
+        model.SetParent(go.transform, false);
+        model.localScale = new Vector3(0.3f, 0.03f, 0.3f);
+        var art = model.GetComponent<Renderer>();
+        art.sharedMaterial = new Material(art.sharedMaterial);
+        art.sharedMaterial.EnableKeyword("_CAMERAFADE_ON");
+        var vfx = Child(go.transform, "Vfx").gameObject.AddComponent<MineVfx>();
+        var light = vfx.gameObject.AddComponent<Light>();
+        light.enabled = false;
+        Serialized(vfx, "warningLight", light);
+        Serialized(go.AddComponent<Landmine>(), "vfx", vfx);
     }
 
     static Transform Child(Transform parent, string name)

@@ -375,6 +375,19 @@ public class EarlyEventTests
     }
 
     [Fact]
+    public void ItemRainArmsARainedMineAsTheGolfersProjectile()
+    {
+        var m = W1.Match();
+        Items.Only(ItemType.Landmine);
+        Events.Option(ChaosEvent.Rain, 2, 20);
+        Events.Option(ChaosEvent.Rain, 3, 3000);
+        Events.Start(ChaosEvent.Rain);
+        EngineLoop.Step();
+        var mine = Assert.Single(W1.Loose).GetComponent<Hittable>();
+        Assert.Equal(m.Player.AsGolfer, mine.ResponsibleSwingProjectilePlayer);
+    }
+
+    [Fact]
     public void FasterTimerDividesTheDrawInterval()
     {
         W1.Match();

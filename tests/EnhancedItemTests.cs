@@ -69,6 +69,18 @@ public class EnhancedItemTests
     }
 
     [Theory]
+    [InlineData(100f, true)]
+    [InlineData(0f, false)]
+    public void EnhancedElectromagnetShieldCallsDownLightning(float chance, bool strikes)
+    {
+        var m = Items.Match(chance);
+        W3Kit.Use(m, ItemType.ElectroMagnet);
+        Plugin.Run(5f);
+
+        Assert.Equal(strikes, Object.FindObjectsByType<ShieldLightning>(FindObjectsSortMode.None).Length > 0);
+    }
+
+    [Theory]
     [InlineData(100f, 1f, 4f, true)]
     [InlineData(100f, 0f, 4f, false)]
     [InlineData(0f, 1f, 2f, false)]

@@ -141,17 +141,23 @@ public class GameplayTests
         var h = Plugin.Match();
         Plugin.Set(ChaosKey.PlayerSize, size);
         EngineLoop.Run(150);
-        var camera = new GameObject("Main Camera").AddComponent<Camera>();
-        GameManager.Camera = camera;
-        var orbit = new GameObject("Orbit").AddComponent<OrbitCameraModule>();
-        orbit.SetSubject(h.Player.transform);
-        new GameObject("Cameras").AddComponent<CameraModuleController>();
-        CameraModuleController.SetCurrentModule(orbit);
+        var orbit = (OrbitCameraModule)CameraModuleController.CurrentModule;
 
-        EngineLoop.Run(2);
-
-        Assert.Equal(nearClip, camera.nearClipPlane, 4);
+        Assert.Equal(nearClip, GameManager.Camera.nearClipPlane, 4);
         Assert.Equal(distance, orbit.GetFovCorrectedDistance(7f), 3);
+    }
+
+    [Theory]
+    [InlineData(0.5f, false)]
+    [InlineData(1f, true)]
+    public void AMineFadesNearTheCameraOnlyWhileTheGolferIsNotSmall(float size, bool fades)
+    {
+        Plugin.Match();
+        var art = Items.Spawn(ItemType.Landmine, new Vector3(3f, 0f, 3f)).GetComponentInChildren<Renderer>().materials[0];
+        Plugin.Set(ChaosKey.PlayerSize, size);
+        EngineLoop.Run(150);
+
+        Assert.Equal(fades, art.IsKeywordEnabled("_CAMERAFADE_ON"));
     }
 
     [Fact]

@@ -33,7 +33,6 @@ public class ItemGroupTests
         var m = Items.Match(chance);
         Plugin.Set(ChaosKey.LaserDelay, 2f);
         Plugin.Set(ChaosKey.StrikeCount, 0f);
-        new GameObject("Lasers").AddComponent<OrbitalLaserManager>();
 
         Assert.True(Items.Give(m, ItemType.OrbitalLaser).TryUseItem(false));
         Plugin.Run(4f);

@@ -204,6 +204,7 @@ public class LateEventTests
         var colors = volume.sharedProfile.components.OfType<UnityEngine.Rendering.Universal.ColorAdjustments>().Single();
         Assert.True(colors.hueShift.overrideState);
         Assert.Equal(Mathf.Sin(Time.time * 1.6f) * 140f * 0.55f, colors.hueShift.value, 1);
+        Assert.True(GameManager.Camera.GetComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>().renderPostProcessing);
         Plugin.Run(1f);
         Assert.Empty(Object.FindObjectsByType<UnityEngine.Rendering.Volume>(FindObjectsSortMode.None));
     }

@@ -217,6 +217,9 @@ public class RemainingEventTests2
         EngineLoop.Step();
         var blur = Traverse.Create(typeof(CourseBlur)).Field("active").GetValue();
         Assert.Equal(40, Traverse.Create(blur).Field<int>("percent").Value);
+        var view = GameManager.Camera.GetComponent<UnityEngine.Rendering.Universal.UniversalAdditionalCameraData>();
+        UnityEngine.Rendering.RenderPipeline.SubmitRenderRequest(GameManager.Camera, new UnityEngine.Rendering.Universal.UniversalRenderPipeline.SingleCameraRequest());
+        Assert.Contains(blur, Traverse.Create(view.scriptableRenderer).Field<System.Collections.Generic.List<UnityEngine.Rendering.Universal.ScriptableRenderPass>>("queue").Value);
         var hud = GameplayScreenspaceUiCanvas.Canvas;
         Assert.Equal((RenderMode.ScreenSpaceCamera, GameManager.Camera), (hud.renderMode, hud.worldCamera));
         Plugin.Run(15.5f);

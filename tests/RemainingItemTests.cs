@@ -19,6 +19,23 @@ public class RemainingItemTests
         var mine = Object.FindObjectsByType<Landmine>(FindObjectsSortMode.None).Single();
         Assert.Equal(size, mine.transform.localScale.x, 2);
     }
+    [Theory]
+    [InlineData(100f, true)]
+    [InlineData(0f, false)]
+    public void EnhancedLandmineWarnsAGolferInItsWiderProximityRange(float chance, bool warns)
+    {
+        var m = Items.Match(chance);
+        Plugin.Set(ChaosKey.MineTrigger, 6f);
+        Use(m, ItemType.Landmine);
+        var mine = Object.FindObjectsByType<Landmine>(FindObjectsSortMode.None).Single();
+        mine.transform.position = new Vector3(20f, 0f, 20f);
+        Contacts.Touch(mine, Object.FindFirstObjectByType<TerrainCollider>(), Vector3.down, mine.transform.position, Vector3.up, null);
+        Golfers.Rival(new Vector3(30f, 0f, 20f), 2);
+        Plugin.Run(1.5f);
+
+        Assert.Equal(warns, mine.GetComponentInChildren<Light>(true).enabled);
+    }
+
     static PlayerInventory Use(HostedMatch.Handles m, ItemType type)
     {
         var inv = Items.Give(m, type);

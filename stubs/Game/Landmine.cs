@@ -90,7 +90,7 @@ public class Landmine : NetworkBehaviour
             }
             float distance = Mathf.Sqrt(distanceSquared);
             closest = Mathf.Min(closest, distance);
-            warning |= distance <= settings.LandmineWarningRange;
+            warning = true; // the query reaches only as far as the warning range
         }
         if (vfx != null) vfx.UpdateWarningState(warning, closest);
     }

@@ -51,14 +51,14 @@ public class OrbitCameraModule : MonoBehaviour
         return offset;
     }
 
+    // Poses the module; the module controller moves the camera to it.
     void LateUpdate()
     {
-        Camera camera = GameManager.Camera;
-        if (subject == null || camera == null) return;
+        if (subject == null) return;
         Quaternion rotation = Quaternion.Euler(pitch, yaw, 0f);
         Vector3 tracked = GetCurrentTargetTrackedPoint();
         Vector3 viewOffset = PhysicsCorrectViewPlaneOffset(tracked, Vector3.zero);
         float distance = PhysicsCorrectTargetDistance(tracked + viewOffset, rotation, GetFovCorrectedDistance(targetDistanceRaw));
-        camera.transform.SetPositionAndRotation(tracked + viewOffset + rotation * Vector3.back * distance, rotation);
+        transform.SetPositionAndRotation(tracked + viewOffset + rotation * Vector3.back * distance, rotation);
     }
 }
