@@ -117,6 +117,23 @@ public class GameplayTests
         Assert.Equal(speed, body.linearVelocity.z, 2);
     }
 
+    [Fact]
+    public void AGiantShotByAnElephantGunIsKnockedOutAndThrownUpAtItsScaledMinimum()
+    {
+        var h = Plugin.Match();
+        Assert.True(Items.Give(h, ItemType.JumboBurger).TryUseItem(false));
+        Plugin.Run(4f);
+        var (rival, _) = Golfers.Rival(new Vector3(0, 0, 3), 2);
+        rival.transform.rotation = Quaternion.Euler(0, 180, 0);
+        Assert.True(rival.Inventory.ServerTryAddItem(ItemType.ElephantGun, 1));
+        rival.Inventory.SelectItemAt(0);
+
+        Assert.True(rival.Inventory.TryUseItem(false));
+
+        Assert.True(h.Player.Movement.IsKnockedOut);
+        Assert.Equal(2f * GameManager.ItemSettings.ElephantGunShotDiveMinUpwardsSpeed, h.Player.AsEntity.Rigidbody.linearVelocity.y, 3);
+    }
+
     [Theory]
     [InlineData(2f, 2f)]
     [InlineData(0.5f, 0.5f)]
@@ -222,7 +239,7 @@ public class GameplayTests
         var h = Plugin.Match();
         Plugin.Set(ChaosKey.SizeSwing, 1f);
         Plugin.Set(ChaosKey.PlayerSize, size);
-        Traverse.Create(GameManager.GolfBallSettings).Property("LinearAirDragFactor").SetValue(0f);
+        SingletonNetworkBehaviour<WindManager>.Instance.NetworkcurrentWindSpeed = 0;
         EngineLoop.Run(150);
         var body = h.Ball.Rigidbody;
         body.position = h.Ball.transform.position = new Vector3(0f, 60f, 0f);

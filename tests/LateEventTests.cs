@@ -107,12 +107,18 @@ public class LateEventTests
     public void IceAgeFreezesARunningGolferWithItsMomentum()
     {
         var m = W2.Match();
-        m.Player.GetComponent<PlayerInput>().MoveAction.Set(Vector2.up);
+        var input = m.Player.GetComponent<PlayerInput>().MoveAction;
+        input.Set(Vector2.up);
         Plugin.Run(0.5f);
         var running = m.Player.AsEntity.Rigidbody.linearVelocity;
         Assert.True(running.z > 3f);
         Events.Start(ChaosEvent.IceAge);
         Assert.Equal(running, m.Player.AsEntity.Rigidbody.linearVelocity);
+        // Letting go of the input does not stop the golfer in the ice: it slides on.
+        input.Set(Vector2.zero);
+        var at = m.Player.transform.position.z;
+        Plugin.Run(1f);
+        Assert.True(m.Player.transform.position.z - at > 0.5f);
     }
 
     [Fact]

@@ -138,14 +138,22 @@ public class RemainingEventTests2
         CourseManager.PlayerStates.Clear();
         var m = Plugin.Match();
         EngineLoop.Step();
-        var (rival, conn) = Golfers.Rival(new Vector3(5, 0, 0), 2);
+        var (rival, _) = Golfers.Rival(new Vector3(0, 0, 5), 2);
+        rival.transform.rotation = Quaternion.Euler(0, 180, 0);
+        rival.AsGolfer.ServerSpawnBall(new Vector3(0, 0.05f, 4.4f), Quaternion.identity);
+        var ball = rival.AsGolfer.OwnBall;
         Events.Option(ChaosEvent.Doge, 2, 15);
         Events.Start(ChaosEvent.Doge);
-        rival.Movement.TryKnockOut(m.Player, KnockoutType.BallToCollider, false, Vector3.zero, 0, Vector3.zero, ElectromagnetShieldHitBlockType.None,
-            ItemUseId.Invalid, false, ProjectileReflectionData.NotReflected, false, out _, out _);
-        int before = Golfers.Score(1);
-        Messages.Send(conn, typeof(ExpansionNetwork), "BallKO", ("Ball", m.Ball.netId), ("Shooter", m.Player.netId), ("Draw", ChaosEvents.End(ChaosEvent.Doge)));
-        Assert.Equal(before + 15, Golfers.Score(1));
+        rival.AsGolfer.SetIsAimingSwing(true);
+        rival.AsGolfer.StartChargingSwing();
+        EngineLoop.Run(20);
+        rival.AsGolfer.ReleaseSwing();
+        for (var i = 0; i < 100 && ball.transform.position.z > 0.5f; i++) EngineLoop.Step();
+
+        // The ball reaches the host, who confirms its own knockout; the game adds its knockout point.
+        Contacts.Touch(ball.AsEntity.AsHittable, m.Player.Movement.HittableCollider, -ball.Rigidbody.linearVelocity, ball.Rigidbody.position, Vector3.forward, ball.Collider);
+
+        Assert.Equal(1 + 15, Golfers.Score(2));
     }
 
     [Theory]

@@ -95,7 +95,8 @@ public class Hittable : NetworkBehaviour
         if (isServer && frozenState == FrozenState.Frozen &&
             NetworkTime.time - frozenStateChangeTimestamp >= GameManager.ItemSettings.FreezeBombFreezeDuration)
             NetworkfrozenState = FrozenState.NOT_FROZEN;
-        if (AsEntity.IsGolfBall && !body.isKinematic)
+        // Air drag acts on a ball in the air; the ground damps a rolling one.
+        if (AsEntity.IsGolfBall && !body.isKinematic && !AsEntity.AsGolfBall.IsGrounded)
         {
             GolfBallSettings ball = GameManager.GolfBallSettings;
             float drag = currentlySwungSwingType == SwingType.DRIVER ? ball.RocketDriverSwingLinearAirDragFactor
@@ -113,7 +114,7 @@ public class Hittable : NetworkBehaviour
         Vector3 wind = WindManager.Wind;
         Vector3 along = velocity.sqrMagnitude > 0f ? Vector3.Project(wind, velocity) : wind;
         Vector3 relative = velocity - along * windFactor - (wind - along) * crossWindFactor;
-        float fraction = BMath.Max(0f, linearAirDragFactor * relative.magnitude * Time.fixedDeltaTime);
+        float fraction = BMath.Max(0f, linearAirDragFactor * relative.sqrMagnitude * Time.fixedDeltaTime);
         body.linearVelocity = velocity - relative * Mathf.Min(fraction, 1f);
     }
 
@@ -223,9 +224,20 @@ public class Hittable : NetworkBehaviour
     public void HitWithSwingProjectileInternal(Vector3 localHitPoint, Vector3 direction, float normalizedForce, Hittable projectile,
         bool isHoming, SwingType swingType, ProjectileReflectionData reflectionData, PlayerGolfer responsiblePlayer)
     {
+        // A golfer takes the hit through its own hit physics.
+        if (AsEntity.IsPlayer)
+        {
+            AsEntity.PlayerInfo.Movement.OnLocalPlayerWillApplySwingProjectileHitPhysics(projectile, direction, normalizedForce, responsiblePlayer, reflectionData);
+            return;
+        }
+        ApplyKnockback(GetSwingProjectileHitKnockback(direction, normalizedForce));
+    }
+
+    public Vector3 GetSwingProjectileHitKnockback(Vector3 direction, float normalizedForce)
+    {
         SwingHittableSettings swing = SwingSettings;
         float speed = Mathf.Lerp(swing.ProjectileMinHitCollisionSpeed, swing.ProjectileMaxHitCollisionSpeed, normalizedForce);
-        ApplyKnockback(ApplyDefaultKnockbackReduction(direction.normalized * speed));
+        return ApplyDefaultKnockbackReduction(direction.normalized * speed);
     }
 
     // A golfer's own ball coming back knocks the golfer out, as a ball hit does.
@@ -317,7 +329,11 @@ public class Hittable : NetworkBehaviour
                 knockback = direction.normalized * item.DefaultKnockbackSpeed;
                 break;
         }
-        ApplyKnockback(ApplyDefaultKnockbackReduction(knockback));
+        knockback = ApplyDefaultKnockbackReduction(knockback);
+        // A golfer takes the hit through its own hit physics.
+        if (AsEntity.IsPlayer)
+            AsEntity.PlayerInfo.Movement.OnLocalPlayerWillApplyItemHitPhysics(itemUser != null ? itemUser.PlayerInfo : null, itemType, itemUseId, knockback);
+        else ApplyKnockback(knockback);
     }
 
     void ServerSwapPlaces(PlayerInventory itemUser, ItemUseId itemUseId)

@@ -245,7 +245,8 @@ public class PlayerMovement : NetworkBehaviour
 
     private void UpdateMovementSpeed()
     {
-        if (IsKnockedOut || divingState != DivingState.None || IsRespawningOrDrowning) return;
+        // A golfer frozen in ice is not driven by its input.
+        if (IsKnockedOut || divingState != DivingState.None || IsRespawningOrDrowning || PlayerInfo.AsHittable.FrozenState != FrozenState.NOT_FROZEN) return;
         currentMoveSpeed = GetTargetSpeed();
         Vector3 wish = transform.rotation * new Vector3(MoveInput.x, 0f, MoveInput.y);
         if (wish.sqrMagnitude > 1f) wish.Normalize();
@@ -410,7 +411,7 @@ public class PlayerMovement : NetworkBehaviour
     public void OnLocalPlayerWillApplySwingProjectileHitPhysics(Hittable projectile, Vector3 worldDirection, float normalizedForce, PlayerGolfer responsiblePlayer, ProjectileReflectionData reflectionData)
     {
         KnockoutType type = projectile != null && projectile.AsEntity.IsGolfBall ? KnockoutType.BallToCollider : KnockoutType.None;
-        TryKnockOut(responsiblePlayer != null ? responsiblePlayer.PlayerInfo : null, type, false, Vector3.zero, 0f, worldDirection * normalizedForce,
+        TryKnockOut(responsiblePlayer != null ? responsiblePlayer.PlayerInfo : null, type, false, Vector3.zero, 0f, PlayerInfo.AsHittable.GetSwingProjectileHitKnockback(worldDirection, normalizedForce),
             ElectromagnetShieldHitBlockType.None, ItemUseId.Invalid, false, reflectionData, false, out _, out _);
     }
 
