@@ -29,6 +29,11 @@ public static class HostedMatch
         ground.transform.position = new Vector3(-500f, 0f, -500f);
         ground.AddComponent<Terrain>().terrainData = new TerrainData();
         ground.AddComponent<TerrainCollider>();
+        // The course's level bounds: the terrain's extent.
+        var level = new GameObject("BoundsManager").AddComponent<BoundsManager>();
+        Vector3 extent = ground.GetComponent<Terrain>().terrainData.size;
+        level.levelBounds = new Bounds(ground.transform.position + extent * 0.5f, extent);
+        level.hasLevelBounds = true;
         new GameObject("GameManager").AddComponent<GameManager>();
         var camera = new GameObject("Main Camera").AddComponent<Camera>();
         camera.transform.SetPositionAndRotation(new Vector3(0f, 2f, -4f), Quaternion.Euler(15f, 0f, 0f));
@@ -57,6 +62,10 @@ public static class HostedMatch
             UiChild(prefabs.transform, "Player Entry").AddComponent<HoleProgressBarPlayerEntryUi>());
         Serialized(UiChild(hud.transform, "Name Tags").AddComponent<NameTagManager>(), "nameTagPrefab",
             UiChild(prefabs.transform, "Name Tag").AddComponent<NameTagUi>());
+        // The HUD's text pop-ups with their prefab, and the swing preview line.
+        Serialized(UiChild(hud.transform, "Text Popups").AddComponent<TextPopupManager>(), "popupPrefab",
+            UiChild(prefabs.transform, "Text Popup").AddComponent<TextPopupUi>());
+        new GameObject("Swing Trajectory Preview", typeof(LineRenderer)).AddComponent<SwingTrajectoryPreview>();
         var course = new GameObject("CourseManager").AddComponent<CourseManager>();
         var wind = new GameObject("WindManager").AddComponent<WindManager>();
         var chat = new GameObject("TextChatManager").AddComponent<TextChatManager>();

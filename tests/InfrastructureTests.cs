@@ -140,19 +140,10 @@ public class InfrastructureTests
     [InlineData(-3, "-3 Leader")]
     public void ClientPopsReceivedScoreNoticesOverTheGolfer(int points, string text)
     {
-        T3.Client();
-        MirrorHost.ClientSpawn(new GameObject("CourseManager").AddComponent<CourseManager>().gameObject, 3);
-        var popups = new GameObject("TextPopupManager").AddComponent<TextPopupManager>();
-        var prefab = new GameObject("Popup prefab");
-        prefab.SetActive(false);
-        HarmonyLib.Traverse.Create(popups).Field("popupPrefab").SetValue(prefab.AddComponent<TextPopupUi>());
-        var me = Golfers.ClientOwn().gameObject;
-        me.AddComponent<PlayerId>().Networkguid = 7;
-        MirrorHost.ClientSpawn(me, 5, isLocalPlayer: true);
-        MirrorHost.FromServer(new ExpansionNetwork.Hello { Version = "4.0.0" });
-        MirrorHost.FromServer(new ExpansionNetwork.Notice { Player = 7, Points = points, Reason = "Leader" });
+        Plugin.Match();
+        MirrorHost.FromServer(new ExpansionNetwork.Notice { Player = 1, Points = points, Reason = "Leader" });
         EngineLoop.Run(2);
-        Assert.Equal(text, Assert.Single(popups.GetComponentsInChildren<TextPopupUi>(true)).Text);
+        Assert.Equal(text, Assert.Single(TextPopupManager.Instance.GetComponentsInChildren<TextPopupUi>(true)).Text);
     }
 
     [Fact]
