@@ -209,7 +209,6 @@ public class CartTests
         var m = W1.Match();
         W1.Hole(new Vector3(0f, 0f, 60f));
         Events.Start(ChaosEvent.Ride);
-        new GameObject("Bounds").AddComponent<BoundsManager>();
         new GameObject("Water").AddComponent<MainOutOfBoundsHazard>().transform.position = Vector3.down;
         m.Cart.transform.position = new Vector3(30f, -2f, 30f);
         EngineLoop.Step();

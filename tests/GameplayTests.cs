@@ -292,18 +292,57 @@ public class GameplayTests
     public void TheAimLineOfABigGolferIsWiderAndLonger(float size, float width, float length)
     {
         var h = Plugin.Match();
-        Plugin.Set(ChaosKey.SizeSwing, 1f);
         Plugin.Set(ChaosKey.PlayerSize, size);
         EngineLoop.Run(150);
-        var line = new GameObject("Swing Preview").AddComponent<LineRenderer>();
-        line.gameObject.AddComponent<SwingTrajectoryPreview>();
 
         h.Player.AsGolfer.SetIsAimingSwing(true);
         EngineLoop.Run(2);
 
-        var points = Enumerable.Range(0, line.positionCount).Select(line.GetPosition).ToArray();
+        var line = SwingTrajectoryPreview.Instance.GetComponent<LineRenderer>();
         Assert.Equal(width, line.widthMultiplier, 3);
-        Assert.Equal(length, points[^1].z - points[0].z, 2);
+        Assert.Equal(length, Vector3.Distance(line.GetPosition(0), line.GetPosition(line.positionCount - 1)), 2);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void TheSwingPreviewOfABigGolferArcsFromTheBallInReachAlongThePitchedAim(bool rivalBall)
+    {
+        var h = Plugin.Match();
+        Plugin.Set(ChaosKey.SizeSwing, 1f);
+        Plugin.Set(ChaosKey.PlayerSize, 2f);
+        EngineLoop.Run(150);
+        if (rivalBall)
+        {
+            Plugin.Set((int)MatchSetupRules.Rule.HitOtherPlayersBalls, 1f);
+            var (rival, _) = Golfers.Rival();
+            rival.AsGolfer.ServerSpawnBall(h.Ball.transform.position, Quaternion.identity);
+            h.Ball.transform.position = new Vector3(0f, 0.05f, -5f);
+        }
+
+        h.Player.AsGolfer.SetIsAimingSwing(true);
+        EngineLoop.Run(2);
+
+        // The plug-in's arc: it rises along the pitched aim and comes down again.
+        var line = SwingTrajectoryPreview.Instance.GetComponent<LineRenderer>();
+        Assert.True(line.enabled);
+        Assert.True(line.GetPosition(1).y > line.GetPosition(0).y);
+        Assert.True(line.GetPosition(line.positionCount - 1).y < line.GetPosition(line.positionCount - 2).y);
+    }
+
+    [Fact]
+    public void TheSwingDistanceEstimateTellsALandingOutsideTheLevelBounds()
+    {
+        var golfer = Plugin.Match().Player;
+        golfer.AsGolfer.SetIsAimingSwing(true);
+        EngineLoop.Run(2);
+        Assert.False(golfer.AsGolfer.EstimatedLandingOutOfBounds);
+
+        golfer.Movement.Teleport(new Vector3(0f, 0f, 470f), Quaternion.identity, true);
+        golfer.AsGolfer.ServerReturnBallToPlayer();
+        EngineLoop.Run(2);
+
+        Assert.True(golfer.AsGolfer.EstimatedLandingOutOfBounds);
     }
 
     [Theory]

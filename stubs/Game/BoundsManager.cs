@@ -1,4 +1,4 @@
-// Stand-in for the game: BoundsManager (level bounds and secondary out-of-bounds hazards), BoundsState, BoundsStateExtensions and BoundsJobHelper (the job-side bounds and winding-angle math).
+// Stand-in for the game: BoundsManager (level bounds, their boundary curves and secondary out-of-bounds hazards), BoundsState, BoundsStateExtensions and BoundsJobHelper (the job-side bounds and winding-angle math).
 using Unity.Collections;
 using Unity.Mathematics;
 using UnityEngine;
@@ -34,6 +34,22 @@ public class BoundsManager : SingletonBehaviour<BoundsManager>
         if (!HasInstance || !Instance.hasLevelBounds) return false;
         bounds = Instance.levelBounds;
         return true;
+    }
+
+    // The level boundary as curves: the four straight edges of the level bounds (none without bounds).
+    public static NativeArray<BezierCurve> GetLevelBoundaryCurves(Allocator allocator)
+    {
+        Bounds bounds = default;
+        if (!TryGetLevelBounds(ref bounds)) return new NativeArray<BezierCurve>(0, allocator);
+        Vector3 min = bounds.min, max = bounds.max;
+        Vector3[] corners = { min, new Vector3(max.x, min.y, min.z), new Vector3(max.x, min.y, max.z), new Vector3(min.x, min.y, max.z) };
+        var curves = new NativeArray<BezierCurve>(corners.Length, allocator);
+        for (int i = 0; i < corners.Length; i++)
+        {
+            Vector3 a = corners[i], b = corners[(i + 1) % corners.Length];
+            curves[i] = new BezierCurve(a, Vector3.Lerp(a, b, 1f / 3f), Vector3.Lerp(a, b, 2f / 3f), b);
+        }
+        return curves;
     }
 
     public static bool IsPointInLevelBoundsImmediate(Vector3 point)

@@ -71,6 +71,7 @@ public class PlayerGolfer : NetworkBehaviour
     public float SwingNormalizedPower => swingNormalizedPower;
     public float SwingPitch => swingPitch;
     public float EstimatedHoleDistance { get; private set; }
+    public bool EstimatedLandingOutOfBounds { get; private set; }
 
     // Input from PlayerInput: aim, charge, release.
     public void SetIsAimingSwing(bool aiming)
@@ -117,16 +118,19 @@ public class PlayerGolfer : NetworkBehaviour
             speed = GetSwingHitSpeedEstimate();
             ownBallInReach = false;
             target = null;
+            Quaternion aim = GetSwingRotation();
+            // The target is the first hittable the swing would strike, the own ball included.
             for (int i = 0; i < count; i++)
             {
                 if (!CanHitCollider(swingHitBuffer[i], out Hittable hittable)) continue;
                 if (hittable.AsEntity.AsGolfBall != null && hittable.AsEntity.AsGolfBall == ownBall) ownBallInReach = true;
-                else if (target == null) target = hittable;
+                if (target == null) target = hittable;
             }
-            if (ownBallInReach) origin = ownBall.transform.position;
+            if (target != null) origin = target.transform.position;
             _ = ownBallInReach && UpdateHoleDistanceEstimationForOwnBall();
-            SwingTrajectoryPreview.SetIsLockedOn(target != null);
-            SwingTrajectoryPreview.SetData(origin, speed, transform.forward);
+            // The stand-in golfer never locks on: its swing has no homing target.
+            SwingTrajectoryPreview.SetIsLockedOn(false);
+            SwingTrajectoryPreview.SetData(origin, speed, aim * Vector3.forward);
         }
 
         bool UpdateHoleDistanceEstimationForOwnBall()
@@ -150,7 +154,7 @@ public class PlayerGolfer : NetworkBehaviour
                 if (position.y < ball.transform.position.y) position.y = ball.transform.position.y;
                 estimates[i] = new SwingDistanceEstimation { worldPosition2d = new float2(position.x, position.z), distance = Vector3.Distance(ball.transform.position, position) };
             }
-            if (!levelBoundaryCurves.IsCreated) levelBoundaryCurves = new NativeArray<BezierCurve>(0, Allocator.Persistent);
+            if (!levelBoundaryCurves.IsCreated) levelBoundaryCurves = BoundsManager.GetLevelBoundaryCurves(Allocator.Persistent);
             NativeArray<float> angles = new NativeArray<float>(samples * levelBoundaryCurves.Length, Allocator.TempJob);
             GetBezierWindingAnglesSwingDistanceEstimationJob job = new GetBezierWindingAnglesSwingDistanceEstimationJob
             {
@@ -160,6 +164,10 @@ public class PlayerGolfer : NetworkBehaviour
             };
             job.Schedule(angles.Length, 16, default).Complete();
             EstimatedHoleDistance = estimates[samples - 1].distance;
+            // The landing point (the last sample) is inside the level when the boundary winds once around it.
+            float winding = 0f;
+            for (int i = angles.Length - levelBoundaryCurves.Length; i < angles.Length; i++) winding += angles[i];
+            EstimatedLandingOutOfBounds = levelBoundaryCurves.Length > 0 && Mathf.Abs(winding) < Mathf.PI;
             estimates.Dispose();
             angles.Dispose();
             return true;
@@ -178,6 +186,9 @@ public class PlayerGolfer : NetworkBehaviour
         SwingHittableSettings settings = ownBall != null && ownBall.AsEntity != null && ownBall.AsEntity.AsHittable != null ? ownBall.AsEntity.AsHittable.SwingSettings : null;
         return settings != null ? Mathf.Lerp(settings.MinPowerSwingHitSpeed, settings.MaxPowerSwingHitSpeed, isChargingSwing ? swingNormalizedPower : 1f) : 20f;
     }
+
+    // The swing's aim: the golfer's facing pitched up by the swing pitch.
+    private Quaternion GetSwingRotation() => Quaternion.AngleAxis(-swingPitch, transform.right) * transform.rotation;
 
     private SwingType GetSwingType()
     {
@@ -219,7 +230,7 @@ public class PlayerGolfer : NetworkBehaviour
         {
             if (!CanHitCollider(swingHitBuffer[i], out Hittable hittable) || !processedHittableBuffer.Add(hittable)) continue;
             if (hittable.AsEntity.AsGolfBall != null && hittable.AsEntity.AsGolfBall == ownBall) hitOwnBall = true;
-            Vector3 direction = Quaternion.AngleAxis(-swingPitch, transform.right) * transform.forward;
+            Vector3 direction = GetSwingRotation() * Vector3.forward;
             hittable.HitWithGolfSwing(hittable.transform.InverseTransformPoint(box.center), direction, power, false, null, false, swingType, this);
         }
         if (hitOwnBall) HoleProgressBarUi.IncrementStrokes();
