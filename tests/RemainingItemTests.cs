@@ -19,6 +19,7 @@ public class RemainingItemTests
         var mine = Object.FindObjectsByType<Landmine>(FindObjectsSortMode.None).Single();
         Assert.Equal(size, mine.transform.localScale.x, 2);
     }
+
     [Theory]
     [InlineData(100f, true)]
     [InlineData(0f, false)]
