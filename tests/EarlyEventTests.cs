@@ -251,15 +251,21 @@ public class EarlyEventTests
     public void RubberBallsBounceBackUpToTheRolledShareOfTheDrop()
     {
         var m = W1.Match();
-        Events.Option(ChaosEvent.Rubber, 3, 50);
-        Events.Option(ChaosEvent.Rubber, 4, 50);
+        SingletonNetworkBehaviour<WindManager>.Instance.NetworkcurrentWindSpeed = 0;
+        Events.Option(ChaosEvent.Rubber, 3, 150);
+        Events.Option(ChaosEvent.Rubber, 4, 150);
         Events.Start(ChaosEvent.Rubber);
-        Assert.Equal(50f, W1.Rule(21744));
-        m.Ball.transform.position = new Vector3(5f, 2f, 5f);
-        while (m.Ball.transform.position.y > 0.05f) EngineLoop.Step();
+        Assert.Equal(150f, W1.Rule(21744));
+        var body = m.Ball.Rigidbody;
+        body.position = m.Ball.transform.position = new Vector3(5f, 1f, 5f);
+        body.linearVelocity = new Vector3(0f, 8f, 0f);
+        float peak = 1f;
+        while (body.linearVelocity.y > 0f || body.position.y > 0.05f) { EngineLoop.Step(); peak = Mathf.Max(peak, body.position.y); }
+        float fall = peak - body.position.y, low = body.position.y;
         Contacts.Touch(m.Ball, Object.FindFirstObjectByType<TerrainCollider>(), Vector3.up);
-        float rise = m.Ball.Rigidbody.linearVelocity.y;
-        Assert.InRange(rise * rise / (2f * -Physics.gravity.y), 0.8f, 1.2f);
+        peak = low;
+        do { EngineLoop.Step(); peak = Mathf.Max(peak, body.position.y); } while (body.linearVelocity.y > 0f);
+        Assert.True(peak - low >= 1.42f * fall, $"{peak - low} after a fall of {fall}");
     }
     [Fact]
     public void ZombieGolfCartWakesTheFreeCartBlindAfterTheDelay()

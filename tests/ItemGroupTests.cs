@@ -98,4 +98,20 @@ public class ItemGroupTests
 
         Assert.Equal(pushed, body.linearVelocity.magnitude > 1f);
     }
+
+    [Fact]
+    public void ReturnPistolDropsAPistolInFrontOfTheGolferAnEnhancedPistolKnockedOut()
+    {
+        var m = Items.Match(100f);
+        Plugin.Set(ChaosKey.Pistol, 1f);
+        Plugin.Set(ChaosKey.ReturnPistol, 1f);
+        var (rival, _) = Golfers.Rival(m.Player.transform.position + m.Player.transform.forward * 8f, 2);
+
+        Assert.True(Items.Give(m, ItemType.Pistol).TryUseItem(false));
+        Assert.True(rival.Movement.IsKnockedOut);
+        Plugin.Run(16f);
+
+        var pistol = Object.FindObjectsByType<PhysicalItem>(FindObjectsSortMode.None).Single(i => i.gameObject.activeInHierarchy && i.ItemType == ItemType.Pistol);
+        Assert.InRange(rival.transform.InverseTransformPoint(pistol.transform.position).z, 0.5f, 2f);
+    }
 }

@@ -17,9 +17,9 @@ public class GolfSettings : ScriptableObject
 
 public class GolfBallSettings : ScriptableObject
 {
-    public float LinearAirDragFactor { get; private set; } = 0.01f;
-    public float RocketDriverSwingLinearAirDragFactor { get; private set; } = 0.005f;
-    public float JumboBurgerGiantSwingLinearAirDragFactor { get; private set; } = 0.008f;
+    public float LinearAirDragFactor { get; private set; } = 0.0002f;
+    public float RocketDriverSwingLinearAirDragFactor { get; private set; } = 0.0001f;
+    public float JumboBurgerGiantSwingLinearAirDragFactor { get; private set; } = 0.00016f;
     public float FullStopMaxDampingSpeed { get; private set; } = 0.4f;
     public float FullStopMinDampingSpeed { get; private set; } = 0.1f;
     public float StationaryStateSpeedThresholdSquared { get; private set; } = 0.01f;

@@ -420,8 +420,8 @@ public class PlayerMovement : NetworkBehaviour
         ItemSettings items = GameManager.ItemSettings;
         Vector3 velocity = knockbackVelocity;
         if (itemType == ItemType.ElephantGun) velocity.y = Mathf.Max(velocity.y, items.ElephantGunShotDiveMinUpwardsSpeed);
-        TryKnockOut(responsiblePlayer, KnockoutType.None, false, Vector3.zero, 0f, velocity, ElectromagnetShieldHitBlockType.None, itemUseId, false,
-            ProjectileReflectionData.NotReflected, false, out _, out _);
+        TryKnockOut(responsiblePlayer, itemType == ItemType.Pistol ? KnockoutType.Bullet : KnockoutType.None, false, Vector3.zero, 0f, velocity,
+            ElectromagnetShieldHitBlockType.None, itemUseId, false, ProjectileReflectionData.NotReflected, false, out _, out _);
     }
 
     public bool TryKnockOut(PlayerInfo responsiblePlayer, KnockoutType knockoutType, bool immune, Vector3 localHitPoint, float knockoutDurationOverride,
