@@ -82,6 +82,21 @@ public class ItemGroupTests
     }
 
     [Theory]
+    [InlineData(100f, 3f)]
+    [InlineData(0f, 1f)]
+    public void EnhancedSwitcherooFliesWithItsLargerVisuals(float chance, float size)
+    {
+        var m = Items.Match(chance);
+        Plugin.Set(ChaosKey.SwitcherooSize, 3f);
+
+        Assert.True(Items.Give(m, ItemType.Switcheroo).TryUseItem(false));
+
+        var shot = Object.FindFirstObjectByType<SwitcherooProjectile>();
+        Assert.Equal(size, shot.GetComponentInChildren<ParticleSystem>().main.startSizeMultiplier, 2);
+        Assert.Equal(size, shot.GetComponentInChildren<TrailRenderer>().widthMultiplier, 2);
+    }
+
+    [Theory]
     [InlineData(100f, true)]
     [InlineData(0f, false)]
     public void EnhancedPistolPelletsHitACartBesideTheAimLine(float chance, bool pushed)

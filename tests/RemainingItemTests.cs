@@ -85,11 +85,28 @@ public class RemainingItemTests
         Plugin.Set(ChaosKey.BeamWidth, 5f);
 
         Use(m, ItemType.Railgun);
+        Plugin.Run(1.5f);
 
         var beam = m.Player.GetComponentInChildren<RailgunShootVfx>().transform.Find("Beam");
         Assert.Equal(width, beam.localScale.x, 2);
         Assert.Equal(100f, beam.localScale.z, 1);
         Assert.Equal(chance > 0f, Object.FindFirstObjectByType<RailAfterglow>() != null);
+    }
+
+    [Theory]
+    [InlineData(100f, 3f)]
+    [InlineData(0f, 1.5f)]
+    public void EnhancedRailgunShootsAfterItsChargeTime(float chance, float charge)
+    {
+        var m = Items.Match(chance);
+        Plugin.Set(ChaosKey.ChargeTime, 2f);
+        Use(m, ItemType.Railgun);
+        var beam = m.Player.GetComponentInChildren<RailgunShootVfx>().transform.Find("Beam");
+
+        Plugin.Run(charge - 0.1f);
+        Assert.Equal(1f, beam.localScale.z);
+        Plugin.Run(0.2f);
+        Assert.Equal(100f, beam.localScale.z, 1);
     }
 
     [Theory]

@@ -192,7 +192,7 @@ public class PlayerInventory : NetworkBehaviour
             case ItemType.Landmine: CmdSpawnLandmine(transform.position + transform.forward, transform.rotation, Vector3.zero, Vector3.zero, LandmineArmType.BecomeArmedOnContact, id, hash); break;
             case ItemType.Pistol: case ItemType.ElephantGun: ShootFirearm(slot.itemType, id, hash); break;
             case ItemType.DomeBomb: StartCoroutine(PlaceWallRoutine(equippedItemIndex, id, hash)); return true;
-            case ItemType.Railgun: PlayRailgunShotEffects(new ItemAimPoint { worldPoint = GetRailgunBeamOriginPosition() + transform.forward * GameManager.ItemSettings.RailgunMaxShotDistance }); CmdConsumeUse(hash); break;
+            case ItemType.Railgun: StartCoroutine(ChargeRailgunRoutine(equippedItemIndex, hash)); return true;
             case ItemType.OrbitalLaser: CmdConsumeUse(hash); OrbitalLaserManager.ServerActivateLaser(this, null, transform.position + transform.forward * 10f, id); break;
             case ItemType.Igniter: CmdConsumeUse(hash); ShootFireball(id); break;
             case ItemType.Switcheroo: CmdConsumeUse(hash); ThrowSwitcheroo(id); break;
@@ -407,6 +407,11 @@ public class PlayerInventory : NetworkBehaviour
         go.transform.position = transform.position + Vector3.up * 1.2f + transform.forward * 1.5f;
         go.AddComponent<NetworkIdentity>();
         go.AddComponent<Rigidbody>().useGravity = false;
+        // Its visuals: a particle system and a trail.
+        GameObject visuals = new GameObject("Visuals");
+        visuals.transform.SetParent(go.transform, false);
+        visuals.AddComponent<ParticleSystem>();
+        visuals.AddComponent<TrailRenderer>();
         SwitcherooProjectile projectile = go.AddComponent<SwitcherooProjectile>();
         projectile.ServerInitialize(PlayerInfo, transform.rotation, transform.forward * 40f, itemUseId);
         NetworkServer.Spawn(go);
@@ -427,6 +432,16 @@ public class PlayerInventory : NetworkBehaviour
         storm.transform.position = transform.position;
         storm.ServerInitialize(this, itemUseId);
         NetworkServer.Spawn(storm.gameObject);
+    }
+
+    // Railgun: charges for the charge duration, then shoots along the aim; the use is spent once shot.
+    private IEnumerator ChargeRailgunRoutine(int slotIndex, ulong hash)
+    {
+        float chargeDuration = GameManager.ItemSettings.RailgunChargeDuration;
+        if (chargeDuration > 0f) yield return new WaitForSeconds(chargeDuration);
+        PlayRailgunShotEffects(new ItemAimPoint { worldPoint = GetRailgunBeamOriginPosition() + transform.forward * GameManager.ItemSettings.RailgunMaxShotDistance });
+        CmdConsumeUse(hash);
+        DecrementUseFromSlotAt(slotIndex);
     }
 
     private void PlayRailgunShotEffects(ItemAimPoint aim) => PlayRailgunShotEffectsInternal(aim);
