@@ -79,8 +79,10 @@ public static class HostedMatch
         var course = new GameObject("CourseManager").AddComponent<CourseManager>();
         var wind = new GameObject("WindManager").AddComponent<WindManager>();
         var chat = new GameObject("TextChatManager").AddComponent<TextChatManager>();
-        // The course's main hole down the course from the tee, and its persistent data (inventories kept from hole to hole).
+        // The course's main hole down the course from the tee, with the fairway painted from the tee to it (level layer 1),
+        // and its persistent data (inventories kept from hole to hole).
         var hole = Hole(new Vector3(0f, 0f, 60f));
+        TerrainManager.Instance.regions.Add(new TerrainManager.LayerRegion { bounds = new Bounds(new Vector3(0f, 0f, 30f), new Vector3(20f, 10f, 60f)), levelLayerIndex = 1 });
         new GameObject("ServerPersistentCourseData").AddComponent<ServerPersistentCourseData>();
         h.Rules = new GameObject("MatchSetupRules").AddComponent<MatchSetupRules>();
         // The setup menu's controller navigation sits above its rules list.
@@ -265,14 +267,19 @@ public static class HostedMatch
         return go.AddComponent<GolfCartInfo>();
     }
 
-    // A golf hole: the ground round its cup, the flag with its collider, and the green's trigger.
+    // A golf hole: the ground round its cup (4 m across, so it covers the cup's opening wherever the cup sits in its cell),
+    // the cup's opening cut in the terrain's hole map (the cell under the cup), the flag with its collider, and the green's
+    // trigger over the green painted round the cup (level layer 2).
     static GolfHole Hole(Vector3 at)
     {
         var go = new GameObject("Golf Hole");
         go.transform.position = at;
         go.AddComponent<NetworkIdentity>();
         var ground = go.AddComponent<BoxCollider>();
-        ground.size = new Vector3(3f, 0.2f, 3f);
+        ground.size = new Vector3(4f, 0.2f, 4f);
+        Terrain terrain = TerrainManager.GetTerrainAtPoint(at);
+        Vector3 cell = (at - terrain.transform.position) * terrain.terrainData.holesResolution;
+        terrain.terrainData.SetHoles((int)(cell.x / terrain.terrainData.size.x), (int)(cell.z / terrain.terrainData.size.z), new bool[1, 1]);
         Transform flag = Child(go.transform, "Flag");
         var pole = flag.gameObject.AddComponent<CapsuleCollider>();
         pole.radius = 0.05f;
@@ -282,6 +289,7 @@ public static class HostedMatch
         green.isTrigger = true;
         green.size = new Vector3(20f, 2f, 20f);
         green.gameObject.AddComponent<GolfHoleGreenTrigger>();
+        TerrainManager.Instance.regions.Add(new TerrainManager.LayerRegion { bounds = green.bounds, levelLayerIndex = 2 });
         var hole = go.AddComponent<GolfHole>();
         Serialized(hole, "flag", flag);
         Serialized(hole, "flagCollider", pole);

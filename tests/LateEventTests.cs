@@ -24,10 +24,6 @@ internal static class W2
             if (states[i].playerGuid == guid) { var s = states[i]; s.courseScore = score; states[i] = s; }
     }
 
-    // Marks a square of terrain around a point as a level layer (1 fairway, 2 green).
-    internal static void Layer(Vector3 centre, float half, int layer) =>
-        TerrainManager.Instance.regions.Insert(0, new TerrainManager.LayerRegion { bounds = new Bounds(centre, new Vector3(2 * half, 10, 2 * half)), levelLayerIndex = layer });
-
     internal static void Swing(GolfBall ball, Vector3 direction, PlayerGolfer hitter, float power = 0.3f) =>
         ball.AsEntity.AsHittable.HitWithGolfSwing(Vector3.zero, direction, power, false, null, false, SwingType.Default, hitter);
 
@@ -449,9 +445,7 @@ public class LateEventTests
     public void MinefieldLaysSpacedMinesAroundTheCupAwayFromGolfersThatLieArmedUntilAGolferComesNear()
     {
         var m = W2.Match();
-        var cup = new Vector3(60, 0, 60);
-        W1.Hole(cup);
-        W2.Layer(cup, 60, 1);
+        var cup = Object.FindFirstObjectByType<GolfHole>().transform.position;
         m.Player.transform.position = cup + new Vector3(10, 0, 0);
         Events.Start(ChaosEvent.Field);
         var mines = Object.FindObjectsByType<Landmine>(FindObjectsSortMode.None).Where(x => x.gameObject.activeInHierarchy).ToArray();
@@ -475,10 +469,8 @@ public class LateEventTests
     public void MovingHoleJumpsTheCupToAGreenSpotWithinTheRadius()
     {
         W2.Match();
-        var cup = new Vector3(40, 0, 40);
-        var hole = W1.Hole(cup);
-        W2.Layer(cup, 20, 2);
-        Object.FindFirstObjectByType<Terrain>().terrainData.SetHoles(276, 276, new bool[1, 1]);
+        var hole = Object.FindFirstObjectByType<GolfHole>();
+        var cup = hole.transform.position;
         Events.Start(ChaosEvent.MoveCup);
         EngineLoop.Run(2);
         Assert.Equal(1f, ChaosEvents.Read(Expansion.CupMoved));
@@ -505,9 +497,7 @@ public class LateEventTests
     public void JustFinishAlreadyPutsEveryoneOnTheGreenWithAFiveSecondCountdown()
     {
         var m = W2.Match();
-        var cup = new Vector3(60, 0, 60);
-        W1.Hole(cup);
-        W2.Layer(cup, 15, 2);
+        var cup = Object.FindFirstObjectByType<GolfHole>().transform.position;
         Golfers.Rival(new Vector3(5, 0, 5), 2).Item1.AsGolfer.ServerSpawnBall(new Vector3(5, 0.05f, 6), Quaternion.identity);
         Events.Start(ChaosEvent.JustFinish);
         EngineLoop.Step();

@@ -210,14 +210,13 @@ public class OwnClassTests
     {
         Plugin.Match();
         var data = UnityEngine.Object.FindFirstObjectByType<Terrain>().terrainData;
-        data.SetHoles(256, 256, new bool[1, 1]);
-        var cup = MovingCupTerrain.Capture(W1.Hole(Vector3.zero));
-        cup.Move(new Vector3(10, 0, 0));
-        Assert.True(data.IsHole(261, 256));
-        Assert.False(data.IsHole(256, 256));
+        var cup = MovingCupTerrain.Capture(UnityEngine.Object.FindFirstObjectByType<GolfHole>());
+        cup.Move(new Vector3(10, 0, 60));
+        Assert.True(data.IsHole(261, 286));
+        Assert.False(data.IsHole(256, 286));
         cup.Restore();
-        Assert.False(data.IsHole(261, 256));
-        Assert.True(data.IsHole(256, 256));
+        Assert.False(data.IsHole(261, 286));
+        Assert.True(data.IsHole(256, 286));
     }
 
     [Fact]
