@@ -145,6 +145,10 @@ public static class HostedMatch
         go.AddComponent<PlayerSpectator>();
         player.LeftHandEquipmentSwitcher = Hand(player, "Left Hand", -0.3f);
         player.RightHandEquipmentSwitcher = Hand(player, "Right Hand", 0.3f);
+        // The right hand's equipment: the golf club and the held landmine; with nothing equipped it shows the club.
+        Club(player.RightHandEquipmentSwitcher.transform);
+        MineArt(Held(player.RightHandEquipmentSwitcher.transform, EquipmentType.Landmine));
+        player.SetEquippedItem(ItemType.None);
         // The railgun's shot effect, with its beam.
         var rail = Child(go.transform, "Railgun Shoot Vfx").gameObject.AddComponent<RailgunShootVfx>();
         Serialized(rail, "beams", new[] { Child(rail.transform, "Beam").gameObject.AddComponent<ParticleSystem>() });
@@ -156,6 +160,25 @@ public static class HostedMatch
         Transform hand = Child(player.BonesParent, name);
         hand.localPosition = new Vector3(side, 1.1f, 0.35f);
         return hand.gameObject.AddComponent<EquipmentSwitcher>();
+    }
+
+    // A piece of equipment in a hand, built inactive so that its type is set before it wakes (when the hand's switcher
+    // first shows it), as a prefab's serialized field is.
+    static Transform Held(Transform hand, EquipmentType type)
+    {
+        var go = Child(hand, type.ToString()).gameObject;
+        go.SetActive(false);
+        go.AddComponent<Equipment>().Type = type;
+        return go.transform;
+    }
+
+    // The golf club: a slim shaft from the hand down to its head at the ball where the golfer addresses it (the tee spot).
+    static void Club(Transform hand)
+    {
+        Transform club = Held(hand, EquipmentType.GOLF_CLUB);
+        Vector3 shaft = new Vector3(0f, 0.05f, 0.6f) - hand.localPosition;
+        club.localRotation = Quaternion.FromToRotation(Vector3.down, shaft);
+        Model(club, PrimitiveType.Cylinder, new Vector3(0.03f, shaft.magnitude / 2f, 0.03f)).localPosition = Vector3.down * (shaft.magnitude / 2f);
     }
 
     // The game's item catalogue: each item a golfer can pick up and carry (Coffee to Dome Bomb) and the random item,
@@ -181,23 +204,34 @@ public static class HostedMatch
         }
     }
 
-    // The mine: its art (a flat cylinder, its material faded near the camera as the game's is) and its vfx, the warning
-    // light and the armed beep.
+    // The mine: its art and its vfx, the warning light and the armed beep.
     static void Mine(GameObject go)
     {
-        Transform model = GameObject.CreatePrimitive(PrimitiveType.Cylinder).transform;
-        Object.Destroy(model.GetComponent<Collider>());
-        model.name = "Model";
-        model.SetParent(go.transform, false);
-        model.localScale = new Vector3(0.3f, 0.03f, 0.3f);
-        var art = model.GetComponent<Renderer>();
-        art.sharedMaterial = new Material(art.sharedMaterial);
-        art.sharedMaterial.EnableKeyword("_CAMERAFADE_ON");
+        MineArt(go.transform);
         var vfx = Child(go.transform, "Vfx").gameObject.AddComponent<MineVfx>();
         var light = vfx.gameObject.AddComponent<Light>();
         light.enabled = false;
         Serialized(vfx, "warningLight", light);
         Serialized(go.AddComponent<Landmine>(), "vfx", vfx);
+    }
+
+    // A mine's art (the placed mine's and the held one's): a flat cylinder, its material faded near the camera as the game's is.
+    static void MineArt(Transform parent)
+    {
+        var art = Model(parent, PrimitiveType.Cylinder, new Vector3(0.3f, 0.03f, 0.3f)).GetComponent<Renderer>();
+        art.sharedMaterial = new Material(art.sharedMaterial);
+        art.sharedMaterial.EnableKeyword("_CAMERAFADE_ON");
+    }
+
+    // Blank art: a primitive's mesh of that size, with no collider of its own.
+    static Transform Model(Transform parent, PrimitiveType shape, Vector3 size)
+    {
+        Transform model = GameObject.CreatePrimitive(shape).transform;
+        Object.Destroy(model.GetComponent<Collider>());
+        model.name = "Model";
+        model.SetParent(parent, false);
+        model.localScale = size;
+        return model;
     }
 
     static Transform Child(Transform parent, string name)

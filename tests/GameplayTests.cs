@@ -177,6 +177,23 @@ public class GameplayTests
         Assert.Equal(fades, art.IsKeywordEnabled("_CAMERAFADE_ON"));
     }
 
+    [Theory]
+    [InlineData(0.5f, false)]
+    [InlineData(1f, true)]
+    public void AHeldMineFadesNearTheCameraOnlyWhileTheGolferIsNotSmall(float size, bool fades)
+    {
+        var h = Plugin.Match();
+        var hand = h.Player.RightHandEquipmentSwitcher;
+        Assert.NotNull(hand.CurrentEquipment.GetComponentInChildren<MeshRenderer>());
+        Items.Give(h, ItemType.Landmine);
+        var art = hand.CurrentEquipment.GetComponentInChildren<Renderer>().materials[0];
+        Plugin.Set(ChaosKey.PlayerSize, size);
+        EngineLoop.Run(150);
+
+        Assert.Equal(EquipmentType.Landmine, hand.CurrentEquipment.Type);
+        Assert.Equal(fades, art.IsKeywordEnabled("_CAMERAFADE_ON"));
+    }
+
     [Fact]
     public void ItemSizeSettingResizesLooseAndNewItems()
     {

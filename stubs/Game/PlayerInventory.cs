@@ -117,7 +117,7 @@ public class PlayerInventory : NetworkBehaviour
     {
         ItemType item = PlayerInfo.IsInJumboBurgerGiantForm ? ItemType.None : GetEffectivelyEquippedItem();
         if (PlayerInfo.RightHandEquipmentSwitcher != null)
-            PlayerInfo.RightHandEquipmentSwitcher.SetEquipment(item == ItemType.None ? EquipmentType.GOLF_CLUB : EquipmentType.None);
+            PlayerInfo.RightHandEquipmentSwitcher.SetEquipment(item == ItemType.None ? EquipmentType.GOLF_CLUB : item == ItemType.Landmine ? EquipmentType.Landmine : EquipmentType.None);
     }
 
     public void InformIsInJumboBurgerGiantFormChanged()
