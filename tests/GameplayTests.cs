@@ -118,6 +118,19 @@ public class GameplayTests
     }
 
     [Fact]
+    public void AGiantHoldsNoStandardClub()
+    {
+        var h = Plugin.Match();
+        Assert.Equal(EquipmentType.GOLF_CLUB, h.Player.RightHandEquipmentSwitcher.CurrentType);
+
+        Assert.True(Items.Give(h, ItemType.JumboBurger).TryUseItem(false));
+        Plugin.Run(4f);
+
+        Assert.True(h.Player.IsInJumboBurgerGiantForm);
+        Assert.Equal(EquipmentType.None, h.Player.RightHandEquipmentSwitcher.CurrentType);
+    }
+
+    [Fact]
     public void AGiantShotByAnElephantGunIsKnockedOutAndThrownUpAtItsScaledMinimum()
     {
         var h = Plugin.Match();

@@ -127,6 +127,8 @@ public class PlayerInfo : NetworkBehaviour
     {
         base.OnStartClient();
         if (PlayerId != null) playerInfoPerPlayerGuid[PlayerId.Guid] = this;
+        if (LeftHandEquipmentSwitcher != null) LeftHandEquipmentSwitcher.Initialize(this);
+        if (RightHandEquipmentSwitcher != null) RightHandEquipmentSwitcher.Initialize(this);
     }
 
     private void OnDestroy()
