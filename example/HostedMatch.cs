@@ -257,12 +257,8 @@ public static class HostedMatch
     static GameObject BallPrefab(Transform holder)
     {
         var go = Child(holder, "Golf Ball").gameObject;
-        // The model: a sphere mesh as wide as the ball, with no collider of its own.
-        Transform model = GameObject.CreatePrimitive(PrimitiveType.Sphere).transform;
-        Object.Destroy(model.GetComponent<Collider>());
-        model.name = "Model";
-        model.SetParent(go.transform, false);
-        model.localScale = Vector3.one * 0.1f;
+        // The model: a sphere mesh as wide as the ball.
+        Model(go.transform, PrimitiveType.Sphere, Vector3.one * 0.1f);
         go.AddComponent<NetworkIdentity>();
         go.AddComponent<Rigidbody>();
         go.AddComponent<SphereCollider>().radius = 0.05f;
