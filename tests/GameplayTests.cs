@@ -196,15 +196,22 @@ public class GameplayTests
     public void AHeldMineFadesNearTheCameraOnlyWhileTheGolferIsNotSmall(float size, bool fades)
     {
         var h = Plugin.Match();
+        var (rival, _) = Golfers.Rival();
         var hand = h.Player.RightHandEquipmentSwitcher;
         Assert.NotNull(hand.CurrentEquipment.GetComponentInChildren<MeshRenderer>());
         Items.Give(h, ItemType.Landmine);
+        Assert.True(rival.Inventory.ServerTryAddItem(ItemType.Landmine, 2));
+        rival.Inventory.SelectItemAt(0);
         var art = hand.CurrentEquipment.GetComponentInChildren<Renderer>().materials[0];
+        var rivalHand = rival.RightHandEquipmentSwitcher;
+        Assert.Equal(EquipmentType.Landmine, rivalHand.CurrentEquipment.Type);
+        var rivalArt = rivalHand.CurrentEquipment.GetComponentInChildren<Renderer>().materials[0];
         Plugin.Set(ChaosKey.PlayerSize, size);
         EngineLoop.Run(150);
 
         Assert.Equal(EquipmentType.Landmine, hand.CurrentEquipment.Type);
         Assert.Equal(fades, art.IsKeywordEnabled("_CAMERAFADE_ON"));
+        Assert.Equal(fades, rivalArt.IsKeywordEnabled("_CAMERAFADE_ON"));
     }
 
     [Fact]
@@ -381,6 +388,22 @@ public class GameplayTests
         Assert.True(line.enabled);
         Assert.True(line.GetPosition(1).y > line.GetPosition(0).y);
         Assert.True(line.GetPosition(line.positionCount - 1).y < line.GetPosition(line.positionCount - 2).y);
+    }
+
+    [Fact]
+    public void TheSwingPreviewUnderShootingBackwardsArcsBehindTheGolfer()
+    {
+        var h = Plugin.Match();
+        Events.Start(ChaosEvent.Backwards);
+        EngineLoop.Step();
+
+        h.Player.AsGolfer.SetIsAimingSwing(true);
+        EngineLoop.Run(2);
+
+        // The reversed arc runs past the golfer's own body to the stock length behind it.
+        var line = SwingTrajectoryPreview.Instance.GetComponent<LineRenderer>();
+        Assert.True(line.positionCount > 2);
+        Assert.InRange(line.GetPosition(line.positionCount - 1).z, -40.5f, -35f);
     }
 
     [Fact]

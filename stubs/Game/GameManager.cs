@@ -6,7 +6,7 @@ using UnityEngine;
 
 public class GameLayerSettings : ScriptableObject
 {
-    public LayerMask BallGroundableMask = ~0;
+    public LayerMask BallGroundableMask = ~(1 << 8); // not the players' layer: a ball is grounded on the course, not on a golfer
     public LayerMask PlayerGroundableMask = ~0;
     public LayerMask GolfCartGroundMask = ~0;
     public LayerMask GolfCartsMask = ~0;

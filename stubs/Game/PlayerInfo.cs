@@ -185,7 +185,7 @@ public class PlayerInfo : NetworkBehaviour
     // Equipped item (mirrors the inventory for remote clients)
     public void SetEquippedItem(ItemType itemType)
     {
-        if (RightHandEquipmentSwitcher != null) RightHandEquipmentSwitcher.SetEquipment(itemType == ItemType.None ? EquipmentType.GOLF_CLUB : EquipmentType.None);
+        if (RightHandEquipmentSwitcher != null) RightHandEquipmentSwitcher.SetEquipment(itemType == ItemType.None ? EquipmentType.GOLF_CLUB : itemType == ItemType.Landmine ? EquipmentType.Landmine : EquipmentType.None);
     }
 
     // Electromagnet shield
