@@ -113,12 +113,8 @@ public class PlayerInventory : NetworkBehaviour
         if (isLocalPlayer) LocalPlayerUpdateEquipmentSwitchers();
     }
 
-    private void LocalPlayerUpdateEquipmentSwitchers()
-    {
-        ItemType item = PlayerInfo.IsInJumboBurgerGiantForm ? ItemType.None : GetEffectivelyEquippedItem();
-        if (PlayerInfo.RightHandEquipmentSwitcher != null)
-            PlayerInfo.RightHandEquipmentSwitcher.SetEquipment(item == ItemType.None ? EquipmentType.GOLF_CLUB : item == ItemType.Landmine ? EquipmentType.Landmine : EquipmentType.None);
-    }
+    private void LocalPlayerUpdateEquipmentSwitchers() =>
+        PlayerInfo.SetEquippedItem(PlayerInfo.IsInJumboBurgerGiantForm ? ItemType.None : GetEffectivelyEquippedItem());
 
     public void InformIsInJumboBurgerGiantFormChanged()
     {
