@@ -232,5 +232,13 @@ public class OwnClassTests
         Assert.Equal(CoffeeSurprise.CustomItem, slot.itemType);
         Assert.Equal(ParcelKind.Fart, CoffeeInventory.KindInSlot(host.Inventory, 0));
         Assert.Equal("Coffee Surprise", host.Inventory.GetIconForSlot(0)?.name);
+        host.Inventory.SelectItemAt(0);
+        EngineLoop.Run(2);
+        var mineArt = host.RightHandEquipmentSwitcher.CurrentEquipment.GetComponentInChildren<Renderer>();
+        Assert.True(mineArt.forceRenderingOff);
+        Assert.True(host.RightHandEquipmentSwitcher.transform.Find("Coffee surprise").gameObject.activeSelf);
+        Assert.True(host.Inventory.TryUseItem(false));
+        EngineLoop.Run(2);
+        Assert.False(mineArt.forceRenderingOff);
     }
 }

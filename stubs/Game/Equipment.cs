@@ -1,7 +1,7 @@
-// Stand-in for the game: Equipment (a held model such as a club), EquipmentType and EquipmentSwitcher (shows the equipment a hand holds).
+// Stand-in for the game: Equipment (a held model such as a club), EquipmentType and EquipmentSwitcher (shows the equipment a hand holds). Watermelon and Landmine name the one held-mine value.
 using UnityEngine;
 
-public enum EquipmentType { None, GOLF_CLUB, GOLF_CLUB_DRIVER, EatInJumboBurger, Landmine, Watermelon }
+public enum EquipmentType { None, GOLF_CLUB, GOLF_CLUB_DRIVER, EatInJumboBurger, Landmine, Watermelon = Landmine }
 
 public class Equipment : MonoBehaviour
 {
