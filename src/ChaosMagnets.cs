@@ -187,9 +187,9 @@ internal sealed class ChaosShieldContact : MonoBehaviour
             if (body == null || !pushed.Add(body)
                 || body.transform.IsChildOf(owner.transform)) continue;
             if (target != null && (target == owner.AsHittable
-                || target.AsEntity.IsDestroyed || target.AsEntity.IsGolfCart
+                || target.AsEntity != null && (target.AsEntity.IsDestroyed || target.AsEntity.IsGolfCart
                 && owner.ActiveGolfCartSeat.golfCart  // the cart you ride in
-                    == target.AsEntity.AsGolfCart)) continue;
+                    == target.AsEntity.AsGolfCart))) continue;
             var entity = target != null && target.AsEntity != null
                 ? target.AsEntity : body.GetComponentInParent<Entity>();
             if (!MagnetTargets.PulseEnabled(entity, carts, items)) continue;
@@ -200,7 +200,7 @@ internal sealed class ChaosShieldContact : MonoBehaviour
             var away = point - center;
             var push = (away.normalized + Vector3.up * .2f).normalized;
             // Players take a hit through the game's hit path instead of a velocity change.
-            if (target != null && target.AsEntity.IsPlayer)
+            if (target != null && target.AsEntity != null && target.AsEntity.IsPlayer)
             {
                 ChaosGameplay.Hit(target, ItemType.Plunger,
                     owner.ElectromagnetShieldItemUseId,

@@ -95,6 +95,27 @@ public class EnhancedItemTests
         Assert.Equal(strikes, Object.FindObjectsByType<ShieldLightning>(FindObjectsSortMode.None).Length > 0);
     }
 
+    [Fact]
+    public void EnhancedElectromagnetShieldPushesNearbyBodiesEvenPastAHittableWithoutAnEntity()
+    {
+        var m = Items.Match(100f);
+        W3Kit.Use(m, ItemType.ElectroMagnet);
+        EngineLoop.Step();
+        var bare = new GameObject("Sign");
+        bare.transform.position = m.Player.transform.position + Vector3.right;
+        bare.AddComponent<SphereCollider>();
+        bare.AddComponent<Rigidbody>();
+        bare.AddComponent<Hittable>();
+        var box = new GameObject("Box");
+        box.transform.position = m.Player.transform.position + Vector3.left;
+        box.AddComponent<SphereCollider>();
+        var body = box.AddComponent<Rigidbody>();
+        body.useGravity = false;
+        Plugin.Run(0.5f);
+
+        Assert.True(body.linearVelocity.x < -4f);
+    }
+
     [Theory]
     [InlineData(100f, 1f, 4f, true)]
     [InlineData(100f, 0f, 4f, false)]
