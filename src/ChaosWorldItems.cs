@@ -248,7 +248,8 @@ internal static class ChaosWorldItems
                 float factor = ChaosRules.Value(ChaosKey.MineRadius);
                 if (!Mathf.Approximately(factor, 1f))
                 {
-                    effect.transform.localScale *= factor;
+                    Vector3 scale = effect.transform.localScale;
+                    effect.transform.localScale = scale * factor;
                     var systems = effect.GetComponentsInChildren<ParticleSystem>(true);
                     var modes = new ParticleSystemScalingMode[systems.Length];
                     for (int i = 0; i < systems.Length; i++)
@@ -264,6 +265,7 @@ internal static class ChaosWorldItems
                     {
                         // Unsubscribes itself so the restore runs only once per play.
                         effect.ReturnedToPool -= Restore;
+                        effect.transform.localScale = scale;
                         for (int i = 0; i < systems.Length; i++)
                             if (systems[i] != null)
                             {
