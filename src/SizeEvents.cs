@@ -317,8 +317,8 @@ internal static class SizeEvents
                     if (!riders.TryGetValue(p.netId, out Rider rider)) riders[p.netId] = rider = new Rider();
                     rider.Cart = cart.netId; rider.Size = roll.Roll;
                 }
-                // With the event off, a record goes once its rider has left that cart.
-                else if (!active && riders.TryGetValue(p.netId, out _) && (cart == null || cart.netId != riders[p.netId].Cart))
+                // A record goes once its rider has left that cart.
+                else if (riders.TryGetValue(p.netId, out _) && (cart == null || cart.netId != riders[p.netId].Cart))
                     riders.Remove(p.netId);
             }
         }

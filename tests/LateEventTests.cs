@@ -421,8 +421,15 @@ public class LateEventTests
         Events.Option(ChaosEvent.RandomCartSize, 2, 250);
         Events.Option(ChaosEvent.RandomCartSize, 3, 250);
         Events.Start(ChaosEvent.RandomCartSize);
+        Assert.True(m.Cart.ServerTryAssignPassengerToSeat(m.Player));
         Plugin.Run(5f);
         Assert.Equal(2.5f, m.Cart.transform.localScale.x, 2);
+        Assert.Equal(2.5f, m.Player.Movement.GetEffectiveCharacterScale(), 2);
+
+        // A rider who gets out goes back to their own size while the event still runs.
+        m.Player.ExitGolfCart();
+        Plugin.Run(3f);
+        Assert.Equal(1f, m.Player.Movement.GetEffectiveCharacterScale(), 2);
     }
 
     [Fact]
