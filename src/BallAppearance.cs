@@ -114,7 +114,7 @@ internal static class BallAppearance
 		// Unity's primitives are one unit across, so a radius of 0.1 gives a 0.2 cube, or an egg
 		// 0.18 by 0.27 by 0.18.
 		model.transform.localScale = 2f * collider.radius * squash;
-		var clutterCollider = model.GetComponent<Collider>();
+		var shapeCollider = model.GetComponent<Collider>();
 		if (shape == 3)
 		{
 			// An egg: the sphere mesh tapered toward its top, with a convex mesh
@@ -138,29 +138,29 @@ internal static class BallAppearance
 			}
 			filter.sharedMesh = egg;
 			// Destroy is deferred, so disabling takes the sphere collider out of contacts at once.
-			clutterCollider.enabled = false;
-			UnityEngine.Object.Destroy(clutterCollider);
+			shapeCollider.enabled = false;
+			UnityEngine.Object.Destroy(shapeCollider);
 			var eggCollider = model.AddComponent<MeshCollider>();
 			// A non-convex mesh collider can't serve a moving rigidbody.
 			eggCollider.convex = true;
 			eggCollider.sharedMesh = filter.sharedMesh;
-			clutterCollider = eggCollider;
+			shapeCollider = eggCollider;
 		}
 		if (shape != 0)
 		{
 			// While shaped, the ball's own collider becomes a trigger and the stand-in's
 			// collider, with the ball's physics material, takes over its contacts.
-			clutterCollider.sharedMaterial = collider.sharedMaterial;
-			skin.PhysicsShape = clutterCollider;
+			shapeCollider.sharedMaterial = collider.sharedMaterial;
+			skin.PhysicsShape = shapeCollider;
 			collider.isTrigger = true;
 			// Deregistered in Forget.
-			PhysicsManager.RegisterBallColliderId(clutterCollider.GetInstanceID());
+			PhysicsManager.RegisterBallColliderId(shapeCollider.GetInstanceID());
 			SyncCollider(ball, skin);
 		}
 		else
 		{
-			clutterCollider.enabled = false;
-			UnityEngine.Object.Destroy(clutterCollider);
+			shapeCollider.enabled = false;
+			UnityEngine.Object.Destroy(shapeCollider);
 		}
 
 		var replacement = skin.Replacement = model.GetComponent<MeshRenderer>();
@@ -227,8 +227,8 @@ internal static class BallAppearance
 			var side = Vector3.Cross(normal, tangent.normalized);
 			// the face struck: the ball's local axis closest to the contact normal and its sign
 			var local = Quaternion.Inverse(body.rotation) * normal;
-			var size = new Vector3(Mathf.Abs(local.x), Mathf.Abs(local.y), Mathf.Abs(local.z));
-			var axis = size.x >= size.y && size.x >= size.z ? 0 : size.y >= size.z ? 1 : 2;
+			var absLocal = new Vector3(Mathf.Abs(local.x), Mathf.Abs(local.y), Mathf.Abs(local.z));
+			var axis = absLocal.x >= absLocal.y && absLocal.x >= absLocal.z ? 0 : absLocal.y >= absLocal.z ? 1 : 2;
 			// Seeded only by netId and one of six faces, so server and client pick the same kick
 			// for the same face. Bit 0 gives the direction; bits 8 to 15 scale the kick from 0.33
 			// to 0.68.
@@ -275,16 +275,16 @@ internal static class BallAppearance
 	/// </summary>
 	private static void SyncCollider(GolfBall b, Skin skin)
 	{
-		var mine = skin.PhysicsShape;
-		mine.enabled = b.Collider.enabled;
+		var shapeCollider = skin.PhysicsShape;
+		shapeCollider.enabled = b.Collider.enabled;
 		// While disabled, the ignore list is left as it was.
-		if (!mine.enabled) return;
+		if (!shapeCollider.enabled) return;
 		var own = Ignored(b);
-		EventPhysics.IgnoreProtectedHitter(b, mine, skin.Ignored);
+		EventPhysics.IgnoreProtectedHitter(b, shapeCollider, skin.Ignored);
 		foreach (var collider in own)
 		{
 			if (collider != null && skin.Ignored.Add(collider))
-				Physics.IgnoreCollision(mine, collider, true);
+				Physics.IgnoreCollision(shapeCollider, collider, true);
 		}
 		// colliders the ball no longer ignores and isn't passing through come back into play
 		expired.Clear();
@@ -298,7 +298,7 @@ internal static class BallAppearance
 		}
 		foreach (var collider in expired)
 		{
-			if (collider != null) Physics.IgnoreCollision(mine, collider, false);
+			if (collider != null) Physics.IgnoreCollision(shapeCollider, collider, false);
 			skin.Ignored.Remove(collider);
 		}
 	}

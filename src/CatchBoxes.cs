@@ -190,11 +190,11 @@ internal static class CatchBoxes {
       if (__instance.isServer && progress < 1f && ChaosEvents.Active(ChaosEvent.Catch)) {
         float target = Duration(published.To - published.From);
         if (!Mathf.Approximately(target, published.Duration)) {
-          double ready = state.Ready - state.LandAt;
+          double cooldown = state.Ready - state.LandAt;
           published.Duration = target;
           published.Start = now - progress * target;
           state.LandAt = published.Start + target;
-          state.Ready = state.LandAt + ready;
+          state.Ready = state.LandAt + cooldown;
           Publish(published);
         }
       }
@@ -213,13 +213,13 @@ internal static class CatchBoxes {
 
     private static bool Prefix(ItemSpawner __instance) {
       double now = Expansion.Now;
-      CatchBoxes.motion.TryGetValue(__instance, out Motion landing);
+      CatchBoxes.motion.TryGetValue(__instance, out Motion tracked);
       // A catch is still possible for two physics steps after landing.
-      bool hopping = landing != null && landing.LandAt > 0d && now < landing.LandAt + 2f * Time.fixedDeltaTime;
-      if (hopping && TryCatch(__instance, landing, now)) return false;
-      if (landing != null && now < landing.LandAt) return false;
+      bool hopping = tracked != null && tracked.LandAt > 0d && now < tracked.LandAt + 2f * Time.fixedDeltaTime;
+      if (hopping && TryCatch(__instance, tracked, now)) return false;
+      if (tracked != null && now < tracked.LandAt) return false;
       // Lets the normal give run unless a hop is still in its landing window.
-      if (!ChaosEvents.Active(ChaosEvent.Catch) || landing != null && now < landing.Ready) return !hopping;
+      if (!ChaosEvents.Active(ChaosEvent.Catch) || tracked != null && now < tracked.Ready) return !hopping;
 
       ItemSpawnerVisuals visuals = Visuals(__instance);
       if (visuals == null || BoxType(visuals) != ItemSpawnerVisualType.Normal) return true;

@@ -18,12 +18,12 @@ internal static class ChaosEventHud {
     private const float ContentWidth = 262f;
     private const MatchSetupRules.Rule RollTimerRule = (MatchSetupRules.Rule)21504;
     private const MatchSetupRules.Rule RollDurationRule = (MatchSetupRules.Rule)21511;
-    private const MatchSetupRules.Rule RoundEventIntervalRule = (MatchSetupRules.Rule)21746;
+    private const MatchSetupRules.Rule EffectPulseRule = (MatchSetupRules.Rule)21746;
     private const MatchSetupRules.Rule EnhancedItemsRule = (MatchSetupRules.Rule)18432;
     private const MatchSetupRules.Rule DrunkLevelRule = (MatchSetupRules.Rule)21519;
-    private const MatchSetupRules.Rule ZombieSizeRule = (MatchSetupRules.Rule)21745;
+    private const MatchSetupRules.Rule ZombieAwakeRule = (MatchSetupRules.Rule)21745;
     private const MatchSetupRules.Rule RubberDeviationRule = (MatchSetupRules.Rule)21744;
-    private const MatchSetupRules.Rule PowerPercentRule = (MatchSetupRules.Rule)3;
+    private const MatchSetupRules.Rule MoveSpeedRule = (MatchSetupRules.Rule)3;
     private const MatchSetupRules.Rule SwingPercentRule = (MatchSetupRules.Rule)5;
     private static readonly UnityEngine.Color Ink = new UnityEngine.Color32(19, 37, 30, 250);
     private static readonly UnityEngine.Color Mint = new UnityEngine.Color32(166, 242, 187, 255);
@@ -88,11 +88,11 @@ internal static class ChaosEventHud {
             if (indicator == null || !indicator.isActiveAndEnabled || indicator.canvasRenderer.cull)
                 continue;
             if (indicator.canvasRenderer.GetInheritedAlpha() < .01f || indicator.color.a < .01f) continue;
-            UnityEngine.Canvas overlay = indicator.canvas;
-            if (overlay == null) continue;
+            UnityEngine.Canvas canvas = indicator.canvas;
+            if (canvas == null) continue;
             // An overlay canvas needs a null camera, so its world corners are read as screen
             // pixels.
-            UnityEngine.Camera camera = overlay.renderMode == UnityEngine.RenderMode.ScreenSpaceOverlay ? null : overlay.worldCamera;
+            UnityEngine.Camera camera = canvas.renderMode == UnityEngine.RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera;
             indicator.rectTransform.GetWorldCorners(corners);
             float minX = UnityEngine.Mathf.Infinity, maxX = UnityEngine.Mathf.NegativeInfinity, maxY = UnityEngine.Mathf.NegativeInfinity;
             foreach (UnityEngine.Vector3 corner in corners) {
@@ -134,7 +134,7 @@ internal static class ChaosEventHud {
         if (!ChaosEvents.InPlay && !ChaosEvents.Practice) return;
         float rollTimer = ChaosEvents.Read(RollTimerRule);
         bool eventStart = ChaosEvents.InPlay && rollTimer <= 0f
-                          && ChaosEvents.Read(RoundEventIntervalRule) > 0f;
+                          && ChaosEvents.Read(EffectPulseRule) > 0f;
         if (rollTimer <= 0f && !test && !eventStart) return;
         double now = Expansion.Now;
         // Styles are built lazily because GUI.skin is only usable inside OnGUI.
@@ -284,7 +284,7 @@ internal static class ChaosEventHud {
         }
     }
     private static string EffectName(EventOption option) {
-        string label = option.Id == ChaosEvent.ZombieCarts && ChaosEvents.Read(ZombieSizeRule) > 0f
+        string label = option.Id == ChaosEvent.ZombieCarts && ChaosEvents.Read(ZombieAwakeRule) > 0f
             ? option.Name : option.PublicName;
         label = Expansion.Label(option.Id, label);
         if (option.Id == ChaosEvent.Rubber) {
@@ -299,7 +299,7 @@ internal static class ChaosEventHud {
         if (option.Id == ChaosEvent.Moon || option.Id == ChaosEvent.Knockback) label += "  " + option.Read(2) + "%";
         if (option.Id == ChaosEvent.Speed || option.Id == ChaosEvent.Swing || option.Id == ChaosEvent.Size) {
             float value = option.Id == ChaosEvent.Size ? ChaosEvents.Size(1f)
-                : MatchSetupRules.GetValue(option.Id == ChaosEvent.Speed ? PowerPercentRule : SwingPercentRule);
+                : MatchSetupRules.GetValue(option.Id == ChaosEvent.Speed ? MoveSpeedRule : SwingPercentRule);
             label += "  " + UnityEngine.Mathf.RoundToInt(value * 100f) + "%";
         }
         return label;

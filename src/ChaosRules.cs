@@ -108,10 +108,10 @@ internal sealed class ChaosFollowerRocket : MonoBehaviour {
 
 			// Floor at one fixed step so the division below stays positive once arrivalTime has
 			// passed; from then on the rocket closes at up to approachSpeed.
-			var falling = Mathf.Max(Time.fixedDeltaTime, arrivalTime - Time.fixedTime);
+			var timeLeft = Mathf.Max(Time.fixedDeltaTime, arrivalTime - Time.fixedTime);
 			// Pace the rocket to reach the point at arrivalTime, never faster than it was flying
 			// when the landing point was fixed.
-			speed = Mathf.Min(approachSpeed, distanceAhead / falling);
+			speed = Mathf.Min(approachSpeed, distanceAhead / timeLeft);
 			// Raise the turn rate to at least 3·speed/distance rad/s, which keeps the turning
 			// radius under a third of the remaining distance so the rocket can turn onto the point
 			// instead of circling it. At 10 m/s and 2 m away this gives 15 rad/s.

@@ -373,20 +373,20 @@ internal sealed class CoffeeParcel : MonoBehaviour
         // The sweep gives world velocity; subtracting the player's velocity at the point matches
         // the relative velocity a collision reports.
         if (!relative) velocity -= player.AsEntity.GetNetworkedPointVelocity(point);
-        float allowed = Mathf.Abs(Vector3.Dot(velocity, direction));
+        float closingSpeed = Mathf.Abs(Vector3.Dot(velocity, direction));
         // Maps the closing speed to 0..1, clamped; e.g. with min 5 and max 15, a speed of 10 gives
         // 0.5.
         float force = Mathf.InverseLerp(settings.ProjectileMinHitCollisionSpeed,
-            settings.ProjectileMaxHitCollisionSpeed, allowed);
+            settings.ProjectileMaxHitCollisionSpeed, closingSpeed);
         bool reflected = hittable.SwingProjectileState == SwingProjectileState.BecomingReflectedSwingProjectile;
         // A reflected cup credits the player who reflected it, otherwise the one who last launched
         // or struck it.
         PlayerGolfer responsible = reflected && hittable.ResponsibleSwingProjectilePlayer != null
             ? hittable.ResponsibleSwingProjectilePlayer : source.AsGolfer;
-        PlayerGolfer previous = hittable.PreviousResponsibleSwingProjectilePlayer;
+        PlayerGolfer previousResponsible = hittable.PreviousResponsibleSwingProjectilePlayer;
         ProjectileReflectionData reflection = new ProjectileReflectionData
-        { isReflected = reflected, previouslyResponsiblePlayer = previous != null
-            ? previous.PlayerInfo : null };
+        { isReflected = reflected, previouslyResponsiblePlayer = previousResponsible != null
+            ? previousResponsible.PlayerInfo : null };
         if (hittable.ResponsibleSwingProjectilePlayer != responsible)
             BecomeProjectile(hittable, responsible, false);
         player.AsHittable.HitWithSwingProjectile(

@@ -25,10 +25,10 @@ internal static class EventPhysics
     internal static float SwingDragScale(PlayerGolfer hitter)
     {
         var power = ChaosEvents.Active(ChaosEvent.Swing) ? Mathf.Max(1f, MatchSetupRules.GetValue(MatchSetupRules.Rule.SwingPower)) : 1f;
-        var ball = ChaosGameplay.BallLaunchPower(1f, hitter);
+        var ballPower = ChaosGameplay.BallLaunchPower(1f, hitter);
         // Both launch multipliers count squared, so a launch power of 2 with a ball power of 1
         // gives 0.25 drag. The Max(1, …) means a launch power below 1 never increases drag.
-        return 1f / (power * power * ball * ball);
+        return 1f / (power * power * ballPower * ballPower);
     }
     internal static Vector3 ShotGravity(Vector3 gravity, PlayerGolfer hitter) => gravity * ChaosGameplay.BallLaunchPower(1f, hitter);
     private static float ShotScale(GolfBall ball) => swings.TryGetValue(ball, out var flight) ? flight.GravityScale : 1f;
@@ -561,10 +561,10 @@ internal static class EventPhysics
         // Sixteen spots are tried: eight directions at 45° steps in two rings 1.25 m apart. The
         // first direction is behind the ball relative to where the player faces. If none fits, the
         // player stays where they are.
-        for (var angle = 0; angle < 16; angle++)
+        for (var spot = 0; spot < 16; spot++)
         {
-            var distance = radius + ball.Collider.bounds.extents.magnitude + 0.8f + (angle / 8) * 1.25f;
-            if (!Physics.Raycast(ball.transform.position - Quaternion.AngleAxis(45f * (angle % 8), Vector3.up) * reference * distance + Vector3.up * 2f, Vector3.down, out var hit, 6f, GameManager.LayerSettings.PlayerGroundableMask, QueryTriggerInteraction.Ignore) ||
+            var distance = radius + ball.Collider.bounds.extents.magnitude + 0.8f + (spot / 8) * 1.25f;
+            if (!Physics.Raycast(ball.transform.position - Quaternion.AngleAxis(45f * (spot % 8), Vector3.up) * reference * distance + Vector3.up * 2f, Vector3.down, out var hit, 6f, GameManager.LayerSettings.PlayerGroundableMask, QueryTriggerInteraction.Ignore) ||
                 hit.normal.y < 0.7f) continue;
             // This lifts the capsule so its rounded bottom clears a slope. With a normal y of 0.8
             // and a radius of 0.5 the lift is 0.225.

@@ -261,20 +261,20 @@ internal static class GolferEffects
 		{
 			for (int j = i + 1; j < players.Length; j++)
 			{
-				PlayerInfo playerInfo = players[i];
-				PlayerInfo playerInfo2 = players[j];
-				CapsuleCollider hittableCollider = playerInfo.Movement.HittableCollider;
-				CapsuleCollider hittableCollider2 = playerInfo2.Movement.HittableCollider;
-				Bounds bounds = hittableCollider.bounds;
+				PlayerInfo first = players[i];
+				PlayerInfo second = players[j];
+				CapsuleCollider firstCollider = first.Movement.HittableCollider;
+				CapsuleCollider secondCollider = second.Movement.HittableCollider;
+				Bounds bounds = firstCollider.bounds;
 				// Expand grows the size, so this adds 0.09 per side.
 				bounds.Expand(0.18f);
-				if (!bounds.Intersects(hittableCollider2.bounds))
+				if (!bounds.Intersects(secondCollider.bounds))
 				{
 					continue;
 				}
 				// The smaller netId goes in the high 32 bits, so (a,b) and (b,a) give the same
 				// key.
-				ulong pair = ((ulong)Math.Min(playerInfo.netId, playerInfo2.netId) << 32) | Math.Max(playerInfo.netId, playerInfo2.netId);
+				ulong pair = ((ulong)Math.Min(first.netId, second.netId) << 32) | Math.Max(first.netId, second.netId);
 				// Only pairs that were not touching last step launch. A pair rejected for low
 				// closing speed is not recorded, so it can still launch later in the same contact.
 				if (contacts.Contains(pair))
@@ -283,20 +283,20 @@ internal static class GolferEffects
 				}
 				else
 				{
-					if (IsDivingOrSliding(playerInfo.Movement) || IsDivingOrSliding(playerInfo2.Movement) || Vector3.Dot(playerInfo.Movement.Velocity - playerInfo2.Movement.Velocity, Vector3.ProjectOnPlane(playerInfo2.Movement.HittableCollider.bounds.center - playerInfo.Movement.HittableCollider.bounds.center, Vector3.up).normalized) < Expansion.Read(ChaosEvent.Bumper, 5))
+					if (IsDivingOrSliding(first.Movement) || IsDivingOrSliding(second.Movement) || Vector3.Dot(first.Movement.Velocity - second.Movement.Velocity, Vector3.ProjectOnPlane(second.Movement.HittableCollider.bounds.center - first.Movement.HittableCollider.bounds.center, Vector3.up).normalized) < Expansion.Read(ChaosEvent.Bumper, 5))
 					{
 						continue;
 					}
 					current.Add(pair);
-					Vector3 normalized = Vector3.ProjectOnPlane(playerInfo2.Movement.HittableCollider.bounds.center - playerInfo.Movement.HittableCollider.bounds.center, Vector3.up).normalized;
-					Vector3 velocity = playerInfo.Movement.Velocity;
-					Vector3 velocity2 = playerInfo2.Movement.Velocity;
-					float closing = Vector3.Dot(velocity - velocity2, normalized);
+					Vector3 direction = Vector3.ProjectOnPlane(second.Movement.HittableCollider.bounds.center - first.Movement.HittableCollider.bounds.center, Vector3.up).normalized;
+					Vector3 velocity = first.Movement.Velocity;
+					Vector3 secondVelocity = second.Movement.Velocity;
+					float closing = Vector3.Dot(velocity - secondVelocity, direction);
 					// Closing speed times setting 2 percent, capped by setting 6. For example, 4
 					// m/s at 150 gives 6.
 					float strength = Mathf.Min((float)Expansion.Read(ChaosEvent.Bumper, 6), closing * (float)Expansion.Read(ChaosEvent.Bumper, 2) / 100f);
-					CourseEffectNetwork.LaunchGolfer(playerInfo, velocity + EventPhysics.PlayerImpact((-normalized + Vector3.up * 0.3f) * strength, playerInfo));
-					CourseEffectNetwork.LaunchGolfer(playerInfo2, velocity2 + EventPhysics.PlayerImpact((normalized + Vector3.up * 0.3f) * strength, playerInfo2));
+					CourseEffectNetwork.LaunchGolfer(first, velocity + EventPhysics.PlayerImpact((-direction + Vector3.up * 0.3f) * strength, first));
+					CourseEffectNetwork.LaunchGolfer(second, secondVelocity + EventPhysics.PlayerImpact((direction + Vector3.up * 0.3f) * strength, second));
 				}
 			}
 		}
@@ -560,8 +560,8 @@ internal static class GolferEffects
 					pushed.Clear();
 				}
 				uint netId = __instance.netId;
-				uint netId2 = other.AsHittable.netId;
-				ulong pair = ((ulong)Math.Min(netId, netId2) << 32) | Math.Max(netId, netId2);
+				uint otherNetId = other.AsHittable.netId;
+				ulong pair = ((ulong)Math.Min(netId, otherNetId) << 32) | Math.Max(netId, otherNetId);
 				if (pushed.Add(pair))
 				{
 					// A diving player uses the player strength setting 3, and a cart hit uses

@@ -83,7 +83,7 @@ static class MatchScores
         CourseManager.PlayerState best,worst;
         if(Standings(out best,out worst)<2||best.courseScore==worst.courseScore)return;
         // Rounded to whole points. With a leader on 40 and a value of 25, last place gets 10.
-        int ours=Mathf.RoundToInt(best.courseScore*Expansion.Read(ChaosEvent.Comeback,2)/100f);Award(worst.playerGuid,ours,"Comeback Is Real");
+        int points=Mathf.RoundToInt(best.courseScore*Expansion.Read(ChaosEvent.Comeback,2)/100f);Award(worst.playerGuid,points,"Comeback Is Real");
     }
     internal static void Record(uint victim,uint shooter,bool nativeCount)
     {

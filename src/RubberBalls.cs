@@ -71,14 +71,14 @@ internal static class RubberBalls
             return impact*Mathf.Sqrt(ratio);
         // The target rebound height is the measured fall, corrected by the speed change between
         // the last sampled step and impact, times the elasticity ratio.
-        float energy=(fallHeight+(impact-sampledFallSpeed)*(impact+sampledFallSpeed)/(2f*gravity))*ratio;
-        if (energy<=0f)
+        float riseHeight=(fallHeight+(impact-sampledFallSpeed)*(impact+sampledFallSpeed)/(2f*gravity))*ratio;
+        if (riseHeight<=0f)
             return impact*Mathf.Sqrt(ratio);
         // N is the number of fixed steps the rise takes. The result is the launch speed whose
-        // step-by-step integration climbs exactly `energy` metres in N steps. For 1 m, g 10 and dt
+        // step-by-step integration climbs exactly `riseHeight` metres in N steps. For 1 m, g 10 and dt
         // 0.02, N is 22 and the speed about 4.57, against √(2gh) ≈ 4.47.
-        float N=Mathf.Max(1f, Mathf.Ceil((Mathf.Sqrt(1f+8f*energy/(gravity*dt*dt))-1f)*0.5f));
-        return energy/(N*dt)+0.5f*gravity*dt*(N+1f);
+        float N=Mathf.Max(1f, Mathf.Ceil((Mathf.Sqrt(1f+8f*riseHeight/(gravity*dt*dt))-1f)*0.5f));
+        return riseHeight/(N*dt)+0.5f*gravity*dt*(N+1f);
     }
 
     [HarmonyPatch(typeof(GolfBall), "OnWillBeDestroyed")]
@@ -191,13 +191,13 @@ internal static class RubberBalls
                 float speed=LaunchSpeed(impact, ChaosEvents.Read(ChaosEvents.ReboundPercent)/100f,
                     fall, flight.FallSpeed, -Physics.gravity.y, Time.fixedDeltaTime);
 
-                Vector3 host=__0.rigidbody!=null?__0.rigidbody.GetPointVelocity(__0.GetContact(i).point):
+                Vector3 surfaceVelocity=__0.rigidbody!=null?__0.rigidbody.GetPointVelocity(__0.GetContact(i).point):
                     Vector3.zero;
                 CourseEffects.Unground(__instance);
                 body.WakeUp();
                 // Keep the tangential speed relative to a moving surface and replace the normal
                 // part with the computed launch speed.
-                body.linearVelocity=host+Vector3.ProjectOnPlane(body.linearVelocity-host, normal)+
+                body.linearVelocity=surfaceVelocity+Vector3.ProjectOnPlane(body.linearVelocity-surfaceVelocity, normal)+
                     normal*speed;
                 if (__instance.isServer)
                     __instance.AsEntity.PredictedRigidbody?.ServerRequestValidation();

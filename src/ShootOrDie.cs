@@ -85,8 +85,8 @@ internal static class ShootOrDie {
 		if (phase == Phase.Spin && ids.Length > 1) {
 			// Forty percent of spins stop far from centre (0.37 to 0.46), the rest nearer (0.02 to
 			// 0.37). The sign is then random.
-			float far = UnityEngine.Random.value < .4f ? UnityEngine.Random.Range(.37f, .46f) : UnityEngine.Random.Range(.02f, .37f);
-			offset = UnityEngine.Random.value < .5f ? -far : far;
+			float distance = UnityEngine.Random.value < .4f ? UnityEngine.Random.Range(.37f, .46f) : UnityEngine.Random.Range(.02f, .37f);
+			offset = UnityEngine.Random.value < .5f ? -distance : distance;
 		}
 		View = new() { Phase = phase, Ids = ids, Start = start, Angle = angle, Selected = selected, StopOffset = offset };
 		foreach (var p in CourseEffectNetwork.Peers) p.Send(View);
@@ -129,19 +129,19 @@ internal static class ShootOrDie {
 		if (View.Phase == Phase.Challenge) { if (players.RemoveAll(p => !EventWorld.Playing(p) || (!safe.Contains(p.netId) && p.AsGolfer.IsMatchResolved)) > 0) Refresh(); return; }
 		// resolved keeps a spin from eliminating twice. Clear resets it.
 		if (View.Phase == Phase.Spin && now >= View.Start + SpinSeconds && !resolved) {
-			var hit = players.Find(p => p != null && p.netId == View.Selected);
+			var selected = players.Find(p => p != null && p.netId == View.Selected);
 			// If the chosen player can't be eliminated, the wheel respins among eligible players
 			// still on its roster, restarting the timer.
-			if (!Eligible(hit)) {
+			if (!Eligible(selected)) {
 				uint[] stillExposed = players.Where(Eligible).Where(p => Array.IndexOf(View.Ids, p.netId) >= 0).Select(p => p.netId).ToArray();
 				if (stillExposed.Length == 0) { Reset(); return; }
 				Publish(Phase.Spin, stillExposed, now, ShootWheel.Angle(View, now), stillExposed[UnityEngine.Random.Range(0, stillExposed.Length)]);
 				return;
 			}
 			resolved = true; Publish(Phase.Result, View.Ids, now, ShootWheel.Angle(View, now), View.Selected);
-			if (!hit.Movement.IsRespawningOrDrowning) {
-				Strike(hit.transform.position);
-				wheelVictim = hit.AsGolfer;
+			if (!selected.Movement.IsRespawningOrDrowning) {
+				Strike(selected.transform.position);
+				wheelVictim = selected.AsGolfer;
 				// The postfix reads wheelVictim during this call, and finally clears it even if
 				// elimination throws.
 				try { wheelVictim.ServerEliminate(EliminationReason.ShootOrDie); }

@@ -29,8 +29,8 @@ internal static class SizeEvents
     {
         // Both bounds are percents and must be above zero for the logarithms. Bounds 50 and 200
         // give 0.5 and 2, and a random value of 0.5 gives 1.0, their geometric mean.
-        float a = Expansion.Read(e, 2) * 0.01f, z = Expansion.Read(e, 3) * 0.01f;
-        return Mathf.Exp(Mathf.Lerp(Mathf.Log(a), Mathf.Log(z), Random.value));
+        float lower = Expansion.Read(e, 2) * 0.01f, upper = Expansion.Read(e, 3) * 0.01f;
+        return Mathf.Exp(Mathf.Lerp(Mathf.Log(lower), Mathf.Log(upper), Random.value));
     }
 
     /// <summary>Closer to <paramref name="target"/> by a per-octave factor. Absolute time, so every copy agrees.</summary>
@@ -312,10 +312,10 @@ internal static class SizeEvents
                 var cart = p.ActiveGolfCartSeat.golfCart;
                 // A rider's record is rewritten every tick, so a re-rolled cart reaches its
                 // passengers at once.
-                if (active && cart != null && carts.TryGetValue(cart.netId, out Cart roll))
+                if (active && cart != null && carts.TryGetValue(cart.netId, out Cart record))
                 {
                     if (!riders.TryGetValue(p.netId, out Rider rider)) riders[p.netId] = rider = new Rider();
-                    rider.Cart = cart.netId; rider.Size = roll.Roll;
+                    rider.Cart = cart.netId; rider.Size = record.Roll;
                 }
                 // A record goes once its rider has left that cart.
                 else if (riders.TryGetValue(p.netId, out _) && (cart == null || cart.netId != riders[p.netId].Cart))
@@ -425,24 +425,24 @@ internal static class SizeEvents
             size = c.Sample(Expansion.Now); return true;
         }
         bool driven = cart.TryGetDriver(out var driver) && driver.Movement != null;
-        uint rider = driven ? driver.netId : 0;
+        uint driverId = driven ? driver.netId : 0;
 
         // A cart keeps its roll while the event runs, while empty, or while the same driver holds it;
         // otherwise it follows its driver.
         if (carts.TryGetValue(cart.netId, out Cart known))
         {
             // Driver is updated before the check, so the next call compares against this driver.
-            bool keep = ChaosEvents.Active(ChaosEvent.RandomCartSize) || !driven || known.Driver == rider;
-            known.Driver = rider; if (keep) { size = CartTarget(cart, known.Roll); return true; }
+            bool keep = ChaosEvents.Active(ChaosEvent.RandomCartSize) || !driven || known.Driver == driverId;
+            known.Driver = driverId; if (keep) { size = CartTarget(cart, known.Roll); return true; }
             carts.Remove(cart.netId);
         }
         // An empty cart with no curve is left at its own size.
         if (!driven && !curves.ContainsKey(cart.netId)) return false;
 
         // An undriven cart with a curve heads to its present size and so comes to rest there.
-        float personal = CartDimensions.Factor(cart.Movement), target = driven ? driver.Movement.GetEffectiveCharacterScale() : personal;
+        float current = CartDimensions.Factor(cart.Movement), target = driven ? driver.Movement.GetEffectiveCharacterScale() : current;
         // The cart heads for the driver's target, not the driver's present size.
-        if (driven && curves.TryGetValue(rider, out Curve r)) target = r.Target;
+        if (driven && curves.TryGetValue(driverId, out Curve r)) target = r.Target;
         size = CartTarget(cart, Mathf.Max(Floor, target)); return true;
     }
 
@@ -450,11 +450,11 @@ internal static class SizeEvents
     internal static float BallClearanceMargin(GolfBall ball)
     {
         if (!curves.TryGetValue(ball.netId, out Curve c)) return 1f;
-        double at = Expansion.Now; float now = c.Sample(at);
+        double now = Expansion.Now; float size = c.Sample(now);
         // Also catches NaN, so the margin stays at least 1.
-        if (!(now > 0f)) return 1f;
+        if (!(size > 0f)) return 1f;
         // A shrinking ball gives 1.
-        return Mathf.Max(1f, c.Sample(at + 0.1) / now);
+        return Mathf.Max(1f, c.Sample(now + 0.1) / size);
     }
 
     internal static float BallSize(GolfBall ball, float current, float target)
