@@ -247,8 +247,7 @@ internal static class CoffeeSurprise
                 || player.Movement.IsKnockedOutOrRecovering
                 || (player.transform.position - item.transform.position).sqrMagnitude > 16f)
                 return false;
-            CoffeeCarrier carrier = Carrier(player);
-            return CoffeeInventory.Give(inv, carrier, parcel.Kind);
+            return CoffeeInventory.Give(inv, Carrier(player), parcel.Kind);
         }
     }
 

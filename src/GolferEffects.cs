@@ -332,7 +332,7 @@ internal static class GolferEffects
 		Camera camera = GameManager.Camera;
 		// When the camera changes, the old camera's post-processing flag is restored before the
 		// new one is taken over. Post-processing is forced on so the volume renders.
-		if (camera != null && ((view == null) || (UnityEngine.Object)view.gameObject != (UnityEngine.Object)camera.gameObject))
+		if (camera != null && ((view == null) || view.gameObject != camera.gameObject))
 		{
 			RestoreCamera();
 			if (camera.TryGetComponent<UniversalAdditionalCameraData>(out view))
@@ -349,7 +349,7 @@ internal static class GolferEffects
 			// The high priority lets this volume override the course's own volumes. Copying a
 			// global volume's layer keeps the volume inside the camera's volume mask.
 			volume.priority = 10000f;
-			UnityEngine.Rendering.Volume existing = UnityEngine.Object.FindObjectsByType<UnityEngine.Rendering.Volume>(FindObjectsSortMode.None).FirstOrDefault((UnityEngine.Rendering.Volume v) => (UnityEngine.Object)v != (UnityEngine.Object)GolferEffects.volume && v.isGlobal);
+			UnityEngine.Rendering.Volume existing = UnityEngine.Object.FindObjectsByType<UnityEngine.Rendering.Volume>(FindObjectsSortMode.None).FirstOrDefault((UnityEngine.Rendering.Volume v) => v != GolferEffects.volume && v.isGlobal);
 			if (existing != null)
 			{
 				host.layer = existing.gameObject.layer;
@@ -465,7 +465,7 @@ internal static class GolferEffects
 				return;
 			}
 			ContactPoint contact = __0.GetContact(0);
-			if (!((UnityEngine.Object)contact.thisCollider != (UnityEngine.Object)__instance.DivingCollider))
+			if (!(contact.thisCollider != __instance.DivingCollider))
 			{
 				PlayerInfo target = __0.rigidbody.GetComponentInParent<PlayerInfo>();
 				if (EventWorld.Playing(target) && !(target.ActiveGolfCartSeat.golfCart != null))
@@ -590,7 +590,7 @@ internal static class GolferEffects
 	{
 		private static void Postfix(Hittable __instance, ref Vector3 __result)
 		{
-			if (ChaosEvents.Active(ChaosEvent.Bumper) && (UnityEngine.Object)((Component)__instance).GetComponent<PlayerInfo>() != (UnityEngine.Object)null)
+			if (ChaosEvents.Active(ChaosEvent.Bumper) && __instance.GetComponent<PlayerInfo>() != null)
 			{
 				// This scales the vehicle knockback by setting 4 percent and caps it at setting 6.
 				__result = Vector3.ClampMagnitude(__result * ((float)Expansion.Read(ChaosEvent.Bumper, 4) / 100f), Expansion.Read(ChaosEvent.Bumper, 6));
