@@ -82,7 +82,7 @@ internal static class CatchBoxes {
 
   private static float Duration(Vector3 delta) => TravelTime(new Vector2(delta.x, delta.z).magnitude,
     GameManager.PlayerMovementSettings.DefaultMoveSpeed, MatchSetupRules.GetValue(MatchSetupRules.Rule.MoveSpeed),
-    EventCatalog.All[37].Read(5));
+    EventCatalog.All[(int)ChaosEvent.Catch].Read(5));
 
   /// <summary>
   /// A zero duration counts as finished, so a hop with equal ends snaps into place.
@@ -223,7 +223,7 @@ internal static class CatchBoxes {
 
       ItemSpawnerVisuals visuals = Visuals(__instance);
       if (visuals == null || BoxType(visuals) != ItemSpawnerVisualType.Normal) return true;
-      EventOption option = EventCatalog.All[37];
+      EventOption option = EventCatalog.All[(int)ChaosEvent.Catch];
       Vector3 source = visuals.EffectSourcePosition;
       float radius = option.Read(2);
       PlayerInfo nearest = null;

@@ -189,7 +189,7 @@ internal sealed class ChaosGroup {
 
 internal static class ChaosRules {
 	internal static class Rule {
-		internal const MatchSetupRules.Rule Active = (MatchSetupRules.Rule)18432;
+		internal const MatchSetupRules.Rule Active = (MatchSetupRules.Rule)ChaosKey.Enable;
 		internal const MatchSetupRules.Rule ClientVersion = (MatchSetupRules.Rule)18434;
 	}
 

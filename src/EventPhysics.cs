@@ -59,7 +59,7 @@ internal static class EventPhysics
             // scale from it rather than compounding.
             if (!moon) originalGravity = Physics.gravity;
             // The setting is a percentage of the original gravity, so 50 halves it.
-            var target = originalGravity * (EventCatalog.All[20].Read(2) / 100f);
+            var target = originalGravity * (EventCatalog.All[(int)ChaosEvent.Moon].Read(2) / 100f);
             if (Physics.gravity != target) Physics.gravity = target;
         }
         else if (moon) Physics.gravity = originalGravity;
@@ -580,7 +580,7 @@ internal static class EventPhysics
     /// <summary>
     /// The setting is a percentage, so 150 multiplies knockback by 1.5.
     /// </summary>
-    internal static Vector3 ScaleImpulse(Vector3 value) => ChaosEvents.Active(ChaosEvent.Knockback) ? value * (EventCatalog.All[21].Read(2) / 100f) : value;
+    internal static Vector3 ScaleImpulse(Vector3 value) => ChaosEvents.Active(ChaosEvent.Knockback) ? value * (EventCatalog.All[(int)ChaosEvent.Knockback].Read(2) / 100f) : value;
     internal static Vector3 PlayerImpact(Vector3 impulse, PlayerInfo victim) => FenviTec.ModActive && victim != null ? impulse * victim.Movement.GetEffectiveCharacterScale() : impulse;
     [HarmonyPatch]
     private static class Knockback

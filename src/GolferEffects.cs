@@ -199,7 +199,7 @@ internal static class GolferEffects
 		}
 		PlayerMovement movement = p.Movement;
 		// Waits at least 0.325 s and until the dive has landed before knocking out.
-		if (Time.time - slipStarted < 0.325f || (movement.DivingState == DivingState.Active && !movement.IsGrounded))
+		if (Time.time - slipStarted < SlipAnimationTime || (movement.DivingState == DivingState.Active && !movement.IsGrounded))
 		{
 			return;
 		}

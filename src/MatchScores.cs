@@ -97,7 +97,7 @@ static class MatchScores
         if(other.TryGetValue(victim,out known)&&known.Shooter==shooter&&known.Draw==fresh.Draw&&fresh.Time-known.Time<4)
         {
             mine.Remove(victim);other.Remove(victim);NetworkIdentity shooterIdentity;PlayerInfo player;
-            if(NetworkServer.spawned.TryGetValue(shooter,out shooterIdentity)&&shooterIdentity.TryGetComponent(out player))Award(player.PlayerId.Guid,Expansion.Read(ChaosEvent.Doge,2),EventCatalog.All[64].Name);
+            if(NetworkServer.spawned.TryGetValue(shooter,out shooterIdentity)&&shooterIdentity.TryGetComponent(out player))Award(player.PlayerId.Guid,Expansion.Read(ChaosEvent.Doge,2),EventCatalog.All[(int)ChaosEvent.Doge].Name);
             return;
         }
         mine[victim]=fresh;
