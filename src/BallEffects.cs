@@ -328,11 +328,11 @@ internal static class BallEffects
     {
         // Ignore pitch, enforce the cap in radians, and leave gravity alone.
         if (aim.x * aim.x + aim.z * aim.z < 0.000000010f) return velocity;
-        // a is the y component of the cross product and b the horizontal dot product, so atan2
+        // cross is the y component of the cross product and dot the horizontal dot product, so atan2
         // gives the signed angle between them.
-        float a = velocity.z * aim.x - velocity.x * aim.z;
-        float b = velocity.x * aim.x + velocity.z * aim.z;
-        float turn = Mathf.Clamp(Mathf.Atan2(a, b), -maxTurn, maxTurn);
+        float cross = velocity.z * aim.x - velocity.x * aim.z;
+        float dot = velocity.x * aim.x + velocity.z * aim.z;
+        float turn = Mathf.Clamp(Mathf.Atan2(cross, dot), -maxTurn, maxTurn);
         float sin = Mathf.Sin(turn), cos = Mathf.Cos(turn);
         return new Vector3(velocity.x * cos + velocity.z * sin, velocity.y,
             velocity.z * cos - velocity.x * sin);
@@ -385,7 +385,7 @@ internal static class BallEffects
             // The whole cluster is shifted by a random offset, so the real ball is not always at
             // its center.
             var offset = UnityEngine.Random.insideUnitSphere * range * 0.8f;
-            var server = GameManager.GolfSettings.BallPrefab;
+            var ballPrefab = GameManager.GolfSettings.BallPrefab;
             var reference = b.Rigidbody;
             var flight = Get(b.netId);
             int count = Expansion.Read(ChaosEvent.Scammer, 2);
@@ -411,7 +411,7 @@ internal static class BallEffects
                 float spacing = Mathf.Max(0.4f, 2.1f * ballRadius);
                 if (Vector3.Distance(origin, point) < spacing || decoys.Exists(x => x != null && Vector3.Distance(x.transform.position, point) < spacing) ||
                     Physics.CheckSphere(point, ballRadius, mask, QueryTriggerInteraction.Ignore)) continue;
-                var clone = UnityEngine.Object.Instantiate(server, point, b.transform.rotation);
+                var clone = UnityEngine.Object.Instantiate(ballPrefab, point, b.transform.rotation);
                 var ball = clone.GetComponent<GolfBall>();
                 ball.Initialize(golfer);
                 clone.transform.localScale = b.transform.localScale;

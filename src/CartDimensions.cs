@@ -49,8 +49,8 @@ internal sealed class CartDimensions : MonoBehaviour
             // Each wheel's offset along the forward axis, in world units. The wheelbase is the
             // front-to-rear spread. At least one WheelCollider is needed, since Max and Min throw
             // on an empty array.
-            var lateral = cart.GetComponentsInChildren<WheelCollider>().Select(w => Vector3.Dot(w.transform.position - root.position, root.forward)).ToArray();
-            return new() { Scale = root.localScale, Wheelbase = lateral.Max() - lateral.Min() };
+            var forwardOffsets = cart.GetComponentsInChildren<WheelCollider>().Select(w => Vector3.Dot(w.transform.position - root.position, root.forward)).ToArray();
+            return new() { Scale = root.localScale, Wheelbase = forwardOffsets.Max() - forwardOffsets.Min() };
         }
     }
 
@@ -537,7 +537,7 @@ internal sealed class CartDimensions : MonoBehaviour
             }
             // Damp sideways sliding
             float lateralSpeed = Vector3.Dot(rigidbody.linearVelocity, lateral);
-            Vector3 lift = -lateral * (lateralSpeed * step);
+            Vector3 velocityChange = -lateral * (lateralSpeed * step);
             // On a slope, help a shrunk cart against the pull of gravity, up to its top speed
             float forward = Mathf.Sign(___forwardInput);
             if (cart.size < 1f && ___forwardInput != 0 && normal.y > 0.5f && Vector3.Dot(rigidbody.rotation * Vector3.up, normal) > 0.7f)
@@ -548,28 +548,28 @@ internal sealed class CartDimensions : MonoBehaviour
                 if (driver.Movement.StatusEffects.HasEffect(StatusEffect.SpeedBoost))
                     pullCap *= ___settings.DriverSpeedBoostSpeedFactor;
                 if (pullback > 0f && drive * forward < pullCap)
-                    lift += aim * (forward * pullback * (1f - cart.size) * Time.fixedDeltaTime);
+                    velocityChange += aim * (forward * pullback * (1f - cart.size) * Time.fixedDeltaTime);
             }
             // Drive and brake the wheels that only the raycast finds grounded
             if (small > 0)
             {
-                float wheel = cart.wheels.Max(w => Mathf.Abs(w.motorTorque));
+                float maxMotorTorque = cart.wheels.Max(w => Mathf.Abs(w.motorTorque));
                 float driveCap = (___forwardInput >= 0 ? ___settings.MaxForwardSpeed : ___settings.MaxBackwardSpeed) * MatchSetupRules.GetValue(MatchSetupRules.Rule.CartSpeed);
                 if (driver.Movement.StatusEffects.HasEffect(StatusEffect.SpeedBoost))
                     driveCap *= ___settings.DriverSpeedBoostSpeedFactor;
                 float radius = cart.wheels[0].radius * cart.size;
                 // Acceleration is the largest motor torque times the raycast-only wheels, over
                 // mass times the first wheel's scaled radius.
-                float acceleration = wheel * small / (rigidbody.mass * radius);
+                float acceleration = maxMotorTorque * small / (rigidbody.mass * radius);
                 if (___forwardInput != 0 && Mathf.Sign(___forwardInput) * drive < driveCap)
-                    lift += aim * (Mathf.Sign(___forwardInput) * Mathf.Min(acceleration * Time.fixedDeltaTime, driveCap - Mathf.Sign(___forwardInput) * drive));
+                    velocityChange += aim * (Mathf.Sign(___forwardInput) * Mathf.Min(acceleration * Time.fixedDeltaTime, driveCap - Mathf.Sign(___forwardInput) * drive));
                 // Brake torque turned into a speed change along the aim
                 float brake = cart.wheels.Max(w => w.brakeTorque) * small * Time.fixedDeltaTime / (rigidbody.mass * radius);
                 // The brake is clamped to the current speed along the aim, so it stops the cart
                 // but never reverses it.
-                lift -= aim * Mathf.Clamp(drive, -brake, brake);
+                velocityChange -= aim * Mathf.Clamp(drive, -brake, brake);
             }
-            rigidbody.AddForce(lift, ForceMode.VelocityChange);
+            rigidbody.AddForce(velocityChange, ForceMode.VelocityChange);
         }
     }
 

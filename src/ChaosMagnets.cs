@@ -315,13 +315,13 @@ internal sealed class ShieldLightning : MonoBehaviour
 
     internal static void SpawnProtection(Vector3 point)
     {
-        var chaos = SingletonBehaviour<ThunderstormManager>.Instance;
-        var prefab = Prefab(chaos);
+        var stormManager = SingletonBehaviour<ThunderstormManager>.Instance;
+        var prefab = Prefab(stormManager);
         // Without a strike prefab, the impact and push are applied at once with no networked
         // strike.
         if (prefab == null) { PracticeImpact(point); return; }
         var strike = UnityEngine.Object.Instantiate(prefab, point,
-            Quaternion.identity, chaos.transform);
+            Quaternion.identity, stormManager.transform);
         strike.gameObject.AddComponent<ShieldLightning>()
             .holeProtection = true;
         strike.ServerInitialize(null, null, ItemUseId.Invalid);
@@ -436,10 +436,10 @@ internal sealed class ShieldLightning : MonoBehaviour
             var contact = character.ClosestPoint(point);
             if ((contact - point).sqrMagnitude > range * range)
                 continue;
-            var pushed = (character.bounds.center - point
+            var push = (character.bounds.center - point
                 + Vector3.up * .5f).normalized;
             ChaosGameplay.Hit(player.AsHittable, ItemType.Well,
-                ItemUseId.Invalid, null, point, contact, pushed);
+                ItemUseId.Invalid, null, point, contact, push);
         }
     }
 

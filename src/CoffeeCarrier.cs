@@ -8,7 +8,7 @@ internal sealed class CoffeeCarrier : MonoBehaviour
         private GameObject heldMesh;
         private System.Collections.Generic.Queue<double> drops = new System.Collections.Generic.Queue<double>();
         private List<GameObject> stains = new List<GameObject>();
-        private Renderer[] hiddenMine;
+        private Renderer[] hiddenRenderers;
         private Equipment replacedEquipment;
         private bool stained, sawKnockout, slowActive;
         private ParcelKind stainKind;
@@ -102,7 +102,7 @@ internal sealed class CoffeeCarrier : MonoBehaviour
     private void ClearStains() { foreach (var stain in stains) if (stain) Destroy(stain); stains.Clear(); }
     // Coffee displaces Watermelon until this parcel changes hands. Physics and
     // inventory ownership still use the original equipment; this is only render.
-    private void RestoreHand() { if (hiddenMine != null) foreach (var r in hiddenMine) if (r) r.forceRenderingOff = false; hiddenMine = null; replacedEquipment = null; }
+    private void RestoreHand() { if (hiddenRenderers != null) foreach (var r in hiddenRenderers) if (r) r.forceRenderingOff = false; hiddenRenderers = null; replacedEquipment = null; }
     private void RefreshHand() {
         var switcher = player.RightHandEquipmentSwitcher; var equipment = switcher == null ? null : switcher.CurrentEquipment;
         // With a slot, the parcel shows only while a Watermelon is out. Its renderers are hidden
@@ -114,8 +114,8 @@ internal sealed class CoffeeCarrier : MonoBehaviour
             replacedEquipment = equipment;
             // Only renderers that were visible are recorded, so restoring never turns on one that
             // was already off.
-            hiddenMine = System.Array.FindAll(equipment.GetComponentsInChildren<Renderer>(true), r => !r.forceRenderingOff);
-            foreach (var r in hiddenMine) r.forceRenderingOff = true;
+            hiddenRenderers = System.Array.FindAll(equipment.GetComponentsInChildren<Renderer>(true), r => !r.forceRenderingOff);
+            foreach (var r in hiddenRenderers) r.forceRenderingOff = true;
         }
         if (heldMesh && heldMesh.activeSelf != visible) heldMesh.SetActive(visible);
     }
@@ -147,21 +147,21 @@ internal static class CoffeeModel
         Object.Destroy(mesh);
         void Mark(string name, float side, float up, float front, float size) {
             if (!bones.TryGetValue(name, out var bone)) return;
-            var localEstimate = new Vector3(side, up, front); var localScale = player.transform.lossyScale.y;
-            var estimate = bone.position + player.transform.rotation * localEstimate * localScale; var at = estimate;
+            var localEstimate = new Vector3(side, up, front); var playerScale = player.transform.lossyScale.y;
+            var estimate = bone.position + player.transform.rotation * localEstimate * playerScale; var at = estimate;
             // Snap to the closest baked surface vertex within the search radius.
-            float surfaceSearch = 0.09f * localScale * localScale;
+            float surfaceSearch = 0.09f * playerScale * playerScale;
             foreach (var v in surface) { float m = (v - estimate).sqrMagnitude; if (m < surfaceSearch) { surfaceSearch = m; at = v; } }
             // A mark landing on the bone itself has no outward direction, so the player's forward
             // is used.
             var away = (at - bone.position).normalized; if (away.sqrMagnitude < 0.1f) away = player.transform.forward;
             // The mesh is in world scale; parent local scale is not. Every local
             // measurement must be converted at that boundary.
-            var surfaceThing = Make(bone, Vector3.zero, size, true);
+            var stain = Make(bone, Vector3.zero, size, true);
             // The flattened z axis faces outward, so the disc lies on the body, lifted 3 mm ×
             // scale.
-            surfaceThing.transform.position = at + away * (0.003f * localScale); surfaceThing.transform.rotation = Quaternion.LookRotation(away);
-            marks.Add(surfaceThing);
+            stain.transform.position = at + away * (0.003f * playerScale); stain.transform.rotation = Quaternion.LookRotation(away);
+            marks.Add(stain);
         }
         // Arguments are bone, side, up, front and size, in player-local metres before scaling.
         Mark("Head", -0.08f, 0.14f, 0.10f, 0.12f); Mark("Head", 0.10f, 0.08f, -0.09f, 0.14f);

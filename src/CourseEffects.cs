@@ -165,11 +165,11 @@ internal static class CourseEffects
 
             if (banks.ContainsKey(__instance))
             {
-                Vector3 now = __instance.Rigidbody.linearVelocity;
+                Vector3 velocity = __instance.Rigidbody.linearVelocity;
                 // A settled ball ends its bank. Otherwise the stored velocity follows the ball, so
                 // the rebound uses the speed at impact rather than the speed at the swing.
-                if (__instance.IsStationary && now.sqrMagnitude < 0.01f) banks.Remove(__instance);
-                else banks[__instance] = now;
+                if (__instance.IsStationary && velocity.sqrMagnitude < 0.01f) banks.Remove(__instance);
+                else banks[__instance] = velocity;
             }
             if (ChaosEvents.Active(ChaosEvent.WrongWay)) CupArc.Intercept(__instance);
             // Homing and impulses overwrite velocity, so the absolute value is recorded. Plain

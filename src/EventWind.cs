@@ -39,12 +39,12 @@ internal static class EventWind {
         if (id == ChaosEvent.Wind) {
             // Extreme: blows from the cup towards the tees (or the players when no tee is active).
             extreme = true;
-            Vector3 centroid = Vector3.zero; int ct = 0;
+            Vector3 centroid = Vector3.zero; int count = 0;
             var platforms = GolfTeeManager.ActiveTeeingPlaforms;
-            if (platforms != null) foreach (GolfTeeingPlatform p in platforms) if (p != null) { centroid += p.transform.position; ct++; }
-            if (ct == 0) foreach (PlayerInfo p in EventWorld.Players()) { centroid += p.transform.position; ct++; }
+            if (platforms != null) foreach (GolfTeeingPlatform p in platforms) if (p != null) { centroid += p.transform.position; count++; }
+            if (count == 0) foreach (PlayerInfo p in EventWorld.Players()) { centroid += p.transform.position; count++; }
             // With no tees or players, the wind blows along +Z (angle 0).
-            Vector3 away = ct > 0 ? centroid / ct - EventWorld.Cup : Vector3.forward;
+            Vector3 away = count > 0 ? centroid / count - EventWorld.Cup : Vector3.forward;
             // Atan2(x, z) measures clockwise from +Z, matching Quaternion.Euler(0, deg, 0) *
             // forward when syncing; away (1, 0, 0) gives 90.
             extremeAngle = Mathf.Atan2(away.x, away.z) * Mathf.Rad2Deg;

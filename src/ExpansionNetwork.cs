@@ -115,8 +115,8 @@ internal static class ExpansionNetwork {
             if (m.Draw != ChaosEvents.End(ChaosEvent.Doge)
                 || !NetworkServer.spawned.TryGetValue(m.Shooter, out NetworkIdentity player)) return;
             if (player.TryGetComponent<PlayerInfo>(out var shooter)
-                && NetworkServer.spawned.TryGetValue(m.Ball, out NetworkIdentity slot)
-                && slot.TryGetComponent<GolfBall>(out var ball) && BallEffects.CountsForGolfer(ball, shooter.AsGolfer))
+                && NetworkServer.spawned.TryGetValue(m.Ball, out NetworkIdentity ballIdentity)
+                && ballIdentity.TryGetComponent<GolfBall>(out var ball) && BallEffects.CountsForGolfer(ball, shooter.AsGolfer))
                 MatchScores.Record(c.identity.netId, m.Shooter, false);
         }, true);
         NetworkServer.RegisterHandler<Look>((c, m) => {
@@ -232,7 +232,7 @@ internal static class ExpansionNetwork {
     internal static Vector3 Aim(PlayerInfo p)
         => p.isLocalPlayer && GameManager.Camera != null
             ? GameManager.Camera.transform.forward
-            : directions.TryGetValue(p.netId, out Vector3 sent) ? sent : p.transform.forward;
+            : directions.TryGetValue(p.netId, out Vector3 stored) ? stored : p.transform.forward;
 
     /// <summary>
     /// A host shows the notice directly, so its local connection is skipped.

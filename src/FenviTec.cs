@@ -32,7 +32,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
     private const MatchSetupRules.Rule MasterRule = (MatchSetupRules.Rule)18249;
     private const MatchSetupRules.Rule AirJumpRule = (MatchSetupRules.Rule)18250;
     private const MatchSetupRules.Rule SuspensionRule = (MatchSetupRules.Rule)18251;
-    private const float MaximumGravity = 50f;
+    private const float MaximumMultiplier = 50f;
     private const string UprightLobbyAttribute = "GOLFCART_UPRIGHT_V1";
     private const string AirJumpAttribute = "GOLFCART_AIRJUMP_V1";
 
@@ -93,7 +93,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
     private static bool EnhancedDrive => FullCart || ChaosEvents.Active(ChaosEvent.CrazyCarts);
     private static bool AirJumpEnabled => FullCart && MatchSetupRules.GetValueAsBool(AirJumpRule);
     internal static float CartGravityMultiplier => FullCart
-        ? Mathf.Clamp(MatchSetupRules.GetValue(GravityRule), 0.5f, MaximumGravity) : 1f;
+        ? Mathf.Clamp(MatchSetupRules.GetValue(GravityRule), 0.5f, MaximumMultiplier) : 1f;
     internal static float SideBounce => FullCart
         ? Mathf.Clamp01(MatchSetupRules.GetValue(SideBounceRule)) : 1f;
     private const MatchSetupRules.Rule BarrageFormat = (MatchSetupRules.Rule)18581;
@@ -299,9 +299,9 @@ public sealed partial class FenviTec : BaseUnityPlugin
         Rect panel = new Rect(x, y + 36f, width, height);
         GUI.Box(panel, GUIContent.none);
         // The bottom reserve holds the Test button, 46 pixels, or 94 with the result label.
-        float result = roundTestResult.Length == 0 ? 46f : 94f;
+        float bottomReserve = roundTestResult.Length == 0 ? 46f : 94f;
         Rect scroll = new Rect(panel.x + 6f, panel.y + 6f, width - 12f,
-            Mathf.Max(22f, height - result));
+            Mathf.Max(22f, height - bottomReserve));
         float viewWidth = scroll.width - 20f;
         int visible = 0;
         foreach (EventOption option in EventCatalog.All) if (option.Allowed) visible++;
@@ -416,7 +416,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
         // Example: a setting of 5 caps the wheel torque at 2 times native, so extra is 5 / 2 - 1 =
         // 1.5. The added speed then equals 1.5 times the already doubled torque, which makes 5
         // times native in total. At a setting of 2 or below, extra is 0 and nothing is added.
-        float extra = Mathf.Clamp(multiplier, 0.1f, MaximumGravity) / WheelMultiplier(multiplier) - 1f;
+        float extra = Mathf.Clamp(multiplier, 0.1f, MaximumMultiplier) / WheelMultiplier(multiplier) - 1f;
         // Torque divided by each grounded wheel's radius is a force, and inverseRadiusSum sums
         // that over the wheels. Force times the time step over the mass is a speed change. A
         // negative remaining speed, meaning the cart is already past its target, gives 0.
@@ -452,27 +452,27 @@ public sealed partial class FenviTec : BaseUnityPlugin
     private static float ExtendedMax(MatchSetupRules.Rule rule)
     {
         if (rule == (MatchSetupRules.Rule)4) return 100f;
-        if (rule == (MatchSetupRules.Rule)3 || rule == (MatchSetupRules.Rule)5) return MaximumGravity;
+        if (rule == (MatchSetupRules.Rule)3 || rule == (MatchSetupRules.Rule)5) return MaximumMultiplier;
         return 0f;
     }
 
     private static void UpgradeStockBarrage(MatchSetupRules menu)
     {
         SyncDictionary<MatchSetupRules.Rule, float> values = StoredRules(menu);
-        MatchSetupRules.Rule rocketCount = (MatchSetupRules.Rule)18578;
-        MatchSetupRules.Rule pelletSpread = (MatchSetupRules.Rule)18579;
+        MatchSetupRules.Rule strikeCount = (MatchSetupRules.Rule)18578;
+        MatchSetupRules.Rule strikeRadius = (MatchSetupRules.Rule)18579;
         // A stored BarrageFormat marks the upgrade as done. Only the exact pair 5 and 8 is
         // replaced by the mod defaults; any other stored pair is kept.
         if (values.ContainsKey(BarrageFormat) ||
-            !values.TryGetValue(rocketCount, out float rockets) || rockets != 5f ||
-            !values.TryGetValue(pelletSpread, out float spread) || spread != 8f)
+            !values.TryGetValue(strikeCount, out float rockets) || rockets != 5f ||
+            !values.TryGetValue(strikeRadius, out float spread) || spread != 8f)
         {
             return;
         }
-        ChaosRules.Default(rocketCount, out float barrageRockets);
-        ChaosRules.Default(pelletSpread, out float barrageSpread);
-        values[rocketCount] = barrageRockets;
-        values[pelletSpread] = barrageSpread;
+        ChaosRules.Default(strikeCount, out float barrageRockets);
+        ChaosRules.Default(strikeRadius, out float barrageSpread);
+        values[strikeCount] = barrageRockets;
+        values[strikeRadius] = barrageSpread;
         // Format 1 still falls under the format-below-2 pass in LoadedRules.Postfix.
         values[BarrageFormat] = 1f;
         // Only the menu the section was built for has slider rows to update.
@@ -1107,12 +1107,12 @@ public sealed partial class FenviTec : BaseUnityPlugin
             RectTransform banner = Group("Mod banner", root);
             banner.GetComponent<VerticalLayoutGroup>().padding = new RectOffset(20, 18, 8, 7);
             MatchCardStyle.Back(banner, MatchCardStyle.Forest);
-            GameObject pickGrid = new GameObject("Pennant", typeof(RectTransform),
+            GameObject pennant = new GameObject("Pennant", typeof(RectTransform),
                 typeof(LayoutElement), typeof(MatchBannerArt));
-            pickGrid.transform.SetParent(banner, false);
-            pickGrid.GetComponent<LayoutElement>().ignoreLayout = true;
-            pickGrid.GetComponent<MatchBannerArt>().raycastTarget = false;
-            MatchCardStyle.Box((RectTransform)pickGrid.transform, 0f, 0f, 1f, 1f, 0f, 0f, 0f, 0f);
+            pennant.transform.SetParent(banner, false);
+            pennant.GetComponent<LayoutElement>().ignoreLayout = true;
+            pennant.GetComponent<MatchBannerArt>().raycastTarget = false;
+            MatchCardStyle.Box((RectTransform)pennant.transform, 0f, 0f, 1f, 1f, 0f, 0f, 0f, 0f);
             GameObject setup = Header(banner, "MATCH SETUP   /   MOD RULES");
             MatchCardStyle.Text(setup.GetComponent<TMP_Text>(), MatchCardStyle.Lime, 14f, true);
             setup.GetComponent<LayoutElement>().preferredHeight = 17f;
@@ -1211,7 +1211,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
                 "Announce events in chat");
             Hint(startup, "Shows event announcements and countdown messages in chat.");
             Slider(startup, (MatchSetupRules.Rule)20487,
-                "Effects before a repeat", 0f, MaximumGravity, "{0}");
+                "Effects before a repeat", 0f, EventCatalog.MaxRepeatGap, "{0}");
             Hint(startup, "Sets how many other effects are drawn before the same effect can return.");
             Transform itemDetails = Disclosure(advancedBox, "Enhanced items",
                 ChaosRules.Groups.Length.ToString(), false);
@@ -1244,13 +1244,13 @@ public sealed partial class FenviTec : BaseUnityPlugin
                     Place((MatchSetupRules.Rule)4, handling);
                     RectTransform driving = Group("Driving physics", handling);
                     fullModeRows.Add(driving.gameObject);
-                    Slider(driving, AccelerationRule, "Golf Cart Acceleration", 0.1f, MaximumGravity, "{0}%", true);
-                    Slider(driving, BrakeRule, "Golf Cart Brake Strength", 0.1f, MaximumGravity, "{0}%", true);
-                    Slider(driving, GravityRule, "Golf Cart Gravity", 0.5f, MaximumGravity, "{0}%", true);
+                    Slider(driving, AccelerationRule, "Golf Cart Acceleration", 0.1f, MaximumMultiplier, "{0}%", true);
+                    Slider(driving, BrakeRule, "Golf Cart Brake Strength", 0.1f, MaximumMultiplier, "{0}%", true);
+                    Slider(driving, GravityRule, "Golf Cart Gravity", 0.5f, MaximumMultiplier, "{0}%", true);
                     Switch(driving, SuspensionRule, "Improved Suspension");
                     Slider(driving, SideBounceRule, "Golf Cart Side Bounce", 0f, 1f, "{0}%", true);
                     RectTransform returning = Group("Jump and recovery", line);
-                    fullModeRows.Add(Slider(returning, JumpRule, "Golf Cart Jump Power", 0.1f, MaximumGravity,
+                    fullModeRows.Add(Slider(returning, JumpRule, "Golf Cart Jump Power", 0.1f, MaximumMultiplier,
                         "{0}%", true).gameObject);
                     fullModeRows.Add(Switch(returning, AirJumpRule, "Air Jump").gameObject);
                     Switch(returning, UprightOnEntryRule, "Upright on Cart Entry");
@@ -2096,7 +2096,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
         /// stock speed is kept.
         /// </summary>
         internal static float ScaleJump(float speed) =>
-            !FullCart ? speed : speed * Mathf.Clamp(MatchSetupRules.GetValue(JumpRule), 0.1f, MaximumGravity);
+            !FullCart ? speed : speed * Mathf.Clamp(MatchSetupRules.GetValue(JumpRule), 0.1f, MaximumMultiplier);
     }
 
     // Scales motor and active brake torque and the moving threshold inside the

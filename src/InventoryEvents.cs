@@ -36,7 +36,7 @@ internal static partial class InventoryEvents
         internal bool Accepts(Bag giver)
         {
             return giver.Parcel == ParcelKind.None || Parcel != ParcelKind.None ||
-                !Inventory.TryGetComponent<CoffeeCarrier>(out CoffeeCarrier cart) || !cart.Held;
+                !Inventory.TryGetComponent<CoffeeCarrier>(out CoffeeCarrier carrier) || !carrier.Held;
         }
     }
 

@@ -11,7 +11,7 @@ internal static class LuckyBoxes
     /// Net ids of gold boxes not yet taken. Clients mirror this set through Mark messages.
     /// </summary>
     private static readonly HashSet<uint> unclaimed = new();
-    private static readonly Dictionary<ItemSpawner, List<(Renderer item, MaterialPropertyBlock original)>> skins = new();
+    private static readonly Dictionary<ItemSpawner, List<(Renderer renderer, MaterialPropertyBlock original)>> skins = new();
     private static bool timed;
     [ThreadStatic] internal static ItemSpawner Giving;
     private static Texture2D gradient;
@@ -201,7 +201,7 @@ internal static class LuckyBoxes
     {
         if (!skins.TryGetValue(box, out var saved)) return;
         foreach (var state in saved)
-            if (state.item) state.item.SetPropertyBlock(state.original);
+            if (state.renderer) state.renderer.SetPropertyBlock(state.original);
         skins.Remove(box);
     }
 

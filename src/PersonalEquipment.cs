@@ -29,40 +29,40 @@ internal static class PersonalEquipment
         // Balls not captured in Awake keep whatever size they have.
         if (!balls.TryGetValue(ball, out native))
             return;
-        var body = ball.Owner;
-        float characterScale = FenviTec.ModActive && body != null ? body.PlayerInfo.Movement.GetEffectiveCharacterScale() : 1f;
-        float nativeScale = ball.transform.localScale.x / native.Native.x;
+        var owner = ball.Owner;
+        float characterScale = FenviTec.ModActive && owner != null ? owner.PlayerInfo.Movement.GetEffectiveCharacterScale() : 1f;
+        float currentScale = ball.transform.localScale.x / native.Native.x;
         if (FenviTec.ModActive && ChaosEvents.Active(ChaosEvent.Communist))
             characterScale = 1f;
         // A decoy copies the scale of its owner's own ball rather than the owner's body scale.
-        if (BallEffects.IsDecoy(ball) && body?.OwnBall != null && balls.TryGetValue(body.OwnBall, out BallSize owned))
-            characterScale = body.OwnBall.transform.localScale.x / owned.Native.x;
+        if (BallEffects.IsDecoy(ball) && owner?.OwnBall != null && balls.TryGetValue(owner.OwnBall, out BallSize owned))
+            characterScale = owner.OwnBall.transform.localScale.x / owned.Native.x;
         else if (FenviTec.ModActive)
-            characterScale = SizeEvents.BallSize(ball, nativeScale, characterScale);
+            characterScale = SizeEvents.BallSize(ball, currentScale, characterScale);
 
         Vector3 desired = native.Native * characterScale;
-        var bt = ball.transform;
+        var ballTransform = ball.transform;
         // Returning early here skips the lift and wake-up when the size is unchanged.
-        if (bt.localScale.Equals(desired)) return;
+        if (ballTransform.localScale.Equals(desired)) return;
         // Growth relative to the current size, e.g. 1 to 2 gives 2.
-        float ratio = desired.x / bt.localScale.x;
-        var brb = ball.Rigidbody;
+        float ratio = desired.x / ballTransform.localScale.x;
+        var body = ball.Rigidbody;
         // This must run before localScale changes because it reads the old lossyScale. It raises a
         // grounded ball by its radius growth along the ground normal so it doesn't sink in. At
         // ratio 2 it moves by one old world radius.
-        if (ball.IsGrounded && !BallEffects.IsPinned(ball) && !brb.isKinematic)
-            brb.position += ball.GroundData.normal * (ball.Collider.radius * bt.lossyScale.x * (ratio - 1f));
-        bt.localScale = desired;
+        if (ball.IsGrounded && !BallEffects.IsPinned(ball) && !body.isKinematic)
+            body.position += ball.GroundData.normal * (ball.Collider.radius * ballTransform.lossyScale.x * (ratio - 1f));
+        ballTransform.localScale = desired;
         // Shrinks with small balls but never grows past native, and the floor keeps the offset
         // above zero.
         ball.Collider.contactOffset = Mathf.Max(0.00001f, native.Contact * Mathf.Min(1f, characterScale));
         // The threshold is mass-normalised kinetic energy, so it scales with speed squared: scale
         // 2 gives 4 times native.
-        brb.sleepThreshold = native.SleepThreshold * characterScale * characterScale;
+        body.sleepThreshold = native.SleepThreshold * characterScale * characterScale;
         // Only growth can push the ball into the ground.
-        if (ratio > 1f && !BallEffects.IsPinned(ball) && !brb.isKinematic)
+        if (ratio > 1f && !BallEffects.IsPinned(ball) && !body.isKinematic)
             CorrectGroundOverlap(ball);
-        brb.WakeUp();
+        body.WakeUp();
     }
 
     internal static void UpdateFlagContacts(GolfBall ball, Collider shape)

@@ -149,8 +149,8 @@ internal static class ShootWheel
         try
         {
             stage.transform.position = new Vector3(-8000f, -8000f, -8000f);
-            Bounds floor = player.Movement.UprightCollider.bounds;
-            float scale = floor.size.y > 0.01f ? floor.size.y : player.Movement.GetEffectiveCharacterScale() * 1.8f;
+            Bounds bodyBounds = player.Movement.UprightCollider.bounds;
+            float scale = bodyBounds.size.y > 0.01f ? bodyBounds.size.y : player.Movement.GetEffectiveCharacterScale() * 1.8f;
             Vector3 origin = player.transform.position;
             Quaternion rotation = Quaternion.Euler(0f, player.transform.eulerAngles.y, 0f);
             Bounds? all = null, head = null;
@@ -184,11 +184,11 @@ internal static class ShootWheel
             }
             if (all == null) return null;
             Bounds bounds = all.Value;
-            Vector3 faceBox = head != null ? head.Value.center : bounds.center + Vector3.up * (bounds.size.y * 0.27f);
+            Vector3 faceCenter = head != null ? head.Value.center : bounds.center + Vector3.up * (bounds.size.y * 0.27f);
             float faceHeight = head != null ? Mathf.Max(head.Value.extents.x, head.Value.extents.y) * 1.65f : bounds.size.y * 0.32f;
             faceHeight = Mathf.Max(0.12f, faceHeight); float margin = faceHeight * 0.06f;
-            float width = Mathf.Max(faceHeight, Mathf.Max(faceBox.x - bounds.min.x, bounds.max.x - faceBox.x) + margin);
-            float bottom = Mathf.Min(bounds.min.y - margin, faceBox.y - faceHeight), top = Mathf.Max(bounds.max.y + margin, faceBox.y + faceHeight);
+            float width = Mathf.Max(faceHeight, Mathf.Max(faceCenter.x - bounds.min.x, bounds.max.x - faceCenter.x) + margin);
+            float bottom = Mathf.Min(bounds.min.y - margin, faceCenter.y - faceHeight), top = Mathf.Max(bounds.max.y + margin, faceCenter.y + faceHeight);
             // Pixels across the face: 2·512/√golfers, clamped to 256–512. That is 512 for 4
             // golfers, about 341 for 9 and 256 for 16 or more.
             float density = Mathf.Clamp(2f * PortraitSize / Mathf.Sqrt(golfers), 256f, 512f);
@@ -200,7 +200,7 @@ internal static class ShootWheel
             GameObject view = new("Portrait camera"); view.transform.SetParent(stage.transform, false);
             // Framing uses the rounded-up texture height, so the frame's bottom edge is exactly
             // `bottom` and one pixel is exactly 1/fit.
-            view.transform.position = new Vector3(faceBox.x, bottom + textureHeight / (2f * fit), bounds.max.z + 2f);
+            view.transform.position = new Vector3(faceCenter.x, bottom + textureHeight / (2f * fit), bounds.max.z + 2f);
             view.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
             Camera camera = view.AddComponent<Camera>(); camera.enabled = false;
             camera.orthographic = true; camera.orthographicSize = textureHeight / (2f * fit); camera.aspect = (float)textureWidth / textureHeight;
@@ -218,7 +218,7 @@ internal static class ShootWheel
             // HeadRow counts from the bottom row, matching ReadPixels and GetPixels32. FaceSpan is
             // the face diameter in pixels.
             return new Portrait { Pixels = image.GetPixels32(), Width = textureWidth, Height = textureHeight,
-                HeadRow = (faceBox.y - bottom) * fit, FaceSpan = 2f * faceHeight * fit };
+                HeadRow = (faceCenter.y - bottom) * fit, FaceSpan = 2f * faceHeight * fit };
         }
         finally
         {
@@ -259,12 +259,12 @@ internal static class ShootWheel
             for (int x = 0; x < Diameter; x++)
             {
                 // Maps pixel centers onto [-1, 1], with y pointing up.
-                float ex = (2 * x + 1f) / Diameter - 1f, ny = (2 * y + 1f) / Diameter - 1f;
-                float radius = Mathf.Sqrt(ex * ex + ny * ny);
+                float nx = (2 * x + 1f) / Diameter - 1f, ny = (2 * y + 1f) / Diameter - 1f;
+                float radius = Mathf.Sqrt(nx * nx + ny * ny);
                 if (radius > 1f) continue;
                 // The angle is measured clockwise from +y. It is expressed in wedge units, so the
                 // integer part is the wedge index.
-                float position = Mathf.Repeat(Mathf.Atan2(ex, ny), 2f * Mathf.PI) * count / (2f * Mathf.PI);
+                float position = Mathf.Repeat(Mathf.Atan2(nx, ny), 2f * Mathf.PI) * count / (2f * Mathf.PI);
                 // Guards against rounding producing a position equal to count.
                 int wedgeIndex = Mathf.Min(count - 1, (int)position);
                 Vector2 bearing = bearings[wedgeIndex];
@@ -275,8 +275,8 @@ internal static class ShootWheel
                     // Rotates the pixel into its wedge's frame, so the outward direction becomes
                     // portrait "up" and the head points toward the rim. Disc units are converted
                     // to portrait pixels at FaceSpan / portraitRadius.
-                    float portraitX = image.Width * 0.5f + (ex * bearing.y - ny * bearing.x) * image.FaceSpan / portraitRadius;
-                    float portraitY = image.HeadRow + (ex * bearing.x + ny * bearing.y - portraitCenter) * image.FaceSpan / portraitRadius;
+                    float portraitX = image.Width * 0.5f + (nx * bearing.y - ny * bearing.x) * image.FaceSpan / portraitRadius;
+                    float portraitY = image.HeadRow + (nx * bearing.x + ny * bearing.y - portraitCenter) * image.FaceSpan / portraitRadius;
                     if (portraitX >= 0f && portraitX < image.Width && portraitY >= 0f && portraitY < image.Height)
                     {
                         // Bilinear sampling with pixel centers at +0.5. Neighbours are clamped at
