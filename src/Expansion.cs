@@ -90,7 +90,7 @@ internal static class Expansion {
             case ChaosEvent.GettingHot: RoundRelocation.Ignite(); break;
             case ChaosEvent.SelfProtection: RoundRelocation.Shield(); break;
             case ChaosEvent.BackToSpawn: RoundRelocation.ToTees(); break;
-            case ChaosEvent.JustFinish: RoundRelocation.ToGreen((int)Read(id, 2)); break;
+            case ChaosEvent.JustFinish: RoundRelocation.ToGreen(Read(id, 2)); break;
             case ChaosEvent.Only: LuckyBoxes.SetTimed(true); break;
             case ChaosEvent.RandomHole: Write(RolledHoleSize, Range(id, 2)); break;
             case ChaosEvent.Blur: Write(BlurPercent, Range(id, 2)); break;
@@ -99,9 +99,9 @@ internal static class Expansion {
             case ChaosEvent.Reverse: { int alone = UnityEngine.Random.Range(0, 100) < Read(id, 2) ? 1 : 2; Write(Reverse, UnityEngine.Random.Range(0, 100) < Read(id, 3) ? 3 : alone); break; }
             // The cube and egg sliders are weights, and two zeros give even odds. For example,
             // cube 3 and egg 1 give a cube 75% of the time. 2 is cube and 3 is egg.
-            case ChaosEvent.Shape: { int cube = (int)Read(id, 3), egg = (int)Read(id, 4); if (cube + egg == 0) { cube = egg = 1; } Write(Shape, UnityEngine.Random.Range(0, cube + egg) < cube ? 2 : 3); break; }
+            case ChaosEvent.Shape: { int cube = Read(id, 3), egg = Read(id, 4); if (cube + egg == 0) { cube = egg = 1; } Write(Shape, UnityEngine.Random.Range(0, cube + egg) < cube ? 2 : 3); break; }
             // The faster/slower coin is only flipped in balanced mode.
-            case ChaosEvent.Warp: { bool balanced = Read(id, 4) != 0; var rates = WarpSpeedBand((int)Read(id, 2), (int)Read(id, 3), balanced, balanced && UnityEngine.Random.Range(0, 2) == 1); Rate(UnityEngine.Random.Range(rates.Item1, rates.Item2 + 1)); break; }
+            case ChaosEvent.Warp: { bool balanced = Read(id, 4) != 0; var rates = WarpSpeedBand(Read(id, 2), Read(id, 3), balanced, balanced && UnityEngine.Random.Range(0, 2) == 1); Rate(UnityEngine.Random.Range(rates.Item1, rates.Item2 + 1)); break; }
             case ChaosEvent.Sticky: BallEffects.ArmMovingBalls(); break;
             case ChaosEvent.Comeback: MatchScores.Comeback(); break;
         }

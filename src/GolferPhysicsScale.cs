@@ -467,8 +467,7 @@ internal static class HoleBarrier {
   internal static void ShieldStep(GolfBall ball) {
     if (!ShieldActive) return;
     Begin();
-    Vector3 center = EventWorld.Cup;
-    Repel(ball, center);
+    Repel(ball, EventWorld.Cup);
   }
 
   internal static void Repel(GolfBall ball, Vector3 center) {

@@ -170,7 +170,6 @@ internal static class PersonalEquipment
         /// </summary>
         private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
             => typeof(GolfBall).GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly)
-                .Select(m => (System.Reflection.MethodBase)m)
                 .Where(m => m.Name == "UpdateTemporarilyIgnoredColliders" || m.Name.StartsWith("<UpdateGroundingState>g__IsGrounded|", System.StringComparison.Ordinal) || m.Name.StartsWith("<OnOutOfBoundsReturnStateChanged>g__EnsureNoOverlapWithEnvironment|", System.StringComparison.Ordinal));
 
         private static IEnumerable<HarmonyLib.CodeInstruction> Transpiler(IEnumerable<HarmonyLib.CodeInstruction> code)
