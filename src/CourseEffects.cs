@@ -13,7 +13,7 @@ internal static class CourseEffects
     /// leave ball effects to the server.
     /// </summary>
     internal static bool PredictCourse
-        => ChaosEvents.Read((MatchSetupRules.Rule)21747) >= 2;
+        => ChaosEvents.Read(ChaosEvents.PredictedBallEffects) >= 2;
 
     /// <summary>
     /// A golfer launch waiting on its delay. Scene is recorded so a launch queued before a scene
@@ -108,7 +108,7 @@ internal static class CourseEffects
             // launched.Add fails for a golfer already queued, which gives one launch per golfer
             // until End(Follow) clears the set.
             if (!__instance.isServer || !ChaosEvents.Active(ChaosEvent.Follow) || !launched.Add(__0.netId)) return;
-            EventOption option = EventCatalog.All[34];
+            EventOption option = EventCatalog.All[(int)ChaosEvent.Follow];
             // Option 2 is a delay in milliseconds (500 gives 0.5 s). Option 3 is a percentage (150
             // gives 1.5x the ball velocity). Option 4 caps the result's length.
             flights.Add(new Flight
@@ -147,7 +147,7 @@ internal static class CourseEffects
             Vector3 force = predict ? body.GetAccumulatedForce() : default;
             bool homing = false;
 
-            if (__instance.isServer || ChaosEvents.Read((MatchSetupRules.Rule)21747) > 0f)
+            if (__instance.isServer || ChaosEvents.Read(ChaosEvents.PredictedBallEffects) > 0f)
             {
                 if (ChaosEvents.Active(ChaosEvent.Drunk)) DrunkShot.Step(__instance);
             }
@@ -208,7 +208,7 @@ internal static class CourseEffects
                 if (Vector3.Dot(incoming, normal) >= -0.1f) continue;
                 // Removed first so the ball rebounds once per swing.
                 banks.Remove(__instance); bankDraw.Remove(__instance);
-                EventOption bank = EventCatalog.All[36];
+                EventOption bank = EventCatalog.All[(int)ChaosEvent.Bank];
                 // Ungrounds the ball first, otherwise ground handling could override the new
                 // velocity.
                 Unground(__instance);

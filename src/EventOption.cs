@@ -37,7 +37,7 @@ internal sealed class EventOption
 
     internal string PublicName
     {
-        get { return Id == ChaosEvent.ZombieCarts ? EventCatalog.All[5].Name : Name; }
+        get { return Id == ChaosEvent.ZombieCarts ? EventCatalog.All[(int)ChaosEvent.FreeCarts].Name : Name; }
     }
 
     internal EventOption(ChaosEvent id, string name, string description,

@@ -26,7 +26,7 @@ internal static class Expansion {
     /// The loop stops below ClockReal, so ClockReal, ClockGame and ClockRate are kept while the
     /// other runtime keys are removed.
     /// </summary>
-    internal static void ClearRuntime() { for (int i = 26112; i < 26128; i++) Remove((MatchSetupRules.Rule)i); }
+    internal static void ClearRuntime() { for (int i = (int)Secret; i < (int)ClockReal; i++) Remove((MatchSetupRules.Rule)i); }
     internal static int Read(ChaosEvent id, int i) { return EventCatalog.All[(int)id].Read(i); }
     /// <summary>
     /// Both ends are inclusive and the slider order does not matter. For example, sliders 150 and

@@ -74,7 +74,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
     private static readonly AccessTools.FieldRef<MatchSetupRules, bool> PresetSuppressed =
         AccessTools.FieldRefAccess<MatchSetupRules, bool>("isPresetSuppressed");
     private static readonly MatchSetupRules.Rule[] CloneTriggers =
-        { (MatchSetupRules.Rule)18650, (MatchSetupRules.Rule)18651 };
+        { (MatchSetupRules.Rule)ChaosKey.CloneOnPlayer, (MatchSetupRules.Rule)ChaosKey.CloneOnCart };
     /// <summary>
     /// Once the master rule is stored, its value decides. Before that the host counts as on and a
     /// client as off.
@@ -87,7 +87,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
     /// A client sees this key only after the host's rules have synced.
     /// </summary>
     internal static bool HasChaosHost => SingletonNetworkBehaviour<MatchSetupRules>.HasInstance &&
-        StoredRules(SingletonNetworkBehaviour<MatchSetupRules>.Instance).ContainsKey((MatchSetupRules.Rule)18432);
+        StoredRules(SingletonNetworkBehaviour<MatchSetupRules>.Instance).ContainsKey((MatchSetupRules.Rule)ChaosKey.Enable);
     private static bool UprightOnEntry => CartActive && MatchSetupRules.GetValueAsBool(UprightOnEntryRule);
     internal static bool FullCart => CartActive && !ChaosRules.HostOnly;
     private static bool EnhancedDrive => FullCart || ChaosEvents.Active(ChaosEvent.CrazyCarts);
@@ -201,7 +201,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
         RefreshMenu();
         ShootWheel.Prepare();
         ChaosSoundLimiter.Tick(ModActive &&
-            MatchSetupRules.GetValueAsBool((MatchSetupRules.Rule)18432));
+            MatchSetupRules.GetValueAsBool((MatchSetupRules.Rule)ChaosKey.Enable));
         ChaosEvents.Tick();
         ChaosCoffee.Tick();
         ChaosWorldItems.UpdateSmokeTrails();
@@ -209,7 +209,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
         // The F7 and F8 spawn keys work only on the host, with the mod on, outside host-only mode
         // and with the hotkey rule set.
         if (NetworkServer.active && ModActive && !ChaosRules.HostOnly &&
-            Keyboard.current != null && MatchSetupRules.GetValueAsBool((MatchSetupRules.Rule)18444))
+            Keyboard.current != null && MatchSetupRules.GetValueAsBool((MatchSetupRules.Rule)ChaosKey.SpawnHotkeys))
         {
             if (Keyboard.current.f7Key.wasPressedThisFrame)
                 CartSpawn.InFrontOf(GameManager.LocalPlayerInfo);
@@ -451,16 +451,16 @@ public sealed partial class FenviTec : BaseUnityPlugin
     /// </summary>
     private static float ExtendedMax(MatchSetupRules.Rule rule)
     {
-        if (rule == (MatchSetupRules.Rule)4) return 100f;
-        if (rule == (MatchSetupRules.Rule)3 || rule == (MatchSetupRules.Rule)5) return MaximumMultiplier;
+        if (rule == MatchSetupRules.Rule.CartSpeed) return 100f;
+        if (rule == MatchSetupRules.Rule.MoveSpeed || rule == MatchSetupRules.Rule.SwingPower) return MaximumMultiplier;
         return 0f;
     }
 
     private static void UpgradeStockBarrage(MatchSetupRules menu)
     {
         SyncDictionary<MatchSetupRules.Rule, float> values = StoredRules(menu);
-        MatchSetupRules.Rule strikeCount = (MatchSetupRules.Rule)18578;
-        MatchSetupRules.Rule strikeRadius = (MatchSetupRules.Rule)18579;
+        MatchSetupRules.Rule strikeCount = (MatchSetupRules.Rule)ChaosKey.StrikeCount;
+        MatchSetupRules.Rule strikeRadius = (MatchSetupRules.Rule)ChaosKey.StrikeRadius;
         // A stored BarrageFormat marks the upgrade as done. Only the exact pair 5 and 8 is
         // replaced by the mod defaults; any other stored pair is kept.
         if (values.ContainsKey(BarrageFormat) ||
@@ -600,9 +600,9 @@ public sealed partial class FenviTec : BaseUnityPlugin
                 string name = message.TrimStart().Substring(TestCommand.Length).Trim();
                 // Two alternative names map to the fixed catalog entries 64 and 80.
                 if (string.Equals(name, "Doge Ball", StringComparison.OrdinalIgnoreCase))
-                    name = EventCatalog.All[64].Name;
+                    name = EventCatalog.All[(int)ChaosEvent.Doge].Name;
                 else if (string.Equals(name, "Self Protection", StringComparison.OrdinalIgnoreCase))
-                    name = EventCatalog.All[80].Name;
+                    name = EventCatalog.All[(int)ChaosEvent.SelfProtection].Name;
                 foreach (EventOption option in EventCatalog.All)
                 {
                     // FreeCarts and ZombieCarts also match with a trailing s.
@@ -729,7 +729,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
         internal static bool CanLift(GolfCartInfo cart)
         {
             return cart != null && !cart.AsEntity.IsDestroyed &&
-                cart.AsEntity.AsHittable.FrozenState != (FrozenState)2 &&
+                cart.AsEntity.AsHittable.FrozenState != FrozenState.Solid &&
                 cart.Movement.GetGroundedWheelCount() == 0;
         }
 
@@ -823,7 +823,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
             float maximum = maxValue == float.MaxValue ? sliderOption.Slider.maxValue : maxValue;
             StockSlider state = original.GetValue(sliderOption, option => new StockSlider(option, maximum));
             // Rule 4 widens with the cart item, the other two with the master switch.
-            maxValue = (rule == (MatchSetupRules.Rule)4 ? CartActive : ModActive) ? extended : state.Maximum;
+            maxValue = (rule == MatchSetupRules.Rule.CartSpeed ? CartActive : ModActive) ? extended : state.Maximum;
         }
 
         private static void Postfix(MatchSetupRules __instance, SliderOption sliderOption, float valueMultiplier)
@@ -862,7 +862,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
         private static void Postfix(MatchSetupMenu.ServerValues __0)
         {
             ChaosEvents.CleanSave(__0);
-            MatchSetupRules.Rule secondSpread = (MatchSetupRules.Rule)18729;
+            MatchSetupRules.Rule secondSpread = (MatchSetupRules.Rule)ChaosKey.SecondFragmentSpread;
             if (!__0.ruleKeys.Contains(secondSpread))
             {
                 __0.ruleKeys.Add(secondSpread);
@@ -907,7 +907,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
             if (!__instance.isServer) return;
             UpgradeStockBarrage(__instance);
             SyncDictionary<MatchSetupRules.Rule, float> values = StoredRules(__instance);
-            MatchSetupRules.Rule strongChance = (MatchSetupRules.Rule)18705;
+            MatchSetupRules.Rule strongChance = (MatchSetupRules.Rule)ChaosKey.StrongChance;
             if (!values.ContainsKey(strongChance))
                 values[strongChance] = ChaosRules.StrongChance.Default;
             // Clone triggers missing from the save take the value of rule 18647.
@@ -962,8 +962,8 @@ public sealed partial class FenviTec : BaseUnityPlugin
             {
                 return;
             }
-            int index = lobby.ruleKeys.IndexOf((MatchSetupRules.Rule)18722);
-            MatchSetupRules.Rule secondSpread = (MatchSetupRules.Rule)18729;
+            int index = lobby.ruleKeys.IndexOf((MatchSetupRules.Rule)ChaosKey.FragmentSpread);
+            MatchSetupRules.Rule secondSpread = (MatchSetupRules.Rule)ChaosKey.SecondFragmentSpread;
             if (index < 0 || lobby.ruleKeys.Contains(secondSpread)) return;
             lobby.ruleKeys.Add(secondSpread);
             // The second spread starts from the first spread's saved value and is added only once.
@@ -1093,7 +1093,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
             this.sliders = sliders;
             this.toggleTemplate = toggleTemplate;
             // The stock rule 4 slider is the template for every added slider.
-            sliderTemplate = sliders[(MatchSetupRules.Rule)4];
+            sliderTemplate = sliders[MatchSetupRules.Rule.CartSpeed];
             labelStyle = NameLabel(sliderTemplate);
             RectTransform stockParent = sliderTemplate.GetComponentInParent<ScrollRect>(true).content;
             grid = stockParent.GetComponentInParent<GridNavigationGroup>(true);
@@ -1145,14 +1145,14 @@ public sealed partial class FenviTec : BaseUnityPlugin
             }
             cards = Columns(general, "Settings cards", true);
             Transform playerCard = Card(cards, "Player & swing");
-            Place((MatchSetupRules.Rule)3, playerCard);
+            Place(MatchSetupRules.Rule.MoveSpeed, playerCard);
             ChaosSetting playerSize = ChaosRules.PlayerSize;
             fullModeRows.Add(Slider(playerCard, (MatchSetupRules.Rule)playerSize.Key, playerSize.Label,
                 playerSize.Min, playerSize.Max, playerSize.Format, playerSize.IsMultiplier).gameObject);
             ChaosSetting itemSize = ChaosRules.ItemSize;
             fullModeRows.Add(Slider(playerCard, (MatchSetupRules.Rule)itemSize.Key, itemSize.Label,
                 itemSize.Min, itemSize.Max, itemSize.Format, false).gameObject);
-            Place((MatchSetupRules.Rule)5, playerCard);
+            Place(MatchSetupRules.Rule.SwingPower, playerCard);
             Transform courseCard = Card(cards, "Course & wind");
             ChaosSetting holeSize = ChaosRules.HoleSize;
             Slider(courseCard, (MatchSetupRules.Rule)holeSize.Key, holeSize.Label,
@@ -1161,28 +1161,28 @@ public sealed partial class FenviTec : BaseUnityPlugin
             windSpeedRow = Slider(courseCard, (MatchSetupRules.Rule)windSpeed.Key,
                 "Wind target (±20%)", windSpeed.Min, windSpeed.Max, windSpeed.Format);
             windSpeedAppearance = windSpeedRow.gameObject.AddComponent<CanvasGroup>();
-            Switch(courseCard, (MatchSetupRules.Rule)18437, ChaosRules.CustomWind.Label);
-            Switch(courseCard, (MatchSetupRules.Rule)18443,
+            Switch(courseCard, (MatchSetupRules.Rule)ChaosKey.CustomWind, ChaosRules.CustomWind.Label);
+            Switch(courseCard, (MatchSetupRules.Rule)ChaosKey.DespawnLobbyWaterCarts,
                 ChaosRules.DespawnLobbyWaterCarts.Label);
-            Switch(courseCard, (MatchSetupRules.Rule)18444, ChaosRules.SpawnHotkeys.Label);
+            Switch(courseCard, (MatchSetupRules.Rule)ChaosKey.SpawnHotkeys, ChaosRules.SpawnHotkeys.Label);
             Transform chaosCard = Card(cards, "Chaos Mod");
-            Switch(chaosCard, (MatchSetupRules.Rule)18432, ChaosRules.Master.Label);
+            Switch(chaosCard, (MatchSetupRules.Rule)ChaosKey.Enable, ChaosRules.Master.Label);
             chaosDetails = Group("Chaos options", chaosCard);
             ChaosSetting strongChance = ChaosRules.StrongChance;
             Slider(chaosDetails, (MatchSetupRules.Rule)strongChance.Key, strongChance.Label,
                 strongChance.Min, strongChance.Max, strongChance.Format);
-            DropdownOption randomEvents = Switch(chaosCard, (MatchSetupRules.Rule)20480,
+            DropdownOption randomEvents = Switch(chaosCard, EventCatalog.Enabled,
                 "Enable Random Events");
             RectTransform draws = Group("Draw settings", chaosCard);
             drawRows.Add(draws.gameObject);
-            Slider(draws, (MatchSetupRules.Rule)20481,
+            Slider(draws, EventCatalog.Interval,
                 "Event interval", 5f, 180f, "{0} s");
-            Slider(draws, (MatchSetupRules.Rule)20483,
+            Slider(draws, EventCatalog.RareChance,
                 "Rare event chance", 0f, 100f, "{0:0}%");
             RectTransform advanced = Group("Advanced", general);
             Transform advancedBox = Disclosure(advanced, "Advanced", "Items & effects", true);
             Transform matchOptions = Disclosure(advancedBox, "Match options", "", false);
-            Switch(matchOptions, (MatchSetupRules.Rule)18440, ChaosRules.SizeSwing.Label);
+            Switch(matchOptions, (MatchSetupRules.Rule)ChaosKey.SizeSwing, ChaosRules.SizeSwing.Label);
             Hint(matchOptions, "Golfers above normal size hit harder. Jumbo Burger uses its own swing rules.");
             ChaosSetting scaleSpeed = ChaosRules.ScalingSpeed;
             Slider(matchOptions, (MatchSetupRules.Rule)scaleSpeed.Key, scaleSpeed.Label,
@@ -1190,13 +1190,13 @@ public sealed partial class FenviTec : BaseUnityPlugin
             Hint(matchOptions, "Sets how quickly golfers and objects reach their new size.");
             RectTransform chaosOdds = Group("Enhanced item odds", matchOptions);
             itemRows.Add(chaosOdds.gameObject);
-            Slider(chaosOdds, (MatchSetupRules.Rule)20485,
+            Slider(chaosOdds, Expansion.Bonus,
                 "Maximum comeback bonus", 0f, 300f, "{0}%");
             Hint(chaosOdds, "Increases the base enhanced-item chance for golfers behind the leader.");
-            Slider(chaosOdds, (MatchSetupRules.Rule)20486,
+            Slider(chaosOdds, Expansion.Gap,
                 "Full bonus at score gap", 0f, 250f, "{0} pts");
             Hint(chaosOdds, "Sets the points gap needed to receive the maximum comeback bonus.");
-            DropdownOption lobby = Switch(matchOptions, (MatchSetupRules.Rule)20484,
+            DropdownOption lobby = Switch(matchOptions, EventCatalog.LobbyTimer,
                 "Random Events in Lobby");
             Hint(matchOptions, "Also draws random events while players are in the lobby.");
             randomEvents.Dropdown.onValueChanged.AddListener(delegate(int index)
@@ -1207,10 +1207,10 @@ public sealed partial class FenviTec : BaseUnityPlugin
                     lobby.SetValue(index);
             });
             RectTransform startup = Group("Random events", matchOptions);
-            Switch(startup, (MatchSetupRules.Rule)20482,
+            Switch(startup, EventCatalog.ChatAnnouncements,
                 "Announce events in chat");
             Hint(startup, "Shows event announcements and countdown messages in chat.");
-            Slider(startup, (MatchSetupRules.Rule)20487,
+            Slider(startup, EventCatalog.RepeatGap,
                 "Effects before a repeat", 0f, EventCatalog.MaxRepeatGap, "{0}");
             Hint(startup, "Sets how many other effects are drawn before the same effect can return.");
             Transform itemDetails = Disclosure(advancedBox, "Enhanced items",
@@ -1241,7 +1241,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
                 if (group.Toggle.Key == ChaosKey.Cart)
                 {
                     RectTransform handling = Group("Handling", line);
-                    Place((MatchSetupRules.Rule)4, handling);
+                    Place(MatchSetupRules.Rule.CartSpeed, handling);
                     RectTransform driving = Group("Driving physics", handling);
                     fullModeRows.Add(driving.gameObject);
                     Slider(driving, AccelerationRule, "Golf Cart Acceleration", 0.1f, MaximumMultiplier, "{0}%", true);
@@ -1494,7 +1494,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
             bool opened = expandedEvent == option;
             string weight = option.Seconds > 0 ? option.Read(1) + " s" : "";
             // These four events have a two-value span; show it directly in the row.
-            if ((int)option.Id == 0 || option.Id == ChaosEvent.Size ||
+            if (option.Id == ChaosEvent.Speed || option.Id == ChaosEvent.Size ||
                 option.Id == ChaosEvent.Swing || option.Id == ChaosEvent.Rubber)
             {
                 int offset = option.Id == ChaosEvent.Rubber ? 3 : 2;
@@ -1650,8 +1650,8 @@ public sealed partial class FenviTec : BaseUnityPlugin
         {
             // Presets leave the master switches, spawn hotkeys and the cart
             // preferences untouched.
-            if (rule == MasterRule || rule == (MatchSetupRules.Rule)18432 ||
-                rule == (MatchSetupRules.Rule)18444 || ModPresets.PreservesCart(rule))
+            if (rule == MasterRule || rule == (MatchSetupRules.Rule)ChaosKey.Enable ||
+                rule == (MatchSetupRules.Rule)ChaosKey.SpawnHotkeys || ModPresets.PreservesCart(rule))
                 return false;
             // The cart driving rules from AccelerationRule to SuspensionRule are never
             // preset-controlled. Rules above that range and stock sliders moved into this section
@@ -1735,15 +1735,15 @@ public sealed partial class FenviTec : BaseUnityPlugin
             // Multiplier sliders snap to 0.1 and show values times 100. Others round to whole
             // numbers unless their rule gets its own rounding below.
             Func<float, float> round = isMultiplier ? (Func<float, float>)SnapMultiplier : Mathf.Round;
-            if (rule == (MatchSetupRules.Rule)18648) round = SnapMultiplier;
-            if (rule == (MatchSetupRules.Rule)18435) round = value => Mathf.Round(value * 1000f) / 1000f;
-            if (rule == (MatchSetupRules.Rule)18535 || rule == (MatchSetupRules.Rule)18722 ||
-                rule == (MatchSetupRules.Rule)18729)
+            if (rule == (MatchSetupRules.Rule)ChaosKey.CloneCooldown) round = SnapMultiplier;
+            if (rule == (MatchSetupRules.Rule)ChaosKey.PlayerSize) round = value => Mathf.Round(value * 1000f) / 1000f;
+            if (rule == (MatchSetupRules.Rule)ChaosKey.CoffeeDuration || rule == (MatchSetupRules.Rule)ChaosKey.FragmentSpread ||
+                rule == (MatchSetupRules.Rule)ChaosKey.SecondFragmentSpread)
                 round = value => Mathf.Round(value * 100f) / 100f;
             InitSlider.Invoke(Menu, new object[] { row, rule, format, round, min, max,
                 isMultiplier ? 100f : 1f });
             MatchCardStyle.Slider(row, NameLabel(row), cards != null && group.IsChildOf(cards), false);
-            if (rule == (MatchSetupRules.Rule)18435)
+            if (rule == (MatchSetupRules.Rule)ChaosKey.PlayerSize)
             {
                 // Rule 18435 shows its value as a percentage with one decimal: 0.012 shows as
                 // 1.2%.
@@ -1780,8 +1780,8 @@ public sealed partial class FenviTec : BaseUnityPlugin
             PresetSuppressed(Menu) = true;
             try
             {
-                sliders[(MatchSetupRules.Rule)18578].SetValue(count);
-                sliders[(MatchSetupRules.Rule)18579].SetValue(radius);
+                sliders[(MatchSetupRules.Rule)ChaosKey.StrikeCount].SetValue(count);
+                sliders[(MatchSetupRules.Rule)ChaosKey.StrikeRadius].SetValue(radius);
             }
             finally { PresetSuppressed(Menu) = oldSuppressed; }
         }
@@ -1789,7 +1789,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
         internal void Invalidate(bool preserveCart = false)
         {
             foreach (MatchSetupRules.Rule rule in moved)
-                if (!preserveCart || rule != (MatchSetupRules.Rule)4)
+                if (!preserveCart || rule != MatchSetupRules.Rule.CartSpeed)
                     if (original.TryGetValue(sliders[rule], out StockSlider state))
                         state.BeforeClamp = null;
             // Setting lastVisible opposite to the root's current state makes the next Refresh miss
@@ -1814,8 +1814,8 @@ public sealed partial class FenviTec : BaseUnityPlugin
             else if (lastSuspension && !suspension)
                 CartSuspension.RestoreAll(false);
             lastSuspension = suspension;
-            bool details = enabled && MatchSetupRules.GetValueAsBool((MatchSetupRules.Rule)18432);
-            bool events = enabled && MatchSetupRules.GetValueAsBool((MatchSetupRules.Rule)20480);
+            bool details = enabled && MatchSetupRules.GetValueAsBool((MatchSetupRules.Rule)ChaosKey.Enable);
+            bool events = enabled && MatchSetupRules.GetValueAsBool(EventCatalog.Enabled);
             bool changed = chaosDetails.gameObject.activeSelf != details || lastFilter != filtered
                 || lastEvents != events;
             // Test availability is host state. Re-evaluate it even when no
@@ -1835,14 +1835,14 @@ public sealed partial class FenviTec : BaseUnityPlugin
                 foreach (GameObject row in itemRows) row.SetActive(details);
                 foreach (GameObject row in drawRows) row.SetActive(events);
                 // The lobby events switch is editable only while random events are on.
-                switches[(MatchSetupRules.Rule)20484].Interactable = Menu.isServer && events;
+                switches[EventCatalog.LobbyTimer].Interactable = Menu.isServer && events;
                 UpdateItems(filtered);
             }
             if (enabled)
             {
                 UpdatePresetButtons();
-                bool windActive = MatchSetupRules.GetValueAsBool((MatchSetupRules.Rule)18437) &&
-                    (int)MatchSetupRules.GetValue((MatchSetupRules.Rule)20) != 0;
+                bool windActive = MatchSetupRules.GetValueAsBool((MatchSetupRules.Rule)ChaosKey.CustomWind) &&
+                    (int)MatchSetupRules.GetValue(MatchSetupRules.Rule.Wind) != 0;
                 if (windSpeedAppearance.interactable != windActive)
                 {
                     windSpeedAppearance.interactable = windActive;
@@ -1868,13 +1868,13 @@ public sealed partial class FenviTec : BaseUnityPlugin
                     _ => throw new InvalidOperationException("Missing native range"));
                 // The rule 4 slider follows the cart item, the other moved sliders follow the
                 // master switch.
-                bool inMod = rule == (MatchSetupRules.Rule)4 ? cart : enabled;
+                bool inMod = rule == MatchSetupRules.Rule.CartSpeed ? cart : enabled;
                 if (state.ModHeight != null) state.ModHeight.enabled = inMod;
                 state.PlaceRow((RectTransform)option.transform, inMod);
                 if (inMod && state.RestoreStyle == null)
                 {
                     state.RestoreStyle = MatchCardStyle.Slider(option,
-                        NameLabel(option), rule != (MatchSetupRules.Rule)4, true);
+                        NameLabel(option), rule != MatchSetupRules.Rule.CartSpeed, true);
                 }
                 else if (!inMod && state.RestoreStyle != null)
                 {
@@ -2042,10 +2042,10 @@ public sealed partial class FenviTec : BaseUnityPlugin
             if (ChaosRules.Default(rule, out float value)) { __result = value; return false; }
             switch (rule)
             {
-                case (MatchSetupRules.Rule)4:
+                case MatchSetupRules.Rule.CartSpeed:
                     if (CartActive) { __result = 7.1f; return false; }
                     break;
-                case (MatchSetupRules.Rule)3:
+                case MatchSetupRules.Rule.MoveSpeed:
                     if (ModActive) { __result = 1.2f; return false; }
                     break;
                 case AccelerationRule: __result = 2.5f; return false;
@@ -2367,7 +2367,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
             // touches ground, and skips the assist below.
             if (!cart.isServer && VehicleGuidance.Get(cart.netId, out VehicleGuidance.Input guidance))
             {
-                if (!body.isKinematic && !entity.IsDestroyed && entity.AsHittable.FrozenState != (FrozenState)2 &&
+                if (!body.isKinematic && !entity.IsDestroyed && entity.AsHittable.FrozenState != FrozenState.Solid &&
                     cart.GetGroundedWheelCount() > 0)
                 {
                     BlindedCart.ApplyDrive(cart.GolfCartInfo, body,
@@ -2377,7 +2377,7 @@ public sealed partial class FenviTec : BaseUnityPlugin
             }
             if (!EnhancedDrive) return;
             if (body.isKinematic || body.IsSleeping() || entity.IsDestroyed ||
-                entity.AsHittable.FrozenState == (FrozenState)2 ||
+                entity.AsHittable.FrozenState == FrozenState.Solid ||
                 !cart.GolfCartInfo.TryGetDriver(out PlayerInfo driver) ||
                 cart.GolfCartInfo.TryGetComponent(out BlindedCart blinded) && blinded.IsDriving)
             {
@@ -2445,8 +2445,8 @@ public sealed partial class FenviTec : BaseUnityPlugin
                 // The limit is the maximum forward or backward speed times the rule 4 value, and
                 // further times the boost factor while the driver has status effect 1.
                 float limit = (motor > 0f ? maxSpeed : ___settings.MaxBackwardSpeed) *
-                    MatchSetupRules.GetValue((MatchSetupRules.Rule)4);
-                if (StatusEffectExtensions.HasEffect(driver.Movement.StatusEffects, (StatusEffect)1))
+                    MatchSetupRules.GetValue(MatchSetupRules.Rule.CartSpeed);
+                if (StatusEffectExtensions.HasEffect(driver.Movement.StatusEffects, StatusEffect.SpeedBoost))
                     limit *= ___settings.DriverSpeedBoostSpeedFactor;
                 float boost = ExtraSpeedStep(motor, acceleration, inverseRadiusSum, body.mass, step,
                     limit - direction * forwardSpeed);

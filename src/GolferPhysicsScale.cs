@@ -343,7 +343,7 @@ internal static class HoleBarrier {
     if (tracking) return;
     tracking = true;
     Vector3 center = EventWorld.Cup;
-    float fieldRadius = EventCatalog.All[13].Read(2);
+    float fieldRadius = EventCatalog.All[(int)ChaosEvent.Protection].Read(2);
     foreach (GolfBall ball in UnityEngine.Object.FindObjectsByType<GolfBall>(
       FindObjectsSortMode.None)) {
       if (!ball.IsHidden && ball.Collider.enabled) {
@@ -402,7 +402,7 @@ internal static class HoleBarrier {
         capsule.height * worldAxis.magnitude * 0.5f - radius);
       Vector3 middle = capsuleTransform.TransformPoint(capsule.center);
       Vector3 capsuleLine = worldAxis.normalized;
-      float fieldRadius = EventCatalog.All[13].Read(2);
+      float fieldRadius = EventCatalog.All[(int)ChaosEvent.Protection].Read(2);
       BarrierSample sample = playerSamples.GetOrCreateValue(player);
       sample.Classify(middle, center, fieldRadius);
       float direction = sample.Inside ? -1f : 1f;
@@ -477,7 +477,7 @@ internal static class HoleBarrier {
     Rigidbody body = ball.Rigidbody;
     Vector3 motion = body.linearVelocity;
     Bounds bounds = ball.Collider.bounds;
-    float fieldRadius = EventCatalog.All[13].Read(2);
+    float fieldRadius = EventCatalog.All[(int)ChaosEvent.Protection].Read(2);
     BarrierSample sample = ballSamples.GetOrCreateValue(ball);
     sample.Classify(bounds.center, center, fieldRadius);
     float direction = sample.Inside ? -1f : 1f;
