@@ -19,19 +19,19 @@ internal sealed class CartSideContact : MonoBehaviour {
 
     // Accumulates side supports during the normal physics contact phase.
     private void OnCollisionEnter(Collision collision) {
-        Dampen(collision);
+        AccumulateSupport(collision);
     }
 
     // Stay collisions can continue after a missed Enter callback.
     private void OnCollisionStay(Collision collision) {
-        Dampen(collision);
+        AccumulateSupport(collision);
     }
 
     /// <summary>
     /// Damps only while the cart is dynamic and the other side is static (no rigidbody) or
     /// kinematic.
     /// </summary>
-    private void Dampen(Collision collision) {
+    private void AccumulateSupport(Collision collision) {
         Rigidbody other = collision.rigidbody;
         if (body.isKinematic || (other != null && !other.isKinematic)) {
             return;

@@ -105,11 +105,11 @@ internal static class CartSpawn {
     // Rings widen by trading forward steps for sideways ones. The nearest spot is still one cart
     // length plus 1 m ahead, which is 5 m for a 4 m cart.
     for (int radius = 0; radius <= 5; radius++)
-      for (int nearness = 0; nearness <= radius; nearness++) {
-        int lateral = radius - nearness;
-        Vector3 near = origin + heading * ((nearness + 1) * (footprint.size.z + 1f));
+      for (int ahead = 0; ahead <= radius; ahead++) {
+        int lateral = radius - ahead;
+        Vector3 aheadPoint = origin + heading * ((ahead + 1) * (footprint.size.z + 1f));
         Vector3 sideways = side * (lateral * (footprint.size.x + 1f));
-        if (TryPosition(near + sideways, rotation, out Vector3 position) || (lateral != 0 && TryPosition(near - sideways, rotation, out position))) {
+        if (TryPosition(aheadPoint + sideways, rotation, out Vector3 position) || (lateral != 0 && TryPosition(aheadPoint - sideways, rotation, out position))) {
           GolfCartInfo spawned = Object.Instantiate(prefab, position, rotation);
           NetworkServer.Spawn(spawned.gameObject);
           return spawned;

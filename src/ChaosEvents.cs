@@ -205,15 +205,15 @@ internal static class ChaosEvents {
         if (Testing)
             if (InPlay || !modActive || lobbyTesting || BNetworkManager.IsChangingSceneOrShuttingDown || menu != SingletonNetworkBehaviour<MatchSetupRules>.Instance || lastFilter != ChaosRules.HostOnly || EventWorld.SceneHandle != testScene) Reset();
         // Read after the possible reset, so a test that just ended counts as off.
-        bool server = Testing;
+        bool localTest = Testing;
         // A manual round test with chaos disabled lasts only while the rules, course, hole and
         // host-only flag stay the same.
         bool manual = manualRound && CanTestRound && !enabled && menu == SingletonNetworkBehaviour<MatchSetupRules>.Instance && course == SingletonNetworkBehaviour<CourseManager>.Instance
             && hole == CourseManager.CurrentHoleGlobalIndex && lastFilter == ChaosRules.HostOnly;
-        if (!(server || manual || (enabled && InPlay) || lobbyTesting)) { if (next != 0 || !ReferenceEquals(menu, null)) Reset(); return; }
+        if (!(localTest || manual || (enabled && InPlay) || lobbyTesting)) { if (next != 0 || !ReferenceEquals(menu, null)) Reset(); return; }
         double now = Expansion.Now;
         int interval = BaseInterval;
-        if (!server && !manual) {
+        if (!localTest && !manual) {
             // Automatic mode restarts the schedule when the course, rules, hole or host-only flag
             // change, when no countdown exists, or on a switch between lobby timer and round.
             if (course != SingletonNetworkBehaviour<CourseManager>.Instance || menu != SingletonNetworkBehaviour<MatchSetupRules>.Instance ||
@@ -241,7 +241,7 @@ internal static class ChaosEvents {
         foreach (var option in EventCatalog.All) {
             ChaosEvent id = option.Id;
             if (!running[(int)id]) continue;
-            if (server || manualStarts.Contains(id) || MatchSetupRules.GetValueAsBool(option.Key(0))) {
+            if (localTest || manualStarts.Contains(id) || MatchSetupRules.GetValueAsBool(option.Key(0))) {
                 if (TeleportWarning.Handles(id)) {
                     if (NetworkTime.time >= TeleportWarning.Due(id)) TeleportWarning.Execute(id);
                     else continue;
@@ -256,10 +256,10 @@ internal static class ChaosEvents {
         }
         if (next <= 0) return;
         if (now >= next) {
-            Draw(now, server);
+            Draw(now, localTest);
             // In a local test, draws continue only while a draw-based modifier runs; after that
             // the countdown is removed.
-            if (server && !DrawModifierRunning) { // Manual tests never restart the draw; automatic rounds can.
+            if (localTest && !DrawModifierRunning) { // Manual tests never restart the draw; automatic rounds can.
                 next = 0;
                 FenviTec.StoredRules(menu).Remove(ChaosEvents.Next);
                 return;
@@ -384,16 +384,16 @@ internal static class ChaosEvents {
         // capped at 100, and Lucky Draw multiplies it: 10 times 3 gives 30.
         if (!test || Active(ChaosEvent.LuckyDraw)) {
             if (UnityEngine.Random.Range(0, 100) < Math.Min(100f, rareChance)) {
-                var replay0 = RecallOptions(tickets);
-                List<EventOption> rareChoices = regular.FindAll(o => !replay0.Exists(h => Conflict(h, o)));
+                var replay = RecallOptions(tickets);
+                List<EventOption> rareChoices = regular.FindAll(o => !replay.Exists(h => Conflict(h, o)));
                 // Recall is offered only with something to replay and a regular choice left that
                 // doesn't conflict with it, or a compatible pair while Double runs.
-                bool recall = replay0.Count > 0 && (doubled ? HasPair(rareChoices) : rareChoices.Count > 0);
+                bool recall = replay.Count > 0 && (doubled ? HasPair(rareChoices) : rareChoices.Count > 0);
                 EventOption[] rares = Array.FindAll(EventCatalog.All, o => o.Rare && Eligible(o, tickets) && (o.Id != ChaosEvent.Recall || recall) && (o.Id != ChaosEvent.Double || pairAvailable));
                 if (rares.Length > 0) rare = WeightedPick(rares, tickets);
                 // Recall starts before the regular pick, and the regular pool narrows to effects
                 // that don't conflict with the replayed ones.
-                if (rare != null && rare.Id == ChaosEvent.Recall) { regular = rareChoices; rareRunning = StartRare(rare, now, replay0); }
+                if (rare != null && rare.Id == ChaosEvent.Recall) { regular = rareChoices; rareRunning = StartRare(rare, now, replay); }
             }
         }
         EventOption first = WeightedPick(doubled && pairAvailable ? regular.FindAll(a => regular.Exists(b => CanPair(a, b, regular))) : regular, tickets), second = null;

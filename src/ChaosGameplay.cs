@@ -82,7 +82,7 @@ static class ChaosGameplay
         /// Hands the horn-boosted ball from Scale to Postfix within the same hit. Being
         /// thread-static, each thread keeps its own value.
         /// </summary>
-        [ThreadStatic] static Hittable correctedHornBall;
+        [ThreadStatic] static Hittable hornBoostedBall;
 
         /// <summary>
         /// After each GetSwingHitSpeed call, the returned speed is still on the stack. Argument
@@ -117,7 +117,7 @@ static class ChaosGameplay
                 speed *= ChaosRules.Value(ChaosKey.HornPower);
                 // Removing the window means one blast boosts one hit.
                 horn.Remove(golfer);
-                correctedHornBall = target;
+                hornBoostedBall = target;
             }
             if (type == SwingType.DRIVER && target.AsEntity.IsPlayer && golfer && ItemVariants.Enabled(golfer.PlayerInfo.Inventory, ChaosKey.Driver))
                 speed *= ChaosRules.Value(ChaosKey.DriverPlayer);
@@ -135,8 +135,8 @@ static class ChaosGameplay
                 NeedARide.Tag(__instance.AsEntity.AsGolfCart, __7.PlayerInfo);
             // Cleared on every call, server or not, so a stale reference cannot match a later hit
             // on the same ball.
-            var boost = correctedHornBall == __instance;
-            if (boost) correctedHornBall = null;
+            var boost = hornBoostedBall == __instance;
+            if (boost) hornBoostedBall = null;
             // Returns unless this is the server and either the ball was horn-boosted or this is a
             // driver swing with the Driver rule on.
             if (!NetworkServer.active || !boost && (__6 != SwingType.DRIVER || !ChaosRules.On(ChaosKey.Driver))) return;
@@ -557,17 +557,17 @@ static class ChaosGameplay
                 return vanilla;
             var scale = golfer.PlayerInfo.Movement.GetEffectiveCharacterScale();
             var local = Quaternion.Inverse(rotation) * (center - golfer.transform.position);
-            var height = Mathf.Abs(local.x);
+            var sideways = Mathf.Abs(local.x);
             var front = Mathf.Abs(local.x) + half.x;
             // behind is how far the +z face falls short of front. Example: front 2, local z 1,
             // half z 0.5 gives 0.5, so that face moves from 1.5 to 2.
             var behind = Mathf.Max(0f, front - local.z - half.z);
-            if (height <= 0f && behind <= 0f) return vanilla;
+            if (sideways <= 0f && behind <= 0f) return vanilla;
             // Each extension moves the centre by half its length and grows the half-extent by the
             // same half. One face stays put: the outer x face, and the −z face.
-            center -= rotation * Vector3.right * (Mathf.Sign(local.x) * height * 0.5f);
+            center -= rotation * Vector3.right * (Mathf.Sign(local.x) * sideways * 0.5f);
             center += rotation * Vector3.forward * (behind * 0.5f);
-            half.x += height * 0.5f;
+            half.x += sideways * 0.5f;
             half.z += behind * 0.5f;
             int count;
             // The second query keeps only the player hittable layer out of the caller's mask.
@@ -725,22 +725,22 @@ static class ChaosGameplay
 
         static void Prefix(Camera ___camera)
         {
-            var restore = CameraModuleController.CurrentModule is OrbitCameraModule orbit ?
+            var scale = CameraModuleController.CurrentModule is OrbitCameraModule orbit ?
                 OrbitGolferScale(orbit) : 1f;
             // The previous camera is restored when the camera changes or the subject is no longer
             // small.
-            if (previous != null && (previous != ___camera || restore >= 1f))
+            if (previous != null && (previous != ___camera || scale >= 1f))
             {
                 // Only if it still holds the value set here, so a change made elsewhere survives.
                 if (Mathf.Approximately(previous.nearClipPlane, applied)) previous.nearClipPlane = native;
                 previous = null;
             }
-            if (restore >= 1f || ___camera == null) return;
+            if (scale >= 1f || ___camera == null) return;
             // native is re-read on first use or when someone else changed the plane.
             if (previous == null || !Mathf.Approximately(___camera.nearClipPlane, applied)) native = ___camera.nearClipPlane;
             previous = ___camera;
             // Example: native 0.3, scale 0.1 gives 0.03. The floor is 0.0001.
-            applied = Mathf.Max(0.0001f, native * restore);
+            applied = Mathf.Max(0.0001f, native * scale);
             ___camera.nearClipPlane = applied;
         }
     }

@@ -51,27 +51,27 @@ internal static class ComingHome
             // below.
             var toward = bounds.center - Vector3.up * (bounds.extents.y * .45f) - position;
             var direct = toward.magnitude;
-            if (!flights.TryGetValue(ball, out var c) || c.Owner != player) {
+            if (!flights.TryGetValue(ball, out var chase) || chase.Owner != player) {
                 // A ball straight above or below the target has no horizontal direction, so the
                 // player's forward is used.
                 var sideways = Vector3.ProjectOnPlane(-toward, Vector3.up).normalized; if (sideways.sqrMagnitude < .5f) sideways = player.transform.forward;
                 // A ball starting closer than 3 m is unarmed. It flies sideways and slightly up,
                 // so it must go out and come back before it can hit.
-                flights[ball] = c = new Chase { Owner = player, Speed = 3f, Previous = position, PreviousTarget = bounds.center, Armed = direct >= 3,
+                flights[ball] = chase = new Chase { Owner = player, Speed = 3f, Previous = position, PreviousTarget = bounds.center, Armed = direct >= 3,
                     Phase = direct < 3 ? Phase.Pass : Phase.Approach, Heading = (direct < 3 ? (sideways + Vector3.up * .3f).normalized : toward.normalized) };
             }
-            float travel = Time.fixedDeltaTime;
+            float dt = Time.fixedDeltaTime;
             // Contact is tested before Previous moves on, so the sweep covers this step's travel.
-            if (c.Armed && Touches(collider, bounds, c.Previous, position, ball.Collider.bounds.extents.x, maxSpeed * travel)) { Hit(ball, c); return; }
-            c.Previous = position; c.Speed = Mathf.MoveTowards(c.Speed, maxSpeed, acceleration * travel);
-            var wanted = Lead(bounds.center, toward, c.Speed, travel, ref c.PreviousTarget, ref c.TargetVelocity);
-            var oldPhase = c.Phase;
+            if (chase.Armed && Touches(collider, bounds, chase.Previous, position, ball.Collider.bounds.extents.x, maxSpeed * dt)) { Hit(ball, chase); return; }
+            chase.Previous = position; chase.Speed = Mathf.MoveTowards(chase.Speed, maxSpeed, acceleration * dt);
+            var wanted = Lead(bounds.center, toward, chase.Speed, dt, ref chase.PreviousTarget, ref chase.TargetVelocity);
+            var oldPhase = chase.Phase;
             // Only the turn into Return arms the ball.
-            if (AdvancePhase(ref c.Phase, ref c.PassTime, ref c.ReturnSide, c.Heading, wanted, toward, c.Speed, acceleration, maxSpeed, turnRate, travel)) c.Armed = true;
-            c.Heading = Guide(c.Phase, c.Heading, wanted, toward, c.Speed, turnRate, c.ReturnSide, travel); ApplyVelocity(ball, ref c.Heading, c.Speed);
-            if (HomeGuidance.Peers.Count > 0 && (c.Phase != oldPhase || Time.fixedTimeAsDouble >= c.NextGuidance)) { Publish(ball, c); c.NextGuidance = Time.fixedTimeAsDouble + .2; }
-            if (HomeGuidance.NeedsStockUpdates && Time.fixedTimeAsDouble >= c.NextSync) {
-                ball.AsEntity.PredictedRigidbody?.ServerRequestValidation(); c.NextSync = Time.fixedTimeAsDouble + .1; }
+            if (AdvancePhase(ref chase.Phase, ref chase.PassTime, ref chase.ReturnSide, chase.Heading, wanted, toward, chase.Speed, acceleration, maxSpeed, turnRate, dt)) chase.Armed = true;
+            chase.Heading = Guide(chase.Phase, chase.Heading, wanted, toward, chase.Speed, turnRate, chase.ReturnSide, dt); ApplyVelocity(ball, ref chase.Heading, chase.Speed);
+            if (HomeGuidance.Peers.Count > 0 && (chase.Phase != oldPhase || Time.fixedTimeAsDouble >= chase.NextGuidance)) { Publish(ball, chase); chase.NextGuidance = Time.fixedTimeAsDouble + .2; }
+            if (HomeGuidance.NeedsStockUpdates && Time.fixedTimeAsDouble >= chase.NextSync) {
+                ball.AsEntity.PredictedRigidbody?.ServerRequestValidation(); chase.NextSync = Time.fixedTimeAsDouble + .1; }
         }
         internal static bool AdvancePhase(ref Phase phase, ref float passTime, ref int side, Vector3 heading, Vector3 wanted, Vector3 offset,
                                            float speed, float accel, float limit, float rate, float dt) {
@@ -104,8 +104,8 @@ internal static class ComingHome
                 heading = new Vector3(heading.x, Mathf.Max(heading.y, .22f), heading.z).normalized;
             }
             ball.Rigidbody.linearVelocity = heading * speed; }
-        private static void Publish(GolfBall ball, Chase c, NetworkConnectionToClient peer = null) { HomeGuidance.Send(ball, c.Phase, c.Heading, c.Speed, c.ReturnSide, acceleration, maxSpeed, turnRate, c.PassTime, peer); }
-        internal static void Snapshot(NetworkConnectionToClient peer) { foreach (var f in flights) if (f.Key != null) Publish(f.Key, f.Value, peer); }
+        private static void Publish(GolfBall ball, Chase chase, NetworkConnectionToClient peer = null) { HomeGuidance.Send(ball, chase.Phase, chase.Heading, chase.Speed, chase.ReturnSide, acceleration, maxSpeed, turnRate, chase.PassTime, peer); }
+        internal static void Snapshot(NetworkConnectionToClient peer) { foreach (var flight in flights) if (flight.Key != null) Publish(flight.Key, flight.Value, peer); }
         private static float YawDelta(Vector3 from, Vector3 to) { return Mathf.DeltaAngle(Mathf.Atan2(from.x, from.z) * Mathf.Rad2Deg, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg); }
         internal static Vector3 Guide(Phase phase, Vector3 heading, Vector3 wanted, Vector3 offset, float speed, float rate, int side, float dt) {
             if (phase == Phase.Pass || wanted.sqrMagnitude < .0001f) return heading; wanted = wanted.normalized;
@@ -117,14 +117,14 @@ internal static class ComingHome
                 // Wide enough for a complete long pass, soft around the victim.
                 maxYaw = Mathf.Min(rate, Mathf.Min(110, speed * Mathf.Rad2Deg / 3)) * dt;
             }
-            float h = Mathf.Atan2(heading.x, heading.z) + Mathf.Clamp(yaw, -maxYaw, maxYaw) * Mathf.Deg2Rad;
+            float newYaw = Mathf.Atan2(heading.x, heading.z) + Mathf.Clamp(yaw, -maxYaw, maxYaw) * Mathf.Deg2Rad;
             // Close to the target on approach, hold elevation to avoid jitter.
             float near = Mathf.Max(2, speed * .16f);
             // Near the target on approach, pitch is frozen. Elsewhere it turns by the same angle
             // as yaw.
-            float verticalYaw = offset.x * offset.x + offset.z * offset.z < near * near && phase == Phase.Approach ? 0 : maxYaw * Mathf.Deg2Rad;
-            float p = Mathf.MoveTowards(Mathf.Asin(Mathf.Clamp(heading.y, -1, 1)), Mathf.Asin(Mathf.Clamp(wanted.y, -1, 1)), verticalYaw);
-            return new Vector3(Mathf.Sin(h) * Mathf.Cos(p), Mathf.Sin(p), Mathf.Cos(h) * Mathf.Cos(p));
+            float maxPitchStep = offset.x * offset.x + offset.z * offset.z < near * near && phase == Phase.Approach ? 0 : maxYaw * Mathf.Deg2Rad;
+            float pitch = Mathf.MoveTowards(Mathf.Asin(Mathf.Clamp(heading.y, -1, 1)), Mathf.Asin(Mathf.Clamp(wanted.y, -1, 1)), maxPitchStep);
+            return new Vector3(Mathf.Sin(newYaw) * Mathf.Cos(pitch), Mathf.Sin(pitch), Mathf.Cos(newYaw) * Mathf.Cos(pitch));
         }
         // Sweep the ball centre along its last step and test it against the target
         // collider; the bounds check is only a quick reject. Jumps far beyond one
@@ -143,9 +143,9 @@ internal static class ComingHome
         /// <summary>
         /// Collisions count only for tracked balls still owned by the chase's owner.
         /// </summary>
-        internal static void Contact(GolfBall ball, Collision collision) { if (!flights.TryGetValue(ball, out var f) || f.Owner == null || ball.Owner != f.Owner.AsGolfer) return;
+        internal static void Contact(GolfBall ball, Collision collision) { if (!flights.TryGetValue(ball, out var flight) || flight.Owner == null || ball.Owner != flight.Owner.AsGolfer) return;
             // Wall updates are sent at most every 0.12 s.
-            if (f.Armed && collision.collider.GetComponentInParent<PlayerInfo>() == f.Owner) Hit(ball, f); else if (ReflectWall(collision, ref f.Heading) && Time.fixedTimeAsDouble >= f.NextWallUpdate) { Publish(ball, f); f.NextWallUpdate = Time.fixedTimeAsDouble + .12; } }
+            if (flight.Armed && collision.collider.GetComponentInParent<PlayerInfo>() == flight.Owner) Hit(ball, flight); else if (ReflectWall(collision, ref flight.Heading) && Time.fixedTimeAsDouble >= flight.NextWallUpdate) { Publish(ball, flight); flight.NextWallUpdate = Time.fixedTimeAsDouble + .12; } }
         internal static bool ReflectWall(Collision collision, ref Vector3 heading) {
             if (collision.rigidbody != null) return false; // only static geometry reflects the ball
             // Only near-vertical surfaces the ball moves into reflect it; the first such contact

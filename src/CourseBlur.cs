@@ -159,7 +159,7 @@ internal sealed class CourseBlur : ScriptableRenderPass {
     private RectTransform markers;
     private readonly List<Image> bolts = new List<Image>();
     private int usedBolts;
-    private TextMeshProUGUI speed;
+    private TextMeshProUGUI speedText;
 
     internal static bool HasMarkerLayer { get { return active != null && active.markers != null; } }
     private CourseBlur()
@@ -265,11 +265,11 @@ internal sealed class CourseBlur : ScriptableRenderPass {
     /// </summary>
     internal static void DrawBolt(Vector2 screen, float pixels, Sprite sprite)
     {
-        CourseBlur h = active;
-        while (h.usedBolts == h.bolts.Count) h.bolts.Add(h.MakeGraphic<Image>("Enhanced item"));
-        Image bolt = h.bolts[h.usedBolts++];
+        CourseBlur blur = active;
+        while (blur.usedBolts == blur.bolts.Count) blur.bolts.Add(blur.MakeGraphic<Image>("Enhanced item"));
+        Image bolt = blur.bolts[blur.usedBolts++];
         bolt.sprite = sprite; bolt.enabled = true;
-        h.Place(bolt.rectTransform, screen, new Vector2(pixels, pixels));
+        blur.Place(bolt.rectTransform, screen, new Vector2(pixels, pixels));
     }
 
     private T MakeGraphic<T>(string name) where T : Graphic
@@ -291,22 +291,22 @@ internal sealed class CourseBlur : ScriptableRenderPass {
     internal static void EndMarkers(Rigidbody cart)
     {
         if (!HasMarkerLayer) return;
-        CourseBlur h = active;
+        CourseBlur blur = active;
         // Hides the pooled images that were not drawn this frame.
-        for (int i = h.usedBolts; i < h.bolts.Count; i++) h.bolts[i].enabled = false;
-        if (cart == null) { if (h.speed != null) h.speed.enabled = false; return; }
-        if (h.speed == null) {
-            h.speed = h.MakeGraphic<TextMeshProUGUI>("Cart speed");
-            h.speed.alignment = TextAlignmentOptions.MidlineRight; h.speed.fontStyle = FontStyles.Bold;
-            h.speed.enableAutoSizing = true; h.speed.fontSizeMin = 1; h.speed.fontSizeMax = 36;
+        for (int i = blur.usedBolts; i < blur.bolts.Count; i++) blur.bolts[i].enabled = false;
+        if (cart == null) { if (blur.speedText != null) blur.speedText.enabled = false; return; }
+        if (blur.speedText == null) {
+            blur.speedText = blur.MakeGraphic<TextMeshProUGUI>("Cart speed");
+            blur.speedText.alignment = TextAlignmentOptions.MidlineRight; blur.speedText.fontStyle = FontStyles.Bold;
+            blur.speedText.enableAutoSizing = true; blur.speedText.fontSizeMin = 1; blur.speedText.fontSizeMax = 36;
         }
-        h.speed.enabled = true;
+        blur.speedText.enabled = true;
         // Converts m/s to km/h: 10 m/s shows as 36 km/h.
-        h.speed.SetText("{0:0} km/h", cart.linearVelocity.magnitude * 3.6f);
+        blur.speedText.SetText("{0:0} km/h", cart.linearVelocity.magnitude * 3.6f);
         // Scale follows screen height relative to 1080, kept between 0.75 and 2. A height of 1440
         // gives 1.33, and 720 gives 0.75.
         float scale = Mathf.Clamp(Screen.height / 1080f, 0.75f, 2f);
-        h.Place(h.speed.rectTransform, new Vector2(Screen.safeArea.xMax - 134f * scale, Screen.safeArea.yMin + 66f * scale), new Vector2(220f, 48f) * scale);
+        blur.Place(blur.speedText.rectTransform, new Vector2(Screen.safeArea.xMax - 134f * scale, Screen.safeArea.yMin + 66f * scale), new Vector2(220f, 48f) * scale);
     }
 
     private struct CanvasState {
@@ -337,7 +337,7 @@ internal sealed class CourseBlur : ScriptableRenderPass {
         // Destroy is deferred until the end of the frame, so the layer is deactivated to hide it
         // at once. The bolts and the speed text are its children and go with it.
         if (markers != null) { markers.gameObject.SetActive(false); UnityEngine.Object.Destroy(markers.gameObject); }
-        markers = null; bolts.Clear(); speed = null;
+        markers = null; bolts.Clear(); speedText = null;
         foreach (KeyValuePair<Canvas, CanvasState> item in hudCanvases) RestoreCanvas(item.Key, item.Value);
         // Applies the restored canvas settings immediately instead of waiting for the next canvas
         // update.

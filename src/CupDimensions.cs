@@ -166,14 +166,14 @@ internal sealed class CupDimensions : MonoBehaviour
         size = factor;
         if (size < 0.5f) smallCups.Add(this);
         // The green trigger keeps its world position and scale while the hole scales.
-        var flagPosition = green != null ? green.position : default;
+        var greenPosition = green != null ? green.position : default;
         transform.localScale = Vector3.Scale(nativeScale, new(size, 1f, size));
         // The flag is counter-scaled to keep its width. At size 0.5 its x and z double.
         if (flag != null) flag.localScale = Vector3.Scale(flagScale, new(1f / size, 1f, 1f / size));
         if (green != null)
         {
             green.localScale = Vector3.Scale(greenScale, new(1f / size, 1f, 1f / size));
-            green.position = flagPosition;
+            green.position = greenPosition;
         }
     }
 
@@ -183,22 +183,22 @@ internal sealed class CupDimensions : MonoBehaviour
         var local = pos - terrain.transform.position;
         var min = local + ground.min * factor;
         var max = local + ground.max * factor;
-        // Here size is the width of one holes cell and hides the field of the same name.
-        var size = data.size.x / data.holesResolution;
-        var height = data.size.z / data.holesResolution;
+        // Here cellWidth is the width of one holes cell.
+        var cellWidth = data.size.x / data.holesResolution;
+        var cellDepth = data.size.z / data.holesResolution;
         // The edited area covers both the scaled and the native ground bounds.
-        var low = Mathf.Clamp(Mathf.FloorToInt(Mathf.Min(min.x, local.x + ground.min.x) / size), 0, data.holesResolution - 1);
-        var across = Mathf.Clamp(Mathf.FloorToInt(Mathf.Min(min.z, local.z + ground.min.z) / height), 0, data.holesResolution - 1);
+        var minX = Mathf.Clamp(Mathf.FloorToInt(Mathf.Min(min.x, local.x + ground.min.x) / cellWidth), 0, data.holesResolution - 1);
+        var minZ = Mathf.Clamp(Mathf.FloorToInt(Mathf.Min(min.z, local.z + ground.min.z) / cellDepth), 0, data.holesResolution - 1);
         // Clamped to at least one cell on each axis, so the rectangle is never empty.
-        var high = Mathf.Clamp(Mathf.CeilToInt(Mathf.Max(max.x, local.x + ground.max.x) / size), low + 1, data.holesResolution);
-        var deep = Mathf.Clamp(Mathf.CeilToInt(Mathf.Max(max.z, local.z + ground.max.z) / height), across + 1, data.holesResolution);
+        var maxX = Mathf.Clamp(Mathf.CeilToInt(Mathf.Max(max.x, local.x + ground.max.x) / cellWidth), minX + 1, data.holesResolution);
+        var maxZ = Mathf.Clamp(Mathf.CeilToInt(Mathf.Max(max.z, local.z + ground.max.z) / cellDepth), minZ + 1, data.holesResolution);
 
-        rect = new RectInt(low, across, high - low, deep - across);
+        rect = new RectInt(minX, minZ, maxX - minX, maxZ - minZ);
         // Holes arrays are indexed row first, by z then x.
-        previous = data.GetHoles(low, across, rect.width, rect.height);
+        previous = data.GetHoles(minX, minZ, rect.width, rect.height);
         edited = data;
         // An all-false array marks every cell in the rectangle as a hole.
-        data.SetHoles(low, across, new bool[rect.height, rect.width]);
+        data.SetHoles(minX, minZ, new bool[rect.height, rect.width]);
 
         if (apron == null)
         {
@@ -209,8 +209,8 @@ internal sealed class CupDimensions : MonoBehaviour
             apronMesh = new() { name = "Cup rim extension" };
             apron.AddComponent<MeshFilter>().sharedMesh = apronMesh;
             var drawn = apron.AddComponent<MeshRenderer>();
-            var course = Hole.GetComponentInChildren<MeshRenderer>();
-            if (course != null) drawn.sharedMaterial = course.sharedMaterial;
+            var holeRenderer = Hole.GetComponentInChildren<MeshRenderer>();
+            if (holeRenderer != null) drawn.sharedMaterial = holeRenderer.sharedMaterial;
             apron.AddComponent<MeshCollider>().sharedMaterial = Hole.GroundCollider.sharedMaterial;
         }
         // A strip from the scaled rim out to the edge of the cut terrain cells.
@@ -220,10 +220,10 @@ internal sealed class CupDimensions : MonoBehaviour
         {
             // Corners 0 to 3 go round the rectangle, and each outer corner is the inner one plus
             // four.
-            var far = corner >= 2;
-            var deep2 = corner == 1 || corner == 2;
-            var inner = terrain.transform.position + new Vector3(far ? max.x : min.x, 0f, deep2 ? max.z : min.z);
-            var outer = terrain.transform.position + new Vector3((far ? high : low) * size, 0f, (deep2 ? deep : across) * height);
+            var farX = corner >= 2;
+            var farZ = corner == 1 || corner == 2;
+            var inner = terrain.transform.position + new Vector3(farX ? max.x : min.x, 0f, farZ ? max.z : min.z);
+            var outer = terrain.transform.position + new Vector3((farX ? maxX : minX) * cellWidth, 0f, (farZ ? maxZ : minZ) * cellDepth);
             // The inner ring sits at the top of the ground bounds, and the outer ring at the
             // sampled terrain height, so the strip meets the ground.
             inner.y = pos.y + ground.max.y;
@@ -265,13 +265,13 @@ internal sealed class CupDimensions : MonoBehaviour
         // A size of one means nothing is scaled. The list removal uses the same test as the add.
         if (size == 1f) return;
         if (size < 0.5f) smallCups.Remove(this);
-        var flagPosition = green != null ? green.position : default;
+        var greenPosition = green != null ? green.position : default;
         transform.localScale = nativeScale;
         if (flag != null) flag.localScale = flagScale;
         if (green != null)
         {
             green.localScale = greenScale;
-            green.position = flagPosition;
+            green.position = greenPosition;
         }
         size = 1f;
     }

@@ -317,8 +317,8 @@ private static class FireImpact {
         private static bool Ignore(Collider other, Collider own, Fireball shot) {
             if (other == own) return true;
             if (!fire.TryGetValue(shot, out var stage) || stage.Depth == 0) return false;
-            var other2 = other.GetComponentInParent<Fireball>();
-            return other2 != null && fire.TryGetValue(other2, out var otherStage) &&
+            var otherShot = other.GetComponentInParent<Fireball>();
+            return otherShot != null && fire.TryGetValue(otherShot, out var otherStage) &&
                 otherStage.Family == stage.Family;
         }
         static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions) {

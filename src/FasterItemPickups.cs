@@ -81,16 +81,16 @@ internal static class FollowerAudio {
     internal static void StartClient() {
         NetworkClient.RegisterHandler<QuietBlast>(m => {
             // A rocket not yet spawned on this client stays loud.
-            if (NetworkClient.spawned.TryGetValue(m.Id, out var rocket) && rocket.TryGetComponent<Rocket>(out var r))
-                quiet.GetOrCreateValue(r);
+            if (NetworkClient.spawned.TryGetValue(m.Id, out var identity) && identity.TryGetComponent<Rocket>(out var rocket))
+                quiet.GetOrCreateValue(rocket);
         }, true);
     }
 
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> code) {
         var play = AccessTools.Method(typeof(FMODUnity.RuntimeManager), nameof(FMODUnity.RuntimeManager.PlayOneShot),
             new[] { typeof(FMODUnity.EventReference), typeof(Vector3) });
-        foreach (var cell in code) if (!cell.Calls(play)) yield return cell;
-        else { yield return new CodeInstruction(OpCodes.Ldarg_0).MoveLabelsFrom(cell); yield return CodeInstruction.Call(typeof(FollowerAudio), nameof(Play)); }
+        foreach (var instruction in code) if (!instruction.Calls(play)) yield return instruction;
+        else { yield return new CodeInstruction(OpCodes.Ldarg_0).MoveLabelsFrom(instruction); yield return CodeInstruction.Call(typeof(FollowerAudio), nameof(Play)); }
     }
 
     private static void Play(FMODUnity.EventReference sound, Vector3 position, Rocket rocket) {

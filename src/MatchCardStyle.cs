@@ -20,21 +20,21 @@ static class MatchCardStyle
         // scene changes from unloading it.
         if(!rounded)
         {
-            Texture2D t=new Texture2D(24,24,TextureFormat.RGBA32,false){hideFlags=HideFlags.HideAndDontSave,wrapMode=TextureWrapMode.Clamp,filterMode=FilterMode.Bilinear}; Color32[] p=new Color32[576];
+            Texture2D t=new Texture2D(24,24,TextureFormat.RGBA32,false){hideFlags=HideFlags.HideAndDontSave,wrapMode=TextureWrapMode.Clamp,filterMode=FilterMode.Bilinear}; Color32[] pixels=new Color32[576];
             // Each pixel's alpha fades over about one pixel around an 8-pixel corner radius. q is
             // how far the pixel centre lies inside the corner square. Pixel (0,0) has q=(7.5,7.5)
             // and |q|≈10.6, so alpha is 0. Pixel (12,12) has q=0, so alpha clamps to 1.
-            for(int y=0;y<24;y++)for(int x=0;x<24;x++){Vector2 q=new Vector2(Mathf.Max(0,8f-Mathf.Min(x+.5f,24-x-.5f)),Mathf.Max(0,8f-Mathf.Min(y+.5f,24-y-.5f)));p[y*24+x]=new Color(1,1,1,Mathf.Clamp01(8.5f-q.magnitude));}
+            for(int y=0;y<24;y++)for(int x=0;x<24;x++){Vector2 q=new Vector2(Mathf.Max(0,8f-Mathf.Min(x+.5f,24-x-.5f)),Mathf.Max(0,8f-Mathf.Min(y+.5f,24-y-.5f)));pixels[y*24+x]=new Color(1,1,1,Mathf.Clamp01(8.5f-q.magnitude));}
             // The 8-pixel slice borders equal the corner radius, so a sliced image stretches only
             // the flat middle and keeps round corners at any size. Apply(false,true) drops the CPU
             // copy after upload.
-            t.SetPixels32(p); t.Apply(false,true); rounded=Sprite.Create(t,new Rect(0,0,24,24),new Vector2(.5f,.5f),100,0,SpriteMeshType.FullRect,new Vector4(8,8,8,8)); rounded.hideFlags=HideFlags.HideAndDontSave;
+            t.SetPixels32(pixels); t.Apply(false,true); rounded=Sprite.Create(t,new Rect(0,0,24,24),new Vector2(.5f,.5f),100,0,SpriteMeshType.FullRect,new Vector4(8,8,8,8)); rounded.hideFlags=HideFlags.HideAndDontSave;
         }
         image.sprite=rounded;image.type=Image.Type.Sliced;image.color=color;
     }
     internal static void Back(Transform t,Color color)
     {
-        Image i=t.gameObject.AddComponent<Image>(); Surface(i,color); i.raycastTarget=false;
+        Image image=t.gameObject.AddComponent<Image>(); Surface(image,color); image.raycastTarget=false;
     }
     internal static void Text(TMP_Text t,Color color,float size,bool bold=false)
     {
@@ -57,7 +57,7 @@ static class MatchCardStyle
         TextMeshProUGUI value=row.label;
         GameObject background=row.transform.Find("Label Background").gameObject;
         Image track=slot.Find("Background/Graphic").GetComponent<Image>(),thumb=row.Slider.handleRect.Find("Graphic").GetComponent<Image>();
-        RectTransform handle=row.Slider.handleRect,travel=(RectTransform)handle.parent; LayoutElement height=row.GetComponent<LayoutElement>();
+        RectTransform handle=row.Slider.handleRect,travel=(RectTransform)handle.parent; LayoutElement layout=row.GetComponent<LayoutElement>();
         // With stock set, every property changed below is captured first, and the returned action
         // restores all of them. Without stock nothing is recorded and null is returned.
         List<System.Action> undo=stock?new List<System.Action>():null;
@@ -66,7 +66,7 @@ static class MatchCardStyle
             RectTransform[] rects={whole,slot,name.rectTransform,value.rectTransform,thumb.rectTransform,track.rectTransform};
             foreach(RectTransform item in rects)
             {
-                Vector2 a=item.anchorMin,b=item.anchorMax,c=item.offsetMin,d=item.offsetMax; undo.Add(delegate{item.anchorMin=a;item.anchorMax=b;item.offsetMin=c;item.offsetMax=d;});
+                Vector2 anchorMin=item.anchorMin,anchorMax=item.anchorMax,offsetMin=item.offsetMin,offsetMax=item.offsetMax; undo.Add(delegate{item.anchorMin=anchorMin;item.anchorMax=anchorMax;item.offsetMin=offsetMin;item.offsetMax=offsetMax;});
             }
             // Only y is saved because only the handle's y is changed below.
             float nativeY=handle.anchoredPosition.y; undo.Add(delegate{handle.anchoredPosition=new Vector2(handle.anchoredPosition.x,nativeY);});
@@ -81,12 +81,12 @@ static class MatchCardStyle
             {
                 Sprite sprite=image.sprite;Image.Type type=image.type;Color color=image.color;undo.Add(delegate{image.sprite=sprite;image.type=type;image.color=color;});
             }
-            float oldHeight=height.preferredHeight;bool active=background.activeSelf;
-            undo.Add(delegate{height.preferredHeight=oldHeight;background.SetActive(active);});
+            float oldHeight=layout.preferredHeight;bool active=background.activeSelf;
+            undo.Add(delegate{layout.preferredHeight=oldHeight;background.SetActive(active);});
         }
         // Compact rows are 50 high, with name and value on the upper part and the track below.
         // Other rows are 39 high, with name, track and value side by side.
-        background.SetActive(false);height.preferredHeight=compact?50:39;
+        background.SetActive(false);layout.preferredHeight=compact?50:39;
         Text(name,Ink,compact?18:20);Text(value,Green,compact?18:20,true);name.enableAutoSizing=value.enableAutoSizing=false;name.alignment=TextAlignmentOptions.Left;value.alignment=TextAlignmentOptions.Right;
         Box(whole,0,0,1,1);Box(name.rectTransform,0,compact?.42f:0,compact?.68f:.52f,1);Box(value.rectTransform,compact?.68f:.84f,compact?.42f:0,1,1);
         // Zero-height anchors at trackY; the offsets give the slot 8 units of height and a 1-unit

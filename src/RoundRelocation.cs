@@ -225,7 +225,7 @@ internal static class RoundRelocation
         if (!onGreen||distance<=0f||!Green(cup+outward*distance, out Vector3 ballPoint))
             return false;
 
-        Quaternion direction=Quaternion.LookRotation(-outward);
+        Quaternion facing=Quaternion.LookRotation(-outward);
         float scale=p.Movement.GetEffectiveCharacterScale();
         Vector3 hitBox=p.IsInJumboBurgerGiantForm?GameManager.ItemSettings.JumboBurgerSwingHitBoxLocalCenter:
             GameManager.GolfSettings.SwingHitBoxLocalCenter;
@@ -233,7 +233,7 @@ internal static class RoundRelocation
         Vector3 playerPoint;
         // Halve the sideways offset until the player's spot is green. An offset of 0.8 tries 0.8,
         // 0.4, 0.2, 0.1 and 0.05, then falls back to the ball point.
-        while (!Green(ballPoint-direction*Vector3.right*lateral, out playerPoint))
+        while (!Green(ballPoint-facing*Vector3.right*lateral, out playerPoint))
         {
             if (Mathf.Abs(lateral)<0.1f)
             {
@@ -253,7 +253,7 @@ internal static class RoundRelocation
         float ballRadius=p.AsGolfer.OwnBall!=null?BallAppearance.HorizontalRadius(p.AsGolfer.OwnBall):
             0.15f*scale;
         landing.Ball=ballPoint+Vector3.up*(ballRadius+0.015f);
-        landing.Facing=direction;
+        landing.Facing=facing;
         return true;
     }
 
