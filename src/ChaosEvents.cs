@@ -91,7 +91,7 @@ internal static class ChaosEvents {
     }
     // Clear one-shot notices and bump the effect pulse so every client cues
     // this draw or test.
-    static void SignalEffect() { ClearNotices(); FenviTec.StoredRules(menu)[ChaosEvents.EffectPulse] = (float)((int)Read(ChaosEvents.EffectPulse) % 100000 + 1f); }
+    static void SignalEffect() { ClearNotices(); FenviTec.StoredRules(menu)[ChaosEvents.EffectPulse] = (int)Read(ChaosEvents.EffectPulse) % 100000 + 1f; }
 
     private static double lastCue = double.NegativeInfinity;
     /// <summary>
@@ -413,7 +413,7 @@ internal static class ChaosEvents {
         // compatible option is left.
         if (doubled && second != null) {
             int count = EventCatalog.All[(int)ChaosEvent.Double].Read(2);
-            var one = new List<EventOption>(); one.Add(first); one.Add(second); List<EventOption> selected = one;
+            var selected = new List<EventOption> { first, second };
             while (selected.Count < count) {
                 List<EventOption> choices = RegularOptions(tickets, null, repeatGap).FindAll(o => !selected.Exists(s => Conflict(s, o)));
                 if (choices.Count == 0) break;

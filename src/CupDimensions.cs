@@ -89,7 +89,7 @@ internal sealed class CupDimensions : MonoBehaviour
             var live = ChaosEvents.Read(Expansion.RolledHoleSize);
             // A live value above zero wins over the configured one. Both are percentages, so 150
             // becomes a factor of 1.5.
-            var target = (live > 0 ? (float)live : ChaosRules.Value(ChaosKey.HoleSize)) * 0.01f;
+            var target = (live > 0 ? live : ChaosRules.Value(ChaosKey.HoleSize)) * 0.01f;
             var now = Expansion.Now;
             // The first read after a reset gets zero elapsed, so the size cannot jump.
             var elapsed = double.IsNaN(lastSizeTime) ? 0 : Mathf.Max(0, (float)(now - lastSizeTime));

@@ -5,7 +5,7 @@ using Mirror;
 
 internal static class EventWorld
 {
-    internal static int SceneHandle => (int)UnityEngine.SceneManagement.SceneManager.GetActiveScene().handle;
+    internal static int SceneHandle => UnityEngine.SceneManagement.SceneManager.GetActiveScene().handle;
     private static readonly List<Drop> rain = [];
     private static readonly Queue<UnityEngine.Vector3> strikes = [];
     private static readonly List<GolfCartInfo> sleepers = [];
@@ -50,7 +50,7 @@ internal static class EventWorld
         var hole = practice ? PracticeHole() : GolfHoleManager.MainHole;
         if (hole == null)
             return float.PositiveInfinity;
-        var cup = ((UnityEngine.Component)hole).transform.position;
+        var cup = hole.transform.position;
         var nearest = float.PositiveInfinity;
         foreach (var p in Players())
             if (!p.Movement.IsRespawningOrDrowning)
@@ -64,7 +64,7 @@ internal static class EventWorld
         // The host must exist. Without a hole, the target is 9 units ahead, dropped onto ground
         // found within 8 units below.
         var at = host.transform.position + host.transform.forward * 9;
-        if (hole != null) at = ((UnityEngine.Component)hole).transform.position;
+        if (hole != null) at = hole.transform.position;
         else if (UnityEngine.Physics.Raycast(at + UnityEngine.Vector3.up * 4, UnityEngine.Vector3.down, out var drop, 12,
             (int)GameManager.LayerSettings.PlayerGroundableMask, UnityEngine.QueryTriggerInteraction.Ignore)) at = drop.point;
         var rules = FenviTec.StoredRules(MatchSetupRules.Instance);

@@ -28,7 +28,7 @@ internal static class HotPotato {
     static PlayerInfo VisibleHolder => NetworkServer.active
         ? Holder
         : !NetworkClient.spawned.TryGetValue((uint)ChaosEvents.Read(HolderLow)
-                | (uint)ChaosEvents.Read(HolderHigh) << 16, out var holder) || (Object)holder == null
+                | (uint)ChaosEvents.Read(HolderHigh) << 16, out var holder) || holder == null
             ? null
             : holder.GetComponent<PlayerInfo>();
     static string Name(PlayerInfo p) => p?.PlayerId?.PlayerNameNoRichText ?? "Player";
@@ -61,7 +61,7 @@ internal static class HotPotato {
     /// </summary>
     static Bounds BodyBounds(PlayerInfo p) {
         var collider = Body(p);
-        return (Object)collider != null
+        return collider != null
             ? collider.bounds
             : new Bounds(p.transform.position, Vector3.up);
     }
@@ -74,7 +74,7 @@ internal static class HotPotato {
         if (other == Holder) return false;
         var me = Body(Holder);
         var them = Body(other);
-        if ((Object)me == null || (Object)them == null) return false;
+        if (me == null || them == null) return false;
         var a = me.ClosestPoint(them.bounds.center);
         var b = them.ClosestPoint(a);
         return (me.ClosestPoint(b) - b).sqrMagnitude <= 0.05f * 0.05f;
