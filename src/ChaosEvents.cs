@@ -29,23 +29,23 @@ internal static class ChaosEvents {
     private const int ProgressTotals = 21632;
     private const MatchSetupRules.Rule DrawsDouble = (MatchSetupRules.Rule)21510;
     private const int DrawCounters = 21512;
-    private const MatchSetupRules.Rule Hidden = (MatchSetupRules.Rule)26112;
+    private const MatchSetupRules.Rule Hidden = Expansion.Secret;
     // Host settings of the chaos menu.
-    private const MatchSetupRules.Rule ChaosEnabled = (MatchSetupRules.Rule)20480;
-    private const MatchSetupRules.Rule Interval = (MatchSetupRules.Rule)20481;
-    private const MatchSetupRules.Rule ShowChat = (MatchSetupRules.Rule)20482;
-    private const MatchSetupRules.Rule RareEffect = (MatchSetupRules.Rule)20483;
-    private const MatchSetupRules.Rule LobbyTimer = (MatchSetupRules.Rule)20484;
-    private const MatchSetupRules.Rule Repeat = (MatchSetupRules.Rule)20487;
-    private const MatchSetupRules.Rule CheatCommands = (MatchSetupRules.Rule)18444;
+    private const MatchSetupRules.Rule ChaosEnabled = EventCatalog.Enabled;
+    private const MatchSetupRules.Rule Interval = EventCatalog.Interval;
+    private const MatchSetupRules.Rule ShowChat = EventCatalog.ChatAnnouncements;
+    private const MatchSetupRules.Rule RareEffect = EventCatalog.RareChance;
+    private const MatchSetupRules.Rule LobbyTimer = EventCatalog.LobbyTimer;
+    private const MatchSetupRules.Rule Repeat = EventCatalog.RepeatGap;
+    private const MatchSetupRules.Rule CheatCommands = (MatchSetupRules.Rule)ChaosKey.SpawnHotkeys;
     // Game setup rules that effects override while they run.
-    private const MatchSetupRules.Rule MiniMe = (MatchSetupRules.Rule)3;
-    private const MatchSetupRules.Rule Slow = (MatchSetupRules.Rule)3;
-    private const MatchSetupRules.Rule CrazyCarts = (MatchSetupRules.Rule)4;
-    private const MatchSetupRules.Rule SwingPower = (MatchSetupRules.Rule)5;
+    private const MatchSetupRules.Rule MiniMe = MatchSetupRules.Rule.MoveSpeed;
+    private const MatchSetupRules.Rule Slow = MatchSetupRules.Rule.MoveSpeed;
+    private const MatchSetupRules.Rule CrazyCarts = MatchSetupRules.Rule.CartSpeed;
+    private const MatchSetupRules.Rule SwingPower = MatchSetupRules.Rule.SwingPower;
     private const MatchSetupRules.Rule CrazyCartMin = (MatchSetupRules.Rule)18243;
     private const MatchSetupRules.Rule CrazyCartMax = (MatchSetupRules.Rule)18244;
-    private const MatchSetupRules.Rule Wind = (MatchSetupRules.Rule)20;
+    private const MatchSetupRules.Rule Wind = MatchSetupRules.Rule.Wind;
 
     static MatchSetupRules soundMenu;
     static float heardPulse;
@@ -606,7 +606,7 @@ internal static class ChaosEvents {
         }
         if (secretDuration <= 0) {
             // Zombie Carts publishes catalog entry 5 instead of its own option.
-            if (remember && !TeleportWarning.Handles(id)) EffectReveal.Publish(id == ChaosEvent.ZombieCarts ? EventCatalog.All[5] : option);
+            if (remember && !TeleportWarning.Handles(id)) EffectReveal.Publish(id == ChaosEvent.ZombieCarts ? EventCatalog.All[(int)ChaosEvent.FreeCarts] : option);
             Say(Expansion.Label(id, option.PublicName) + value + (option.Seconds > 0 ? " for " + duration.ToString("0") + "s." : "!"));
         }
     }

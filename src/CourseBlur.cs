@@ -192,7 +192,7 @@ internal sealed class CourseBlur : ScriptableRenderPass {
         active.percent = Mathf.Min(value, 100);
         // The HUD is moved into camera space only while this event setting reads zero. Otherwise
         // any HUD moved earlier is put back.
-        if (EventCatalog.All[51].Read(4) == 0)
+        if (EventCatalog.All[(int)ChaosEvent.Blur].Read(4) == 0)
             active.UpdateHud(GameManager.Camera);
         else if (active.hudCamera != null || active.hudCanvases.Count > 0)
             active.RestoreHud();

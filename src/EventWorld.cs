@@ -390,7 +390,7 @@ internal static class EventWorld
             if (item != null)
             {
                 if (drop.Item.Type == ItemType.Landmine && item.TryGetComponent<Landmine>(out var mine))
-                    RainMineGrace.Begin(mine, EventCatalog.All[12].Read(3));
+                    RainMineGrace.Begin(mine, EventCatalog.All[(int)ChaosEvent.Rain].Read(3));
                 item.AsEntity.Rigidbody.collisionDetectionMode = UnityEngine.CollisionDetectionMode.ContinuousDynamic;
                 Arm(item.AsEntity.AsHittable, player.AsGolfer, false);
             }
@@ -407,7 +407,7 @@ internal static class EventWorld
         if (ChaosEvents.Active(ChaosEvent.Protection) && (ChaosEvents.Practice ||
             GolfHoleManager.MainHole != null))
         {
-            var center = Cup; var radius = EventCatalog.All[13].Read(2);
+            var center = Cup; var radius = EventCatalog.All[(int)ChaosEvent.Protection].Read(2);
             if (now >= nextBolt)
             {
                 // Bolts land anywhere in a disk 1.25 times the field radius, so some fall outside
@@ -447,7 +447,7 @@ internal static class EventWorld
         {
             (FenviTec.StoredRules(MatchSetupRules.Instance))[ChaosEvents.ZombieAwake] = 1;
             ChaosEvents.Extend(ChaosEvent.ZombieCarts, now, blind * ChaosRules.Value(ChaosKey.CartBlindTime));
-            if (showWakeCard) EffectReveal.Publish(EventCatalog.All[4]);
+            if (showWakeCard) EffectReveal.Publish(EventCatalog.All[(int)ChaosEvent.ZombieCarts]);
         }
         // Sleepers are cleared even when every cart was gone, so a later tick never wakes them
         // twice.
@@ -481,7 +481,7 @@ internal static class EventWorld
             // If the pool has no shield effect, this tick stops here and the next tick tries
             // again. The barrier is already running.
             if (create && !VfxPersistentData.TryGetPooledVfx(VfxType.GravityGolfBallShield, out shield)) return;
-            MagnetShell.Fit(shield, Cup, EventCatalog.All[13].Read(2));
+            MagnetShell.Fit(shield, Cup, EventCatalog.All[(int)ChaosEvent.Protection].Read(2));
             if (create) shield.Play(true);
         }
         else

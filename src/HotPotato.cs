@@ -19,7 +19,7 @@ internal static class HotPotato {
     static Rocket exploding;
     static readonly HashSet<PlayerInfo> touching = new HashSet<PlayerInfo>();
     internal static PlayerInfo Holder { get; private set; }
-    static EventOption Option => EventCatalog.All[27];
+    static EventOption Option => EventCatalog.All[(int)ChaosEvent.Potato];
     /// <summary>
     /// The server reads Holder directly. Clients rebuild the netId (low 4464 and high 1 give 4464 |
     /// 1 &lt;&lt; 16 = 70000) and look it up among spawned objects, yielding null when it is absent

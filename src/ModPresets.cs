@@ -37,8 +37,8 @@ internal static class ModPresets
         // PreservesCart reports them.
         foreach (ChaosGroup group in ChaosRules.Groups)
             foreach (ChaosSetting setting in group.Settings)
-                if (group.Toggle.Key == ChaosKey.Driver && (int)setting.Key >= 18595 ||
-                    group.Toggle.Key == ChaosKey.Camera && (int)setting.Key >= 18643)
+                if (group.Toggle.Key == ChaosKey.Driver && setting.Key >= ChaosKey.DriverHunt ||
+                    group.Toggle.Key == ChaosKey.Camera && setting.Key >= ChaosKey.FlashCarts)
                     cartRules.Add((MatchSetupRules.Rule)setting.Key);
         foreach (EventOption option in EventCatalog.All)
         {
