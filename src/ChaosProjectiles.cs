@@ -210,13 +210,13 @@ internal static class ChaosProjectiles
                 return;
             }
 
-            Transform car = leader.transform;
+            Transform leaderTransform = leader.transform;
             ItemUseId use = ProjectileUse(leader);
             RocketFlight flight = new RocketFlight { Leader = leader };
             TagRocket(leader, flight);
             // Falls back to world forward when the leader points almost straight up and the
             // flattened direction collapses.
-            Vector3 forward = Vector3.ProjectOnPlane(car.forward, Vector3.up).normalized;
+            Vector3 forward = Vector3.ProjectOnPlane(leaderTransform.forward, Vector3.up).normalized;
             if (forward.sqrMagnitude < 0.01f)
             {
                 forward = Vector3.forward;
@@ -239,11 +239,11 @@ internal static class ChaosProjectiles
                 Vector3 lateral = side * Mathf.Cos(angle) + forward * Mathf.Sin(angle);
                 Vector3 launch = (forward * 0.65f + lateral * 0.4f + Vector3.up).normalized;
                 Rocket follower = Spawn(leader.Networklauncher, use,
-                    car.position + Vector3.up * launchHeight + lateral * 0.12f,
+                    leaderTransform.position + Vector3.up * launchHeight + lateral * 0.12f,
                     Quaternion.LookRotation(launch), ChaosRules.Value(ChaosKey.RocketSize));
                 TagRocket(follower, flight);
-                Vector3? random = null;
-                float apex = 0f;
+                Vector3? groundOffset = null;
+                float arrivalDelay = 0f;
                 // Selection sampling: the branch is taken with probability remaining/slots-left,
                 // so exactly randomTarget followers take it and exactly guidedTarget reach the
                 // else branch. That also keeps guidedTarget above zero whenever it is used as a
@@ -259,11 +259,11 @@ internal static class ChaosProjectiles
                     float theta = randomBase + (2f * Mathf.PI * (randomCount + UnityEngine.Random.Range(-0.2f, 0.2f)) / guidedTarget);
                     // The square root of a uniform 16..144 gives radii of 4..12 that are spread
                     // evenly by area, not clustered near the center.
-                    random = new Vector3(Mathf.Cos(theta), 0, Mathf.Sin(theta)) * Mathf.Sqrt(UnityEngine.Random.Range(16f, 144f));
-                    apex = ((randomCount++ % 2) == 0 ? 0.35f : 0.95f) + UnityEngine.Random.Range(0f, 0.12f);
+                    groundOffset = new Vector3(Mathf.Cos(theta), 0, Mathf.Sin(theta)) * Mathf.Sqrt(UnityEngine.Random.Range(16f, 144f));
+                    arrivalDelay = ((randomCount++ % 2) == 0 ? 0.35f : 0.95f) + UnityEngine.Random.Range(0f, 0.12f);
                 }
                 follower.gameObject.AddComponent<ChaosFollowerRocket>()
-                    .Initialize(flight, angle, random, apex);
+                    .Initialize(flight, angle, groundOffset, arrivalDelay);
             }
         }
     }
@@ -481,13 +481,13 @@ internal static class ChaosProjectiles
 
     private static UnityEngine.Vector2 StrikeOffset(float radius, bool close)
     {
-        float min = GameManager.ItemSettings.RocketExplosionRange *
+        float blastRange = GameManager.ItemSettings.RocketExplosionRange *
             (ChaosRules.On(ChaosKey.RocketRadius) ? ChaosRules.Value(ChaosKey.RocketRadius) : 1f);
         // Close strikes fall within 1.65 blast ranges and far ones fall in the ring outside
         // max(1.8 ranges, 35% of radius), both capped at radius. For example, with range 4 and
         // radius 10, close is 0..6.6 and far is 7.2..10.
-        float innerRadius = Mathf.Min(radius, min * 1.65f);
-        float farInner = Mathf.Min(radius, Mathf.Max(min * 1.8f, radius * 0.35f));
+        float innerRadius = Mathf.Min(radius, blastRange * 1.65f);
+        float farInner = Mathf.Min(radius, Mathf.Max(blastRange * 1.8f, radius * 0.35f));
         // The square root spreads the points evenly by area.
         float distance = close ? innerRadius * Mathf.Sqrt(UnityEngine.Random.value)
             : Mathf.Sqrt(UnityEngine.Random.Range(farInner * farInner, radius * radius));

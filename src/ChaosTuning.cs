@@ -190,11 +190,11 @@ internal static class ChaosTuning
             yield return new CodeInstruction(OpCodes.Ldc_I4, index);
             // When HostOnly is set, these reads keep the game's value. Reads in any ServerExplode
             // method and storm reads in ServerUpdate methods still scale.
-            bool scaleRange = key == ChaosKey.FlashRange || key == ChaosKey.FlashDuration
+            bool stockWhenHostOnly = key == ChaosKey.FlashRange || key == ChaosKey.FlashDuration
                 || ((key == ChaosKey.FreezeRadius || key == ChaosKey.RocketRadius || key == ChaosKey.MineRadius)
                     && __originalMethod.Name != nameof(Rocket.ServerExplode))
                 || (key == ChaosKey.StormDuration && !__originalMethod.Name.Contains("ServerUpdate"));
-            yield return new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(ChaosTuning), scaleRange ? nameof(ApplyFull) : nameof(Apply)));
+            yield return new CodeInstruction(OpCodes.Call, AccessTools.Method(typeof(ChaosTuning), stockWhenHostOnly ? nameof(ApplyFull) : nameof(Apply)));
             // Inside the blindness routine the scaled time also goes through FlashTime. The flag
             // is 1 for the fade-out length and 0 for full blindness.
             if (key == ChaosKey.FlashDuration && __originalMethod.DeclaringType.Name.Contains("g__FlashCameraBlindnessRoutine"))

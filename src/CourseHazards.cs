@@ -111,21 +111,20 @@ static class CourseHazards
         PlayerInfo[] players = EventWorld.Players().ToArray();
         if (players.Length == 0)
             return;
-        GolfHole golf = CurrentHole();
-        if (golf == null)
+        GolfHole currentHole = CurrentHole();
+        if (currentHole == null)
             return;
-        Vector3 cup = golf.transform.position;
-        // This local count shadows the static list, which is reached as CourseHazards.mines.
-        int mines = Expansion.Read(id, 2);
+        Vector3 cup = currentHole.transform.position;
+        int mineCount = Expansion.Read(id, 2);
         int clearance = Expansion.Read(id, 4);
         int spacing = Expansion.Read(id, 6);
         float minDistance = Expansion.Read(id, 5);
-        CourseHazards.mines.RemoveAll(static mine => mine == null);
+        mines.RemoveAll(static mine => mine == null);
         List<RaycastHit> points = [];
         // The grid side grows with the mine count and is kept to 24..50 cells. For example, 10
         // mines give ceil(sqrt(250)) = 16, which is raised to 24, so cells are about 4.17 m across
         // the 100 m square.
-        int axis = Mathf.Clamp(Mathf.CeilToInt(Mathf.Sqrt(mines * 25)), 24, 50);
+        int axis = Mathf.Clamp(Mathf.CeilToInt(Mathf.Sqrt(mineCount * 25)), 24, 50);
         float cell = 100 / ((float)axis);
         for (int x = 0; x < axis; x++)
         for (int z = 0; z < axis; z++)
@@ -146,8 +145,8 @@ static class CourseHazards
 
         // Squared distance from each candidate to the nearest existing mine. It is infinite when
         // there are no mines, so the first pick always passes the spacing check.
-        float[] distances = [.. points.Select(static h => CourseHazards.mines.Count == 0 ? float.PositiveInfinity : CourseHazards.mines.Min(m => (m.transform.position - h.point).sqrMagnitude))];
-        for (int i = 0; i < mines && points.Count > 0; i++)
+        float[] distances = [.. points.Select(static h => mines.Count == 0 ? float.PositiveInfinity : mines.Min(m => (m.transform.position - h.point).sqrMagnitude))];
+        for (int i = 0; i < mineCount && points.Count > 0; i++)
         {
             // Farthest-point pick. The random start survives only when it already holds the
             // largest distance, as in the all-infinite first round.
@@ -176,7 +175,7 @@ static class CourseHazards
             landmine.ServerInitialize(LandmineArmType.BecomeArmedOnContact);
             // Option 3 is in seconds; the delay takes milliseconds.
             EventWorld.DelayMine(landmine, Expansion.Read(id, 3) * 1000);
-            CourseHazards.mines.Add(landmine);
+            mines.Add(landmine);
         }
     }
 

@@ -85,24 +85,24 @@ static class CupArc
             if (segment == Segments) continue;
             // Each of the 3 bands emits its quad twice with opposite winding, so it shows from
             // both sides. That is 12 indices per band.
-            for (int side = 0; side < 3; side++)
+            for (int band = 0; band < 3; band++)
             {
-                int lowerInner = index + side;
-                int upperInner = lowerInner + 1;
-                int lowerOuter = lowerInner + 4;
-                int upperOuter = upperInner + 4;
-                triangles[at++] = lowerInner;
-                triangles[at++] = upperInner;
-                triangles[at++] = lowerOuter;
-                triangles[at++] = lowerOuter;
-                triangles[at++] = upperInner;
-                triangles[at++] = upperOuter;
-                triangles[at++] = lowerOuter;
-                triangles[at++] = upperInner;
-                triangles[at++] = lowerInner;
-                triangles[at++] = upperOuter;
-                triangles[at++] = upperInner;
-                triangles[at++] = lowerOuter;
+                int lowerHere = index + band;
+                int upperHere = lowerHere + 1;
+                int lowerNext = lowerHere + 4;
+                int upperNext = upperHere + 4;
+                triangles[at++] = lowerHere;
+                triangles[at++] = upperHere;
+                triangles[at++] = lowerNext;
+                triangles[at++] = lowerNext;
+                triangles[at++] = upperHere;
+                triangles[at++] = upperNext;
+                triangles[at++] = lowerNext;
+                triangles[at++] = upperHere;
+                triangles[at++] = lowerHere;
+                triangles[at++] = upperNext;
+                triangles[at++] = upperHere;
+                triangles[at++] = lowerNext;
             }
         }
         mesh.Clear();
@@ -124,11 +124,11 @@ static class CupArc
         // the ring means there is no crossing.
         if (a < .0000001f || b >= 0 || origin.sqrMagnitude - 2.25f < 0)
             return false;
-        float c = b * b - a * (origin.sqrMagnitude - 2.25f);
-        if (c < 0) return false;
+        float discriminant = b * b - a * (origin.sqrMagnitude - 2.25f);
+        if (discriminant < 0) return false;
         // The smaller root of |origin + t*motion|^2 = 2.25 is the entry point. Only hits within
         // this physics step count.
-        float fraction = (-b - Mathf.Sqrt(c)) / a;
+        float fraction = (-b - Mathf.Sqrt(discriminant)) / a;
         if (fraction < 0 || fraction > 1) return false;
         hit = offset + fraction * step;
         // The height window runs from -.5 to .72 around the cup, a little past the drawn .65.

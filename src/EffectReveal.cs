@@ -430,8 +430,8 @@ internal static class EffectReveal
             // The translation is rounded to whole pixels.
             GUI.matrix = previousMatrix * Matrix4x4.TRS(new Vector3(Mathf.Round(left), Mathf.Round(bottom), 0),
                 Quaternion.identity, new Vector3(scale, scale, 1));
-            float diamond = 0.5f - 0.5f * Mathf.Cos(age * 3.2f);
-            Color body = rare ? Color.Lerp(Coral, new Color32(255, 144, 148, 255), diamond) : Mint;
+            float shimmer = 0.5f - 0.5f * Mathf.Cos(age * 3.2f);
+            Color body = rare ? Color.Lerp(Coral, new Color32(255, 144, 148, 255), shimmer) : Mint;
             Color accent = rare ? Burgundy : Pine;
 
             // Order matters because each plate paints over the ones before it: shadow, body,

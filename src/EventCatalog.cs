@@ -24,8 +24,8 @@ internal static class EventCatalog {
     /// </summary>
     internal const int MaxRecall = 8;
 
-    private const MatchSetupRules.Rule EnhancedLevel = (MatchSetupRules.Rule)20485;
-    private const MatchSetupRules.Rule EnhancedInfiniteUses = (MatchSetupRules.Rule)20486;
+    private const MatchSetupRules.Rule ComebackBonus = (MatchSetupRules.Rule)20485;
+    private const MatchSetupRules.Rule ComebackGap = (MatchSetupRules.Rule)20486;
     /// <summary>
     /// Each event reserves 16 options: slot 0 for the toggle and up to 15 setting slots. A slot
     /// number of 16 or more would spill into the next event's options.
@@ -217,9 +217,9 @@ internal static class EventCatalog {
     /// </summary>
     internal static bool Default(MatchSetupRules.Rule rule, out float value) {
         value = 0f;
-        if (rule == EnhancedLevel) { value = 100f; return true; }
+        if (rule == ComebackBonus) { value = 100f; return true; }
         // Defaults to 0, but the rule is still claimed.
-        if (rule == EnhancedInfiniteUses) return true;
+        if (rule == ComebackGap) return true;
         // Enabled and LobbyTimer default to 0 but are still recognised.
         if (rule == Enabled || rule == LobbyTimer) return true;
         if (rule == ChatAnnouncements) { value = On; return true; }

@@ -126,12 +126,12 @@ internal static class HomeGuidance
                 m.Position += (m.Heading + nextHeading) * (displacement * .5f);
                 m.Heading = nextHeading;
             } else m.Position += m.Heading * displacement;
-            var authoritative = m.Position - ball.Rigidbody.position;
+            var gap = m.Position - ball.Rigidbody.position;
             p.CorrectionTime = .2f;
             // The gap to the local body is spread over 0.2 s as extra velocity, capped at the
             // lower of 8 and half MaxSpeed. A 1 m gap needs 5 m/s, so it passes uncapped once
             // MaxSpeed is at least 10.
-            p.Correction = Vector3.ClampMagnitude(authoritative / p.CorrectionTime, Mathf.Min(8, m.MaxSpeed * .5f));
+            p.Correction = Vector3.ClampMagnitude(gap / p.CorrectionTime, Mathf.Min(8, m.MaxSpeed * .5f));
             m.Speed = nextSpeed;
         }
         // The stored sample keeps its original SentAt, so the ordering check compares send times,

@@ -139,10 +139,10 @@ internal static class HostItemDrop
         var forward = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up).normalized;
         if (forward.sqrMagnitude < 0.01f) forward = Vector3.forward;
         var hip = player.transform.position;
-        float spawnAhead = 2.4f;
+        float spawnBehind = 2.4f;
         if (Physics.Raycast(hip + Vector3.up, -forward, out var wall, 2.4f, GameManager.LayerSettings.PlayerGroundableMask, QueryTriggerInteraction.Ignore))
-            spawnAhead = Mathf.Max(0, wall.distance - 0.4f);
-        var point = hip - forward * spawnAhead;
+            spawnBehind = Mathf.Max(0, wall.distance - 0.4f);
+        var point = hip - forward * spawnBehind;
         // The parcel wins with 1/(n+1). Each item then also ends at 1/(n+1), for example 1/5 each
         // with 4 items.
         if (CoffeeSurprise.Enabled && Random.Range(0, seen + 1) == 0) {
@@ -160,13 +160,13 @@ internal static class HostItemDrop
         const float drop = 1.5f, radius = 0.22f, floatHigh = 0.65f;
         var forward = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up).normalized;
         if (forward.sqrMagnitude < 0.01f) forward = Vector3.forward;
-        var roundel = player.transform.position + Vector3.up * floatHigh;
+        var floatPoint = player.transform.position + Vector3.up * floatHigh;
         var mask = GameManager.LayerSettings.PlayerGroundableMask;
-        var cast = Physics.SphereCast(roundel, radius, forward, out var wall, drop, mask, QueryTriggerInteraction.Ignore)
+        var cast = Physics.SphereCast(floatPoint, radius, forward, out var wall, drop, mask, QueryTriggerInteraction.Ignore)
             ? Mathf.Max(0, wall.distance - 0.05f) : drop;
         // Step back towards the player until ground that is level enough lies below; otherwise keep the float point.
         for (; cast > 0; cast -= 0.3f) {
-            var at = roundel + forward * cast;
+            var at = floatPoint + forward * cast;
             // This accepts ground up to about 57° (normal y 0.55) within 2.5 m below the float
             // point.
             if (Physics.Raycast(at, Vector3.down, out var floor, 2.5f, mask, QueryTriggerInteraction.Ignore) && floor.normal.y >= .55f) {
@@ -175,7 +175,7 @@ internal static class HostItemDrop
                 return;
             }
         }
-        ItemVariants.Carry<PhysicalItem>(true, () => Spawn(pistol, roundel,
+        ItemVariants.Carry<PhysicalItem>(true, () => Spawn(pistol, floatPoint,
                 Quaternion.LookRotation(forward) * pistol.DroppedLocalRotation, Vector3.zero));
     }
 

@@ -222,7 +222,7 @@ internal static class ItemVariants {
 		if (!SupportsVariants && !NetworkServer.active) {
 			return true;
 		}
-		if (actionStrong.HasValue && Groups.TryGetValue(action.itemType, out var group2) && group2 == group) {
+		if (actionStrong.HasValue && Groups.TryGetValue(action.itemType, out var actionGroup) && actionGroup == group) {
 			return actionStrong.Value;
 		}
 		var inv = actor != null ? actor : (GameManager.HasInstance ? GameManager.LocalPlayerInfo?.Inventory : null);
@@ -242,7 +242,7 @@ internal static class ItemVariants {
 		// On the server, a remote player's magnet follows the last spent magnet use, not the
 		// currently equipped slot.
 		if (group == ChaosKey.Magnet && NetworkServer.active && !player.isLocalPlayer) {
-			return last.TryGetValue((player.netId, (int)ChaosKey.Magnet), out bool all) && all;
+			return last.TryGetValue((player.netId, (int)ChaosKey.Magnet), out bool lastStrong) && lastStrong;
 		}
 		return For(player.Inventory, group);
 	}
@@ -395,8 +395,8 @@ internal static class ItemVariants {
 			if (identity == null) {
 				continue;
 			}
-			if (identity.TryGetComponent<PlayerInfo>(out var body) && body.IsInJumboBurgerGiantForm && uses.TryGetValue(body.JumboBurgerGiantFormItemUseId, out bool form)) {
-				conn.Send(new Note { Kind = Kind.Launch, Use = body.JumboBurgerGiantFormItemUseId, Strong = form });
+			if (identity.TryGetComponent<PlayerInfo>(out var player) && player.IsInJumboBurgerGiantForm && uses.TryGetValue(player.JumboBurgerGiantFormItemUseId, out bool form)) {
+				conn.Send(new Note { Kind = Kind.Launch, Use = player.JumboBurgerGiantFormItemUseId, Strong = form });
 			}
 			foreach (var behaviour in identity.GetComponents<Component>()) {
 				if (behaviour is SwitcherooProjectile projectile) {

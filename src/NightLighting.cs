@@ -88,14 +88,14 @@ internal static class NightLighting {
         foreach (var flash in flashes) if (flash.Start < slot.Start) slot = flash;
       }
       if (!slot.Light) slot.Light = MakeLight("Chaos night flash");
-      bool special = type == VfxType.Explosion;
+      bool explosion = type == VfxType.Explosion;
       // Explosions flash shorter but reach farther (25 against 20) and share the cool tint with
       // coin explosions.
-      slot.Start = Time.unscaledTime; slot.Duration = special ? .24f : .45f;
+      slot.Start = Time.unscaledTime; slot.Duration = explosion ? .24f : .45f;
       slot.Strength = 12 * Expansion.Read(ChaosEvent.Night, 3) / 100f * Mathf.Pow(2, ExposureLoss);
       slot.Light.transform.position = point + Vector3.up * 2;
-      slot.Light.color = special || type == VfxType.CoinExplosions ? new Color(.65f, .82f, 1) : new Color(1, .53f, .21f);
-      slot.Light.range = special ? 25 : 20; slot.Light.intensity = slot.Strength; slot.Light.enabled = true;
+      slot.Light.color = explosion || type == VfxType.CoinExplosions ? new Color(.65f, .82f, 1) : new Color(1, .53f, .21f);
+      slot.Light.range = explosion ? 25 : 20; slot.Light.intensity = slot.Strength; slot.Light.enabled = true;
     }
 
     [HarmonyPatch(typeof(VfxPersistentData), nameof(VfxPersistentData.TryGetPooledVfx))]
