@@ -217,8 +217,7 @@ internal sealed class BlindedCart : MonoBehaviour {
 			samplePosition = body.position;
 			sampleAt = now + 1.35f;
 		}
-		var forward = Vector3.ProjectOnPlane(body.rotation * Vector3.forward, Vector3.up);
-		var direction = forward.normalized;
+		var direction = Vector3.ProjectOnPlane(body.rotation * Vector3.forward, Vector3.up).normalized;
 		// A cart standing on its nose or tail has no horizontal forward to steer along.
 		if (direction.sqrMagnitude < 0.01f) {
 			VehicleGuidance.Stop(guidedCartId);
@@ -293,8 +292,7 @@ internal sealed class BlindedCart : MonoBehaviour {
 		var speed = reversing
 			? -Mathf.Min(Mathf.Min(10f, forwardCap), movement.MaxBackwardSpeed * speedScale)
 			: forwardCap * driveScale;
-		var chaos = CourseEffectNetwork.Tagged(cart);
-		var acceleration = 26f * (chaos ? ChaosRules.Value(ChaosKey.DriverHuntAccel)
+		var acceleration = 26f * (CourseEffectNetwork.Tagged(cart) ? ChaosRules.Value(ChaosKey.DriverHuntAccel)
 			: hunting ? NeedARide.Acceleration
 			: ChaosRules.Value(ChaosKey.BlindCartAcceleration));
 		var input = new VehicleGuidance.Input {

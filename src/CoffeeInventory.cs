@@ -22,8 +22,7 @@ internal static class CoffeeInventory {
 
 	internal static bool Give(PlayerInventory inv, CoffeeCarrier user, ParcelKind kind) {
 		if (user.Held || !inv.HasSpaceForItem(out int index)) return false;
-		bool ok = ItemVariants.Carry(false, () => inv.ServerTryAddItem(CoffeeSurprise.CustomItem, 1));
-		if (!ok) return false;
+		if (!ItemVariants.Carry(false, () => inv.ServerTryAddItem(CoffeeSurprise.CustomItem, 1))) return false;
 		Mark(inv, user, index, Slots(inv)[index], kind);
 		return true;
 	}

@@ -11,8 +11,7 @@ internal static class HostItemDrop
     {
         if (player == null || !CourseManager.HasInstance || player.AsSpectator.IsSpectating) return;
         var origin = player.transform.position;
-        var forward = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up);
-        var ahead = forward.normalized;
+        var ahead = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up).normalized;
         // Looking straight up or down projects forward to near zero, so world forward is used
         // instead.
         if (ahead.sqrMagnitude < 0.01f) ahead = Vector3.forward;

@@ -64,7 +64,7 @@ internal static class LostItems
                 // with one use.
                 int uses = item.Type == ItemType.ElephantGun ? ItemVariants.NewUses(item, b.Strong) : 1;
                 ItemVariants.Carry<PhysicalItem>(b.Strong, () =>
-                    HostItemDrop.Spawn(item, at, (UnityEngine.Quaternion)p.transform.rotation * item.DroppedLocalRotation,
+                    HostItemDrop.Spawn(item, at, p.transform.rotation * item.DroppedLocalRotation,
                         UnityEngine.Vector3.zero, true, false, uses));
             }
     }
