@@ -343,7 +343,7 @@ internal static class ChaosWorldItems
                     // Loaded as the ChaosKey argument of Collect, followed by the address for its
                     // out parameter, matching the parameter order.
                     yield return new CodeInstruction(OpCodes.Ldc_I4,
-                        __originalMethod.DeclaringType == typeof(Landmine) ? 18448 : 18608);
+                        __originalMethod.DeclaringType == typeof(Landmine) ? (int)ChaosKey.Mine : (int)ChaosKey.Freeze);
                     yield return new CodeInstruction(OpCodes.Ldloca, results);
                     instruction.operand = AccessTools.Method(typeof(BlastArea), nameof(Collect));
                     collected = true;

@@ -11,15 +11,15 @@ static class CourseHazards
     /// <summary>
     /// Rule ids used as shared match settings that carry the moved cup's state to clients.
     /// </summary>
-    const MatchSetupRules.Rule CupPositionX = (MatchSetupRules.Rule)26116;
-    const MatchSetupRules.Rule CupPositionY = (MatchSetupRules.Rule)26117;
-    const MatchSetupRules.Rule CupPositionZ = (MatchSetupRules.Rule)26118;
-    const MatchSetupRules.Rule CupValid = (MatchSetupRules.Rule)26119;
+    const MatchSetupRules.Rule CupPositionX = Expansion.CupX;
+    const MatchSetupRules.Rule CupPositionY = Expansion.CupY;
+    const MatchSetupRules.Rule CupPositionZ = Expansion.CupZ;
+    const MatchSetupRules.Rule CupValid = Expansion.CupMoved;
     /// <summary>
     /// The hole's net id travels as two 16-bit halves, which Capture joins again.
     /// </summary>
-    const MatchSetupRules.Rule CupNetLow = (MatchSetupRules.Rule)26121;
-    const MatchSetupRules.Rule CupNetHigh = (MatchSetupRules.Rule)26122;
+    const MatchSetupRules.Rule CupNetLow = Expansion.CupIdLow;
+    const MatchSetupRules.Rule CupNetHigh = Expansion.CupIdHigh;
 
     static readonly List<Landmine> mines = [];
     static GolfHole hole;

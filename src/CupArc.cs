@@ -37,7 +37,7 @@ static class CupArc
                 Clear();
             return;
         }
-        EventOption option = EventCatalog.All[38];
+        EventOption option = EventCatalog.All[(int)ChaosEvent.WrongWay];
         if (field == null)
         {
             // A mesh or material may linger without the object, so everything is cleared first.
@@ -142,7 +142,7 @@ static class CupArc
     {
         Vector3 cup = EventWorld.Cup;
         Rigidbody body = ball.Rigidbody;
-        EventOption option = EventCatalog.All[38];
+        EventOption option = EventCatalog.All[(int)ChaosEvent.WrongWay];
         if (!CrossesShield(body.position - cup, body.linearVelocity * Time.fixedDeltaTime, Heading(option), option.Read(2), out Vector3 hit))
             return;
         Vector3 side = new Vector3(hit.x, 0, hit.z).normalized;

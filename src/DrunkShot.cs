@@ -60,7 +60,7 @@ internal static class DrunkShot
         var velocity = body.linearVelocity;
         // 0.01 squared means below 0.1 units per second across the ground.
         if (body.IsSleeping() || Vector3.ProjectOnPlane(velocity, normal).sqrMagnitude < 0.01f) return;
-        var option = EventCatalog.All[39];
+        var option = EventCatalog.All[(int)ChaosEvent.Drunk];
         // Rounded to whole hundredths, so every machine gets the same draw.
         var draw = Mathf.RoundToInt(ChaosEvents.End(ChaosEvent.Drunk) * 100);
         var rate = Direction(ball.netId, draw, NetworkTime.predictedTime, option.Read(3), option.Read(4)) * ChaosEvents.Read(ChaosEvents.DrunkRate);

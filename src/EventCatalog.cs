@@ -24,8 +24,8 @@ internal static class EventCatalog {
     /// </summary>
     internal const int MaxRecall = 8;
 
-    private const MatchSetupRules.Rule ComebackBonus = (MatchSetupRules.Rule)20485;
-    private const MatchSetupRules.Rule ComebackGap = (MatchSetupRules.Rule)20486;
+    private const MatchSetupRules.Rule ComebackBonus = Expansion.Bonus;
+    private const MatchSetupRules.Rule ComebackGap = Expansion.Gap;
     /// <summary>
     /// Each event reserves 16 options: slot 0 for the toggle and up to 15 setting slots. A slot
     /// number of 16 or more would spill into the next event's options.

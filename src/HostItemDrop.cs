@@ -77,7 +77,7 @@ internal static class HostItemDrop
     // Feast: a configured number (two by default) of distinct fresh items laid out ahead of the player.
     internal static void Feast(PlayerInfo player)
     {
-        var items = Different(EventCatalog.All[11].Read(2));
+        var items = Different(EventCatalog.All[(int)ChaosEvent.Feast].Read(2));
         var ahead = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up).normalized;
         var right = Vector3.Cross(Vector3.up, ahead);
         var slots = new Vector3[items.Count];

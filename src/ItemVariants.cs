@@ -98,7 +98,7 @@ internal static class ItemVariants {
 	/// The server always supports variants. Clients do only when the stored rules contain this rule
 	/// entry.
 	/// </summary>
-	internal static bool SupportsVariants => SingletonNetworkBehaviour<MatchSetupRules>.HasInstance && (NetworkServer.active || FenviTec.StoredRules(SingletonNetworkBehaviour<MatchSetupRules>.Instance).ContainsKey((MatchSetupRules.Rule)18705));
+	internal static bool SupportsVariants => SingletonNetworkBehaviour<MatchSetupRules>.HasInstance && (NetworkServer.active || FenviTec.StoredRules(SingletonNetworkBehaviour<MatchSetupRules>.Instance).ContainsKey((MatchSetupRules.Rule)ChaosKey.StrongChance));
 
 	internal static bool Strong(PlayerInventory inv, InventorySlot slot) {
 		return inv != null && slots.Contains((inv.netId, slot.validationSeed));
