@@ -74,7 +74,7 @@ internal static class HostItemDrop
         return all;
     }
 
-    // Feast: a configured number (two by default) of distinct fresh items laid out ahead of the player.
+    // Feast: a configured number (four by default) of distinct fresh items laid out ahead of the player.
     internal static void Feast(PlayerInfo player)
     {
         var items = Different(EventCatalog.All[(int)ChaosEvent.Feast].Read(2));
